@@ -1,0 +1,6 @@
+namespace DalreTor.Services
+{
+    public partial class PecaCalculator
+    {
+    }
+}

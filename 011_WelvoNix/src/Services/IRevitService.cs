@@ -1,0 +1,7 @@
+namespace WelvoNix.Services
+{
+    public interface IRevitService
+    {
+        bool IsRevitRunning();
+    }
+}
