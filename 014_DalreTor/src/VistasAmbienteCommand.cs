@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -34,12 +35,11 @@ namespace DalreTor
                 return Result.Cancelled;
             }
 
-            var janela = new VistasAmbienteWindow(ambientes, cfg, c => new AmbienteDetector(doc, c).Detectar());
-            if (janela.ShowDialog() != true) return Result.Cancelled;
+            if (!Escolher(doc, cfg, ref ambientes, out bool planta, out bool iso)) return Result.Cancelled;
 
             try
             {
-                return Gerar(doc, cfg, janela.Ambientes, janela.GerarPlanta, janela.GerarIso);
+                return Gerar(doc, cfg, ambientes, planta, iso);
             }
             catch (Exception ex)
             {
@@ -47,6 +47,21 @@ namespace DalreTor
                 TaskDialog.Show(TITULO, $"Erro: {ex.Message}");
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// Abre a janela (modal). Fica num método à parte, de modo que o resto do comando não
+        /// dependa do WPF.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool Escolher(Document doc, DisciplinaConfig cfg, ref List<AmbienteInfo> ambientes, out bool planta, out bool iso)
+        {
+            var janela = new VistasAmbienteWindow(ambientes, cfg, c => new AmbienteDetector(doc, c).Detectar());
+            bool ok = janela.ShowDialog() == true;
+            ambientes = janela.Ambientes;
+            planta = janela.GerarPlanta;
+            iso = janela.GerarIso;
+            return ok;
         }
 
         /// <summary>O que o botão Gerar da janela dispara: as vistas dos ambientes marcados e o relatório.</summary>
