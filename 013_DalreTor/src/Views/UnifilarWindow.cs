@@ -381,10 +381,13 @@ namespace DalreTor.Views
                 // o disjuntor do DPS é da instalação, não da planilha: vale o que está nos campos
                 double disjDps = _dps.DisjuntorA;
                 string nota;
-                // If Ler throws, this assignment never happens, so _quadros, _planilha and the
-                // text box keep the previous spreadsheet's values.
-                _quadros = QuadroCargas.Ler(caminho, out _dps, out nota);
-                _dps.DisjuntorA = disjDps;
+                // If Ler throws, these assignments never happen, so _quadros, _dps, _planilha and
+                // the text box keep the previous spreadsheet's values.
+                ParametrosDps dps;
+                var quadros = QuadroCargas.Ler(caminho, out dps, out nota);
+                dps.DisjuntorA = disjDps;
+                _quadros = quadros;
+                _dps = dps;
                 _planilha = caminho;
                 _txtPlanilha.Text = caminho;
                 MostrarDps();
@@ -472,7 +475,7 @@ namespace DalreTor.Views
             {
                 int erros;
                 var relatorio = Unifilar.Gerar(_doc, marcados, molde, _dps, out erros, passos);
-                string resultado = string.Format("{0} de {1} quadro(s) gerado(s). Molde: {2}", erros, marcados.Count, molde.Descricao) + Environment.NewLine + relatorio;
+                string resultado = string.Format("{0} de {1} quadro(s) gerado(s). Molde: {2}", marcados.Count - erros, marcados.Count, molde.Descricao) + Environment.NewLine + relatorio;
                 Registrar(resultado);
                 // relatório em arquivo, pra abrir sem a tela travada aberta por cima do Revit
                 try
