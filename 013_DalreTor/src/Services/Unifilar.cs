@@ -141,9 +141,9 @@ namespace DalreTor.Services
                                 doc.Create.NewFamilyInstance(molde.Primeiro + passo * (q.Circuitos.Count + reservas), sRes, v);
 
                         int drs = 0;
+                        if (sDr != null)
                         foreach (List<int> grupo in GruposDr(q.Circuitos))
                         {
-                            if (sDr == null) break;
                             Circuito c0 = q.Circuitos[grupo[0]];
                             FamilyInstance fd = doc.Create.NewFamilyInstance(pontos[grupo[0]] + molde.DrOffset, sDr, v);
                             bool doGrupo = c0.DR == "GRUPO";
@@ -160,7 +160,7 @@ namespace DalreTor.Services
                         rel.AppendLine(string.Format("✔ {0}: vista '{1}' {2} · {3} circuito(s) + {4} reserva(s) · {5} DR(s)",
                             q.Nome, nome, nova ? "criada" : "atualizada", q.Circuitos.Count, reservas, drs));
                         if (sRes == null && q.Reservas > 0) rel.AppendLine("   reservas não desenhadas: família '" + FamReserva + "' não carregada");
-                        if (sDr == null && drs == 0 && GruposDr(q.Circuitos).Count > 0) rel.AppendLine("   DR não desenhado: família '" + FamDr + "' não carregada");
+                        if (sDr == null && GruposDr(q.Circuitos).Count > 0) rel.AppendLine("   DR não desenhado: família '" + FamDr + "' não carregada");
                         if (q.Avisos.Length > 0) rel.AppendLine("   " + q.Avisos);
                         log.AppendLine(string.Format(INV, "[{0}] vista id {1} · 1º circuito em {2}, passo {3}, escala 1:{4}",
                             q.Aba, v.Id.Value, Mm(molde.Primeiro), Mm(passo), v.Scale));
