@@ -61,6 +61,7 @@ namespace Autodesk.Revit
             var p = e.AdicionarParametro(nome, tipo, valor, (bool?)o?["readOnly"] ?? false, bip);
             if (o?["guid"] != null) p.GUID = Guid.Parse((string)o["guid"]);
             if (o?["display"] != null) p.Exibicao = (string)o["display"];
+            if (v != null && (v.GetValueKind() == JsonValueKind.True || v.GetValueKind() == JsonValueKind.False)) p.Definition.TipoDeDado = SpecTypeId.Boolean.YesNo;
         }
 
         public static JsonNode DeParametro(Parameter p)
@@ -68,6 +69,7 @@ namespace Autodesk.Revit
             JsonNode v = p.Valor == null ? null
                 : p.StorageType == StorageType.ElementId ? JsonValue.Create(((ElementId)p.Valor).Value)
                 : p.StorageType == StorageType.Double ? JsonValue.Create((double)p.Valor)
+                : p.StorageType == StorageType.Integer && p.Definition.GetDataType() == SpecTypeId.Boolean.YesNo ? JsonValue.Create(Convert.ToInt32(p.Valor) == 1)
                 : p.StorageType == StorageType.Integer ? JsonValue.Create(Convert.ToInt32(p.Valor))
                 : JsonValue.Create((string)p.Valor);
             var bip = ((InternalDefinition)p.Definition).BuiltInParameter;

@@ -15,7 +15,7 @@ namespace DalreTor.Services
         private static readonly string[] SO_MANUAIS = { "CASTELO", "PISCINA" };
 
 
-        public static List<Element> Elementos(Document doc, ICollection<ElementId> somente)
+        public static List<Element> Elementos(Document doc, ICollection<ElementId> somente = null)
         {
             if (somente == null)
                 return new FilteredElementCollector(doc)
@@ -79,7 +79,7 @@ namespace DalreTor.Services
             // An insulation takes its system from the pipe or fitting it wraps; every other
             // element answers for itself.
             var fonte = Hospedeiro(doc, e) ?? e;
-            var sist = (Try(() => fonte.get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM)?.AsString()) ?? "").Trim();
+            var sist = (Try(() => fonte.get_Parameter(BuiltInParameter.RBS_SYSTEM_ABBREVIATION_PARAM)?.AsString()) ?? "").Trim();
             if (sist.Length > 0) { origem = "abreviatura do sistema"; return sist; }
 
             PipingSystemType tipo = null;

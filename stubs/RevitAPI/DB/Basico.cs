@@ -95,6 +95,8 @@ namespace Autodesk.Revit.DB
             [BuiltInCategory.OST_FlexPipeCurves] = "Tubos flexíveis",
             [BuiltInCategory.OST_PipeInsulations] = "Isolamentos de tubulação",
             [BuiltInCategory.OST_PlumbingFixtures] = "Peças hidrossanitárias",
+            [BuiltInCategory.OST_MechanicalEquipment] = "Equipamento mecânico",
+            [BuiltInCategory.OST_PipingSystem] = "Sistemas de tubulação",
             [BuiltInCategory.OST_Walls] = "Paredes",
             [BuiltInCategory.OST_Doors] = "Portas",
             [BuiltInCategory.OST_Windows] = "Janelas",

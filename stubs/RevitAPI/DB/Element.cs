@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
             if (o["bbox"] is JsonArray bb) Caixa = new BoundingBoxXYZ { Min = Json.Xyz(bb[0]), Max = Json.Xyz(bb[1]) };
             if (o["parameters"] is JsonObject ps)
                 foreach (var kv in ps) Json.LerParametro(this, kv.Key, kv.Value);
+            Conectores = ConnectorManager.Ler(this, o["connectors"]);
         }
 
         internal virtual void Gravar(JsonObject o)
@@ -130,6 +131,7 @@ namespace Autodesk.Revit.DB
                 foreach (var p in parametros) if (!ps.ContainsKey(p.Definition.Name)) ps[p.Definition.Name] = Json.DeParametro(p);
                 o["parameters"] = ps;
             }
+            if (Conectores != null) o["connectors"] = Conectores.Gravar();
         }
 
         /// <summary>Called once every element of a loaded model is in place (names resolved to ids).</summary>
@@ -193,11 +195,13 @@ namespace Autodesk.Revit.DB
             HostId = Json.Id(o["hostId"]);
             familiaTexto = (string)o["family"];
             tipoTexto = (string)o["type"];
+            SuperComponentId = Json.Id(o["superComponent"]);
         }
         internal override void Gravar(JsonObject o)
         {
             base.Gravar(o);
             if (HostId != ElementId.InvalidElementId) o["hostId"] = HostId.Value;
+            if (SuperComponentId != ElementId.InvalidElementId) o["superComponent"] = SuperComponentId.Value;
         }
         private string familiaTexto, tipoTexto;
 
