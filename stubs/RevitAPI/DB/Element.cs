@@ -145,7 +145,9 @@ namespace Autodesk.Revit.DB
 
     public partial class Family : Element
     {
-        public Category FamilyCategory => Category;
+        public Category FamilyCategory => base.Category;
+        /// <summary>As in Revit, a family element has no category of its own (see FamilyCategory).</summary>
+        public override Category Category => null;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(
             Document.Elementos.OfType<FamilySymbol>().Where(s => s.FamiliaId == Id).Select(s => s.Id));
     }
@@ -155,7 +157,7 @@ namespace Autodesk.Revit.DB
         internal ElementId FamiliaId { get; set; } = ElementId.InvalidElementId;
         public Family Family => Document?.GetElement(FamiliaId) as Family;
         public override string FamilyName => Family?.Name ?? "";
-        public override Category Category => base.Category ?? Family?.Category;
+        public override Category Category => base.Category ?? Family?.FamilyCategory;
         public bool IsActive { get; private set; } = true;
         public void Activate() { IsActive = true; }
 
