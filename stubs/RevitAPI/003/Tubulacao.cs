@@ -25,9 +25,11 @@ namespace Autodesk.Revit.DB
         public double Diameter => get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.AsDouble()
             ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("A curva não é redonda.");
 
-        /// <summary>The system parameters of a curve in a system (type, name, abbreviation), read-only as in Revit.</summary>
+        /// <summary>The length of the curve and, in a system, its system parameters (type, name, abbreviation), read-only as in Revit.</summary>
         internal override void Resolver()
         {
+            if (get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH) == null && Location is LocationCurve lc && lc.Curve != null)
+                AdicionarParametro("Comprimento", StorageType.Double, lc.Curve.Length, true, BuiltInParameter.CURVE_ELEM_LENGTH);
             var sistema = Conectores?.Lista.Select(c => c.MEPSystem).FirstOrDefault(s => s != null);
             if (sistema == null) return;
             var tipo = Document.GetElement(sistema.GetTypeId()) as MEPSystemType;
