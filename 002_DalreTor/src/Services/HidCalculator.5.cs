@@ -173,3 +173,4 @@ namespace DalreTor.Services
     }
 
 }
+namespace DalreTor.Services { public partial class HidCalculator { struct bw { public Autodesk.Revit.DB.XYZ mn, mx; } } }

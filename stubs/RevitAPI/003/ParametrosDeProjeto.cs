@@ -144,7 +144,7 @@ namespace Autodesk.Revit.DB
         }
 
         public int Size => grupos.Count;
-        public DefinitionGroup get_Item(string name) => grupos.FirstOrDefault(g => g.Name == name);
+        public DefinitionGroup this[string name] => grupos.FirstOrDefault(g => g.Name == name);
         public IEnumerator GetEnumerator() => grupos.GetEnumerator();
     }
 
@@ -179,7 +179,7 @@ namespace Autodesk.Revit.DB
         }
 
         public int Size => lista.Count;
-        public Definition get_Item(string name) => lista.FirstOrDefault(d => d.Name == name);
+        public Definition this[string name] => lista.FirstOrDefault(d => d.Name == name);
         public IEnumerator GetEnumerator() => lista.GetEnumerator();
     }
 

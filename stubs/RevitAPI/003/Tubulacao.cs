@@ -79,6 +79,7 @@ namespace Autodesk.Revit.DB
         internal Connector(Element dono, JsonObject o)
         {
             Owner = dono;
+            Dados = o;
             ligados = (o["to"]?.AsArray() ?? new JsonArray()).Select(n => (long)n).ToList();
             sistema = (long?)o["system"] ?? -1;
         }
@@ -107,6 +108,7 @@ namespace Autodesk.Revit.DB
         {
             var o = new JsonObject { ["to"] = new JsonArray(ligados.Select(i => (JsonNode)i).ToArray()) };
             if (sistema != -1) o["system"] = sistema;
+            GravarGeometria(o);
             return o;
         }
     }

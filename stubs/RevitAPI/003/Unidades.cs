@@ -47,12 +47,8 @@ namespace Autodesk.Revit.DB
 
     public static partial class UnitUtils
     {
-        /// <summary>Revit keeps lengths in feet: a value in metres becomes metres / 0.3048.</summary>
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId)
-        {
-            if (unitTypeId == UnitTypeId.Meters) return value / 0.3048;
-            throw new Autodesk.Revit.Exceptions.ArgumentException($"Unidade não suportada: {unitTypeId}");
-        }
+        /// <summary>Revit keeps lengths in feet: a value in metres becomes metres / 0.3048 (see PesPara).</summary>
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / PesPara(unitTypeId);
     }
 
     public static partial class LabelUtils
