@@ -254,6 +254,9 @@ namespace DalreTor.Models
             ("AF", "Água Fria", new[] { "Água Fria", "Agua Fria", "AF" }),
             ("AQ", "Água Quente", new[] { "Água Quente", "Agua Quente", "AQ" }),
             ("RG", "Drenagem", new[] { "Drenagem", "Dren.", "DRG" }),
+            ("GORD", "Gordura", new[] { "Gordura" }),
+            ("SAB", "Sabão", new[] { "Sabão" }),
+            ("VENT", "Ventilação", new[] { "Ventil" }),
             ("RE", "Esgoto", new[] { "Esgoto", "ESG", "Águas Negras" }),
             ("RP", "Águas Pluviais", new[] { "Águas Pluviais", "Aguas Pluviais", "Pluvial", "APL" }),
             ("GN", "Gás", new[] { "Gás Natural", "Gas Natural", "Gás", "Gas", "GN" })

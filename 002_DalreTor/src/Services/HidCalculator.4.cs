@@ -211,9 +211,9 @@ namespace DalreTor.Services
                 catch { }
                 if (calc.Opcoes.TeAscSoEsgoto)
                 { string s; string sl = sistema.TryGetValue(no.Id, out s) ? s : "";
-                  // With the drain-only option on, only the ESG, VENT, SAB, GORD and PLUV system
-                  // codes can form a rising tee. An unknown system reads as empty and is rejected.
-                  if (sl != "ESG" && sl != "VENT" && sl != "SAB" && sl != "GORD" && sl != "PLUV") return false; }
+                  // With the drain-only option on, only the RE (esgoto), VENT, SAB, GORD and RP (pluvial)
+                  // system codes can form a rising tee. An unknown system reads as empty and is rejected.
+                  if (sl != "RE" && sl != "VENT" && sl != "SAB" && sl != "GORD" && sl != "RP") return false; }
                 try
                 {
                     foreach (ValueTuple<int, ElementId, double> lg in ligDe[no.Id])

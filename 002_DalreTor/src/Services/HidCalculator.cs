@@ -76,6 +76,9 @@ namespace DalreTor.Services
         // =================================================================
         //  CALCULAR
         // =================================================================
+        /// <summary>A simulação do gabarito: com semGravar nada é gravado no modelo.</summary>
+        public Resultado CalcularPecas(bool semGravar) => CalcularPecas(false, !semGravar);
+
         public Resultado CalcularPecas(bool sobrescrever, bool gravar = true)
         {
             var r = new Resultado();
