@@ -162,11 +162,18 @@ namespace Autodesk.Revit.DB
             return doc;
         }
 
+        /// <summary>The stand-in's types; those deriving from WPF types are left out where WPF cannot load.</summary>
+        private static IEnumerable<Type> TiposCarregaveis()
+        {
+            try { return typeof(Element).Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
         partial void LerDocumento(JsonObject raiz);
         partial void GravarDocumento(JsonObject raiz);
 
         internal static Type TipoDe(string classe) =>
-            typeof(Element).Assembly.GetTypes().FirstOrDefault(t => t.Name == classe && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
+            TiposCarregaveis().FirstOrDefault(t => t.Name == classe && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
 
         public void SaveAs(string filepath) => SaveAs(filepath, null);
 
