@@ -35,6 +35,7 @@ namespace Autodesk.Revit.DB
         OST_Toposolid = -2001352,
         OST_DetailComponents = -2002000,
         OST_Sheets = -2003100,
+        OST_ProjectInformation = -2003101,
         OST_MEPSpaces = -2003600,
         OST_ElectricalCircuit = -2008037,
         OST_PipingSystem = -2008043,
