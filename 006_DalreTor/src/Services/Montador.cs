@@ -54,6 +54,8 @@ namespace DalreTor.Services
         public static List<VistaInfo> Vistas(Document doc)
         {
             var lista = new List<VistaInfo>();
+            // Só as vistas que ainda não estão em folha (legenda pode repetir).
+            var emFolha = new HashSet<ElementId>(new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>().Select(p => p.ViewId));
             foreach (View v in new FilteredElementCollector(doc).OfClass(typeof(View)))
             {
                 try
@@ -63,6 +65,7 @@ namespace DalreTor.Services
                     string depende = v.get_Parameter(BuiltInParameter.VIEW_DEPENDENCY)?.AsString() ?? "";
                     // Dependent views are left out, but legends can still appear.
                     if (!legenda && depende.Length > 0) continue;   // dependente não entra sozinha
+                    if (!legenda && emFolha.Contains(v.Id)) continue;
                     lista.Add(new VistaInfo
                     {
                         Vista = v, Nome = v.Name ?? "", Tipo = NomeTipo(v.ViewType),
