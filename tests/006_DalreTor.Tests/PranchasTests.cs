@@ -159,7 +159,9 @@ public class PranchasTests
         Assert.Equal("111", File.ReadAllText(Path.Combine(job.Pasta, "fila", "0001.lock")));
         Assert.Null(Turbo.Pegar(job, 333));                       // cada folha é pega uma vez só
 
-        var r = Turbo.Exportar(doc, job, t1, 111);
+        // O trabalhador abre o arquivo salvo de novo e acha a folha pelo UniqueId.
+        var copia = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(Turbo.LerJob(job.Pasta).Modelo);
+        var r = Turbo.Exportar(copia, job, t1, 111);
         Assert.Equal("", r.Erro);
         Assert.True(File.Exists(Path.Combine(pdf, "A-2-Cortes 1.5.pdf")));
         var res = Turbo.LerResultados(job);

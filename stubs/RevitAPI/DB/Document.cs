@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB
         public bool IsModified { get; private set; }
         public bool IsModifiable => transacaoAberta != null;
         public bool IsReadOnly => false;
-        internal string Identificador { get; }
+        internal string Identificador { get; private set; }
         internal Transaction transacaoAberta;
 
         public View ActiveView => GetElement(VistaAtivaId) as View;
@@ -141,6 +141,9 @@ namespace Autodesk.Revit.DB
         {
             var raiz = JsonNode.Parse(File.ReadAllText(caminho)).AsObject();
             var doc = new Document(app) { PathName = Path.GetFullPath(caminho), Title = (string)raiz["title"] ?? Path.GetFileNameWithoutExtension(caminho) };
+            // UniqueIds stay the same each time the same model is opened (in any process), as in Revit.
+            doc.Identificador = (string)raiz["uniqueId"] ?? Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(
+                System.Text.Encoding.UTF8.GetBytes(doc.PathName))).Substring(0, 8).ToLowerInvariant();
             doc.carregando = true;
             try
             {
@@ -174,7 +177,7 @@ namespace Autodesk.Revit.DB
         {
             if (transacaoAberta != null)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("Não é possível salvar com uma transação aberta.");
-            var raiz = new JsonObject { ["title"] = Title };
+            var raiz = new JsonObject { ["title"] = Title, ["uniqueId"] = Identificador };
             if (VistaAtivaId != ElementId.InvalidElementId) raiz["activeView"] = VistaAtivaId.Value;
             GravarDocumento(raiz);
             var lista = new JsonArray();
