@@ -115,9 +115,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Outline
     {
-        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
         public bool IsEmpty => MaximumPoint.X < MinimumPoint.X || MaximumPoint.Y < MinimumPoint.Y || MaximumPoint.Z < MinimumPoint.Z;
     }
 
