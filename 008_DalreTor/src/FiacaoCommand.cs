@@ -218,8 +218,22 @@ public class FiacaoCommand : IExternalCommand
     }
 
     private static Result Diagnostico(UIApplication uiApp, UIDocument uiDoc)
+        => Mostrar(uiApp, Diagnostico(uiDoc.Document, uiDoc.ActiveView));
+
+    /// <summary>
+    /// The result window is shown apart from the jobs below, which return what it lists.
+    /// </summary>
+    private static Result Mostrar(UIApplication uiApp, (string Titulo, List<string> Linhas, List<string>? Alertas, string Caminho) r)
     {
-        string txt = FiacaoDiagnostico.Gerar(uiDoc.Document, uiDoc.ActiveView, out string resumo);
+        var w = new ResultadoFiacaoWindow(r.Titulo, r.Linhas, r.Alertas, r.Caminho);
+        Dono(w, uiApp);
+        w.ShowDialog();
+        return Result.Succeeded;
+    }
+
+    internal static (string Titulo, List<string> Linhas, List<string>? Alertas, string Caminho) Diagnostico(Document doc, View vista)
+    {
+        string txt = FiacaoDiagnostico.Gerar(doc, vista, out string resumo);
         string path = Path.Combine(PastaDiagnostico(), "Fiacao_Diagnostico.txt");
         // The log is written as UTF-8 with a BOM, so the accented Portuguese text opens correctly
         // in Windows editors.
@@ -229,13 +243,14 @@ public class FiacaoCommand : IExternalCommand
         var linhas = resumo.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                            .Select(l => l.TrimStart('•', ' '))
                            .ToList();
-        var w = new ResultadoFiacaoWindow("Diagnóstico gravado", linhas, null, path);
-        Dono(w, uiApp);
-        w.ShowDialog();
-        return Result.Succeeded;
+        return ("Diagnóstico gravado", linhas, null, path);
     }
 
     private static Result Gerar(UIApplication uiApp, Document doc, View vista,
+                         List<Fonte> fontes, HashSet<string>? somente)
+        => Mostrar(uiApp, Gerar(doc, vista, fontes, somente));
+
+    internal static (string Titulo, List<string> Linhas, List<string>? Alertas, string Caminho) Gerar(Document doc, View vista,
                          List<Fonte> fontes, HashSet<string>? somente)
     {
         var diag = new System.Text.StringBuilder();
@@ -251,12 +266,9 @@ public class FiacaoCommand : IExternalCommand
             diag.AppendLine("Nenhum eletroduto nesta vista — nem no arquivo nem nos vínculos.");
             File.WriteAllText(Path.Combine(PastaDiagnostico(), "Fiacao_Geracao.txt"),
                               diag.ToString(), new System.Text.UTF8Encoding(true));
-            var w0 = new ResultadoFiacaoWindow("Nenhuma anotação gerada",
+            return ("Nenhuma anotação gerada",
                 new List<string> { "nenhum eletroduto nesta vista (nem no arquivo nem nos vínculos)" }, null,
                 Path.Combine(PastaDiagnostico(), "Fiacao_Geracao.txt"));
-            Dono(w0, uiApp);
-            w0.ShowDialog();
-            return Result.Succeeded;
         }
 
         // Calcula 1 vez por DOCUMENTO (o arquivo, e cada vínculo uma vez). A
@@ -376,7 +388,7 @@ public class FiacaoCommand : IExternalCommand
         var alertas = new List<string>();
         // Counts the no-path lines in the whole log, including the circuit sections written by
         // Calculo, not just the annotation report.
-        int semCam = diag.ToString().Split('\n').Count(l => l.Contains("SEM CAMINHO") || l.StartsWith("✘"));
+        int semCam = diag.ToString().Split('\n').Count(l => l.Contains("SEM CAMINHO") || l.StartsWith("✘ circuito"));
         if (semCam > 0) alertas.Add($"{semCam} circuito(s) com ponto sem caminho por eletroduto");
         // Report lines starting with "· " are counted as warnings; the title line's " · "
         // separators sit mid-line and are not counted.
@@ -385,12 +397,8 @@ public class FiacaoCommand : IExternalCommand
         if (status != TransactionStatus.Committed || falhas.Erros > 0)
             alertas.Add($"o Revit acusou {falhas.Erros} erro(s) ao confirmar (transação: {status}) — veja o relatório");
 
-        var w = new ResultadoFiacaoWindow(
-            criadas > 0 ? $"Fiação gerada na vista '{vista.Name}'" : "Nenhuma anotação gerada",
+        return (criadas > 0 ? $"Fiação gerada na vista '{vista.Name}'" : "Nenhuma anotação gerada",
             linhasTitulo, alertas, logPath);
-        Dono(w, uiApp);
-        w.ShowDialog();
-        return Result.Succeeded;
     }
 
     internal static string PastaDiagnostico()

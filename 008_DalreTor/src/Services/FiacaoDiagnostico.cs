@@ -15,6 +15,126 @@ namespace DalreTor.Services
         private static readonly CultureInfo INV = CultureInfo.InvariantCulture;
 
         private const double FT = 0.3048;
+
+        /// <summary>
+        /// Relatório do modelo para entender a fiação: a vista, os circuitos e seus elementos, a rede de
+        /// eletrodutos e as famílias de fiação. Não altera nada (nenhuma transação). resumo = linhas "• ".
+        /// </summary>
+        public static string Gerar(Document doc, View vista, out string resumo)
+        {
+            var sb = new StringBuilder();
+            var res = new List<string>();
+            int escala = SafeScale(vista);
+            sb.AppendLine($"RALNETIX — FIAÇÃO AUTOMÁTICA — DIAGNÓSTICO ({System.DateTime.Now:yyyy-MM-dd HH:mm:ss}) · arquivo '{doc.Title}'");
+
+            // ---- vista ----
+            sb.AppendLine();
+            sb.AppendLine("=== VISTA ===");
+            if (vista == null) { sb.AppendLine("  nenhuma vista ativa"); res.Add("nenhuma vista ativa"); }
+            else
+            {
+                bool papel = !vista.IsTemplate && (vista is ViewPlan || vista is ViewSection);
+                sb.AppendLine($"  '{vista.Name}' ({vista.GetType().Name}) · escala 1:{escala} · "
+                              + (papel ? "aceita a anotação" : "não é planta nem corte: a anotação não roda nela"));
+                sb.AppendLine($"  1 m do modelo = {Papel(1 / FT, escala).ToString("0.0", INV)} mm no papel");
+                int simbolos = Try(() => new FilteredElementCollector(doc, vista.Id).WhereElementIsNotElementType()
+                    .Count(x => FamiliaDe(doc, x) == Anotador.FAMILIA), 0);
+                sb.AppendLine($"  símbolos '{Anotador.FAMILIA}' na vista: {simbolos}");
+                res.Add($"vista '{vista.Name}' (1:{escala}): " + (papel ? "aceita a anotação" : "não é planta nem corte"));
+            }
+
+            // ---- circuitos ----
+            var eletrodutos = new FilteredElementCollector(doc).OfClass(typeof(Conduit)).ToElements()
+                .Select(e => Try(() => (e.Location as LocationCurve)?.Curve, null)).Where(c => c != null).ToList();
+            var circuitos = new FilteredElementCollector(doc).OfClass(typeof(ElectricalSystem)).Cast<ElectricalSystem>()
+                .OrderBy(c => Ordem(Try(() => c.CircuitNumber, ""))).ToList();
+            sb.AppendLine();
+            sb.AppendLine("=== CIRCUITOS ===");
+            int forca = 0, nElementos = 0;
+            foreach (var c in circuitos)
+            {
+                bool ehForca = Try(() => c.SystemType == ElectricalSystemType.PowerCircuit, false);
+                if (ehForca) forca++;
+                var painel = Try(() => (Element)c.BaseEquipment, null);
+                var els = Elementos(c);
+                nElementos += els.Count;
+                sb.AppendLine($"circuito {Try(() => c.PanelName, "?")}-{Try(() => c.CircuitNumber, "?")} (id {c.Id.Value}) · {Try(() => c.SystemType.ToString(), "?")}"
+                              + (ehForca ? "" : " (não é de força: fora do cálculo)")
+                              + $" · {Try(() => c.PolesNumber, 0)} polo(s) · fiação '{Try(() => c.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_WIRE_SIZE_PARAM)?.AsString(), "") ?? ""}'"
+                              + $" (seção da fase {Calculo.SecaoFase(c)}) · {els.Count} elemento(s)");
+                foreach (var e in (painel != null ? new[] { painel } : new Element[0]).Concat(els))
+                {
+                    var centro = Centro(e);
+                    var conectores = Conectores(e).Cast<Connector>().ToList();
+                    double perto = centro == null || eletrodutos.Count == 0 ? -1
+                        : eletrodutos.Min(cv => DistPlanta(centro, cv.GetEndPoint(0), cv.GetEndPoint(1))) * FT;
+                    string idInt = IdInterruptor(e);
+                    sb.AppendLine($"  {(e == painel ? "QUADRO" : "·")} [{Cat(e)}] {Fam(e)} id {e.Id.Value} em {Pt(centro)}"
+                                  + (idInt.Length > 0 ? $" · interruptor '{idInt}'" : "")
+                                  + $" · {conectores.Count} conector(es), {conectores.Count(x => Try(() => x.IsConnected, false))} ligado(s)"
+                                  + $" · circuitos {CircuitosDe(e)}"
+                                  + (perto < 0 ? " · nenhum eletroduto" : $" · eletroduto mais perto a {perto.ToString("0.00", INV)} m em planta"));
+                }
+            }
+            res.Add($"{forca} circuito(s) de força de {circuitos.Count}, {nElementos} elemento(s) neles");
+
+            // ---- rede de eletrodutos ----
+            var rede = Rede.Montar(doc);
+            var trechos = rede.Trechos();
+            sb.AppendLine();
+            sb.AppendLine("=== REDE DE ELETRODUTOS ===");
+            int nEletrodutos = rede.Nos.Values.Count(Rede.EhEletroduto), nConexoes = rede.Nos.Values.Count(Rede.EhConexao);
+            sb.AppendLine($"  {rede.Nos.Count} nó(s): {nEletrodutos} eletroduto(s), {nConexoes} conexão(ões), {rede.Nos.Count - nEletrodutos - nConexoes} ponto(s)"
+                          + $" · {rede.LigacoesPorProximidade} ligação(ões) por proximidade · {trechos.Values.Distinct().Count()} trecho(s)");
+            var pontos = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).ToElements()
+                .Where(p => !Rede.EhConexao(p)).Select(p => (p, bb: Try(() => p.get_BoundingBox(null), null))).Where(t => t.bb != null).ToList();
+            int soltas = 0;
+            foreach (var no in rede.Nos.Values.OrderBy(n => n.Id.Value))
+            {
+                if (!Rede.EhEletroduto(no) && !Rede.EhConexao(no)) continue;
+                var cv = Try(() => (no.Location as LocationCurve)?.Curve, null);
+                sb.AppendLine($"  {(Rede.EhEletroduto(no) ? "eletroduto" : "conexão")} {no.Id.Value} · {Fam(no)}"
+                              + (trechos.TryGetValue(no.Id.Value, out int t) ? $" · trecho {t}" : "")
+                              + (cv == null ? "" : $" · {(cv.Length * FT).ToString("0.00", INV)} m ({Papel(cv.Length, escala).ToString("0", INV)} mm no papel) de {Pt(cv.GetEndPoint(0))} a {Pt(cv.GetEndPoint(1))}"));
+                foreach (Connector c in Conectores(no))
+                {
+                    if (c.ConnectorType == ConnectorType.Reference || Try(() => c.IsConnected, false)) continue;
+                    soltas++;
+                    var o = Try(() => c.Origin, null);
+                    var maisPerto = o == null ? default : pontos.OrderBy(x => Dist(o, x.bb)).FirstOrDefault();
+                    sb.AppendLine($"      ponta solta em {Pt(o)}"
+                                  + (maisPerto.p == null ? "" : $" · ponto mais perto: {Fam(maisPerto.p)} ({maisPerto.p.Id.Value}) a {(Dist(o, maisPerto.bb) * FT * 1000).ToString("0", INV)} mm"));
+                }
+            }
+            res.Add($"rede: {rede.Nos.Count} nó(s), {nEletrodutos} eletroduto(s), {soltas} ponta(s) solta(s), {rede.LigacoesPorProximidade} ligação(ões) por proximidade");
+
+            // ---- famílias de fiação ----
+            sb.AppendLine();
+            sb.AppendLine("=== FAMÍLIAS DE FIAÇÃO ===");
+            var tags = new HashSet<string>(AnotadorTags.LerMoldes(doc, sb).Select(m => m.Familia));
+            var familias = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()
+                .Where(f => f.Name == Anotador.FAMILIA || tags.Contains(f.Name) || Norm(f.Name).Contains("FIACAO"))
+                .OrderBy(f => f.Name).ToList();
+            var compartilhados = new Dictionary<System.Guid, (string nome, string tipoDado, string origem)>();
+            foreach (var f in familias)
+            {
+                Document fd = null;
+                try { fd = doc.EditFamily(f); RaioX(fd, sb, compartilhados); }
+                catch (System.Exception ex) { sb.AppendLine($"### FAMÍLIA '{f.Name}': não consegui abrir ({ex.Message})"); }
+                finally { try { fd?.Close(false); } catch { } }
+            }
+            if (compartilhados.Count > 0)
+            {
+                sb.AppendLine("--- parâmetros compartilhados ---");
+                foreach (var kv in compartilhados.OrderBy(kv => kv.Value.nome))
+                    sb.AppendLine($"  '{kv.Value.nome}' · GUID {kv.Key} · {kv.Value.tipoDado} · de '{kv.Value.origem}'");
+            }
+            res.Add(familias.Count == 0 ? $"nenhuma família de fiação carregada (nem o símbolo '{Anotador.FAMILIA}')"
+                                        : "famílias de fiação: " + string.Join(", ", familias.Select(f => "'" + f.Name + "'")));
+
+            resumo = string.Join(System.Environment.NewLine, res.Select(r => "• " + r));
+            return sb.ToString();
+        }
         private static void RaioX(Document fd, StringBuilder sb,
                                   Dictionary<System.Guid, (string nome, string tipoDado, string origem)> compartilhados)
         {
@@ -130,7 +250,7 @@ namespace DalreTor.Services
         }
         private static string IdInterruptor(Element e)
         {
-            try { return e.get_Parameter(BuiltInParameter.RBS_REFERENCE_SUBCATEGORY)?.AsString()?.Trim() ?? ""; }
+            try { return e.get_Parameter(BuiltInParameter.RBS_ELEC_SWITCH_ID_PARAM)?.AsString()?.Trim() ?? ""; }
             catch { return ""; }
         }
         private static string CircuitosDe(Element e)
