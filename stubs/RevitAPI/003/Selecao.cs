@@ -4,15 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 
-namespace Autodesk.Revit.DB
-{
-    public partial class Reference
-    {
-        internal Reference(Element e) { ElementId = e.Id; }
-        public ElementId ElementId { get; }
-    }
-}
-
 namespace Autodesk.Revit.UI.Selection
 {
     public partial class Selection

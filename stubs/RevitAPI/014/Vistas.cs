@@ -69,7 +69,6 @@ namespace Autodesk.Revit.DB
             !(this is ElementType) && !(this is View) && Category != null && !view.IsTemplate
             && (!ViewSpecific || OwnerViewId == view.Id) && !view.ocultos.Contains(Id);
 
-        public bool IsHidden(View view) => view.ocultos.Contains(Id);
     }
 
     public partial class ViewPlan
