@@ -1541,6 +1541,8 @@ namespace DalreTor
                 // The registry keeps earlier ids (empty after redo) plus the new dimensions still
                 // valid.
                 CotaRegistro.Gravar(_doc, _vista, registradas.Concat(novas));
+                if (DIAGNOSTICO_RAIO_3D)
+                    Raio3DNasPortas(aCotar.Where(x => x.Parada.Abertura != null).ToList());
                 tr.Commit();
             }
 
@@ -1618,7 +1620,7 @@ namespace DalreTor
                 Disp d = prop.D;
                 Wall apoio = d.Atras?.Face?.Elem as Wall;
                 string cabecalho = "ponto P=" + Pm(d.P) + " facing=" + Vt(d.Facing) + " hand=" + Vt(d.Hand) + " paraSala=" + Vt(d.ParaSala) + " · "
-                    + string.Format("apoio: parede {0} '{1}' a {2} atrás, face O={3} N={4} · ", apoio?.Id.Value, apoio?.WallType?.Name, Mt(d.Atras.Dist - M(0.15)), Pm(d.Atras.Face.O), Vt(d.Atras.Face.N))
+                    + string.Format("apoio: parede {0} '{1}' a {2} atrás, face O={3} N={4} · ", apoio?.Id.Value, apoio?.WallType?.Name, Mt(d.Atras.Dist - M(0.3)), Pm(d.Atras.Face.O), Vt(d.Atras.Face.N))
                     + "origem do raio=" + Pm(prop.OrigemSala) + " dir=" + Vt(prop.Dir);
                 prop.Raio3D = cabecalho + "\n         raio 3D → " + string.Join("  ||  ", sentidos);
             }
