@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
             if (o["bbox"] is JsonArray bb) Caixa = new BoundingBoxXYZ { Min = Json.Xyz(bb[0]), Max = Json.Xyz(bb[1]) };
             if (o["parameters"] is JsonObject ps)
                 foreach (var kv in ps) Json.LerParametro(this, kv.Key, kv.Value);
+            Conectores = ConnectorManager.Ler(this, o["connectors"]);
         }
 
         internal virtual void Gravar(JsonObject o)
@@ -130,6 +131,7 @@ namespace Autodesk.Revit.DB
                 foreach (var p in parametros) if (!ps.ContainsKey(p.Definition.Name)) ps[p.Definition.Name] = Json.DeParametro(p);
                 o["parameters"] = ps;
             }
+            if (Conectores != null) o["connectors"] = Conectores.Gravar();
         }
 
         /// <summary>Called once every element of a loaded model is in place (names resolved to ids).</summary>
@@ -143,7 +145,9 @@ namespace Autodesk.Revit.DB
 
     public partial class Family : Element
     {
-        public Category FamilyCategory => Category;
+        public Category FamilyCategory => base.Category;
+        /// <summary>As in Revit, a family element has no category of its own (see FamilyCategory).</summary>
+        public override Category Category => null;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(
             Document.Elementos.OfType<FamilySymbol>().Where(s => s.FamiliaId == Id).Select(s => s.Id));
     }
@@ -153,7 +157,7 @@ namespace Autodesk.Revit.DB
         internal ElementId FamiliaId { get; set; } = ElementId.InvalidElementId;
         public Family Family => Document?.GetElement(FamiliaId) as Family;
         public override string FamilyName => Family?.Name ?? "";
-        public override Category Category => base.Category ?? Family?.Category;
+        public override Category Category => base.Category ?? Family?.FamilyCategory;
         public bool IsActive { get; private set; } = true;
         public void Activate() { IsActive = true; }
 
@@ -193,11 +197,13 @@ namespace Autodesk.Revit.DB
             HostId = Json.Id(o["hostId"]);
             familiaTexto = (string)o["family"];
             tipoTexto = (string)o["type"];
+            SuperComponentId = Json.Id(o["superComponent"]);
         }
         internal override void Gravar(JsonObject o)
         {
             base.Gravar(o);
             if (HostId != ElementId.InvalidElementId) o["hostId"] = HostId.Value;
+            if (SuperComponentId != ElementId.InvalidElementId) o["superComponent"] = SuperComponentId.Value;
         }
         private string familiaTexto, tipoTexto;
 

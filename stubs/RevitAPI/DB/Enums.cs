@@ -36,6 +36,7 @@ namespace Autodesk.Revit.DB
         OST_Toposolid = -2001352,
         OST_DetailComponents = -2002000,
         OST_Sheets = -2003100,
+        OST_ProjectInformation = -2003101,
         OST_MEPSpaces = -2003600,
         OST_ElectricalCircuit = -2008037,
         OST_PipingSystem = -2008043,
@@ -52,7 +53,8 @@ namespace Autodesk.Revit.DB
         OST_ConduitFitting = -2008128,
         OST_ConduitTags = -2008131,
         OST_Conduit = -2008132,
-        OST_PipeInsulations = -2008161,
+        OST_PipeInsulations = -2008122,
+        OST_PlaceHolderPipes = -2008161,
         OST_Hanger = -2008180,
         OST_FabricationHangers = -2008193,
         OST_FabricationHangerTags = -2008204,
@@ -136,4 +138,11 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
 
     public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
+
+    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7, RealisticWithEdges = 8 }
 }
