@@ -108,11 +108,6 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => lista.GetEnumerator();
     }
 
-    public partial class Document
-    {
-        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
-    }
-
     public static partial class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
@@ -207,9 +202,6 @@ namespace Autodesk.Revit.Creation
 
     public partial class Document
     {
-        private readonly Autodesk.Revit.DB.Document doc;
-        internal Document(Autodesk.Revit.DB.Document d) { doc = d; }
-
         public Dimension NewDimension(View view, Line line, ReferenceArray references) => NewDimension(view, line, references, null);
 
         /// <summary>

@@ -18,9 +18,6 @@ namespace Autodesk.Revit.DB
         private static readonly BuiltInParameter[] ParametrosDeLargura =
             { BuiltInParameter.DOOR_WIDTH, BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.FAMILY_WIDTH_PARAM };
 
-        /// <summary>The instance this one is nested in; the JSON model form has no nested components.</summary>
-        public Element SuperComponent => null;
-
         private XYZ Ponto => (Location as LocationPoint)?.Point ?? XYZ.Zero;
         private double Rotacao => (Location as LocationPoint)?.Rotation ?? 0;
 

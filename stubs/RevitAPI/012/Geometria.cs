@@ -52,8 +52,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
     }
 
-    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-
     public partial class Options
     {
         public Options() { }
@@ -183,16 +181,13 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public partial class Reference
     {
-        internal Reference(Element elemento, XYZ origem, XYZ normal)
+        internal Reference(Element elemento, XYZ origem, XYZ normal) : this(elemento)
         {
-            ElementId = elemento.Id;
             Documento = elemento.Document;
             Origem = origem;
             Normal = normal.Normalize();
         }
-        private Reference() { }
 
-        public ElementId ElementId { get; private set; }
         public ElementId LinkedElementId { get; private set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; internal set; }
 
@@ -207,9 +202,9 @@ namespace Autodesk.Revit.DB
             if (interna != null || revitLinkInstance?.GetLinkDocument() != Documento)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A referência não é de um elemento desse vínculo.");
             Transform t = revitLinkInstance.GetTotalTransform();
-            return new Reference
+            return new Reference(revitLinkInstance)
             {
-                ElementId = revitLinkInstance.Id, LinkedElementId = ElementId, Documento = revitLinkInstance.Document,
+                LinkedElementId = ElementId, Documento = revitLinkInstance.Document,
                 Origem = t.OfPoint(Origem), Normal = t.OfVector(Normal).Normalize(), interna = this,
                 GlobalPoint = GlobalPoint,
             };

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class RevitLinkInstance : Element
+    public partial class RevitLinkInstance
     {
         private Document ligado;
         private string caminho;

@@ -1,5 +1,5 @@
-// Part of the stand-in for Revit's API (added for part 012): plan views (level, view range, hidden
-// elements), 3D views, view templates, a ray-caster over wall faces, and parameter data types.
+// Part of the stand-in for Revit's API (added for part 012): plan views (level, view range, the
+// elements hidden in them), view templates, and a ray-caster over wall faces.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
 
     public partial class View
     {
-        internal readonly HashSet<long> ocultos = new HashSet<long>();
         private ElementId modeloId = ElementId.InvalidElementId;
 
         public ElementId ViewTemplateId
@@ -53,38 +52,20 @@ namespace Autodesk.Revit.DB
             [PlanViewPlane.ViewDepthPlane] = (LevelId, 0),
         });
 
-        internal override bool Mostra(Element e) => !ocultos.Contains(e.Id.Value);
+        internal override bool Mostra(Element e) => !ocultos.Contains(e.Id);
 
         internal override void Ler(JsonObject o)
         {
             base.Ler(o);
             corte = (double?)o["cutOffset"] ?? corte;
-            foreach (var id in o["hidden"]?.AsArray() ?? new JsonArray()) ocultos.Add((long)id);
+            foreach (var id in o["hidden"]?.AsArray() ?? new JsonArray()) ocultos.Add(new ElementId((long)id));
         }
 
         internal override void Gravar(JsonObject o)
         {
             base.Gravar(o);
             o["cutOffset"] = corte;
-            if (ocultos.Count > 0) o["hidden"] = new JsonArray(ocultos.Select(i => (JsonNode)i).ToArray());
-        }
-    }
-
-    public partial class Element
-    {
-        /// <summary>Whether the element is hidden in the view (by its "hidden" list).</summary>
-        public bool IsHidden(View view) => view.ocultos.Contains(Id.Value);
-    }
-
-    public partial class View3D : View
-    {
-        public View3D() { ViewType = ViewType.ThreeD; }
-
-        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
-        {
-            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType t) || t.ViewFamily != ViewFamily.ThreeDimensional)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("O tipo não é um tipo de vista 3D.");
-            return document.Adicionar(new View3D { NomeProprio = NomeLivre(document, ViewType.ThreeD, "3D "), tipoId = viewFamilyTypeId });
+            if (ocultos.Count > 0) o["hidden"] = new JsonArray(ocultos.Select(i => (JsonNode)i.Value).ToArray());
         }
     }
 
@@ -131,32 +112,5 @@ namespace Autodesk.Revit.DB
             }
             return achados;
         }
-    }
-
-    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
-    {
-        public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
-        public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
-        public bool Equals(ForgeTypeId o) => !(o is null) && o.TypeId == TypeId;
-        public override bool Equals(object o) => Equals(o as ForgeTypeId);
-        public override int GetHashCode() => TypeId.GetHashCode();
-        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
-    }
-
-    public static partial class SpecTypeId
-    {
-        public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-    }
-
-    public abstract partial class Definition
-    {
-        private static readonly HashSet<BuiltInParameter> Comprimentos = new HashSet<BuiltInParameter>
-            { BuiltInParameter.DOOR_WIDTH, BuiltInParameter.WINDOW_WIDTH, BuiltInParameter.FAMILY_WIDTH_PARAM };
-
-        /// <summary>The built-in widths are lengths; the JSON form gives no data type for other parameters.</summary>
-        public ForgeTypeId GetDataType() =>
-            this is InternalDefinition d && Comprimentos.Contains(d.BuiltInParameter) ? SpecTypeId.Length : new ForgeTypeId("");
     }
 }
