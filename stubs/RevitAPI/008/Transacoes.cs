@@ -43,6 +43,7 @@ namespace Autodesk.Revit.DB
         internal IFailuresPreprocessor Preprocessador { get; private set; }
         internal FailureHandlingOptions() { }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor failuresPreprocessor) { Preprocessador = failuresPreprocessor; return this; }
+        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessador;
     }
 
     public partial class Transaction

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (links, references, transforms, view planes): RevitLinkInstance opens its
 // linked model (a JSON model file, "path" relative to the host model) once and keeps that Document;
-// its transform is "origin" plus a rotation about Z ("rotation", radians); "hiddenInViews" lists the
+// its transform is "origin" plus a rotation about Z ("rotation", radians), also read from a "transform" object; "hiddenInViews" lists the
 // views that hide it. ViewSection reads its plane from "origin", "right" and "up".
 using System;
 using System.Collections.Generic;
@@ -10,36 +10,15 @@ using System.Text.Json.Nodes;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Transform
-    {
-        internal Transform(XYZ origem, XYZ x, XYZ y, XYZ z) { Origin = origem; BasisX = x; BasisY = y; BasisZ = z; }
-        public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-        public XYZ Origin { get; }
-        public XYZ BasisX { get; }
-        public XYZ BasisY { get; }
-        public XYZ BasisZ { get; }
-        public XYZ OfPoint(XYZ p) => Origin + BasisX * p.X + BasisY * p.Y + BasisZ * p.Z;
-    }
-
-    public partial class BoundingBoxXYZ
-    {
-        public Transform Transform { get; set; } = Transform.Identity;
-    }
-
     public partial class Reference
     {
         public Reference(Element element)
         {
             ElementId = element.Id;
-            LinkedElementId = ElementId.InvalidElementId;
+            Documento = element.Document;
         }
-        private Reference(ElementId id, ElementId linked) { ElementId = id; LinkedElementId = linked; }
 
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; }
-
-        /// <summary>This reference (to an element of the linked model) seen from the host, through the link instance.</summary>
-        public Reference CreateLinkReference(RevitLinkInstance linkInstance) => new Reference(linkInstance.Id, ElementId);
     }
 
     public partial class Element
@@ -70,8 +49,8 @@ namespace Autodesk.Revit.DB
             return vinculado;
         }
 
-        public Transform GetTotalTransform() => new Transform(origem,
-            new XYZ(Math.Cos(rotacao), Math.Sin(rotacao), 0), new XYZ(-Math.Sin(rotacao), Math.Cos(rotacao), 0), XYZ.BasisZ);
+        public Transform GetTotalTransform() => Transform.RotacaoZ(rotacao, origem);
+        public Transform GetTransform() => GetTotalTransform();
 
         internal override bool EscondidoEm(View view) => view != null && (ocultoEm.Contains(view.Id.Value) || base.EscondidoEm(view));
 
@@ -79,8 +58,9 @@ namespace Autodesk.Revit.DB
         {
             base.Ler(o);
             caminho = (string)o["path"];
-            if (o["origin"] != null) origem = Json.Xyz(o["origin"]);
-            rotacao = (double?)o["rotation"] ?? 0;
+            var t = o["transform"] as JsonObject ?? o;
+            if (t["origin"] != null) origem = Json.Xyz(t["origin"]);
+            rotacao = (double?)t["rotation"] ?? 0;
             ocultoEm = new HashSet<long>((o["hiddenInViews"]?.AsArray() ?? new JsonArray()).Select(n => (long)n));
         }
 

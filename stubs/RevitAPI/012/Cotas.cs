@@ -149,51 +149,6 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
     }
-
-    public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
-    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1, ProceedWithCommit = 2, WaitForUserInput = 3 }
-
-    public interface IFailuresPreprocessor
-    {
-        FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
-    }
-
-    public partial class FailureMessageAccessor
-    {
-        internal FailureMessageAccessor(FailureSeverity s, string texto) { severidade = s; Texto = texto; }
-        private readonly FailureSeverity severidade;
-        internal string Texto { get; }
-        public FailureSeverity GetSeverity() => severidade;
-        public string GetDescriptionText() => Texto;
-    }
-
-    /// <summary>The failures a transaction posted; the stand-in's model posts none.</summary>
-    public partial class FailuresAccessor
-    {
-        private readonly List<FailureMessageAccessor> mensagens;
-        internal FailuresAccessor(IEnumerable<FailureMessageAccessor> m) { mensagens = m.ToList(); }
-        public IList<FailureMessageAccessor> GetFailureMessages() => mensagens.ToList();
-        public void DeleteWarning(FailureMessageAccessor failure)
-        {
-            if (failure.GetSeverity() != FailureSeverity.Warning) throw new Autodesk.Revit.Exceptions.ArgumentException("Só avisos podem ser apagados.");
-            mensagens.Remove(failure);
-        }
-    }
-
-    public partial class FailureHandlingOptions
-    {
-        internal FailureHandlingOptions() { }
-        internal IFailuresPreprocessor Preprocessador { get; private set; }
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessador = preprocessor; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessador;
-    }
-
-    public partial class Transaction
-    {
-        private FailureHandlingOptions opcoesDeFalha = new FailureHandlingOptions();
-        public FailureHandlingOptions GetFailureHandlingOptions() => new FailureHandlingOptions().SetFailuresPreprocessor(opcoesDeFalha.Preprocessador);
-        public void SetFailureHandlingOptions(FailureHandlingOptions options) => opcoesDeFalha = options;
-    }
 }
 
 namespace Autodesk.Revit.Creation

@@ -183,7 +183,6 @@ namespace Autodesk.Revit.DB
     {
         internal Reference(Element elemento, XYZ origem, XYZ normal) : this(elemento)
         {
-            Documento = elemento.Document;
             Origem = origem;
             Normal = normal.Normalize();
         }
@@ -205,7 +204,7 @@ namespace Autodesk.Revit.DB
             return new Reference(revitLinkInstance)
             {
                 LinkedElementId = ElementId, Documento = revitLinkInstance.Document,
-                Origem = t.OfPoint(Origem), Normal = t.OfVector(Normal).Normalize(), interna = this,
+                Origem = Origem == null ? null : t.OfPoint(Origem), Normal = Normal == null ? null : t.OfVector(Normal).Normalize(), interna = this,
                 GlobalPoint = GlobalPoint,
             };
         }
