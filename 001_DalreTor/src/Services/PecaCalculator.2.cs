@@ -30,7 +30,7 @@ namespace DalreTor.Services
             var componentes = ComponentesSemQdc(elementos, adj, qdcIds);
 
             // Ramais are components touching a QDC; the others count as SemConexao.
-            var ramais = componentes.Where(c => ContemQdc(c, adj, qdcIds)).ToList();
+            var ramais = componentes.Where(c => TocaQdc(c, adj, qdcIds)).ToList();
             if (ramais.Count == 0)
             {
                 // Nenhum ramal ligado a QDC: numera por rede conectada.
@@ -40,13 +40,13 @@ namespace DalreTor.Services
             }
             else
             {
-                res.SemConexao = componentes.Where(c => !ContemQdc(c, adj, qdcIds)).Sum(c => c.Count);
+                res.SemConexao = componentes.Where(c => !TocaQdc(c, adj, qdcIds)).Sum(c => c.Count);
             }
 
             // Diagnostic failures become text in the result so calculation continues.
             if (ModoEscopo.Length > 0 && res.SemConexao > 0)
             {
-                try { res.DiagEscopo = DiagnosticoSemLigacao(componentes.Where(c => !ContemQdc(c, adj, qdcIds)).ToList(), elementos); }
+                try { res.DiagEscopo = DiagnosticoSemLigacao(componentes.Where(c => !TocaQdc(c, adj, qdcIds)).ToList(), elementos); }
                 catch (Exception ex) { res.DiagEscopo = "   (diagnóstico dos sem ligação falhou: " + ex.Message + ")\n"; }
             }
 
@@ -187,7 +187,7 @@ namespace DalreTor.Services
                     }
                     else
                     {
-                        var sementes = ramal.Where(id => IsSemente(idToElem[id])).ToList();
+                        var sementes = ramal.Where(id => IsSementePeca(idToElem[id])).ToList();
                         grupo = AtribuirNearestSemente(ramal, adj, qdcIds, sementes, distEntrada, idToElem);
                     }
                     var comp = new Dictionary<ElementId, List<ElementId>>();
@@ -263,7 +263,7 @@ namespace DalreTor.Services
 
                         bool EhTrechoLuva(int tx) => trechos[tx].Count == 1 && luvas.Contains(trechos[tx][0]);
                         int Escala(int tx) => trechos[tx].Min(id => Dist(id));
-                        bool EhAlimentador(int tx) => !trechos[tx].Any(id => IsSemente(idToElem[id]));
+                        bool EhAlimentador(int tx) => !trechos[tx].Any(id => IsSementePeca(idToElem[id]));
                         long MenorId(int tx) => trechos[tx].Min(x => x.Value);
                         int Raiz(int tx)
                         {

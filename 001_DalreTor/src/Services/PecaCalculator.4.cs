@@ -462,7 +462,7 @@ namespace DalreTor.Services
             string[] casaIsol = { "CAIXA" };
 
             var metrosConduit = new Dictionary<string, double>();
-            var juntas = new List<Element>(), isolados = new List<Element>(), eletric = new List<Element>(), outros = new List<Element>();
+            List<Element> juntas = new List<Element>(), isolados = new List<Element>(), eletric = new List<Element>(), outros = new List<Element>();
             var metrosConductores = new Dictionary<string, double[]>(); // fio → [metros, fase, neutro]
             foreach (var el in elems)
             {

@@ -7,7 +7,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using BravoNo.Models;
 
 namespace DalreTor.Services
 {

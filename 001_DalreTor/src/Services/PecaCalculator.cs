@@ -13,35 +13,35 @@ namespace DalreTor.Services
         private readonly Document _doc;
         private const string PARAM_PECA = "RALNETIX_Peça";
         private const string PARAM_SUBPECA = "RALNETIX_Sub Peça";
-        private static readonly Guid GUID_PECA;
-        private static readonly Guid GUID_SUBPECA;
+        private static readonly Guid GUID_PECA = new Guid("1762e49b-6054-4ef7-ace2-7d74e3f046df");
+        private static readonly Guid GUID_SUBPECA = new Guid("afea3d95-d542-4fc9-93c7-a74481af653f");
 
         public const string PARAM_FIACAO_CALC = "RALNETIX_Fiação";
-        private static readonly Guid GUID_FIACAO;
+        private static readonly Guid GUID_FIACAO = new Guid("0fc82acb-462d-4bed-adc3-e9bf5690bfc9");
 
         public const string PARAM_AMBIENTE_CALC = "RALNETIX_Ambiente";
 
-        public static readonly string[] AMBIENTES_MANUAIS;
+        public static readonly string[] AMBIENTES_MANUAIS = { "HALL", "COBERTURA" };
 
         /// <summary>Pavimentos que a classificação extrai do texto do comentário.</summary>
-        public static readonly string[] PAVIMENTOS_COMENTARIO;
-        private static readonly Guid GUID_AMBIENTE;
+        public static readonly string[] PAVIMENTOS_COMENTARIO = { "TÉRREO", "TIPO", "COBERTURA", "SUBSOLO" };
+        private static readonly Guid GUID_AMBIENTE = new Guid("5c67c76f-7cc9-4304-be0c-bdf11d892463");
 
         private const string PARAM_ENCAMINHAMENTO = "Encaminhamento";
         private const string PARAM_LOCAL = "Local";
         private const string PARAM_FIACAO = "Fiação";
 
-        private static readonly string[] FAMILIAS_PASSAGEM;
-        private static readonly string[] FAMILIAS_PONTO_DEDICADO;
-        private static readonly string[] FAMILIAS_SUBPECA_UNICA;
-        private static readonly string[] FAMILIAS_COMUNICACAO;
-        private static readonly string[] FAMILIAS_CAIXA_PASSAGEM;
-        private static readonly string[] FAMILIAS_JUNTA;
-        private static readonly string[] TIPOS_JUNTA;
-        private static readonly string[] PADROES_LUVA;
-        private static readonly string[] FAMILIAS_JUNTA_DIRETA;
-        private static readonly (string Familia, string Peca)[] DESCRICAO_JUNTA;
-        private static readonly string[] FAMILIAS_QDC;
+        private static readonly string[] FAMILIAS_PASSAGEM = { "OCTOGONAL" };
+        private static readonly string[] FAMILIAS_PONTO_DEDICADO = { "CHUVEIRO", "PONTO-DE-AR-CONDICIONADO" };
+        private static readonly string[] FAMILIAS_SUBPECA_UNICA = { "CHUVEIRO", "PONTO-DE-AR-CONDICIONADO" };
+        private static readonly string[] FAMILIAS_COMUNICACAO = { "COMUNICACAO", "INTERFONE", "TELEFONE" };
+        private static readonly string[] FAMILIAS_CAIXA_PASSAGEM = { "CAIXA DE PASSAGEM" };
+        private static readonly string[] FAMILIAS_JUNTA = { "JUNTA" };
+        private static readonly string[] TIPOS_JUNTA = { "BARRINHA" };
+        private static readonly string[] PADROES_LUVA = { "LUVA" };
+        private static readonly string[] FAMILIAS_JUNTA_DIRETA = { "JUNTA DE EMENDA" };
+        private static readonly (string Familia, string Peca)[] DESCRICAO_JUNTA = { };
+        private static readonly string[] FAMILIAS_QDC = { "QUADRO" };
         private System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ElementId>> _idxPeca;
         private System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ElementId>> _idxSubpeca;
         private string _nomeRealPeca;
@@ -49,14 +49,23 @@ namespace DalreTor.Services
         private List<Element> _escopoCache;
         private string _modoEscopoCache = string.Empty;
         public string ModoEscopo { get; private set; } = string.Empty;
-        private static readonly string[] FAMILIAS_DESC_MAIS_TIPO;
-        private static readonly string[] TIPOS_ELETRODUTO_IGNORAR;
-        private static readonly string[] BITOLAS_CABO;
-        private static readonly (string Nome, string Qtd, int)[] TIPOS_CABO;
+        private static readonly string[] FAMILIAS_DESC_MAIS_TIPO = { "QUADRO" };
+        private static readonly string[] TIPOS_ELETRODUTO_IGNORAR = { "ELETRODUTO" };
+        private static readonly string[] BITOLAS_CABO = { "1,5", "2,5", "4,0", "6,0", "10,0" };
+        private static readonly (string Nome, string Sigla, int Idx)[] TIPOS_CABO =
+        {
+            ("Fase A", "FASE", 0), ("Fase B", "FASE", 1), ("Fase C", "FASE", 2),
+            ("Neutro", "NEUTRO", 3), ("Retorno", "RETORNO", 4), ("Terra", "TERRA", 5),
+        };
         private static string[,] _chavesCabo;
-        private static readonly Autodesk.Revit.DB.BuiltInCategory[] CATEGORIAS_KIT;
+        private static readonly Autodesk.Revit.DB.BuiltInCategory[] CATEGORIAS_KIT =
+        {
+            BuiltInCategory.OST_Conduit, BuiltInCategory.OST_ConduitFitting, BuiltInCategory.OST_ElectricalEquipment,
+            BuiltInCategory.OST_ElectricalFixtures, BuiltInCategory.OST_LightingFixtures, BuiltInCategory.OST_LightingDevices,
+            BuiltInCategory.OST_TelephoneDevices, BuiltInCategory.OST_NurseCallDevices, BuiltInCategory.OST_CommunicationDevices,
+        };
         private const double OFFSET_Z_FT = 3.2808;
-        private static readonly (string Local, string Encaminhamento)[] MATERIAIS_CURTOS;
+        private static readonly (string Local, string Encaminhamento)[] MATERIAIS_CURTOS = { };
 
         public PecaCalculator(Document doc)
         {

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using DalreTor.Core;
 using WPF = System.Windows.Controls;
 
 namespace DalreTor.Views

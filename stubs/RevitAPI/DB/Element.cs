@@ -193,11 +193,13 @@ namespace Autodesk.Revit.DB
             HostId = Json.Id(o["hostId"]);
             familiaTexto = (string)o["family"];
             tipoTexto = (string)o["type"];
+            LerMep(o);
         }
         internal override void Gravar(JsonObject o)
         {
             base.Gravar(o);
             if (HostId != ElementId.InvalidElementId) o["hostId"] = HostId.Value;
+            GravarMep(o);
         }
         private string familiaTexto, tipoTexto;
 

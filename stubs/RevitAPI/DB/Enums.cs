@@ -67,6 +67,7 @@ namespace Autodesk.Revit.DB
         SYMBOL_NAME_PARAM = -1002002,
         ELEM_TYPE_PARAM = -1002052,
         ELEM_FAMILY_PARAM = -1002051,
+        EDITED_BY = -1002067,
         CURVE_ELEM_LENGTH = -1004005,
         TEXT_SIZE = -1006806,
         TEXT_WIDTH_SCALE = -1006804,
