@@ -133,6 +133,8 @@ namespace Autodesk.Revit.DB
     {
         internal List<Connector> conectores = new List<Connector>();
         public ConnectorManager ConnectorManager => new ConnectorManager(this, conectores);
+        /// <summary>As in Revit, a curve element is named by its type.</summary>
+        public override string Name { get => NomeProprio ?? Document?.GetElement(tipoId)?.Name ?? ""; set => base.Name = value; }
 
         internal override void Ler(JsonObject o)
         {

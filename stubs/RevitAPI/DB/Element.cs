@@ -143,7 +143,9 @@ namespace Autodesk.Revit.DB
 
     public partial class Family : Element
     {
-        public Category FamilyCategory => Category;
+        public Category FamilyCategory => base.Category;
+        /// <summary>As in Revit, a family is no element of its category: collectors by category find its types and instances.</summary>
+        public override Category Category => null;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(
             Document.Elementos.OfType<FamilySymbol>().Where(s => s.FamiliaId == Id).Select(s => s.Id));
     }
@@ -153,7 +155,7 @@ namespace Autodesk.Revit.DB
         internal ElementId FamiliaId { get; set; } = ElementId.InvalidElementId;
         public Family Family => Document?.GetElement(FamiliaId) as Family;
         public override string FamilyName => Family?.Name ?? "";
-        public override Category Category => base.Category ?? Family?.Category;
+        public override Category Category => base.Category ?? Family?.FamilyCategory;
         public bool IsActive { get; private set; } = true;
         public void Activate() { IsActive = true; }
 
