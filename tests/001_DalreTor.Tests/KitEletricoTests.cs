@@ -28,8 +28,9 @@ public class KitEletricoTests
         $@"{{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""{cat}"", ""family"": ""{fam}"", ""type"": ""{tipo}"", ""levelId"": 1,
              ""point"": [{pt}], ""connectors"": [{conectores}], ""parameters"": {{ ""Encaminhamento"": ""{enc}"", ""Local"": ""{local}"" }} }}";
 
-    static string Cond(int id, string a, string b, string cabos) =>
+    static string Cond(int id, string a, string b, string cabos, string ligaA, string ligaB) =>
         $@"{{ ""id"": {id}, ""class"": ""Conduit"", ""typeId"": 5, ""levelId"": 1, ""curve"": [[{a}], [{b}]],
+             ""connectors"": [ {{ ""to"": [{ligaA}] }}, {{ ""to"": [{ligaB}] }} ],
              ""parameters"": {{ ""Encaminhamento"": ""LAJE"", ""Local"": ""SALA"", {cabos},
                ""RBS_CONDUIT_DIAMETER_PARAM"": {{ ""value"": 0.082, ""storage"": ""Double"", ""display"": ""25 mm"" }} }} }}";
 
@@ -38,16 +39,16 @@ public class KitEletricoTests
         {{ ""id"": 1, ""class"": ""Level"", ""name"": ""Térreo"", ""elevation"": 0 }},
         {{ ""id"": 5, ""class"": ""ElementType"", ""name"": ""MANGUEIRA CORRUGADA"" }},
         {Inst(10, "OST_ElectricalEquipment", familiaQdc, "QDC 12", "3.28084, 3.28084, 4.92126", "SALA",
-              @"{ ""origin"": [3.28084, 3.28084, 4.92126], ""to"": [[20, 0]] }, { ""origin"": [1.64042, 3.28084, 4.92126], ""to"": [[22, 0]] }")},
-        {Cond(20, "3.28084, 3.28084, 4.92126", "13.12336, 3.28084, 4.92126", @"""2,5mm²_Fase A"": 1, ""2,5mm²_Neutro"": 1, ""2,5mm²_Terra"": 1")},
+              @"{ ""to"": [20] }, { ""to"": [22] }")},
+        {Cond(20, "3.28084, 3.28084, 4.92126", "13.12336, 3.28084, 4.92126", @"""2,5mm²_Fase A"": 1, ""2,5mm²_Neutro"": 1, ""2,5mm²_Terra"": 1", "10", "11")},
         {Inst(11, "OST_LightingFixtures", "ZENMEVEX_ELE_LUMINÁRIA-CAIXA-OCTOGONAL", "Caixa octogonal 4x4", "13.12336, 3.28084, 4.92126", "SALA",
-              @"{ ""origin"": [13.12336, 3.28084, 4.92126], ""to"": [[20, 1]] }, { ""origin"": [13.12336, 3.28084, 4.92126], ""to"": [[21, 0]] }")},
-        {Cond(21, "13.12336, 3.28084, 4.92126", "13.12336, 9.84252, 4.92126", @"""1,5mm²_Fase A"": 1, ""1,5mm²_Retorno"": 1")},
+              @"{ ""to"": [20] }, { ""to"": [21] }")},
+        {Cond(21, "13.12336, 3.28084, 4.92126", "13.12336, 9.84252, 4.92126", @"""1,5mm²_Fase A"": 1, ""1,5mm²_Retorno"": 1", "11", "12")},
         {Inst(12, "OST_LightingDevices", "MODULO-INTERRUPTOR", "Interruptor simples", "13.12336, 9.84252, 4.92126", "SALA",
-              @"{ ""origin"": [13.12336, 9.84252, 4.92126], ""to"": [[21, 1]] }", encS1)},
-        {Cond(22, "1.64042, 3.28084, 4.92126", "21.32546, 3.28084, 4.92126", @"""4,0mm²_Fase A"": 1, ""4,0mm²_Fase B"": 1, ""4,0mm²_Terra"": 1")},
+              @"{ ""to"": [21] }", encS1)},
+        {Cond(22, "1.64042, 3.28084, 4.92126", "21.32546, 3.28084, 4.92126", @"""4,0mm²_Fase A"": 1, ""4,0mm²_Fase B"": 1, ""4,0mm²_Terra"": 1", "10", "13")},
         {Inst(13, "OST_ElectricalFixtures", "CHUVEIRO", "Chuveiro 7500W", "21.32546, 3.28084, 4.92126", localCh,
-              @"{ ""origin"": [21.32546, 3.28084, 4.92126], ""to"": [[22, 1]] }")},
+              @"{ ""to"": [22] }")},
         {{ ""id"": 30, ""class"": ""Room"", ""name"": ""SALA"", ""levelId"": 1, ""point"": [8, 6, 0],
            ""boundary"": [[0, 0], [16.4042, 0], [16.4042, 13.12336], [0, 13.12336]] }},
         {{ ""id"": 31, ""class"": ""Room"", ""name"": ""BANHO"", ""levelId"": 1, ""point"": [19, 5, 0],
@@ -176,11 +177,11 @@ public class KitEletricoTests
         // QDC → C1 → junta (barrinha) → C4, whose free end stops 10 mm short of the box B1.
         var d = Abrir($@"{{ ""elements"": [
             {{ ""id"": 5, ""class"": ""ElementType"", ""name"": ""MANGUEIRA CORRUGADA"" }},
-            {Inst(10, "OST_ElectricalEquipment", "QUADRO DE DISTRIBUIÇÃO", "QDC 12", "0, 0, 5", "SALA", @"{ ""origin"": [0, 0, 5], ""to"": [[20, 0]] }")},
-            {Cond(20, "0, 0, 5", "6, 0, 5", @"""2,5mm²_Fase A"": 1")},
+            {Inst(10, "OST_ElectricalEquipment", "QUADRO DE DISTRIBUIÇÃO", "QDC 12", "0, 0, 5", "SALA", @"{ ""to"": [20] }")},
+            {Cond(20, "0, 0, 5", "6, 0, 5", @"""2,5mm²_Fase A"": 1", "10", "40")},
             {Inst(40, "OST_ConduitFitting", "ZENMEVEX_ELE_JUNTA", "BARRINHA 25", "6, 0, 5", "SALA",
-                  @"{ ""origin"": [6, 0, 5], ""to"": [[20, 1]] }, { ""origin"": [6, 0, 5], ""to"": [[41, 0]] }")},
-            {Cond(41, "6, 0, 5", "12.967, 0, 5", @"""2,5mm²_Fase A"": 1")},
+                  @"{ ""to"": [20] }, { ""to"": [41] }")},
+            {Cond(41, "6, 0, 5", "12.967, 0, 5", @"""2,5mm²_Fase A"": 1", "40", "")},
             {{ ""id"": 11, ""class"": ""FamilyInstance"", ""category"": ""OST_LightingFixtures"", ""family"": ""CAIXA-OCTOGONAL"",
                ""point"": [13.2, 0, 5], ""bbox"": [[13, -0.2, 4.8], [13.4, 0.2, 5.2]] }} ] }}");
         var r = new PecaCalculator(d).CalcularPecas(false);

@@ -1,19 +1,8 @@
-// Part of the stand-in for Revit's API (worksharing, added for 001_DalreTor): a model is workshared
-// when it holds worksets (JSON elements {"class": "WorksetDoModelo", "name": ...}, as 006's form), and
-// an element is borrowed by the user named in its "Editado por" (EDITED_BY) parameter.
-using System.Linq;
-
+// Part of the stand-in for Revit's API (worksharing, added for 001_DalreTor): in a workshared model
+// (006's worksets), an element is borrowed by the user named in its "Editado por" (EDITED_BY) parameter.
 namespace Autodesk.Revit.DB
 {
     public enum CheckoutStatus { OwnedByOtherUser = 0, OwnedByCurrentUser = 1, NotOwned = 2 }
-
-    /// <summary>Stand-in only: how the in-memory model holds one workset (Revit keeps them in the file).</summary>
-    internal partial class WorksetDoModelo : Element { }
-
-    public partial class Document
-    {
-        public bool IsWorkshared => Elementos.OfType<WorksetDoModelo>().Any();
-    }
 
     public static partial class WorksharingUtils
     {

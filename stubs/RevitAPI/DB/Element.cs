@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
             if (o["bbox"] is JsonArray bb) Caixa = new BoundingBoxXYZ { Min = Json.Xyz(bb[0]), Max = Json.Xyz(bb[1]) };
             if (o["parameters"] is JsonObject ps)
                 foreach (var kv in ps) Json.LerParametro(this, kv.Key, kv.Value);
+            Conectores = ConnectorManager.Ler(this, o["connectors"]);
         }
 
         internal virtual void Gravar(JsonObject o)
@@ -130,6 +131,7 @@ namespace Autodesk.Revit.DB
                 foreach (var p in parametros) if (!ps.ContainsKey(p.Definition.Name)) ps[p.Definition.Name] = Json.DeParametro(p);
                 o["parameters"] = ps;
             }
+            if (Conectores != null) o["connectors"] = Conectores.Gravar();
         }
 
         /// <summary>Called once every element of a loaded model is in place (names resolved to ids).</summary>
@@ -144,7 +146,7 @@ namespace Autodesk.Revit.DB
     public partial class Family : Element
     {
         public Category FamilyCategory => base.Category;
-        /// <summary>As in Revit, a family is no element of its category: collectors by category find its types and instances.</summary>
+        /// <summary>As in Revit, a family element has no category of its own (see FamilyCategory).</summary>
         public override Category Category => null;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(
             Document.Elementos.OfType<FamilySymbol>().Where(s => s.FamiliaId == Id).Select(s => s.Id));
@@ -195,13 +197,13 @@ namespace Autodesk.Revit.DB
             HostId = Json.Id(o["hostId"]);
             familiaTexto = (string)o["family"];
             tipoTexto = (string)o["type"];
-            LerMep(o);
+            SuperComponentId = Json.Id(o["superComponent"]);
         }
         internal override void Gravar(JsonObject o)
         {
             base.Gravar(o);
             if (HostId != ElementId.InvalidElementId) o["hostId"] = HostId.Value;
-            GravarMep(o);
+            if (SuperComponentId != ElementId.InvalidElementId) o["superComponent"] = SuperComponentId.Value;
         }
         private string familiaTexto, tipoTexto;
 

@@ -1,15 +1,13 @@
-// Part of the stand-in for Revit's API (added for 001_DalreTor; same shape as 003's): shared-parameter
-// files (Revit's tab-separated text form), their groups and definitions, project parameters
-// (SharedParameterElement) and their instance bindings (BindingMap). A binding lives on its parameter
-// element, so the map is read from the model, and binding adds the (empty) parameter to every
-// element of its categories. Also ForgeTypeId with the spec, group and unit ids and UnitUtils.
+// Part of the stand-in for Revit's API: definitions and their data types, shared-parameter files
+// (Revit's tab-separated text form), project parameters (ParameterElement, SharedParameterElement)
+// and their category bindings (BindingMap). A binding lives on its parameter element, so the map is
+// read from the model, and binding adds the parameter to every element (or type) of its categories.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
-using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.DB
 {
@@ -23,6 +21,20 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Stand-in only: the project parameter this definition belongs to.</summary>
         internal ParameterElement Elemento { get; set; }
+
+        public ElementId Id => Elemento?.Id
+            ?? (BuiltInParameter != BuiltInParameter.INVALID ? new ElementId(BuiltInParameter) : ElementId.InvalidElementId);
+
+        public ForgeTypeId GetGroupTypeId() => Elemento?.Grupo ?? new ForgeTypeId();
+
+        public ICollection<ElementId> SetAllowVaryBetweenGroups(Document document, bool allowVaryBetweenGroups)
+        {
+            document.ExigirTransacao();
+            bool antes = VariesAcrossGroups;
+            VariesAcrossGroups = allowVaryBetweenGroups;
+            document.RegistrarDesfazer(() => VariesAcrossGroups = antes);
+            return new List<ElementId>();
+        }
     }
 
     public partial class Parameter
@@ -64,7 +76,8 @@ namespace Autodesk.Revit.DB
     {
         private static readonly Dictionary<string, ForgeTypeId> Tipos = new Dictionary<string, ForgeTypeId>
         {
-            ["TEXT"] = SpecTypeId.String.Text,
+            ["TEXT"] = SpecTypeId.String.Text, ["NUMBER"] = SpecTypeId.Number,
+            ["YESNO"] = SpecTypeId.Boolean.YesNo, ["LENGTH"] = SpecTypeId.Length,
         };
 
         internal DefinitionFile(string caminho)
@@ -131,7 +144,6 @@ namespace Autodesk.Revit.DB
         }
 
         public int Size => grupos.Count;
-        /// <summary>The group of that name, or null.</summary>
         public DefinitionGroup this[string name] => grupos.FirstOrDefault(g => g.Name == name);
         public IEnumerator GetEnumerator() => grupos.GetEnumerator();
     }
@@ -167,7 +179,6 @@ namespace Autodesk.Revit.DB
         }
 
         public int Size => lista.Count;
-        /// <summary>The definition of that name, or null.</summary>
         public Definition this[string name] => lista.FirstOrDefault(d => d.Name == name);
         public IEnumerator GetEnumerator() => lista.GetEnumerator();
     }
@@ -187,6 +198,11 @@ namespace Autodesk.Revit.DB
         public InstanceBinding(CategorySet categories) : base(categories) { }
     }
 
+    public partial class TypeBinding : ElementBinding
+    {
+        public TypeBinding(CategorySet categories) : base(categories) { }
+    }
+
     public partial class CategorySet : IEnumerable
     {
         private readonly List<Category> lista = new List<Category>();
@@ -203,6 +219,11 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => lista.GetEnumerator();
     }
 
+    public partial class Category
+    {
+        public bool AllowsBoundParameters => BuiltInCategory != BuiltInCategory.INVALID;
+    }
+
     public partial class Document
     {
         public BindingMap ParameterBindings => new BindingMap(this);
@@ -217,7 +238,7 @@ namespace Autodesk.Revit.DB
         private List<ParameterElement> Vinculados => doc.Elementos.OfType<ParameterElement>().Where(p => p.Vinculo != null).ToList();
 
         public int Size => Vinculados.Count;
-        public bool Contains(Definition key) => Achar(key, false)?.Vinculo != null;
+        public bool Contains(Definition key) => Achar(key)?.Vinculo != null;
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Vinculados);
         public IEnumerator GetEnumerator() => Vinculados.Select(p => p.Vinculo).GetEnumerator();
 
@@ -225,8 +246,8 @@ namespace Autodesk.Revit.DB
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
             doc.ExigirTransacao();
-            var pe = Achar(key, true);
-            if (pe.Vinculo != null) return false;
+            var pe = Achar(key);
+            if (pe?.Vinculo != null) return false;
             pe.Vincular((ElementBinding)item, groupTypeId ?? GroupTypeId.IdentityData);
             return true;
         }
@@ -235,20 +256,20 @@ namespace Autodesk.Revit.DB
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
             doc.ExigirTransacao();
-            var pe = Achar(key, true);
+            var pe = Achar(key);
             pe.Vincular((ElementBinding)item, groupTypeId ?? pe.Grupo ?? GroupTypeId.IdentityData);
             return true;
         }
 
-        /// <summary>The project parameter of a definition; binding a shared definition new to the project makes one.</summary>
-        private ParameterElement Achar(Definition key, bool criar)
+        /// <summary>The project parameter of a definition; a shared definition new to the project makes one.</summary>
+        private ParameterElement Achar(Definition key)
         {
             switch (key)
             {
                 case InternalDefinition i when i.Elemento != null: return i.Elemento;
                 case ExternalDefinition e:
                     return SharedParameterElement.Lookup(doc, e.GUID)
-                        ?? (criar ? doc.Adicionar(new SharedParameterElement(e.Name, e.GUID, e.GetDataType())) : null);
+                        ?? doc.Adicionar(new SharedParameterElement(e.Name, e.GUID, e.GetDataType()));
                 default:
                     throw new Autodesk.Revit.Exceptions.ArgumentException($"'{key?.Name}' não é um parâmetro de projeto.");
             }
@@ -277,23 +298,24 @@ namespace Autodesk.Revit.DB
 
         public InternalDefinition GetDefinition() => Definicao;
 
-        protected void Definir(string nome, ForgeTypeId tipo)
+        protected void Definir(string nome, ForgeTypeId tipo, bool varia = false)
         {
             NomeProprio = nome;
-            Definicao = new InternalDefinition { Name = nome, TipoDeDado = tipo, Elemento = this };
+            Definicao = new InternalDefinition { Name = nome, TipoDeDado = tipo, Elemento = this, VariesAcrossGroups = varia };
         }
 
-        /// <summary>Binds the parameter and adds it to each element of its categories that lacks it.</summary>
+        /// <summary>Binds the parameter and adds it to each element (or type) of its categories that lacks it.</summary>
         internal void Vincular(ElementBinding vinculo, ForgeTypeId grupo)
         {
             var (v0, g0) = (Vinculo, Grupo);
             (Vinculo, Grupo) = (vinculo, grupo);
             Document.RegistrarDesfazer(() => (Vinculo, Grupo) = (v0, g0));
             var tipo = Definicao.GetDataType();
-            var armazenamento = tipo == SpecTypeId.String.Text ? StorageType.String : StorageType.Double;
+            var armazenamento = tipo == SpecTypeId.Number || tipo == SpecTypeId.Length ? StorageType.Double
+                : tipo == SpecTypeId.Boolean.YesNo ? StorageType.Integer : StorageType.String;
             foreach (var e in Document.Elementos)
             {
-                if (e is ParameterElement || e is ElementType || !vinculo.Categories.Contains(e.Category)) continue;
+                if (e is ParameterElement || (e is ElementType) != (vinculo is TypeBinding) || !vinculo.Categories.Contains(e.Category)) continue;
                 if (e.parametros.Any(p => p.Definition == Definicao || (Guid != Guid.Empty && p.GUID == Guid))) continue;
                 var par = new Parameter(e, Definicao, armazenamento, Guid, Id);
                 e.parametros.Add(par);
@@ -305,11 +327,11 @@ namespace Autodesk.Revit.DB
         internal override void Ler(JsonObject o)
         {
             base.Ler(o);
-            Definir(NomeProprio, new ForgeTypeId((string)o["spec"]));
+            Definir(NomeProprio, new ForgeTypeId((string)o["spec"]), (bool?)o["variesAcrossGroups"] ?? false);
             if (o["binding"] == null) return;
             var cats = new CategorySet();
             foreach (var c in o["categories"]?.AsArray() ?? new JsonArray()) cats.Insert(Category.De(Enum.Parse<BuiltInCategory>((string)c)));
-            Vinculo = new InstanceBinding(cats);
+            Vinculo = (string)o["binding"] == "type" ? new TypeBinding(cats) : new InstanceBinding(cats);
             Grupo = new ForgeTypeId((string)o["group"]);
         }
 
@@ -317,8 +339,9 @@ namespace Autodesk.Revit.DB
         {
             base.Gravar(o);
             o["spec"] = Definicao.GetDataType().TypeId;
+            if (Definicao.VariesAcrossGroups) o["variesAcrossGroups"] = true;
             if (Vinculo == null) return;
-            o["binding"] = "instance";
+            o["binding"] = Vinculo is TypeBinding ? "type" : "instance";
             o["categories"] = new JsonArray(Vinculo.Categories.Cast<Category>().Select(c => (JsonNode)c.BuiltInCategory.ToString()).ToArray());
             o["group"] = Grupo.TypeId;
         }
@@ -338,54 +361,12 @@ namespace Autodesk.Revit.DB
         internal override void Ler(JsonObject o) { base.Ler(o); GuidValue = Guid.Parse((string)o["guid"]); }
         internal override void Gravar(JsonObject o) { base.Gravar(o); o["guid"] = GuidValue.ToString(); }
     }
-
-    // ----- Forge type ids and units -----
-
-    /// <summary>A Forge type id: a text id compared by value.</summary>
-    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
-    {
-        public ForgeTypeId() : this("") { }
-        public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
-        public string TypeId { get; }
-        public bool Equals(ForgeTypeId o) => !(o is null) && o.TypeId == TypeId;
-        public override bool Equals(object o) => Equals(o as ForgeTypeId);
-        public override int GetHashCode() => TypeId.GetHashCode();
-        public override string ToString() => TypeId;
-        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
-    }
-
-    public static partial class SpecTypeId
-    {
-        public static partial class String
-        {
-            public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
-        }
-    }
-
-    public static partial class GroupTypeId
-    {
-        public static ForgeTypeId IdentityData => new ForgeTypeId("autodesk.parameter.group:identityData-1.0.0");
-    }
-
-    public static partial class UnitTypeId
-    {
-        public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
-    }
-
-    public static partial class UnitUtils
-    {
-        /// <summary>Revit keeps lengths in feet: a value in feet becomes feet × 0.3048 metres.</summary>
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId)
-        {
-            if (unitTypeId == UnitTypeId.Meters) return value * 0.3048;
-            throw new Autodesk.Revit.Exceptions.ArgumentException($"Unidade não suportada: {unitTypeId}");
-        }
-    }
 }
 
 namespace Autodesk.Revit.ApplicationServices
 {
+    using Autodesk.Revit.DB;
+
     public partial class Application
     {
         private Autodesk.Revit.Creation.Application criacao;
@@ -403,10 +384,13 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.Creation
 {
+    using Autodesk.Revit.DB;
+
     public partial class Application
     {
         internal Application() { }
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
+        public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
     }
 }
