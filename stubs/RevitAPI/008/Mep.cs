@@ -33,9 +33,10 @@ namespace Autodesk.Revit.DB
         public ConnectorType ConnectorType { get; }
         public MEPSystem MEPSystem => Owner.Document?.GetElement(new ElementId(sistema)) as MEPSystem;
 
-        /// <summary>A curve's end connector follows the curve end; others sit where the model puts them.</summary>
-        public XYZ Origin => Owner.Location is LocationCurve lc && lc.Curve != null && Id < 2 && origem == null
-            ? lc.Curve.GetEndPoint(Id) : origem ?? XYZ.Zero;
+        /// <summary>A curve's end connector follows the curve end; others sit where the model puts them, else at
+        /// the end of the curve they are linked to, else at the instance's point.</summary>
+        public XYZ Origin => EhPontaDeCurva ? ((LocationCurve)Owner.Location).Curve.GetEndPoint(Id)
+            : origem ?? CurvaLigada?.Origin ?? (Owner.Location as LocationPoint)?.Point ?? XYZ.Zero;
 
         /// <summary>The connectors joined to this one: those it names and those that name it.</summary>
         public ConnectorSet AllRefs
