@@ -37,7 +37,7 @@ internal static class Program
             }
             catch (Exception ex) when (ex is FileNotFoundException || ex is TypeLoadException)
             {
-                Console.WriteLine($"  OnStartup não roda aqui: usa um tipo de WPF (os ícones), que não existe no Linux ({ex.Message.Split('\n')[0]}). Os comandos da parte seguem disponíveis.");
+                Console.WriteLine($"  OnStartup não roda aqui: usa um tipo de WPF (os ícones), que não existe no Linux ({ex.Message.Split(',')[0]}'). Os comandos da parte seguem disponíveis.");
             }
             catch (Exception ex) { Console.WriteLine($"  OnStartup falhou: {ex.GetType().Name}: {ex.Message}"); }
         }
