@@ -42,15 +42,15 @@ public class KitHidTests : IDisposable
           { "id": 5, "class": "PipeType", "category": "OST_PipeCurves", "name": "PVC Esgoto" },
           {{Tubo(10, "[1,4,0.3]", "[5,4,0.3]", D100, "Esgoto", """[{"to":[14]},{"to":[11]}]""")}}
           {{Peca(11, "OST_PipeFitting", "Junção Simples Esgoto", "100x50", "[5,4,0.3]", "Esgoto",
-              $$"""[{"to":[10],"direction":[-1,0,0],"diameter":{{D100}}},{"to":[12],"direction":[1,0,0],"diameter":{{D100}}},{"to":[13],"direction":[0,1,0],"diameter":{{D50}}}]""")}}
+              $$"""[{"to":[10]},{"to":[12]},{"to":[13]}]""")}}
           {{Tubo(12, "[5,4,0.3]", "[9,4,0.3]", D100, "Esgoto", """[{"to":[11]},{}]""")}}
           {{Tubo(13, "[5,4,0.3]", "[5,7.5,0.3]", D50, "Esgoto", """[{"to":[11]},{}]""")}}
-          {{Peca(14, "OST_PlumbingFixtures", "Bacia Convencional", "Padrão", "[0.8,4,0.3]", "Esgoto", $$"""[{"to":[10],"direction":[1,0,0],"diameter":{{D100}}}]""")}}
+          {{Peca(14, "OST_PlumbingFixtures", "Bacia Convencional", "Padrão", "[0.8,4,0.3]", "Esgoto", $$"""[{"to":[10]}]""")}}
           {{Tubo(20, "[12,2,1]", "[12,6,1]", D25, "Água Fria", """[{},{"to":[21]}]""")}}
           {{Peca(21, "OST_PipeFitting", "Joelho 90 Soldável", "25", "[12,6,1]", "Água Fria",
-              $$"""[{"to":[20],"direction":[0,-1,0],"diameter":{{D25}}},{"to":[22],"direction":[1,0,0],"diameter":{{D25}}}]""")}}
+              $$"""[{"to":[20]},{"to":[22]}]""")}}
           {{Tubo(22, "[12,6,1]", "[15,6,1]", D25, "Água Fria", """[{"to":[21]},{"to":[23]}]""")}}
-          {{Peca(23, "OST_PipeAccessory", "Registro de Gaveta", "25", "[15,6,1]", "Água Fria", $$"""[{"to":[22],"direction":[-1,0,0],"diameter":{{D25}}}]""")}}
+          {{Peca(23, "OST_PipeAccessory", "Registro de Gaveta", "25", "[15,6,1]", "Água Fria", $$"""[{"to":[22]}]""")}}
           { "id": 30, "class": "FamilyInstance", "category": "OST_PipeFitting", "family": "Anel de vedação", "type": "100", "point": [9.2,4,0.3] },
           {{extra}}
           { "id": 99, "class": "Level", "name": "Cobertura", "elevation": 30 } ] }
@@ -156,22 +156,22 @@ public class KitHidTests : IDisposable
     private static string ExtraRegras(string marcaMeio = "tronco") =>
         Tubo(50, "[1,1,0.3]", "[3,1,0.3]", D100, "Esgoto", """[{},{"to":[51]}]""")
       + Peca(51, "OST_PipeFitting", "Junção Simples Esgoto", "100x50", "[3,1,0.3]", "Esgoto",
-            $$"""[{"to":[50],"direction":[-1,0,0],"diameter":{{D100}}},{"to":[52],"direction":[1,0,0],"diameter":{{D100}}},{"to":[53],"direction":[0,1,0],"diameter":{{D50}}}]""")
+            $$"""[{"to":[50]},{"to":[52]},{"to":[53]}]""")
       + Tubo(52, "[3,1,0.3]", "[7,1,0.3]", D100, "Esgoto", """[{"to":[51]},{"to":[54]}]""")
       + Tubo(53, "[3,1,0.3]", "[3,1.4921,0.3]", D50, "Esgoto", """[{"to":[51]},{"to":[55]}]""")
       + Tubo(54, "[7,1,0.3]", "[8,1,0.3]", D100, "Ventilação", """[{"to":[52]},{}]""")
       + Peca(55, "OST_PipeFitting", "Junção Simples Esgoto", "100x50", "[3,1.4921,0.3]", "Esgoto",
-            $$"""[{"to":[56],"direction":[-1,0,0],"diameter":{{D100}}},{"to":[57],"direction":[1,0,0],"diameter":{{D100}}},{"to":[53],"direction":[0,-1,0],"diameter":{{D50}}}]""")
+            $$"""[{"to":[56]},{"to":[57]},{"to":[53]}]""")
       + Tubo(56, "[1,1.4921,0.3]", "[3,1.4921,0.3]", D100, "Esgoto", """[{},{"to":[55]}]""")
       + Tubo(57, "[3,1.4921,0.3]", "[6,1.4921,0.3]", D100, "Esgoto", """[{"to":[55]},{"to":[60]}]""")
       + Peca(60, "OST_PipeFitting", "Joelho 90 Esgoto", "100", "[6,1.4921,0.3]", "Esgoto",
-            $$"""[{"to":[57],"direction":[-1,0,0],"diameter":{{D100}}},{"to":[61],"direction":[0,0,1],"diameter":{{D100}}}]""")
+            $$"""[{"to":[57]},{"to":[61]}]""")
       + Tubo(61, "[6,1.4921,0.3]", "[6,1.4921,1.6123]", D100, "Esgoto", """[{"to":[60]},{"to":[62]}]""", ", \"Comentários\": \"tronco\"")
       + Peca(62, "OST_PipeFitting", "Luva Esgoto", "100", "[6,1.4921,1.6123]", "Esgoto",
-            $$"""[{"to":[61],"direction":[0,0,-1],"diameter":{{D100}}},{"to":[63],"direction":[0,0,1],"diameter":{{D100}}}]""")
+            $$"""[{"to":[61]},{"to":[63]}]""")
       + Tubo(63, "[6,1.4921,1.6123]", "[6,1.4921,2.9246]", D100, "Esgoto", """[{"to":[62]},{"to":[64]}]""", ", \"Comentários\": \"" + marcaMeio + "\"")
       + Peca(64, "OST_PipeFitting", "Luva Esgoto", "100", "[6,1.4921,2.9246]", "Esgoto",
-            $$"""[{"to":[63],"direction":[0,0,-1],"diameter":{{D100}}},{"to":[65],"direction":[0,0,1],"diameter":{{D100}}}]""")
+            $$"""[{"to":[63]},{"to":[65]}]""")
       + Tubo(65, "[6,1.4921,2.9246]", "[6,1.4921,4.2369]", D100, "Esgoto", """[{"to":[64]},{}]""", ", \"Comentários\": \"tronco\"")
       + Tubo(66, "[8,7,0.3]", "[8,7,4.237]", D100, "Esgoto", "[]");
 
@@ -210,23 +210,23 @@ public class KitHidTests : IDisposable
             { "title": "HALL Bloco A", "elements": [
               { "id": 1, "class": "Level", "name": "Térreo", "elevation": 0 },
               { "id": 5, "class": "PipeType", "category": "OST_PipeCurves", "name": "PVC Soldável" },
-              {{Peca(9, "OST_PipeAccessory", "Registro Esfera", "25", "[0,-3,1]", af, $$"""[{"to":[10],"direction":[0,1,0],"diameter":{{D25}}}]""")}}
+              {{Peca(9, "OST_PipeAccessory", "Registro Esfera", "25", "[0,-3,1]", af, $$"""[{"to":[10]}]""")}}
               {{Tubo(10, "[0,-3,1]", "[0,0,1]", D25, af, """[{"to":[9]},{"to":[11]}]""")}}
               {{Peca(11, "OST_PipeFitting", "Tê Soldável", "25", "[0,0,1]", af,
-                  $$"""[{"to":[10],"direction":[0,-1,0],"diameter":{{D25}}},{"to":[12],"direction":[-1,0,0],"diameter":{{D25}}},{"to":[13],"direction":[1,0,0],"diameter":{{D25}}}]""")}}
+                  $$"""[{"to":[10]},{"to":[12]},{"to":[13]}]""")}}
               {{Tubo(12, "[0,0,1]", "[-2,0,1]", D25, af, """[{"to":[11]},{"to":[14]}]""")}}
               {{Tubo(13, "[0,0,1]", "[2,0,1]", D25, af, """[{"to":[11]},{"to":[16]}]""")}}
-              {{Peca(14, "OST_PipeAccessory", "Hidrômetro DN25", "25", "[-2,0,1]", af, $$"""[{"to":[12],"direction":[1,0,0],"diameter":{{D25}}},{"to":[15],"direction":[-1,0,0],"diameter":{{D25}}}]""")}}
-              {{Peca(16, "OST_PipeAccessory", "Hidrômetro DN25", "25", "[2,0,1]", af, $$"""[{"to":[13],"direction":[-1,0,0],"diameter":{{D25}}},{"to":[17],"direction":[1,0,0],"diameter":{{D25}}}]""")}}
+              {{Peca(14, "OST_PipeAccessory", "Hidrômetro DN25", "25", "[-2,0,1]", af, $$"""[{"to":[12]},{"to":[15]}]""")}}
+              {{Peca(16, "OST_PipeAccessory", "Hidrômetro DN25", "25", "[2,0,1]", af, $$"""[{"to":[13]},{"to":[17]}]""")}}
               {{Tubo(15, "[-2,0,1]", "[-3,0,1]", D25, af, """[{"to":[14]},{"to":[18]}]""")}}
-              {{Peca(18, "OST_PipeFitting", "Joelho 90 Soldável", "25", "[-3,0,1]", af, $$"""[{"to":[15],"direction":[1,0,0],"diameter":{{D25}}},{"to":[19],"direction":[0,1,0],"diameter":{{D25}}}]""")}}
+              {{Peca(18, "OST_PipeFitting", "Joelho 90 Soldável", "25", "[-3,0,1]", af, $$"""[{"to":[15]},{"to":[19]}]""")}}
               {{Tubo(19, "[-3,0,1]", "[-3,3,1]", D25, af, """[{"to":[18]},{"to":[20]}]""")}}
               {{Peca(20, "OST_PipeFitting", "Tê Soldável", "25x20", "[-3,3,1]", af,
-                  $$"""[{"to":[19],"direction":[0,-1,0],"diameter":{{D25}}},{"to":[21],"direction":[0,1,0],"diameter":{{D25}}},{"to":[22],"direction":[-1,0,0],"diameter":0.0656168}]""")}}
+                  $$"""[{"to":[19]},{"to":[21]},{"to":[22]}]""")}}
               {{Tubo(21, "[-3,3,1]", "[-3,6,1]", D25, af, """[{"to":[20]},{}]""")}}
               {{Tubo(22, "[-3,3,1]", "[-5,3,1]", "0.0656168", af, """[{"to":[20]},{}]""")}}
               {{Tubo(17, "[2,0,1]", "[3,0,1]", D25, af, """[{"to":[16]},{"to":[23]}]""")}}
-              {{Peca(23, "OST_PipeFitting", "Joelho 90 Soldável", "25", "[3,0,1]", af, $$"""[{"to":[17],"direction":[-1,0,0],"diameter":{{D25}}},{"to":[24],"direction":[0,1,0],"diameter":{{D25}}}]""")}}
+              {{Peca(23, "OST_PipeFitting", "Joelho 90 Soldável", "25", "[3,0,1]", af, $$"""[{"to":[17]},{"to":[24]}]""")}}
               {{Tubo(24, "[3,0,1]", "[3,4,1]", D25, af, """[{"to":[23]},{}]""")}}
               {{Tubo(30, "[10,0,0]", "[10,3,0]", D100, "Águas Pluviais", "[]")}}
               {{Tubo(31, "[12,0,0]", "[12,3,0]", D100, "Águas Pluviais", "[]")}}

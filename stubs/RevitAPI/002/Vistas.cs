@@ -1,7 +1,8 @@
 // Part of the stand-in for Revit's API (added for 002_DalreTor so its view jobs compile and run on
-// the in-memory model): temporary/permanent isolation, category and workset visibility, view
-// templates, locked 3D views and their orientation, worksets, parameter filters with string rules,
-// sheets, viewports and project information, detail curves and type duplication.
+// the in-memory model, beside 006's sheets and worksets, 008's annotations and 012's templates):
+// temporary/permanent isolation, category and workset visibility, locked 3D views and their
+// orientation, parameter filters with string rules, a sheet's viewports, viewport types and title
+// offset, the client's name, and the WPF preview control.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +13,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
     public enum TemporaryViewMode { RevealHiddenElements = 1, TemporaryHideIsolate = 2, WorksharingDisplay = 3, RevealConstraints = 4 }
-    public enum WorksetKind { OtherWorkset = 0, UserWorkset = 1, FamilyWorkset = 2, StandardWorkset = 3, ViewWorkset = 4 }
     public enum WorksetVisibility { Visible = 0, Hidden = 1, UseGlobalSetting = 2 }
 
     public partial class View
@@ -21,19 +21,11 @@ namespace Autodesk.Revit.DB
         internal HashSet<ElementId> isolados;
         internal readonly HashSet<ElementId> categoriasOcultas = new HashSet<ElementId>();
         internal readonly Dictionary<int, WorksetVisibility> worksets = new Dictionary<int, WorksetVisibility>();
-        private ElementId modelo = ElementId.InvalidElementId;
-
         private void Mudar(Action fazer, Action desfazer)
         {
             Document.ExigirTransacao();
             fazer();
             Document.RegistrarDesfazer(desfazer);
-        }
-
-        public ElementId ViewTemplateId
-        {
-            get => modelo;
-            set { var antes = modelo; Mudar(() => modelo = value ?? ElementId.InvalidElementId, () => modelo = antes); }
         }
 
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
@@ -125,60 +117,8 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    // ----- worksets (a model's worksets are its "Workset" elements: {"class":"WorksetDoModelo","worksetId":n,"kind":"UserWorkset"}) -----
-
-    internal class WorksetDoModelo : Element
+    public partial class ProjectInfo
     {
-        internal int Numero;
-        internal WorksetKind Tipo = WorksetKind.UserWorkset;
-        internal override void Ler(JsonObject o)
-        {
-            base.Ler(o);
-            Numero = (int)o["worksetId"];
-            Tipo = Enum.Parse<WorksetKind>((string)o["kind"] ?? "UserWorkset");
-        }
-        internal override void Gravar(JsonObject o) { base.Gravar(o); o["worksetId"] = Numero; o["kind"] = Tipo.ToString(); }
-    }
-
-    public partial class WorksetId
-    {
-        public WorksetId(int id) { IntegerValue = id; }
-        public int IntegerValue { get; }
-        public override bool Equals(object o) => o is WorksetId w && w.IntegerValue == IntegerValue;
-        public override int GetHashCode() => IntegerValue;
-    }
-
-    public partial class Workset
-    {
-        internal Workset(WorksetDoModelo w) { Id = new WorksetId(w.Numero); Name = w.Name; Kind = w.Tipo; }
-        public WorksetId Id { get; }
-        public string Name { get; }
-        public WorksetKind Kind { get; }
-    }
-
-    public partial class FilteredWorksetCollector : IEnumerable<Workset>
-    {
-        private IEnumerable<WorksetDoModelo> fonte;
-        public FilteredWorksetCollector(Document document)
-        {
-            if (!document.IsWorkshared) throw new Autodesk.Revit.Exceptions.ArgumentException("O documento não é compartilhado.");
-            fonte = document.Elementos.OfType<WorksetDoModelo>();
-        }
-        public FilteredWorksetCollector OfKind(WorksetKind worksetKind) { fonte = fonte.Where(w => w.Tipo == worksetKind); return this; }
-        public IEnumerator<Workset> GetEnumerator() => fonte.Select(w => new Workset(w)).ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class Document
-    {
-        /// <summary>A model with worksets is workshared.</summary>
-        public bool IsWorkshared => Elementos.OfType<WorksetDoModelo>().Any();
-        public ProjectInfo ProjectInformation => Elementos.OfType<ProjectInfo>().FirstOrDefault();
-    }
-
-    public partial class ProjectInfo : Element
-    {
-        public string Number => LookupParameter("Número do projeto")?.AsString() ?? "";
         public string ClientName => LookupParameter("Nome do cliente")?.AsString() ?? "";
     }
 
@@ -247,150 +187,28 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    // ----- sheets and viewports -----
+    // ----- sheets and viewports (beside 006's) -----
 
-    public partial class ViewSheet : View
+    public partial class ViewSheet
     {
-        private string numero = "";
-        public ViewSheet() { ViewType = ViewType.DrawingSheet; Category = Category.De(BuiltInCategory.OST_Sheets); }
-
-        /// <summary>Unique among the sheets of the model, as in Revit.</summary>
-        public string SheetNumber
-        {
-            get => numero;
-            set
-            {
-                if (string.IsNullOrWhiteSpace(value)) throw new Autodesk.Revit.Exceptions.ArgumentException("O número da folha não pode ser vazio.");
-                if (Document != null && Document.Elementos.OfType<ViewSheet>().Any(s => s != this && string.Equals(s.numero, value, StringComparison.OrdinalIgnoreCase)))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException($"O número de folha '{value}' já está em uso.");
-                Document?.ExigirTransacao();
-                string antes = numero;
-                numero = value;
-                Document?.RegistrarDesfazer(() => numero = antes);
-            }
-        }
-
-        protected override void ValidarNome(string novo)
-        {
-            if (string.IsNullOrWhiteSpace(novo)) throw new Autodesk.Revit.Exceptions.ArgumentException("O nome não pode ser vazio.");
-        }
-
         public ISet<ElementId> GetAllViewports() =>
             new HashSet<ElementId>(Document.Elementos.OfType<Viewport>().Where(v => v.OwnerViewId == Id).Select(v => v.Id));
-
-        /// <summary>A new sheet with the next free number and its title block (the type's box, from the model's "bbox").</summary>
-        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
-        {
-            var tipo = document.GetElement(titleBlockTypeId) as FamilySymbol;
-            if (tipo == null || tipo.Category?.BuiltInCategory != BuiltInCategory.OST_TitleBlocks)
-                throw new Autodesk.Revit.Exceptions.ArgumentException($"{titleBlockTypeId} não é um tipo de carimbo.");
-            int n = 101;
-            var usados = new HashSet<string>(document.Elementos.OfType<ViewSheet>().Select(s => s.numero), StringComparer.OrdinalIgnoreCase);
-            while (usados.Contains("A" + n)) n++;
-            var folha = document.Adicionar(new ViewSheet { NomeProprio = "Sem nome", numero = "A" + n });
-            document.Adicionar(new FamilyInstance { tipoId = tipo.Id, OwnerViewId = folha.Id, Caixa = tipo.Caixa });
-            return folha;
-        }
-
-        internal override void Ler(JsonObject o) { base.Ler(o); numero = (string)o["sheetNumber"] ?? ""; }
-        internal override void Gravar(JsonObject o) { base.Gravar(o); o["sheetNumber"] = numero; }
     }
 
-    public partial class Viewport : Element
+    public partial class Viewport
     {
-        private XYZ centro = XYZ.Zero;
         private XYZ rotulo = XYZ.Zero;
-        public Viewport() { Category = Category.De(BuiltInCategory.OST_Viewports); }
 
-        public ElementId SheetId => OwnerViewId;
-        public ElementId ViewId { get; internal set; } = ElementId.InvalidElementId;
-        private View Vista => Document.GetElement(ViewId) as View;
-
-        /// <summary>False for a sheet or a template, or a view (other than a legend) already on a sheet.</summary>
-        public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId)
-        {
-            if (!(document.GetElement(sheetId) is ViewSheet) || !(document.GetElement(viewId) is View v) || v is ViewSheet || v.IsTemplate) return false;
-            return v.ViewType == ViewType.Legend || !document.Elementos.OfType<Viewport>().Any(p => p.ViewId == viewId);
-        }
-
-        public static Viewport Create(Document document, ElementId sheetId, ElementId viewId, XYZ point)
-        {
-            if (!CanAddViewToSheet(document, sheetId, viewId)) throw new Autodesk.Revit.Exceptions.ArgumentException("A vista não pode ser colocada nesta folha.");
-            return document.Adicionar(new Viewport { OwnerViewId = sheetId, ViewId = viewId, centro = point });
-        }
-
-        public XYZ GetBoxCenter() => centro;
-        public void SetBoxCenter(XYZ newCenterPoint) { Document.ExigirTransacao(); var a = centro; centro = newCenterPoint; Document.RegistrarDesfazer(() => centro = a); }
-
+        /// <summary>Where the title sits, relative to its place under the box.</summary>
         public XYZ LabelOffset
         {
             get => rotulo;
             set { Document.ExigirTransacao(); var a = rotulo; rotulo = value; Document.RegistrarDesfazer(() => rotulo = a); }
         }
 
-        /// <summary>The view's extent (its crop box, else what it shows or owns) at its scale, centred on the box centre.</summary>
-        public Outline GetBoxOutline()
-        {
-            var v = Vista;
-            var caixas = (v.CropBoxActive ? new List<BoundingBoxXYZ> { v.CropBox }
-                : new FilteredElementCollector(Document, v.Id).Where(e => !e.IsHidden(v)).Select(e => e.get_BoundingBox(v)).Where(b => b != null).ToList());
-            double w = caixas.Count == 0 ? 0 : (caixas.Max(b => b.Max.X) - caixas.Min(b => b.Min.X)) / v.Scale;
-            double h = caixas.Count == 0 ? 0 : (caixas.Max(b => b.Max.Y) - caixas.Min(b => b.Min.Y)) / v.Scale;
-            return new Outline(new XYZ(centro.X - w / 2, centro.Y - h / 2, 0), new XYZ(centro.X + w / 2, centro.Y + h / 2, 0));
-        }
-
-        /// <summary>The title under the box: 3 mm below it, 8 mm high, 3 mm per character of the view's name, moved by LabelOffset.</summary>
-        public Outline GetLabelOutline()
-        {
-            const double MM = 304.8;
-            var box = GetBoxOutline();
-            double x0 = box.MinimumPoint.X + rotulo.X, y1 = box.MinimumPoint.Y - 3 / MM + rotulo.Y;
-            return new Outline(new XYZ(x0, y1 - 8 / MM, 0), new XYZ(x0 + 3 * Vista.Name.Length / MM, y1, 0));
-        }
-
         /// <summary>The viewport types of the model (element types of the viewport category).</summary>
         public ICollection<ElementId> GetValidTypes() =>
             Document.Elementos.OfType<ElementType>().Where(t => t.Category?.BuiltInCategory == BuiltInCategory.OST_Viewports).Select(t => t.Id).ToList();
-
-        internal override void Ler(JsonObject o) { base.Ler(o); ViewId = Json.Id(o["viewId"]); if (o["center"] != null) centro = Json.Xyz(o["center"]); }
-        internal override void Gravar(JsonObject o) { base.Gravar(o); o["viewId"] = ViewId.Value; o["center"] = Json.De(centro); }
-    }
-
-    // ----- detail curves and type duplication -----
-
-    public partial class CurveElement : Element
-    {
-        public Curve GeometryCurve => (Location as LocationCurve)?.Curve;
-    }
-
-    public partial class DetailCurve : CurveElement { }
-
-    public partial class ElementType
-    {
-        /// <summary>A copy of the type under a new name (unique among the types of its class).</summary>
-        public ElementType Duplicate(string name)
-        {
-            if (Document.Elementos.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.Name == name))
-                throw new Autodesk.Revit.Exceptions.ArgumentException($"Já existe um tipo chamado '{name}'.");
-            return (ElementType)Document.Copiar(this, o => o["name"] = name);
-        }
-    }
-}
-
-namespace Autodesk.Revit.Creation
-{
-    using Autodesk.Revit.DB;
-
-    public partial class Document
-    {
-        /// <summary>A detail line drawn in a view (owned by it).</summary>
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
-        {
-            if (view == null || !(view.ViewType == ViewType.DraftingView || view.ViewType == ViewType.Legend || view.ViewType == ViewType.FloorPlan
-                || view.ViewType == ViewType.Section || view.ViewType == ViewType.Detail || view.ViewType == ViewType.DrawingSheet))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("A vista não aceita linhas de detalhe.");
-            return doc.Adicionar(new DetailCurve { OwnerViewId = view.Id, Location = new LocationCurve(geometryCurve), Category = Category.De(BuiltInCategory.OST_Lines) });
-        }
     }
 }
 

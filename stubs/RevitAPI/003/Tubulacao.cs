@@ -1,7 +1,6 @@
 // Part of the stand-in for Revit's API: MEP curves and pipes, piping systems and their types,
 // connectors and their links, MEP models of family instances, nested families (SuperComponent),
-// insulation and link instances. Connectors come from the JSON model form:
-// "connectors": [ { "to": [id of the linked element, ...], "system": id of its MEPSystem }, ... ].
+// insulation and link instances. Connectors are those of stubs/RevitAPI/008/Mep.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,17 +10,10 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Element
-    {
-        /// <summary>Stand-in only: the element's connectors, when the model gives it some.</summary>
-        internal ConnectorManager Conectores { get; set; }
-    }
-
     public partial class HostObject : Element { }
 
     public partial class MEPCurve : HostObject
     {
-        public ConnectorManager ConnectorManager => Conectores ??= new ConnectorManager(this, new JsonArray());
         public double Diameter => get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.AsDouble()
             ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("A curva não é redonda.");
 
@@ -30,7 +22,7 @@ namespace Autodesk.Revit.DB
         {
             if (get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH) == null && Location is LocationCurve lc && lc.Curve != null)
                 AdicionarParametro("Comprimento", StorageType.Double, lc.Curve.Length, true, BuiltInParameter.CURVE_ELEM_LENGTH);
-            var sistema = Conectores?.Lista.Select(c => c.MEPSystem).FirstOrDefault(s => s != null);
+            var sistema = conectores.Select(c => c.MEPSystem).FirstOrDefault(s => s != null);
             if (sistema == null) return;
             var tipo = Document.GetElement(sistema.GetTypeId()) as MEPSystemType;
             void Calcular(BuiltInParameter bip, string nome, StorageType st, object v)
@@ -71,88 +63,6 @@ namespace Autodesk.Revit.DB
     }
 
     public partial class MEPSystem : Element { }
-
-    public partial class Connector
-    {
-        private readonly List<long> ligados;
-        private readonly long sistema;
-        internal Connector(Element dono, JsonObject o)
-        {
-            Owner = dono;
-            Dados = o;
-            ligados = (o["to"]?.AsArray() ?? new JsonArray()).Select(n => (long)n).ToList();
-            sistema = (long?)o["system"] ?? -1;
-        }
-
-        public Element Owner { get; }
-        public MEPSystem MEPSystem => Owner.Document?.GetElement(new ElementId(sistema)) as MEPSystem;
-        public bool IsConnected => AllRefs.Size > 0;
-
-        /// <summary>The connectors this one is linked to: on each linked element, the one that links back (else its first).</summary>
-        public ConnectorSet AllRefs
-        {
-            get
-            {
-                var set = new ConnectorSet();
-                foreach (var id in ligados)
-                {
-                    var outros = Owner.Document?.GetElement(new ElementId(id))?.Conectores?.Lista;
-                    var c = outros?.FirstOrDefault(x => x.ligados.Contains(Owner.Id.Value)) ?? outros?.FirstOrDefault();
-                    if (c != null) set.Insert(c);
-                }
-                return set;
-            }
-        }
-
-        internal JsonObject Gravar()
-        {
-            var o = new JsonObject { ["to"] = new JsonArray(ligados.Select(i => (JsonNode)i).ToArray()) };
-            if (sistema != -1) o["system"] = sistema;
-            GravarGeometria(o);
-            return o;
-        }
-    }
-
-    public partial class ConnectorSet : IEnumerable
-    {
-        private readonly List<Connector> lista = new List<Connector>();
-        public ConnectorSet() { }
-        public bool Insert(Connector item) { if (lista.Contains(item)) return false; lista.Add(item); return true; }
-        public int Size => lista.Count;
-        public bool IsEmpty => lista.Count == 0;
-        public IEnumerator GetEnumerator() => lista.GetEnumerator();
-    }
-
-    public partial class ConnectorManager
-    {
-        internal ConnectorManager(Element dono, JsonArray conectores)
-        {
-            Owner = dono;
-            Lista = conectores.Select(n => new Connector(dono, n.AsObject())).ToList();
-        }
-        internal List<Connector> Lista { get; }
-        public Element Owner { get; }
-        public ConnectorSet Connectors { get { var s = new ConnectorSet(); foreach (var c in Lista) s.Insert(c); return s; } }
-
-        internal static ConnectorManager Ler(Element dono, JsonNode n) => n is JsonArray a ? new ConnectorManager(dono, a) : null;
-        internal JsonArray Gravar() => new JsonArray(Lista.Select(c => (JsonNode)c.Gravar()).ToArray());
-    }
-
-    public partial class MEPModel
-    {
-        private readonly FamilyInstance dono;
-        internal MEPModel(FamilyInstance fi) { dono = fi; }
-        public ConnectorManager ConnectorManager => dono.Conectores;
-    }
-
-    public partial class FamilyInstance
-    {
-        /// <summary>Stand-in only: the family instance this one is nested in.</summary>
-        internal ElementId SuperComponentId { get; set; } = ElementId.InvalidElementId;
-        public Element SuperComponent => Document?.GetElement(SuperComponentId);
-        /// <summary>Family instances with connectors are MEP families.</summary>
-        public MEPModel MEPModel => Conectores == null ? null : new MEPModel(this);
-    }
 
     public partial class InsulationLiningBase : Element
     {
