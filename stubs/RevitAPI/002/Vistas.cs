@@ -102,7 +102,6 @@ namespace Autodesk.Revit.DB
         {
             if (IsLocked) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A vista 3D está travada.");
             var antes = orientacao;
-            var view = (View)this;
             Document.ExigirTransacao();
             orientacao = newViewOrientation3D;
             Document.RegistrarDesfazer(() => orientacao = antes);
