@@ -11,7 +11,8 @@ namespace DalreTor.Services
     /// isolamento dos componentes do kit + section box ajustada + orientação,
     /// escala e nível de detalhe configuráveis.
     /// Duas famílias de vistas (separadas para o "Gerar todas" não misturar):
-    /// peças ("KIT HID - {Peça HID}") e subpeças ("KIT HID - SUB {Sub Peça HID}").
+    /// peças ("KIT HID - {Peça HID}") e subpeças ("KIT HID - {Sub Peça HID}", que já começa com
+    /// "SUB"; só um código de outro formato ganha o "SUB " do prefixo).
     /// </summary>
     public class HidVistas
     {
@@ -60,7 +61,10 @@ namespace DalreTor.Services
             // cleared. The preview view, by contrast, keeps only the temporary isolation.
             try { view.IsolateElementsTemporary(ids); view.ConvertTemporaryHideIsolateToPermanent(); } catch { }
 
-            nome = NomeSeguro((porSubpeca ? PREF_VISTA_SUB : PREF_VISTA_PECA) + codigo);
+            // The sub-piece code already starts with "SUB" ("SUB PEÇA H-01.1"), so it takes the plain
+            // prefix: the A4 sheets then find its list, plans and exploded view by that code.
+            bool jaSub = (codigo ?? "").TrimStart().StartsWith("SUB", StringComparison.OrdinalIgnoreCase);
+            nome = NomeSeguro((porSubpeca && !jaSub ? PREF_VISTA_SUB : PREF_VISTA_PECA) + codigo);
             // The existing view with this name is deleted before renaming, so a regenerated kit
             // takes over its old name instead of getting a "(2)" suffix. The new view itself and
             // the active view are excluded from deletion.
@@ -261,12 +265,15 @@ namespace DalreTor.Services
         public ViewOrientation3D OrientacaoEscolhida()
         {
             XYZ dir;   // direção da vista para a peça
-            // A null or unrecognised value falls through to the default, so any unknown setting
-            // gives Iso NE. The match ignores case and surrounding spaces.
+            // The window offers "Iso NE/NO/SE/SO" (Portuguese: NO = NW, SO = SW); the English forms
+            // are accepted too. A null or unrecognised value falls through to the default, so any
+            // unknown setting gives Iso NE. The match ignores case and surrounding spaces.
             switch ((Orientacao ?? "").Trim().ToUpperInvariant())
             {
+                case "ISO NO":
                 case "ISO NW": dir = new XYZ(1, -1, -1); break;
                 case "ISO SE": dir = new XYZ(-1, 1, -1); break;
+                case "ISO SO":
                 case "ISO SW": dir = new XYZ(1, 1, -1); break;
                 case "SUPERIOR": dir = new XYZ(0, 0, -1); break;
                 default: dir = new XYZ(-1, -1, -1); break;   // Iso NE

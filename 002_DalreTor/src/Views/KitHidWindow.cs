@@ -258,15 +258,16 @@ namespace DalreTor.Views
                 // Tela so com o resumo hierarquico (1 linha por peça/subpeça).
                 LstPecas.Items.Clear();
                 // Only the header lines of each piece and sub-piece go to the list, with leading
-                // indentation kept so the hierarchy shows. All other report lines go only to the
-                // text file. Both "\n" and "\r\n" line breaks are handled by trimming '\r'.
+                // indentation kept so the hierarchy shows. The boundary lines ("SUB PEÇA H-01.1 ↔
+                // SUB PEÇA H-01.2 …") and all other report lines go only to the text file. Both
+                // "\n" and "\r\n" line breaks are handled by trimming '\r'.
                 foreach (string linha in r.Relatorio.Split('\n'))
                 {
                     string l = linha.TrimEnd('\r');
                     string ident = l.TrimStart();
                     if (ident.StartsWith("PEÇA H-", StringComparison.OrdinalIgnoreCase)
                         || ident.StartsWith("SUB PEÇA H-", StringComparison.OrdinalIgnoreCase))
-                        LstPecas.Items.Add(l.TrimEnd());
+                        if (!ident.Contains("↔")) LstPecas.Items.Add(l.TrimEnd());
                 }
 
                 LblResumo.Text = $"{r.Pecas.Count} peça(s) e {r.Subpecas} subpeça(s) em {r.ComPeca} elemento(s). "

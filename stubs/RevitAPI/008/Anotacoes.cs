@@ -126,8 +126,10 @@ namespace Autodesk.Revit.DB
     public partial class IndependentTag : Element
     {
         internal Reference Referencia { get; private set; }
-        public XYZ TagHeadPosition { get; set; }
-        public bool HasLeader { get; set; }
+        private XYZ cabeca;
+        private bool chamada;
+        public XYZ TagHeadPosition { get => cabeca; set { var a = cabeca; Document?.ExigirTransacao(); cabeca = value; Document?.RegistrarDesfazer(() => cabeca = a); } }
+        public bool HasLeader { get => chamada; set { var a = chamada; Document?.ExigirTransacao(); chamada = value; Document?.RegistrarDesfazer(() => chamada = a); } }
         public TagOrientation TagOrientation { get; set; }
 
         /// <summary>A tag of the referenced element (of this model, or of a linked one through its link instance).</summary>

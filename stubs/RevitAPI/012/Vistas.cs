@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
 
         public Level GenLevel => Document?.GetElement(LevelId) as Level;
 
-        public PlanViewRange GetViewRange() => new PlanViewRange(new Dictionary<PlanViewPlane, (ElementId, double)>
+        public PlanViewRange GetViewRange() => faixa != null ? new PlanViewRange(new Dictionary<PlanViewPlane, (ElementId, double)>(faixa)) : new PlanViewRange(new Dictionary<PlanViewPlane, (ElementId, double)>
         {
             [PlanViewPlane.TopClipPlane] = (LevelId, Math.Max(corte, 7.5)),
             [PlanViewPlane.CutPlane] = (LevelId, corte),

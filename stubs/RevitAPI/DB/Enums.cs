@@ -58,6 +58,11 @@ namespace Autodesk.Revit.DB
         OST_Hanger = -2008180,
         OST_FabricationHangers = -2008193,
         OST_FabricationHangerTags = -2008204,
+        OST_RoomTags = -2000480,
+        OST_PlumbingFixtureTags = -2005010,
+        OST_PipeTags = -2008046,
+        OST_PipeAccessoryTags = -2008057,
+        OST_PipeFittingTags = -2008061,
     }
 
     public enum BuiltInParameter : long
