@@ -11,7 +11,7 @@ using Xunit;
 /// window makes, on the model M1 of gaps/002.md F (a sewer branch in "BWC 55", water in "COZINHA").
 /// HOME points at a fresh folder (with its Documents), so the shared-parameter file and the learned table start absent.
 /// </summary>
-public class KitHidTests : IDisposable
+public partial class KitHidTests : IDisposable
 {
     private readonly string casa = Path.Combine(Path.GetTempPath(), "kithid-" + Guid.NewGuid().ToString("N"));
     private readonly string casaAntes = Environment.GetEnvironmentVariable("HOME");
@@ -34,8 +34,8 @@ public class KitHidTests : IDisposable
         """;
 
     /// <summary>M1: S1–S2(junção)–S3 with the fixture S5 on S1 and S4 on the junction's side; W1–W2–W3–W4 water; A1 a loose ring.</summary>
-    private static Document M1(string extra = "", string titulo = "Apto Tipo A.rvt") => Modelo.Abrir($$"""
-        { "title": "{{titulo}}", "elements": [
+    private static Document M1(string extra = "", string titulo = "Apto Tipo A.rvt", string raiz = "") => Modelo.Abrir($$"""
+        { "title": "{{titulo}}", {{raiz}} "elements": [
           { "id": 1, "class": "Level", "name": "Pavimento", "elevation": 0 },
           { "id": 2, "class": "Room", "name": "BWC 55", "levelId": 1, "boundary": [[0,0],[10,0],[10,8],[0,8]] },
           { "id": 3, "class": "Room", "name": "COZINHA", "levelId": 1, "boundary": [[10,0],[20,0],[20,8],[10,8]] },
