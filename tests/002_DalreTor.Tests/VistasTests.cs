@@ -125,4 +125,136 @@ public partial class KitHidTests
         Assert.Equal(0, nada.GerarTodas(out var aberta, out msg, out _));
         Assert.Equal("Nenhuma subpeça calculada — rode 'Calcular' antes.", msg);
     }
+
+    [Fact]
+    public void PlantasDeKitEPlantasGeraisPintamPorCodigoComLegendaEAmbientes()
+    {
+        var doc = Calculado();
+        string msg = null;
+        int n = Tx(doc, () => new HidPlantas(doc) { Escala = 50 }.GerarPlantasPorKit(out _, out msg));
+
+        Assert.Equal(6, n);
+        Assert.Equal(new[] { "KIT HID - PLANTA-PECA SUB PEÇA H-01.1", "KIT HID - PLANTA-PECA SUB PEÇA H-02.1", "KIT HID - PLANTA-PECA SUB PEÇA H-02.2",
+                             "KIT HID - PLANTA-SUB SUB PEÇA H-01.1", "KIT HID - PLANTA-SUB SUB PEÇA H-02.1", "KIT HID - PLANTA-SUB SUB PEÇA H-02.2" },
+                     Vistas<ViewPlan>(doc, "KIT HID - PLANTA-").Select(v => v.Name));
+        var sub = Vista<ViewPlan>(doc, "KIT HID - PLANTA-SUB SUB PEÇA H-02.2");
+        Assert.Equal((1L, 50, ViewDiscipline.Coordination, true), (sub.LevelId.Value, sub.Scale, sub.Discipline, sub.CropBoxActive));
+        Assert.InRange(sub.CropBox.Min.X, 2, 5);                                                  // cropped around S4 (x = 5), the water (x ≥ 12) is out
+        Assert.InRange(sub.CropBox.Max.X, 5, 8);
+        Assert.Equal(80, sub.GetCategoryOverrides(new ElementId(BuiltInCategory.OST_Walls)).Transparency);
+        Assert.Equal("0,100,255", Rgb(sub.GetElementOverrides(new ElementId(13)).ProjectionLineColor));   // piece H-02: 2nd colour of the series
+        Assert.Equal(10.0, sub.GetViewRange().GetOffset(PlanViewPlane.TopClipPlane));
+        var peca = Vista<ViewPlan>(doc, "KIT HID - PLANTA-PECA SUB PEÇA H-01.1");
+        Assert.Equal("230,0,0", Rgb(peca.GetElementOverrides(new ElementId(22)).ProjectionLineColor));
+        Assert.InRange(peca.CropBox.Min.X, 9, 12);
+
+        var geral = Tx(doc, () => new HidPlantas(doc).GerarPlantaGeral(false, out msg));
+        Assert.Equal("'KIT HID - PLANTA GERAL PEÇAS' criada · 2 peças · 2 cor(es) + legenda · 2 ambiente(s) nomeado(s)", msg);
+        var filtros = geral.GetFilters().Select(f => (ParameterFilterElement)doc.GetElement(f)).ToList();
+        Assert.Equal(new[] { "KIT HID PEÇA PEÇA H-01", "KIT HID PEÇA PEÇA H-02" }, filtros.Select(f => f.Name));
+        Assert.Equal("0,100,255", Rgb(geral.GetFilterOverrides(filtros[1].Id).SurfaceForegroundPatternColor));
+        Assert.True(filtros[1].GetElementFilter().PassesFilter(doc.GetElement(new ElementId(13))));
+        Assert.Equal(new[] { "BWC 55", "COZINHA" }, Da<RoomTag>(doc, geral).Select(t => t.Room.Name).OrderBy(x => x));
+        Assert.Equal("LEGENDA - PEÇAS|PEÇA H-01  (COZINHA)|PEÇA H-02  (BWC 55)", Textos(doc, Vista<ViewDrafting>(doc, "KIT HID - LEGENDA PEÇAS")));
+
+        // By sub-piece, with no room tag loaded: the room names go as 3 mm text.
+        Tx(doc, () => { doc.Delete(new ElementId(81)); return 0; });
+        var geralSub = Tx(doc, () => new HidPlantas(doc).GerarPlantaGeral(true, out msg));
+        Assert.Contains("3 subpeças · 3 cor(es) + legenda · 2 ambiente(s) nomeado(s)", msg);
+        Assert.Equal("BWC 55|COZINHA", Textos(doc, geralSub));
+        Assert.Equal("RALNETIX_KITHID_TXT_3.0mm", Da<TextNote>(doc, geralSub)[0].TextNoteType.Name);
+
+        var cru = M1(Modelo3);
+        Assert.Null(Tx(cru, () => new HidPlantas(cru).GerarPlantaGeral(false, out msg)));
+        Assert.Equal("Parâmetro 'RALNETIX_Peça HID' não encontrado — rode 'Calcular' antes.", msg);
+        Assert.Equal(0, Tx(cru, () => new HidPlantas(cru).GerarPlantasPorKit(out _, out msg)));
+    }
+
+    [Fact]
+    public void VistasListasEPranchasA4AchamCadaBlocoPeloCodigo()
+    {
+        var doc = Calculado();
+        string msg = null;
+        Assert.Equal(3, Tx(doc, () => new HidVistas(doc).GerarTodas(true, out msg)));
+        Assert.Equal(new[] { "KIT HID - SUB PEÇA H-01.1", "KIT HID - SUB PEÇA H-02.1", "KIT HID - SUB PEÇA H-02.2" },
+                     Vistas<View3D>(doc, "KIT HID - SUB").Select(v => v.Name));
+
+        int criadas = 0, vazias = 0;
+        Tx(doc, () => new HidQuantitativos(doc).GerarListas(out criadas, out vazias, out msg));
+        Assert.Equal((5, 0, (string)null), (criadas, vazias, msg));
+        string lista = Textos(doc, Vista<ViewDrafting>(doc, "KIT HID - LISTA PEÇA H-02"));
+        Assert.StartsWith("LISTA DE MATERIAIS - PEÇA H-02  (BWC 55)|QUANT.|UN.MED.|CÓD.SAP|DESCRIÇÃO|", lista);
+        Assert.EndsWith("1,07|m|TUBO Pvc Esgoto DN 50mm|2,44|m|TUBO Pvc Esgoto DN 100mm|1|un.|Anel de vedação - 100 DN 100mm|1|un.|Junção Simples Esgoto - 100x50 DN 100mm|1|un.|Padrão DN 100mm", lista);
+        Assert.EndsWith("1,07|m|TUBO Pvc Esgoto DN 50mm", Textos(doc, Vista<ViewDrafting>(doc, "KIT HID - LISTA SUB PEÇA H-02.2")));
+
+        var ex = new HidExplodida(doc);
+        Tx(doc, () => ex.GerarTodas(out _, out _, out _));
+        Tx(doc, () => ex.CriarTagsPendentes(out int _));
+        Tx(doc, () => new HidPlantas(doc).GerarPlantasPorKit(out _, out _));
+        var primeira = Tx(doc, () => new HidPranchas(doc).Gerar(out msg));
+
+        Assert.Equal("3 prancha(s) · 3 com vista explodida · 6 com planta · 3 com lista · 3 com legenda DN.", msg);
+        var folhas = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(f => f.SheetNumber).ToList();
+        Assert.Equal(new[] { "KH-01 SUB PEÇA H-01.1", "KH-02 SUB PEÇA H-02.1", "KH-03 SUB PEÇA H-02.2" }, folhas.Select(f => f.SheetNumber + " " + f.Name));
+        Assert.Same(folhas[0], primeira);
+        var naFolha = folhas[1].GetAllViewports().Select(id => ((View)doc.GetElement(((Viewport)doc.GetElement(id)).ViewId)).Name).OrderBy(x => x);
+        Assert.Equal(new[] { "KIT HID - EXPLODIDA SUB PEÇA H-02.1", "KIT HID - LEGENDA DN SUB PEÇA H-02.1", "KIT HID - LISTA SUB PEÇA H-02.1",
+                             "KIT HID - PLANTA-PECA SUB PEÇA H-02.1", "KIT HID - PLANTA-SUB SUB PEÇA H-02.1", "KIT HID - SUB PEÇA H-02.1" }, naFolha);
+
+        Tx(doc, () => { doc.Delete(new ElementId(47)); doc.Delete(new ElementId(49)); return 0; });
+        Assert.Null(Tx(doc, () => new HidPranchas(doc).Gerar(out msg)));
+        Assert.Equal("Nenhum carimbo (title block) carregado no projeto.", msg);
+    }
+
+    [Fact]
+    public void MapaQuantitativoGeralPranchaA1EJson()
+    {
+        var doc = Calculado();
+        string msg = null;
+        Assert.Null(Tx(doc, () => new HidPranchas(doc).GerarGeral(out msg)));
+        Assert.Equal("Gere primeiro estas vistas: Planta Geral (Peças) · Planta Geral (Subpeças) · Mapa de Peças · Quantitativo Geral.", msg);
+
+        var mapa = Tx(doc, () => new HidMapa(doc).Gerar(false, out msg));
+        Assert.Equal("'KIT HID - MAPA DE PEÇAS' criada · 2 peças · 2 cor(es)", msg);
+        Assert.Equal(new[] { "230,0,0", "0,100,255" }, mapa.GetFilters().Select(f => Rgb(mapa.GetFilterOverrides(f).ProjectionLineColor)));
+
+        int itens = 0;
+        var geral = Tx(doc, () => new HidQuantitativos(doc).GerarGeral("Tipo A", 3, out itens, out msg));
+        Assert.Equal("KIT HID - QUANTITATIVO GERAL - Tipo A", geral.Name);
+        string txt = Textos(doc, geral);
+        Assert.StartsWith("LISTA DE MATERIAIS - TIPO A  (x3 apto)|QT/APTO|QT.TOTAL|", txt);
+        Assert.Contains("|2,44|7,32|m|TUBO Pvc Esgoto DN 100mm|", txt);                   // QT.TOTAL = 3 × QT/APTO
+
+        Tx(doc, () => new HidPlantas(doc).GerarPlantaGeral(false, out _));
+        Tx(doc, () => new HidPlantas(doc).GerarPlantaGeral(true, out _));
+        var a1 = Tx(doc, () => new HidPranchas(doc).GerarGeral(out msg));
+        Assert.Equal(("KIT HID - PRANCHA GERAL", "KH-GERAL", 6), (a1.Name, a1.SheetNumber, a1.GetAllViewports().Count));
+        Assert.StartsWith("Prancha Geral (A1) criada/atualizada com 4 quadro(s) + 2 legenda(s) código→cor", msg);
+
+        // The JSON export, as BtnExportarJson_Click builds it (apartment "Tipo A", ×3).
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+        var estrutura = new HidCalculator(doc).ObterEstrutura();
+        var agrupado = new HidQuantitativos(doc).CalcularTudo();
+        var info = doc.ProjectInformation;
+        var dados = new HidJsonExporter.DadosExport
+        {
+            ProjetoNome = info.Name, ProjetoNumero = info.Number, ProjetoCliente = info.ClientName, Arquivo = doc.PathName,
+            ApartamentoNome = "Tipo A", Multiplicador = 3, QuantitativoGeral = agrupado.Geral,
+        };
+        foreach (var p in estrutura)
+        {
+            var ap = new HidJsonExporter.PecaExport { Id = p.Id, Sistema = p.Sistema, Ambiente = p.Ambiente, Quantitativo = agrupado.PorPeca[p.Id] };
+            foreach (var sp in p.SubPecas)
+                ap.Subpecas.Add(new HidJsonExporter.SubPecaExport { Id = sp.Id, Diametro = sp.Diametro, Quantitativo = agrupado.PorSubpeca[sp.Id] });
+            dados.Pecas.Add(ap);
+        }
+        string arq = HidJsonExporter.ExportarQuantitativos(dados, info.Name);
+        Assert.Matches(@"Kit_Fabrica_Hidro_Tipo A_\d{8}_\d{6}\.json$", arq);
+        var json = JsonNode.Parse(File.ReadAllText(arq));
+        Assert.Equal(("ralnetix-kit-hid/quantitativo", 1), ((string)json["schema"], (int)json["versaoSchema"]));
+        Assert.Equal(("Edifício X", "123", "Cliente Y"), ((string)json["projeto"]["nome"], (string)json["projeto"]["numero"], (string)json["projeto"]["cliente"]));
+        Assert.Equal((2, 3, itens), ((int)json["resumo"]["totalPecas"], (int)json["resumo"]["totalSubpecas"], (int)json["resumo"]["totalItensGeral"]));
+        var tubo = json["quantitativoGeral"].AsArray().First(i => (string)i["descricao"] == "TUBO Pvc Esgoto DN 100mm");
+        Assert.Equal((2.44, 7.32, "m", 100.0), ((double)tubo["quant"], (double)tubo["quantTotal"], (string)tubo["unidade"], (double)tubo["dnMm"]));
+    }
 }
