@@ -222,6 +222,7 @@ namespace DalreTor.Views
                         // Occupied rectangles are stored as {x0, y0, x1, y1} in sheet coordinates.
                         // Every later placement checks against this list and adds to it.
                         List<double[]> ocupados = new List<double[]> { new double[] { esq, topo - vp.Item3, esq + vp.Item2, topo } };
+                        _areaPrancha = new AreaFolha { folha = folha, esq = esq, dir = dir, uB = uB, topo = topo, ocupados = ocupados };
 
                         // plantas do kit (mesmo número da prancha)
                         plantasSub.TryGetValue(num, out ViewPlan planta);

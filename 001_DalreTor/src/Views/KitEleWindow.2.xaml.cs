@@ -22,7 +22,7 @@ namespace DalreTor.Views
             // Built-in category ids compared as raw long values; elements with no category map to
             // 0 and are ignored.
             const long CAT_CONDUTE = -2008132L;      // OST_Conduits
-            const long CAT_ELETROCALHA = -2008128L;  // OST_CableTray
+            const long CAT_ELETROCALHA = -2008130L;  // OST_CableTray
 
             var condutes = new HashSet<ElementId>();
             // The pool holds trays too so that a tray between two conduits joins them into one

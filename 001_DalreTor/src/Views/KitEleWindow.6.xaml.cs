@@ -289,8 +289,8 @@ namespace DalreTor.Views
                             var b = cv.Evaluate(u, true);
                             var c1 = vertical ? new XYZ(b.X + 0.3, b.Y, b.Z) : new XYZ(b.X, b.Y + 0.3, b.Z);
                             var c2 = vertical ? new XYZ(b.X - 0.3, b.Y, b.Z) : new XYZ(b.X, b.Y - 0.3, b.Z);
-                            if (!LivreDeConduites(c1)) { best = c1; break; }
-                            if (!LivreDeConduites(c2)) { best = c2; break; }
+                            if (LivreDeConduites(c1)) { best = c1; break; }
+                            if (LivreDeConduites(c2)) { best = c2; break; }
                         }
                         // If no candidate passes, the tag goes 0.3 ft off the midpoint on the
                         // first side, so every conduit that gets this far still gets a tag.

@@ -43,27 +43,6 @@ namespace DalreTor.Views
         internal const string PREF_PLANTA_PECA = "KIT ELE - PLANTA-PECA ";
         internal const string PREF_PLANTA_SUB = "KIT ELE - PLANTA-SUB ";
 
-        // Controles
-        internal System.Windows.Controls.Image ImgLogo;
-        internal System.Windows.Controls.CheckBox ChkSobrescrever;
-        internal System.Windows.Controls.TextBox TxtEspessura;
-        internal System.Windows.Controls.TextBox TxtPecaManual;
-        internal System.Windows.Controls.TextBox TxtSubPecaManual;
-        internal System.Windows.Controls.TreeView TreePecas;
-        internal System.Windows.Controls.CheckBox ChkOcultarVinc;
-        internal System.Windows.Controls.CheckBox ChkSectionBox;
-        internal System.Windows.Controls.ComboBox CboDetalhe;
-        internal System.Windows.Controls.ComboBox CboOrientacao;
-        internal System.Windows.Controls.ComboBox CboEscala;
-        internal System.Windows.Controls.CheckBox ChkTravar;
-        internal System.Windows.Controls.CheckBox ChkTags;
-        internal System.Windows.Controls.Border PreviewContainer;
-        internal System.Windows.Controls.TextBlock TxtPreviewPlaceholder;
-        internal System.Windows.Controls.TextBlock LblStatus;
-        internal System.Windows.Controls.StackPanel PnlProgresso;
-        internal System.Windows.Controls.ProgressBar PrgTrabalho;
-        internal System.Windows.Controls.TextBlock LblPct;
-
         public KitEleWindow(UIApplication uiApp)
         {
             InitializeComponent();

@@ -277,7 +277,7 @@ namespace DalreTor.Views
                     if (cond == null) continue;
                     // Normalized parameter 0.5 is the midpoint of the curve.
                     var ponto = ((LocationCurve)cond.Location).Curve.Evaluate(0.5, true);
-                    IndependentTag.Create(_doc, tagType.Id, vista.Id, new Reference(cond), false, TagOrientation.Horizontal, ponto);
+                    IndependentTag.Create(_doc, tagType.Id, vista.Id, new Autodesk.Revit.DB.Reference(cond), false, TagOrientation.Horizontal, ponto);
                 }
                 catch { }
             }

@@ -56,6 +56,7 @@ namespace Autodesk.Revit.DB
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId)
         {
             if (unitTypeId == UnitTypeId.Meters) return value * 0.3048;
+            if (unitTypeId == UnitTypeId.Millimeters) return value * 304.8;
             throw new Autodesk.Revit.Exceptions.ArgumentException($"Unidade não suportada: {unitTypeId}");
         }
     }

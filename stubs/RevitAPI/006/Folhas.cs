@@ -11,11 +11,12 @@ namespace Autodesk.Revit.DB
 {
     public partial class ProjectInfo : Element
     {
-        private string numero;
+        private string numero, cliente;
         public ProjectInfo() { Category = Category.De(BuiltInCategory.OST_ProjectInformation); }
         public string Number => numero ?? "";
-        internal override void Ler(JsonObject o) { base.Ler(o); numero = (string)o["number"]; }
-        internal override void Gravar(JsonObject o) { base.Gravar(o); if (numero != null) o["number"] = numero; }
+        public string ClientName => cliente ?? "";
+        internal override void Ler(JsonObject o) { base.Ler(o); numero = (string)o["number"]; cliente = (string)o["clientName"]; }
+        internal override void Gravar(JsonObject o) { base.Gravar(o); if (numero != null) o["number"] = numero; if (cliente != null) o["clientName"] = cliente; }
     }
 
     public partial class Document
@@ -102,6 +103,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: the view's extent in model feet (its crop box, else what it owns), or null.</summary>
         internal BoundingBoxXYZ Extensao()
         {
+            if (ExtensaoDaVista() is BoundingBoxXYZ propria) return propria;
             if (Caixa != null) return Caixa;
             var caixas = Document.Elementos.Where(e => e.OwnerViewId == Id).Select(e => e.get_BoundingBox(this)).Where(b => b != null).ToList();
             if (caixas.Count == 0) return null;
@@ -176,7 +178,7 @@ namespace Autodesk.Revit.DB
         public Outline GetLabelOutline()
         {
             var box = GetBoxOutline();
-            double x0 = box.MinimumPoint.X, y1 = box.MinimumPoint.Y - 3 / MM;
+            double x0 = box.MinimumPoint.X + LabelOffset.X, y1 = box.MinimumPoint.Y + LabelOffset.Y;
             return new Outline(new XYZ(x0, y1 - 8 / MM, 0), new XYZ(x0 + 3 * Vista.Name.Length / MM, y1, 0));
         }
 

@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
 
         public Level GenLevel => Document?.GetElement(LevelId) as Level;
 
-        public PlanViewRange GetViewRange() => new PlanViewRange(new Dictionary<PlanViewPlane, (ElementId, double)>
+        public PlanViewRange GetViewRange() => new PlanViewRange(faixa != null ? new Dictionary<PlanViewPlane, (ElementId, double)>(faixa) : new Dictionary<PlanViewPlane, (ElementId, double)>
         {
             [PlanViewPlane.TopClipPlane] = (LevelId, Math.Max(corte, 7.5)),
             [PlanViewPlane.CutPlane] = (LevelId, corte),
@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
             [PlanViewPlane.ViewDepthPlane] = (LevelId, 0),
         });
 
-        internal override bool Mostra(Element e) => !ocultos.Contains(e.Id);
+        internal override bool Mostra(Element e) => MostraNaVista(e);
 
         internal override void Ler(JsonObject o)
         {

@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
             // Elements that depend on this one go with it: what a view owns, the types of a family,
             // the instances of a type.
             foreach (var d in Elementos.Where(x => x.OwnerViewId == e.Id || x.GetTypeId() == e.Id
-                         || (x is FamilySymbol s && s.FamiliaId == e.Id)))
+                         || (x is FamilySymbol s && s.FamiliaId == e.Id) || (x is Viewport p && p.ViewId == e.Id)))
                 Apagar(d, apagados);
         }
 
