@@ -169,7 +169,14 @@ namespace Autodesk.Revit.DB
         partial void GravarDocumento(JsonObject raiz);
 
         internal static Type TipoDe(string classe) =>
-            typeof(Element).Assembly.GetTypes().FirstOrDefault(t => t.Name == classe && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
+            TiposDoAssembly().FirstOrDefault(t => t.Name == classe && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
+
+        // Types built on WPF (the UI's PreviewControl) do not load where WPF is absent; the element classes do.
+        private static IEnumerable<Type> TiposDoAssembly()
+        {
+            try { return typeof(Element).Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); }
+        }
 
         public void SaveAs(string filepath) => SaveAs(filepath, null);
 
