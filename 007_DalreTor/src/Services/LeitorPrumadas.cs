@@ -107,7 +107,7 @@ namespace DalreTor.Services
         {
             try
             {
-                var p = e.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM);
+                var p = e.get_Parameter(BuiltInParameter.RBS_SYSTEM_NAME_PARAM);
                 var s = p?.AsValueString();
                 if (!string.IsNullOrWhiteSpace(s)) return s;
             }

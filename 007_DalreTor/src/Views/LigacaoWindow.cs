@@ -14,6 +14,8 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using DalreTor.Services;
+using Binding = System.Windows.Data.Binding;
+using Color = System.Windows.Media.Color;
 
 namespace DalreTor.Views
 {

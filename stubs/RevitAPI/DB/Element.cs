@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
             if (o["bbox"] is JsonArray bb) Caixa = new BoundingBoxXYZ { Min = Json.Xyz(bb[0]), Max = Json.Xyz(bb[1]) };
             if (o["parameters"] is JsonObject ps)
                 foreach (var kv in ps) Json.LerParametro(this, kv.Key, kv.Value);
+            foreach (var l in LeitoresExtras) l(this, o);
         }
 
         internal virtual void Gravar(JsonObject o)
@@ -130,7 +131,12 @@ namespace Autodesk.Revit.DB
                 foreach (var p in parametros) if (!ps.ContainsKey(p.Definition.Name)) ps[p.Definition.Name] = Json.DeParametro(p);
                 o["parameters"] = ps;
             }
+            foreach (var g in GravadoresExtras) g(this, o);
         }
+
+        /// <summary>Stand-in only: readers and writers of the JSON keys a part's stand-in adds (registered by its module initializer).</summary>
+        internal static readonly List<Action<Element, JsonObject>> LeitoresExtras = new List<Action<Element, JsonObject>>();
+        internal static readonly List<Action<Element, JsonObject>> GravadoresExtras = new List<Action<Element, JsonObject>>();
 
         /// <summary>Called once every element of a loaded model is in place (names resolved to ids).</summary>
         internal virtual void Resolver() { }
