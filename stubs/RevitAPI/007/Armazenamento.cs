@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public partial class FieldBuilder
     {
         internal FieldBuilder() { }
-        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public partial class Schema
@@ -38,9 +37,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
 
         public static Schema Lookup(Guid guid) { lock (Registro) return Registro.TryGetValue(guid, out var s) ? s : null; }
-        public static IList<Schema> ListSchemas() { lock (Registro) return Registro.Values.ToList(); }
         public Field GetField(string fieldName) => campos.FirstOrDefault(f => f.FieldName == fieldName);
-        public IList<Field> ListFields() => campos.ToList();
 
         internal static Schema Registrar(Schema s)
         {
@@ -124,8 +121,6 @@ namespace Autodesk.Revit.DB
             entidades[g] = new Entity(entity);
             Document?.RegistrarDesfazer(() => { if (tinha) entidades[g] = antes; else entidades.Remove(g); });
         }
-
-        public IList<Guid> GetEntitySchemaGuids() => entidades.Keys.ToList();
 
         // ----- JSON: "entities": [{"schema", "name", "fields": {name: string}}] -----
 

@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
         public Options() { }
         public bool ComputeReferences { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public bool IncludeNonVisibleObjects { get; set; }
     }
 
     public abstract partial class GeometryObject { }
@@ -79,7 +78,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId() : this("") { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId o) => !(o is null) && o.TypeId == TypeId;
         public override bool Equals(object o) => Equals(o as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -91,12 +89,10 @@ namespace Autodesk.Revit.DB
     public static partial class SpecTypeId
     {
         public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-        public static ForgeTypeId Number => new ForgeTypeId("autodesk.spec:number-2.0.0");
-        public static ForgeTypeId Int => new ForgeTypeId("autodesk.spec:int64-2.0.0");
 
-        /// <summary>The JSON form's short names ("Length", "Number", "Int").</summary>
-        internal static string DoNome(string n) => n == "Length" ? Length.TypeId : n == "Number" ? Number.TypeId : n == "Int" ? Int.TypeId : n;
-        internal static string Nome(string id) => id == Length.TypeId ? "Length" : id == Number.TypeId ? "Number" : id == Int.TypeId ? "Int" : id;
+        /// <summary>The JSON form's short name "Length"; any other spec is given by its full id.</summary>
+        internal static string DoNome(string n) => n == "Length" ? Length.TypeId : n;
+        internal static string Nome(string id) => id == Length.TypeId ? "Length" : id;
     }
 
     public abstract partial class Definition

@@ -12,6 +12,7 @@ using System.Text.Json.Nodes;
 
 namespace Autodesk.Revit.DB
 {
+#pragma warning disable CA2255 // the stand-in registers its JSON keys when the assembly loads
     internal static class JsonMep
     {
         [ModuleInitializer]

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
         public Categories Categories => doc.Categorias;
     }
 
-    public partial class Categories : IEnumerable
+    public partial class Categories
     {
         private readonly Document doc;
         private readonly Dictionary<BuiltInCategory, Category> raizes = new Dictionary<BuiltInCategory, Category>();
@@ -41,9 +41,6 @@ namespace Autodesk.Revit.DB
                 return c;
             }
         }
-
-        public int Size => raizes.Count;
-        public IEnumerator GetEnumerator() => raizes.Values.GetEnumerator();
 
         public Category NewSubcategory(Category parentCategory, string name)
         {
@@ -93,8 +90,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => estilo?.Peso;
-
         public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType)
         {
             if (lineWeight < 1 || lineWeight > 16) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("Espessura fora do intervalo 1–16.");
@@ -110,16 +105,13 @@ namespace Autodesk.Revit.DB
             graphicsStyleType == GraphicsStyleType.Projection ? estilo : null;
     }
 
-    public partial class CategoryNameMap : IEnumerable
+    public partial class CategoryNameMap
     {
         private readonly List<Category> lista;
         internal CategoryNameMap(List<Category> l) { lista = l; }
-        public int Size => lista.Count;
-        public bool IsEmpty => lista.Count == 0;
         public bool Contains(string key) => lista.Any(c => c.Name == key);
         public Category this[string key] => lista.FirstOrDefault(c => c.Name == key)
             ?? throw new Autodesk.Revit.Exceptions.ArgumentException($"Não há a subcategoria '{key}'.");
-        public IEnumerator GetEnumerator() => lista.GetEnumerator();
     }
 
     public partial class GraphicsStyle : Element
@@ -127,9 +119,6 @@ namespace Autodesk.Revit.DB
         internal BuiltInCategory CategoriaMae { get; set; } = BuiltInCategory.INVALID;
         internal Color Cor { get; set; } = Color.InvalidColorValue;
         internal int? Peso { get; set; }
-
-        public GraphicsStyleType GraphicsStyleType => GraphicsStyleType.Projection;
-        public Category GraphicsStyleCategory => new Category(this);
 
         internal override void Ler(JsonObject o)
         {
@@ -154,13 +143,10 @@ namespace Autodesk.Revit.DB
         {
             if (normal.IsZeroLength()) throw new Autodesk.Revit.Exceptions.ArgumentException("A normal do plano não pode ser nula.");
             var n = normal.Normalize();
-            var x = (Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisY).CrossProduct(n).Normalize();
-            return new Plane { Normal = n, Origin = origin, XVec = x, YVec = n.CrossProduct(x) };
+            return new Plane { Normal = n, Origin = origin };
         }
         public XYZ Normal { get; private set; }
         public XYZ Origin { get; private set; }
-        public XYZ XVec { get; private set; }
-        public XYZ YVec { get; private set; }
         internal double Distancia(XYZ p) => (p - Origin).DotProduct(Normal);
     }
 

@@ -61,7 +61,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsConnected => Ligados.Any();
         public ConnectorSet AllRefs => new ConnectorSet(Ligados);
-        public bool IsConnectedTo(Connector other) => Ligados.Contains(other);
 
         public void ConnectTo(Connector connector)
         {
@@ -71,18 +70,9 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("O conector não pode ser ligado a ele mesmo.");
             if (connector.Domain != Domain)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores são de domínios diferentes.");
-            if (IsConnectedTo(connector)) return;
+            if (Ligados.Contains(connector)) return;
             Ligar(this, connector);
             doc.RegistrarDesfazer(() => { parceiros.Remove(connector); connector.parceiros.Remove(this); });
-        }
-
-        public void DisconnectFrom(Connector connector)
-        {
-            var doc = Owner.Document;
-            doc.ExigirTransacao();
-            if (!parceiros.Remove(connector)) throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores não estão ligados.");
-            connector.parceiros.Remove(this);
-            doc.RegistrarDesfazer(() => Ligar(this, connector));
         }
 
         internal static void Ligar(Connector a, Connector b)
@@ -100,9 +90,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> lista;
         internal ConnectorSet(IEnumerable<Connector> cs) { lista = cs.ToList(); }
-        public int Size => lista.Count;
-        public bool IsEmpty => lista.Count == 0;
-        public bool Contains(Connector c) => lista.Contains(c);
         public IEnumerator GetEnumerator() => lista.GetEnumerator();
     }
 
@@ -112,8 +99,6 @@ namespace Autodesk.Revit.DB
         internal ConnectorManager(Element dono, IList<Connector> cs) { Owner = dono; lista = cs; }
         public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(lista);
-        public ConnectorSet UnusedConnectors => new ConnectorSet(lista.Where(c => !c.IsConnected));
-        public Connector Lookup(int index) => lista.FirstOrDefault(c => c.Id == index);
     }
 
     public partial class MEPModel
@@ -252,9 +237,8 @@ namespace Autodesk.Revit.DB
 
     public partial class RoutingPreferenceRule
     {
-        public RoutingPreferenceRule(ElementId MEPPartId, string description) { this.MEPPartId = MEPPartId; Description = description; }
+        public RoutingPreferenceRule(ElementId MEPPartId, string description) { this.MEPPartId = MEPPartId; }
         public ElementId MEPPartId { get; }
-        public string Description { get; }
     }
 
     public partial class RoutingPreferenceManager

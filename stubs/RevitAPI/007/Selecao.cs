@@ -23,11 +23,7 @@ namespace Autodesk.Revit.UI.Selection
             Permitidos(selectionFilter).FirstOrDefault()
             ?? throw new Autodesk.Revit.Exceptions.OperationCanceledException("A escolha foi cancelada.");
 
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             Permitidos(selectionFilter);
-
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
     }
 }

@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB
         internal FailureMessageAccessor(FailureSeverity s, string texto) { gravidade = s; Descricao = texto; }
         internal string Descricao { get; }
         public FailureSeverity GetSeverity() => gravidade;
-        public string GetDescriptionText() => Descricao;
     }
 
     public partial class FailuresAccessor
@@ -41,7 +40,6 @@ namespace Autodesk.Revit.DB
         internal FailureHandlingOptions() { }
         internal IFailuresPreprocessor Preprocessador { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessador = preprocessor; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessador;
     }
 
     public partial class Transaction
@@ -76,7 +74,6 @@ namespace Autodesk.Revit.DB
             return status = confirmar ? TransactionStatus.Committed : TransactionStatus.RolledBack;
         }
 
-        public TransactionStatus GetStatus() => status;
         public bool HasStarted() => status != TransactionStatus.Uninitialized;
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
@@ -101,7 +98,6 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus Assimilate() => Fechar(true);
-        public TransactionStatus Commit() => Fechar(true);
         public TransactionStatus RollBack() => Fechar(false);
 
         private TransactionStatus Fechar(bool confirmar)
@@ -112,10 +108,6 @@ namespace Autodesk.Revit.DB
             return status = confirmar ? TransactionStatus.Committed : TransactionStatus.RolledBack;
         }
 
-        public string GetName() => nome;
-        public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
         public void Dispose() { if (status == TransactionStatus.Started && doc.transacaoAberta == null) RollBack(); }
     }
 }

@@ -17,13 +17,11 @@ namespace Autodesk.Revit.DB
         }
 
         public static Transform Identity => new Transform();
-        public static Transform CreateTranslation(XYZ vector) => new Transform { Origin = vector };
 
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public XYZ OfPoint(XYZ point) => Origin + OfVector(point);
         public XYZ OfVector(XYZ vec) => BasisX * vec.X + BasisY * vec.Y + BasisZ * vec.Z;
@@ -48,7 +46,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Transform GetTotalTransform() => new Transform(transformada);
-        public Transform GetTransform() => new Transform(transformada);
 
         internal override void Ler(JsonObject o)
         {
