@@ -19,6 +19,7 @@ namespace Autodesk.Revit.DB
         OST_Rooms = -2000160,
         OST_Roads = -2000180,
         OST_Levels = -2000240,
+        OST_Dimensions = -2000260,
         OST_Views = -2000279,
         OST_TitleBlocks = -2000280,
         OST_TextNotes = -2000300,
@@ -35,6 +36,7 @@ namespace Autodesk.Revit.DB
         OST_Toposolid = -2001352,
         OST_DetailComponents = -2002000,
         OST_Sheets = -2003100,
+        OST_ProjectInformation = -2003101,
         OST_MEPSpaces = -2003600,
         OST_ElectricalCircuit = -2008037,
         OST_PipingSystem = -2008043,
@@ -45,12 +47,14 @@ namespace Autodesk.Revit.DB
         OST_TelephoneDevices = -2008075,
         OST_NurseCallDevices = -2008077,
         OST_CommunicationDevices = -2008081,
+        OST_DataDevices = -2008083,
         OST_LightingDevices = -2008087,
         OST_Sprinklers = -2008099,
         OST_ConduitFitting = -2008128,
         OST_ConduitTags = -2008131,
         OST_Conduit = -2008132,
-        OST_PipeInsulations = -2008161,
+        OST_PipeInsulations = -2008122,
+        OST_PlaceHolderPipes = -2008161,
         OST_Hanger = -2008180,
         OST_FabricationHangers = -2008193,
         OST_FabricationHangerTags = -2008204,
@@ -67,10 +71,14 @@ namespace Autodesk.Revit.DB
         SYMBOL_NAME_PARAM = -1002002,
         ELEM_TYPE_PARAM = -1002052,
         ELEM_FAMILY_PARAM = -1002051,
+        EDITED_BY = -1002067,
         CURVE_ELEM_LENGTH = -1004005,
         TEXT_SIZE = -1006806,
         TEXT_WIDTH_SCALE = -1006804,
         FAMILY_LEVEL_PARAM = -1001352,
+        FAMILY_WIDTH_PARAM = -1001301,
+        DOOR_WIDTH = -1001305,
+        WINDOW_WIDTH = -1001303,
         INSTANCE_REFERENCE_LEVEL_PARAM = -1001360,
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM = -1001364,
         FAMILY_ELEM_SUBCATEGORY = -1012033,
@@ -131,4 +139,11 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
 
     public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
+
+    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7, RealisticWithEdges = 8 }
 }
