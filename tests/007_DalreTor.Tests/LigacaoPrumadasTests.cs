@@ -19,11 +19,11 @@ public class LigacaoPrumadasTests
     private static string Torre()
     {
         string Prumada(int id, double y) => $@"
-          {{ ""id"": {id}, ""class"": ""Pipe"", ""typeId"": 1, ""curve"": [[1, {y}, 0], [1, {y}, 10]], ""connections"": [[0, {id + 1}, 1]], ""parameters"": {Sis} }},
+          {{ ""id"": {id}, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""typeId"": 1, ""curve"": [[1, {y}, 0], [1, {y}, 10]], ""connectors"": [{{ ""to"": [[{id + 1}, 0]] }}], ""parameters"": {Sis} }},
           {{ ""id"": {id + 1}, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeFitting"", ""family"": ""Joelho 90"", ""type"": ""100"", ""point"": [1, {y}, 0],
              ""bbox"": [[0.8, {y - 0.2}, -0.2], [1.2, {y + 0.2}, 0.2]], ""connectors"": [
-               {{ ""id"": 1, ""origin"": [1, {y}, 0], ""dir"": [0, 0, 1], ""radius"": 0.164042 }}, {{ ""id"": 2, ""origin"": [1, {y}, 0], ""dir"": [1, 0, 0], ""radius"": 0.164042 }} ] }},
-          {{ ""id"": {id + 2}, ""class"": ""Pipe"", ""typeId"": 1, ""curve"": [[1, {y}, 0], [4, {y}, 0]], ""connections"": [[0, {id + 1}, 2]], ""parameters"": {Sis} }}";
+               {{ ""origin"": [1, {y}, 0], ""radius"": 0.164042 }}, {{ ""origin"": [1, {y}, 0], ""radius"": 0.164042 }} ] }},
+          {{ ""id"": {id + 2}, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""typeId"": 1, ""curve"": [[1, {y}, 0], [4, {y}, 0]], ""connectors"": [{{ ""to"": [[{id + 1}, 1]] }}], ""parameters"": {Sis} }}";
         string caminho = Path.Combine(Path.GetTempPath(), "torre-" + System.Guid.NewGuid().ToString("N") + ".json");
         File.WriteAllText(caminho, $@"{{ ""title"": ""BE-Torre-3"", ""elements"": [
             {{ ""id"": 1, ""class"": ""PipeType"", ""name"": ""PVC Série Normal"" }},
@@ -42,11 +42,11 @@ public class LigacaoPrumadasTests
             {{ ""id"": 2, ""class"": ""PipeType"", ""name"": ""PVC Série Normal"", ""routing"": {{ ""Elbows"": [21] }} }},
             {{ ""id"": 3, ""class"": ""PipingSystemType"", ""name"": ""AF - Água fria"", ""abbreviation"": ""AF"", ""classification"": ""DomesticColdWater"" }},
             {{ ""id"": 4, ""class"": ""PipingSystemType"", ""name"": ""ES - Esgoto"", ""abbreviation"": ""ES"", ""classification"": ""Sanitary"" }},
-            {{ ""id"": 5, ""class"": ""RevitLinkInstance"", ""name"": ""BE-Torre-3.rvt : 1 : location <Not Shared>"", ""linkPath"": {System.Text.Json.JsonSerializer.Serialize(Torre())},
-               ""transform"": {{ ""origin"": [-4, -1, {ligacao}] }} }},
-            {{ ""id"": 6, ""class"": ""RevitLinkInstance"", ""name"": ""BE-Torre-4.rvt : 2"", ""linkPath"": ""nao-carregado.json"" }},
-            {{ ""id"": 20, ""class"": ""Family"", ""name"": ""Joelho PVC"", ""category"": ""OST_PipeFitting"" }},
-            {{ ""id"": 21, ""class"": ""FamilySymbol"", ""name"": ""Padrão"", ""familyId"": 20, ""category"": ""OST_PipeFitting"", ""instanceParameters"": {{ ""Ligação em Conexão"": 0 }} }},
+            {{ ""id"": 5, ""class"": ""RevitLinkInstance"", ""name"": ""BE-Torre-3.rvt : 1 : location <Not Shared>"", ""path"": {System.Text.Json.JsonSerializer.Serialize(Torre())},
+               ""origin"": [-4, -1, {ligacao}] }},
+            {{ ""id"": 6, ""class"": ""RevitLinkInstance"", ""name"": ""BE-Torre-4.rvt : 2"", ""path"": ""nao-carregado.json"" }},
+            {{ ""id"": 20, ""class"": ""Family"", ""name"": ""Joelho PVC"", ""category"": ""OST_PipeFitting"", ""instanceParameters"": {{ ""Ligação em Conexão"": 0 }} }},
+            {{ ""id"": 21, ""class"": ""FamilySymbol"", ""name"": ""Padrão"", ""familyId"": 20 }},
             {{ ""id"": 30, ""class"": ""FamilyInstance"", ""category"": ""OST_PlumbingFixtures"", ""family"": ""CAIXA INSPECAO"", ""type"": ""Padrao"", ""point"": [{F(5)}, 0, 0],
                ""bbox"": [[{F(4.6)}, {F(-0.4)}, {F(fundoM)}], [{F(5.4)}, {F(0.4)}, 0]], ""depthParameter"": ""Profundidade"", ""connectors"": [{entradas}],
                ""parameters"": {{ ""Profundidade"": {{ ""value"": {F(-fundoM)}, ""spec"": ""Length"" }} }} }},
@@ -223,7 +223,7 @@ public class LigacaoPrumadasTests
     [Fact]
     public void UsaAEntradaProntaDaCaixaELigaOTuboNela()
     {
-        string entrada = $@"{{ ""origin"": [{F(4.6)}, 0, {F(-0.80)}], ""dir"": [-1, 0, 0], ""radius"": {F(0.05)} }}";
+        string entrada = $@"{{ ""origin"": [{F(4.6)}, 0, {F(-0.80)}], ""dir"": [-1, 0, 0], ""radius"": {F(0.05)}, ""domain"": ""DomainPiping"" }}";
         var ui = Modelo007(entradas: entrada);
         var estado = Escolher(ui);
         estado.Linhas.RemoveAll(l => l.Ponto.Prumada == 2);

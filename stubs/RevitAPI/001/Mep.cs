@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
 
         private XYZ Direcao()
         {
+            if (direcaoDada != null) return direcaoDada;
             if (EhPontaDeCurva)
             {
                 var curva = ((LocationCurve)Owner.Location).Curve;

@@ -1,64 +1,40 @@
-// Part of the stand-in for Revit's API (geometry and what the diagnostic reads): Options and the
-// geometry classes (the JSON model holds no solids, so get_Geometry gives an empty GeometryElement
-// and callers use the bounding box), ForgeTypeId/SpecTypeId with a parameter's data type (JSON
-// "spec"), Reference, BasePoint, View3D, and a ReferenceIntersector that casts a ray against the
-// bounding boxes of the elements its filter passes, in the host and, when asked, in loaded links.
+// Part of the stand-in for Revit's API (added for part 007, on 012's geometry and 014's views): a
+// solid's volume and edges (from its planar faces), the mesh and instance geometry classes (the JSON
+// model makes none), BasePoint, View3D.IsPerspective, and a ReferenceIntersector built with an
+// element filter whose FindNearest also meets the bounding boxes of the elements the filter passes
+// (floors, topography), in the host and, when asked, in loaded links.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-    public enum FindReferenceTarget { Element = 0, Mesh = 1, Edge = 2, Curve = 3, Face = 4, All = 5 }
-
-    public partial class Options
+    public partial class Solid
     {
-        public Options() { }
-        public bool ComputeReferences { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-    }
+        public EdgeArray Edges => new EdgeArray(Faces.Cast<Face>().SelectMany(f => f.EdgeLoops.Cast<EdgeArray>().SelectMany(l => l.Cast<Edge>())));
 
-    public abstract partial class GeometryObject { }
-
-    public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
-    {
-        private readonly List<GeometryObject> itens;
-        internal GeometryElement(IEnumerable<GeometryObject> i) { itens = i.ToList(); }
-        public IEnumerator<GeometryObject> GetEnumerator() => itens.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class GeometryInstance : GeometryObject
-    {
-        private readonly GeometryElement geometria;
-        internal GeometryInstance(GeometryElement g) { geometria = g; }
-        public GeometryElement GetInstanceGeometry() => geometria;
-    }
-
-    public partial class Edge : GeometryObject
-    {
-        private readonly XYZ a, b;
-        internal Edge(XYZ p, XYZ q) { a = p; b = q; }
-        public IList<XYZ> Tessellate() => new List<XYZ> { a, b };
-    }
-
-    public partial class EdgeArray : IEnumerable
-    {
-        private readonly List<Edge> lista;
-        internal EdgeArray(IEnumerable<Edge> e) { lista = e.ToList(); }
-        public int Size => lista.Count;
-        public IEnumerator GetEnumerator() => lista.GetEnumerator();
-    }
-
-    public partial class Solid : GeometryObject
-    {
-        private readonly List<Edge> arestas;
-        internal Solid(double volume, IEnumerable<Edge> e) { Volume = volume; arestas = e.ToList(); }
-        public double Volume { get; }
-        public EdgeArray Edges => new EdgeArray(arestas);
+        /// <summary>By the divergence theorem over the planar faces: Σ (origin · normal) × area / 3.</summary>
+        public double Volume
+        {
+            get
+            {
+                double v = 0;
+                foreach (var f in Faces.Cast<Face>().OfType<PlanarFace>())
+                {
+                    var lacos = f.EdgeLoops.Cast<EdgeArray>().Select(l => l.Cast<Edge>().Select(e => e.Tessellate()[0]).ToList()).ToList();
+                    double Area(List<XYZ> p)
+                    {
+                        var s = XYZ.Zero;
+                        for (int i = 0; i < p.Count; i++) s += p[i].CrossProduct(p[(i + 1) % p.Count]);
+                        return Math.Abs(s.DotProduct(f.FaceNormal)) / 2;
+                    }
+                    double area = Area(lacos[0]) - lacos.Skip(1).Sum(Area);
+                    v += f.Origin.DotProduct(f.FaceNormal) * area / 3;
+                }
+                return Math.Abs(v);
+            }
+        }
     }
 
     public partial class Mesh : GeometryObject
@@ -67,60 +43,11 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices { get; }
     }
 
-    public partial class Element
+    public partial class GeometryInstance : GeometryObject
     {
-        /// <summary>The JSON model holds no solid geometry: every element's geometry is empty.</summary>
-        public GeometryElement get_Geometry(Options options) => new GeometryElement(Array.Empty<GeometryObject>());
-    }
-
-    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
-    {
-        public ForgeTypeId() : this("") { }
-        public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
-        public string TypeId { get; }
-        public bool Equals(ForgeTypeId o) => !(o is null) && o.TypeId == TypeId;
-        public override bool Equals(object o) => Equals(o as ForgeTypeId);
-        public override int GetHashCode() => TypeId.GetHashCode();
-        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
-        public override string ToString() => TypeId;
-    }
-
-    public static partial class SpecTypeId
-    {
-        public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-
-        /// <summary>The JSON form's short name "Length"; any other spec is given by its full id.</summary>
-        internal static string DoNome(string n) => n == "Length" ? Length.TypeId : n;
-        internal static string Nome(string id) => id == Length.TypeId ? "Length" : id;
-    }
-
-    public abstract partial class Definition
-    {
-        /// <summary>Stand-in: the parameter's spec (JSON "spec"); none is an empty ForgeTypeId.</summary>
-        internal string Especie { get; set; }
-        public ForgeTypeId GetDataType() => new ForgeTypeId(Especie);
-    }
-
-    public partial class Parameter
-    {
-        internal Definition Definicao => Definition;
-    }
-
-    public partial class Reference
-    {
-        public Reference(Element element) { ElementId = element.Id; }
-        internal Reference(ElementId id, ElementId ligado) { ElementId = id; LinkedElementId = ligado; }
-        public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
-    }
-
-    public partial class ReferenceWithContext
-    {
-        private readonly Reference r;
-        internal ReferenceWithContext(Reference r, double d) { this.r = r; Proximity = d; }
-        public Reference GetReference() => r;
-        public double Proximity { get; }
+        private readonly GeometryElement geometria;
+        internal GeometryInstance(GeometryElement g) { geometria = g; }
+        public GeometryElement GetInstanceGeometry() => geometria;
     }
 
     public partial class BasePoint : Element
@@ -131,56 +58,57 @@ namespace Autodesk.Revit.DB
         internal override void Gravar(JsonObject o) { base.Gravar(o); if (IsShared) o["shared"] = true; }
     }
 
-    public partial class View3D : View
+    public partial class View3D
     {
-        public View3D() { ViewType = ViewType.ThreeD; }
-        public bool IsPerspective { get; internal set; }
-        internal override void Ler(JsonObject o) { base.Ler(o); IsPerspective = (bool?)o["perspective"] ?? false; }
-        internal override void Gravar(JsonObject o) { base.Gravar(o); if (IsPerspective) o["perspective"] = true; }
+        /// <summary>The stand-in makes no perspective views.</summary>
+        public bool IsPerspective => false;
     }
 
     public partial class ReferenceIntersector
     {
         private readonly ElementFilter filtro;
-        private readonly View3D vista;
 
         public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view3d)
         {
-            filtro = filter; vista = view3d ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Falta a vista 3D.");
+            vista = view3d ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Falta a vista 3D.");
+            filtro = filter;
             TargetType = targetType;
         }
 
-        public FindReferenceTarget TargetType { get; set; }
-        public bool FindReferencesInRevitLinks { get; set; }
-
-        /// <summary>The nearest bounding box the ray from origin along direction enters.</summary>
+        /// <summary>The nearest face the ray meets (Find) or bounding box of an element the filter passes.</summary>
         public ReferenceWithContext FindNearest(XYZ origin, XYZ direction)
         {
             var d = direction.Normalize();
-            var doc = vista.Document;
-            ReferenceWithContext melhor = null;
-            void Tentar(Element e, Transform t, Reference r)
+            var achados = Find(origin, direction).Where(r => Passa(r)).ToList();
+            void Caixas(IEnumerable<Element> elementos, Transform t, RevitLinkInstance li)
             {
-                if (filtro != null && !filtro.Passa(e)) return;
-                var bb = e.get_BoundingBox(null);
-                if (bb == null) return;
-                var cantos = new[] { bb.Min, bb.Max, new XYZ(bb.Min.X, bb.Max.Y, bb.Min.Z), new XYZ(bb.Max.X, bb.Min.Y, bb.Min.Z),
-                                     new XYZ(bb.Min.X, bb.Min.Y, bb.Max.Z), new XYZ(bb.Max.X, bb.Max.Y, bb.Min.Z),
-                                     new XYZ(bb.Min.X, bb.Max.Y, bb.Max.Z), new XYZ(bb.Max.X, bb.Min.Y, bb.Max.Z) }.Select(t.OfPoint).ToList();
-                var min = new XYZ(cantos.Min(p => p.X), cantos.Min(p => p.Y), cantos.Min(p => p.Z));
-                var max = new XYZ(cantos.Max(p => p.X), cantos.Max(p => p.Y), cantos.Max(p => p.Z));
-                double? dist = Raio(origin, d, min, max);
-                if (dist != null && (melhor == null || dist < melhor.Proximity)) melhor = new ReferenceWithContext(r, dist.Value);
-            }
-            foreach (var e in doc.Elementos) Tentar(e, Transform.Identity, new Reference(e));
-            if (FindReferencesInRevitLinks)
-                foreach (var li in doc.Elementos.OfType<RevitLinkInstance>())
+                foreach (var e in elementos.Where(x => filtro == null || filtro.Passa(x)))
                 {
-                    var ld = li.GetLinkDocument();
-                    if (ld == null) continue;
-                    foreach (var e in ld.Elementos) Tentar(e, li.GetTotalTransform(), new Reference(li.Id, e.Id));
+                    var bb = e.get_BoundingBox(null);
+                    if (bb == null) continue;
+                    var cantos = new[] { 0, 1 }.SelectMany(i => new[] { 0, 1 }.SelectMany(j => new[] { 0, 1 }.Select(k =>
+                        t.OfPoint(new XYZ(i == 0 ? bb.Min.X : bb.Max.X, j == 0 ? bb.Min.Y : bb.Max.Y, k == 0 ? bb.Min.Z : bb.Max.Z))))).ToList();
+                    double? dist = Raio(origin, d, new XYZ(cantos.Min(p => p.X), cantos.Min(p => p.Y), cantos.Min(p => p.Z)),
+                                                  new XYZ(cantos.Max(p => p.X), cantos.Max(p => p.Y), cantos.Max(p => p.Z)));
+                    if (dist != null) achados.Add(new ReferenceWithContext(li == null ? new Reference(e) : new Reference(e).CreateLinkReference(li), dist.Value));
                 }
-            return melhor;
+            }
+            if (filtro != null)
+            {
+                Caixas(vista.Document.Elementos, Transform.Identity, null);
+                if (FindReferencesInRevitLinks)
+                    foreach (var li in vista.Document.Elementos.OfType<RevitLinkInstance>().Where(x => x.GetLinkDocument() != null))
+                        Caixas(li.GetLinkDocument().Elementos, li.GetTotalTransform(), li);
+            }
+            return achados.OrderBy(r => r.Proximity).FirstOrDefault();
+        }
+
+        private bool Passa(ReferenceWithContext r)
+        {
+            if (filtro == null) return true;
+            var e = vista.Document.GetElement(r.GetReference().ElementId);
+            if (e is RevitLinkInstance li) e = li.GetLinkDocument()?.GetElement(r.GetReference().LinkedElementId);
+            return e != null && filtro.Passa(e);
         }
 
         /// <summary>Slab test: distance along the ray to where it enters the box, or null.</summary>

@@ -1,5 +1,5 @@
-// Part of the stand-in for Revit's API (model lines and line styles): Document.Create (Creation.Document
-// with NewModelCurve), SketchPlane and Plane, ModelCurve/CurveElement with LineStyle, Document.Settings
+// Part of the stand-in for Revit's API (added for part 007: model lines and line styles): NewModelCurve,
+// SketchPlane and Plane, ModelCurve and a curve element's LineStyle, Document.Settings
 // .Categories with line subcategories. A subcategory lives in the model as its GraphicsStyle element
 // (name, parent category, colour, weight), so it is saved, read back and undone like any element.
 using System;
@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         private Categories categorias;
-        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
         public Settings Settings => new Settings(this);
         internal Categories Categorias => categorias ??= new Categories(this);
     }
@@ -174,12 +173,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public abstract partial class CurveElement : Element
+    public partial class CurveElement
     {
         private ElementId estiloId = ElementId.InvalidElementId;
         internal ElementId planoId = ElementId.InvalidElementId;
 
-        public Curve GeometryCurve => (Location as LocationCurve)?.Curve;
         public SketchPlane SketchPlane => Document?.GetElement(planoId) as SketchPlane;
 
         public Element LineStyle
@@ -219,9 +217,6 @@ namespace Autodesk.Revit.Creation
 
     public partial class Document
     {
-        private readonly Autodesk.Revit.DB.Document doc;
-        internal Document(Autodesk.Revit.DB.Document d) { doc = d; }
-
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
         {
             doc.ExigirTransacao();

@@ -82,6 +82,9 @@ namespace Autodesk.Revit.DB
                 foreach (var par in o?["to"]?.AsArray() ?? new JsonArray())
                     c.ligacoes.Add(par is JsonArray a2 ? ((long)a2[0], (int)a2[1]) : ((long)par, -1));
                 c.sistema = (long?)o?["system"] ?? -1;
+                if (o?["dir"] != null) c.direcaoDada = Json.Xyz(o["dir"]);
+                c.raioDado = (double?)o?["radius"] ?? 0;
+                if (o?["domain"] != null) c.dominioDado = Enum.Parse<Domain>((string)o["domain"]);
                 lista.Add(c);
             }
             return lista;
@@ -94,6 +97,9 @@ namespace Autodesk.Revit.DB
             if (c.ConnectorType != ConnectorType.End) o["type"] = c.ConnectorType.ToString();
             if (c.ligacoes.Count > 0) o["to"] = new JsonArray(c.ligacoes.Select(l => l.Indice < 0 ? JsonValue.Create(l.Dono) : (JsonNode)new JsonArray(l.Dono, l.Indice)).ToArray());
             if (c.sistema != -1) o["system"] = c.sistema;
+            if (c.direcaoDada != null) o["dir"] = Json.De(c.direcaoDada);
+            if (c.raioDado != 0) o["radius"] = c.raioDado;
+            if (c.dominioDado != null) o["domain"] = c.dominioDado.ToString();
             return (JsonNode)o;
         }).ToArray());
     }
