@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
             {
                 var p = Owner.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
                 if (Owner is MEPCurve && p != null) return p.AsDouble() / 2;
+                if (raioDado > 0) return raioDado;
                 var ponta = AllRefs.Cast<Connector>().FirstOrDefault(c => c.Owner is MEPCurve);
                 if (ponta != null) return ponta.Radius;
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("O conector não tem diâmetro.");

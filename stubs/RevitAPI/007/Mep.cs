@@ -1,5 +1,5 @@
-// Part of the stand-in for Revit's API (added for part 007, on 008's connectors and 003's pipes):
-// a connector's domain, radius and joining (ConnectTo, undone by rollback), Pipe.Create, routing
+// Part of the stand-in for Revit's API (added for part 007, on 008's connectors, 002's radius and
+// 003's pipes): a connector's domain and joining (ConnectTo, undone by rollback), Pipe.Create, routing
 // preferences of a pipe type (JSON "routing": {"Elbows": [fitting type ids]}), NewElbowFitting, and
 // a box whose bottom follows its depth parameter (JSON "depthParameter"). A family instance's
 // connector may give "dir", "radius" and "domain" in its JSON (read with 008's connectors).
@@ -11,7 +11,6 @@ using Autodesk.Revit.DB.Plumbing;
 namespace Autodesk.Revit.DB
 {
     public enum Domain { DomainUndefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
-    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
     public enum RoutingPreferenceRuleGroupType { Undefined = -1, Segments = 0, Elbows = 1, Junctions = 2, Crosses = 3, Transitions = 4, Unions = 5, MechanicalJoints = 6, Caps = 7 }
 
     public partial class Connector
@@ -23,8 +22,6 @@ namespace Autodesk.Revit.DB
 
         public Domain Domain => dominioDado ?? (Owner is Pipe ? Domain.DomainPiping
             : Owner is Autodesk.Revit.DB.Electrical.Conduit ? Domain.DomainCableTrayConduit : Domain.DomainUndefined);
-        public ConnectorProfileType Shape => ConnectorProfileType.Round;
-        public double Radius => Owner is MEPCurve mc ? mc.Diameter / 2 : raioDado;
 
         public void ConnectTo(Connector connector)
         {
