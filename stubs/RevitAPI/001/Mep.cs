@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
 
         private XYZ Direcao()
         {
+            if (direcaoDada != null) return direcaoDada;
             if (EhPontaDeCurva)
             {
                 var curva = ((LocationCurve)Owner.Location).Curve;
@@ -52,12 +53,7 @@ namespace Autodesk.Revit.DB
 
     public static partial class UnitUtils
     {
-        /// <summary>Revit keeps lengths in feet: a value in feet becomes feet × 0.3048 metres.</summary>
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId)
-        {
-            if (unitTypeId == UnitTypeId.Meters) return value * 0.3048;
-            if (unitTypeId == UnitTypeId.Millimeters) return value * 304.8;
-            throw new Autodesk.Revit.Exceptions.ArgumentException($"Unidade não suportada: {unitTypeId}");
-        }
+        /// <summary>Revit keeps lengths in feet: a value in feet becomes feet × 0.3048 metres (see PesPara).</summary>
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * PesPara(unitTypeId);
     }
 }

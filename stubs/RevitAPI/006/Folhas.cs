@@ -11,12 +11,11 @@ namespace Autodesk.Revit.DB
 {
     public partial class ProjectInfo : Element
     {
-        private string numero, cliente;
+        private string numero;
         public ProjectInfo() { Category = Category.De(BuiltInCategory.OST_ProjectInformation); }
         public string Number => numero ?? "";
-        public string ClientName => cliente ?? "";
-        internal override void Ler(JsonObject o) { base.Ler(o); numero = (string)o["number"]; cliente = (string)o["clientName"]; }
-        internal override void Gravar(JsonObject o) { base.Gravar(o); if (numero != null) o["number"] = numero; if (cliente != null) o["clientName"] = cliente; }
+        internal override void Ler(JsonObject o) { base.Ler(o); numero = (string)o["number"]; }
+        internal override void Gravar(JsonObject o) { base.Gravar(o); if (numero != null) o["number"] = numero; }
     }
 
     public partial class Document
@@ -178,7 +177,7 @@ namespace Autodesk.Revit.DB
         public Outline GetLabelOutline()
         {
             var box = GetBoxOutline();
-            double x0 = box.MinimumPoint.X + LabelOffset.X, y1 = box.MinimumPoint.Y + LabelOffset.Y;
+            double x0 = box.MinimumPoint.X + LabelOffset.X, y1 = box.MinimumPoint.Y - 3 / MM + LabelOffset.Y;
             return new Outline(new XYZ(x0, y1 - 8 / MM, 0), new XYZ(x0 + 3 * Vista.Name.Length / MM, y1, 0));
         }
 

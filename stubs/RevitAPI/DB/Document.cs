@@ -165,18 +165,18 @@ namespace Autodesk.Revit.DB
             return doc;
         }
 
+        /// <summary>The stand-in's types; those deriving from WPF types are left out where WPF cannot load.</summary>
+        private static IEnumerable<Type> TiposCarregaveis()
+        {
+            try { return typeof(Element).Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
         partial void LerDocumento(JsonObject raiz);
         partial void GravarDocumento(JsonObject raiz);
 
         internal static Type TipoDe(string classe) =>
-            TiposDoAssembly().FirstOrDefault(t => t.Name == classe && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
-
-        // Types built on WPF (the UI's PreviewControl) do not load where WPF is absent; the element classes do.
-        private static IEnumerable<Type> TiposDoAssembly()
-        {
-            try { return typeof(Element).Assembly.GetTypes(); }
-            catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); }
-        }
+            TiposCarregaveis().FirstOrDefault(t => t.Name == classe && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
 
         public void SaveAs(string filepath) => SaveAs(filepath, null);
 
