@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using DalreTor.Modelos;
-using DalreTor.Revit;
 
 namespace DalreTor.Services
 {

@@ -41,20 +41,20 @@ namespace DalreTor.Services
             return tipo != 0 ? "circ." : "coment.";
         }
 
-        static void TocarP(XYZ w, ref Acc a)
+        static void TocarP(XYZ w, ref EstadoInversao a)
         {
             // The bounds are accumulated in the local frame given by a.inv, not in world
             // coordinates.
             XYZ local = a.inv.OfPoint(w);
-            a.min[0] = Math.Min(a.min[0], local.X);
-            a.min[1] = Math.Min(a.min[1], local.Y);
-            a.min[2] = Math.Min(a.min[2], local.Z);
-            a.max[0] = Math.Max(a.max[0], local.X);
-            a.max[1] = Math.Max(a.max[1], local.Y);
-            a.max[2] = Math.Max(a.max[2], local.Z);
+            a.a[0] = Math.Min(a.a[0], local.X);
+            a.a[1] = Math.Min(a.a[1], local.Y);
+            a.a[2] = Math.Min(a.a[2], local.Z);
+            a.b[0] = Math.Max(a.b[0], local.X);
+            a.b[1] = Math.Max(a.b[1], local.Y);
+            a.b[2] = Math.Max(a.b[2], local.Z);
         }
 
-        static void ColetarGeom(GeometryElement ge, Transform t, ref Acc a)
+        static void ColetarGeom(GeometryElement ge, Transform t, ref EstadoInversao a)
         {
             if (ge == null) return;
             foreach (GeometryObject obj in ge)
@@ -80,14 +80,14 @@ namespace DalreTor.Services
             }
         }
 
-        static void ColetarSolidos(GeometryElement ge, Transform t, ref SolidosAcc a)
+        static void ColetarSolidos(GeometryElement ge, Transform t, ref EstadoSolidos a)
         {
             if (ge == null) return;
             foreach (GeometryObject obj in ge)
             {
                 if (obj is Solid s)
                 {
-                    if (s.Faces.Size > 0) a.Todos.Add((s, t));
+                    if (s.Faces.Size > 0) a.r.Add((s, t));
                 }
                 else if (obj is GeometryInstance gi)
                 {
@@ -96,7 +96,7 @@ namespace DalreTor.Services
             }
         }
 
-        private static string NomeVisibilidade(Element e, ref VisibilidadeAcc a)
+        private static string NomeVisibilidade(Element e, ref GerenteFamilia a)
         {
             try
             {
@@ -110,14 +110,14 @@ namespace DalreTor.Services
             }
         }
 
-        private static FamilyParameter ParamFamilia(string nome, ForgeTypeId grupo, ForgeTypeId spec, bool inst, ref FamiliaAcc a)
+        private static FamilyParameter ParamFamilia(string nome, ForgeTypeId grupo, ForgeTypeId spec, bool inst, ref GerenteFamiliaTipos a)
         {
             // An existing parameter is returned as is, so grupo, spec and inst only apply when the
             // parameter is created here.
             return a.fm.get_Parameter(nome) ?? a.fm.AddParameter(nome, grupo, spec, inst);
         }
 
-        private static void FormulaFamilia(FamilyParameter fp, string[] alternativas, ref FamiliaAcc a)
+        private static void FormulaFamilia(FamilyParameter fp, string[] alternativas, ref GerenteFamiliaTipos a)
         {
             Exception ultimo = null;
             foreach (string alt in alternativas)

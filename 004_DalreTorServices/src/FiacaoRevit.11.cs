@@ -35,7 +35,7 @@ namespace DalreTor.Services
 
         private sealed partial class ContextoQuadro
         {
-            internal (P3, P3, P3)? LimitesDoTipo(FamilySymbol s)
+            internal (P3 origem, P3 min, P3 max)? LimitesDoTipo(FamilySymbol s)
             {
                 // The first nested instance of this type with known bounds decides; later copies
                 // are not looked at. Null when none is found.

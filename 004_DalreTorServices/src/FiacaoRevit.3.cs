@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using DalreTor.Models;
 
 namespace DalreTor.Services
 {

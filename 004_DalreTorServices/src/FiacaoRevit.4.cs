@@ -191,8 +191,8 @@ namespace DalreTor.Services
                 bocas.Add(bo);
                 rel.AppendLine(string.Format("    {0} · {1} · boca X {2:0} Y {3:0} · Ø interno {4:0.#} mm · ",
                     bo.Nome, porCima ? "por CIMA" : "por BAIXO", bo.Centro.X, bo.Centro.Y, di)
-                    + (bo.Medicao ? "MEDIÇÃO (" + Nivel(bo.MedicaoPrioridade) + ")" : "")
-                    + (bo.Circuitos.Count > 0 ? (bo.Medicao ? " + " : "") + "circuitos " + string.Join(", ", bo.Prioridade.Select(kv => kv.Key + " (" + Nivel(kv.Value) + ")")) : (bo.Medicao ? "" : "SEM IDENTIFICAÇÃO")));
+                    + (bo.Medicao ? "MEDIÇÃO (" + Abreviacao(bo.MedicaoPrioridade) + ")" : "")
+                    + (bo.Circuitos.Count > 0 ? (bo.Medicao ? " + " : "") + "circuitos " + string.Join(", ", bo.Prioridade.Select(kv => kv.Key + " (" + Abreviacao(kv.Value) + ")")) : (bo.Medicao ? "" : "SEM IDENTIFICAÇÃO")));
                 if (bo.Origem.Length > 0)
                     rel.AppendLine("      identificado por: " + bo.Origem.TrimEnd(' ', ';'));
                 rel.AppendLine("      textos da linha: " + (textos.Count == 0 ? "nenhum (sem comentário nem parâmetro de circuito/fiação)"

@@ -101,7 +101,7 @@ namespace DalreTor.Services
                 {
                     temAba = true;
                     // The white part's box is the union of all white solids' boxes in the bar
-                    // frame, still in feet until it is formatted below.
+                    // frame, in mm as CaixaDoSolido gives them.
                     System.ValueTuple<P3, P3> bx = CaixaDoSolido(s, tsol, inv);
                     P3 p0 = bx.Item1; P3 p1 = bx.Item2;
                     v0[0] = Math.Min(v0[0], p0.X); v0[1] = Math.Min(v0[1], p0.Y); v0[2] = Math.Min(v0[2], p0.Z);
@@ -176,7 +176,7 @@ namespace DalreTor.Services
                         ef.Item6 + 1);
                 }
             }
-            var grupos = new List<System.ValueTuple<double, double, double, double, double>>(); // yFila, y0, y1, zClam, raio
+            var grupos = new List<System.ValueTuple<double, double, double, double, double>>(); // Y, Z, xLo, xHi, raio
             double yFila = double.NaN;
             if (eixos.Count > 0)
             {
@@ -202,14 +202,15 @@ namespace DalreTor.Services
             string L = "sem parte branca identificada";
             if (temAba)
             {
-                double x0 = v0[0] * 304.8, x1 = v1[0] * 304.8;
-                double y0 = v0[1] * 304.8, y1 = v1[1] * 304.8;
-                double z0 = v0[2] * 304.8, z1 = v1[2] * 304.8;
+                double x0 = v0[0], x1 = v1[0];
+                double y0 = v0[1], y1 = v1[1];
+                double z0 = v0[2], z1 = v1[2];
                 L = string.Format("parte branca X {0:0}…{1:0} Y {2:0}…{3:0} Z {4:0}…{5:0}", x0, x1, y0, y1, z0, z1);
                 List<System.ValueTuple<double, double, double, double, double>> dentro =
-                    grupos.Where(g => g.Item4 > y0 + 0.5 && g.Item3 < y1 - 0.5 && g.Item2 > z0 - 0.5 && g.Item1 < z1 + 0.5)
+                    grupos.Where(g => g.Item4 > x0 + 0.5 && g.Item3 < x1 - 0.5 && g.Item1 > y0 - 0.5 && g.Item1 < y1 + 0.5
+                                      && g.Item2 > z0 - 0.5 && g.Item2 < z1 + 0.5)
                         .Select(g => new System.ValueTuple<double, double, double, double, double>(
-                            g.Item1, Math.Max(g.Item2, y0), Math.Min(g.Item3, y1), g.Item4, g.Item5)).ToList();
+                            g.Item1, g.Item2, Math.Max(g.Item3, x0), Math.Min(g.Item4, x1), g.Item5)).ToList();
                 // If no group falls inside the white part, the unfiltered groups are kept rather
                 // than leaving the result empty.
                 if (dentro.Count > 0) grupos = dentro;

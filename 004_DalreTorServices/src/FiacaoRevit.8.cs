@@ -52,6 +52,7 @@ namespace DalreTor.Services
                 return mm.Success ? int.Parse(mm.Value) : 0;
             }).ThenBy(k => k).ToList();
             var orig = pos.ToDictionary(kv => kv.Key, kv => kv.Value.AsElementId());
+            var ctx = new ContextoQuadro { quadro = quadro, doc = doc, livre = livre, orig = orig, pos = pos, m = m, inv = inv };
 
             var achada = new Dictionary<string, (P3 origem, P3 min, P3 max)>();
             var naoAchou = new List<string>();
@@ -80,7 +81,7 @@ namespace DalreTor.Services
                             // tried, so the reported error always belongs to the last type tried.
                             if (!pos[nome].Set(sonda.Id)) { erro = "o Revit recusou '" + sonda.Name + "'"; continue; }
                             doc.Regenerate();                                        // sem isso o bounding box vem desatualizado
-                            var art = Artefato(sonda);
+                            var art = ctx.LimitesDoTipo(sonda);
                             // Only the first accepted candidate is kept for a slot. The finally
                             // below still resets the slot before the loop breaks, so each slot is
                             // measured on its own and never next to a probe in a neighbouring
@@ -97,12 +98,12 @@ namespace DalreTor.Services
                 if (multi != null && achada.Count > 0)
                 {
                     // a posição com o centro mais perto de X = 0
-                    multiEm = achada.OrderBy(kv => Math.Abs((kv.Value.min.X + kv.Value.max.X) / 2.0)).First().Key;
+                    multiEm = ctx.multiEm = achada.OrderBy(kv => Math.Abs((kv.Value.min.X + kv.Value.max.X) / 2.0)).First().Key;
                     if (!multi.IsActive) multi.Activate();
                     if (pos[multiEm].Set(multi.Id))
                     {
                         doc.Regenerate();
-                        var art = Artefato(multi);
+                        var art = ctx.LimitesDoTipo(multi);
                         if (art != null) { mMin = art.Value.min; mMax = art.Value.max; }
                     }
                 }
@@ -139,11 +140,11 @@ namespace DalreTor.Services
             // tudo em coordenadas locais do quadro
             foreach (var kv in achada)
             {
-                P3 a = InLocal(kv.Value.min), b = InLocal(kv.Value.max);
+                P3 a = ctx.Orientar(kv.Value.min), b = ctx.Orientar(kv.Value.max);
                 m.Vagas.Add(new MapaQuadro.Vaga
                 {
                     Nome = kv.Key,
-                    Origem = InLocal(kv.Value.origem),
+                    Origem = ctx.Orientar(kv.Value.origem),
                     Min = new P3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), a.Z),
                     Max = new P3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), b.Z),
                 });
@@ -184,10 +185,10 @@ namespace DalreTor.Services
 
             if (mMin.HasValue && multiEm != null)
             {
-                var alvo = m.Vagas.FirstOrDefault(EstaMarcada);
+                var alvo = m.Vagas.FirstOrDefault(ctx.EhVagaMulti);
                 if (alvo != null)
                 {
-                    P3 a = InLocal(mMin.Value), b = InLocal(mMax.Value);
+                    P3 a = ctx.Orientar(mMin.Value), b = ctx.Orientar(mMax.Value);
                     double lo = Math.Min(a.X, b.X), hi = Math.Max(a.X, b.X);
                     // Cresce is 1 when the multi-pole part shares its left edge with the
                     // one-module slot (within 2) and reaches past its right edge. It is −1 in the
@@ -237,8 +238,9 @@ namespace DalreTor.Services
             List<Peca> todos = Montador.Catalogo(doc, quadro, pos);
             FamilySymbol livreQ = todos.Where(p => p.Tipo == TipoPeca.Livre)
                                        .OrderBy(p => p.Nota).Select(p => p.S).FirstOrDefault();
+            var cv = new ContextoVagas { pos = pos, m = m };
             List<MapaQuadro.Vaga> ordenadas = m.Vagas
-                .Where(EstaDisponivel)
+                .Where(cv.TemPosicao)
                 .OrderBy(v => v.Trilho).ThenBy(v => v.CentroX)
                 .ToList();
             if (ordenadas.Count == 0) return res;
@@ -274,7 +276,7 @@ namespace DalreTor.Services
                             BoundingBoxXYZ b = fi.get_BoundingBox(null);
                             if (b == null) continue;
                             Local(b, inv, out P3 p0, out P3 p1);               // coordenadas locais do quadro
-                            P3 a = Inic(p0), z = Inic(p1);
+                            P3 a = cv.Orientar(p0), z = cv.Orientar(p1);
                             double lo = Math.Min(a.X, z.X), hi = Math.Max(a.X, z.X);
                             // A width of 37 with Passo 18 rounds to 2 modules. The result is never
                             // below 1, even when the part is narrower than half a module.
@@ -353,7 +355,7 @@ namespace DalreTor.Services
                 }
                 return res.Count > 0 ? res : null;
             }
-            if (VelleNor.Tipo(doc) == null) return null;
+            if (PenteRalnetix.Tipo(doc) == null) return null;
             // When no FamiliaPente is found but VelleNor has a type, every size from 1 to 24 is
             // offered with no slack. The de and ate arguments are not used on either path.
             return Enumerable.Range(1, 24).ToDictionary(n => n, n => (n, 0));

@@ -28,6 +28,7 @@ namespace DalreTor.Services
                 return sb.ToString();
             }
             var inv = System.Globalization.CultureInfo.InvariantCulture;
+            var fmt = new ContextoFormato { inv = inv, doc = doc };
             var tipos = fam.GetFamilySymbolIds().Select(id => doc.GetElement(id) as FamilySymbol)
                 .Where(x => x != null).ToList();
             sb.AppendLine(string.Format(inv, "  família '{0}' (id {1}) · categoria {2} · posicionamento {3} · editável {4}",
@@ -72,7 +73,7 @@ namespace DalreTor.Services
                     // the column empty.
                     string dt = ""; try { dt = p.Definition.GetDataType()?.TypeId ?? ""; int c = dt.LastIndexOf(':'); if (c >= 0) dt = dt.Substring(c + 1); int h = dt.IndexOf('-'); if (h > 0) dt = dt.Substring(0, h); } catch { }
                     sb.AppendLine(string.Concat("    '", p.Definition.Name, "' · ", (p.IsInstance ? "instância" : "tipo"), " · ", dt, " · ",
-                        (string.IsNullOrEmpty(p.Formula) ? "sem fórmula" : "= " + p.Formula), " · [", string.Join(" | ", tipos2.Select(ft => Valor(doc, fm, p, ft))), "]"));
+                        (string.IsNullOrEmpty(p.Formula) ? "sem fórmula" : "= " + p.Formula), " · [", string.Join(" | ", tipos2.Select(ft => fmt.ValorDoParametro(ft, p))), "]"));
                 }
                 sb.AppendLine("  ARRANJOS — id · classe · número · parâmetro do número · membros (classe:categoria@centro mm):");
                 foreach (BaseArray a in new FilteredElementCollector(fd).OfClass(typeof(BaseArray)).Cast<BaseArray>())
@@ -87,7 +88,7 @@ namespace DalreTor.Services
                         {
                             var el = fd.GetElement(mid); var bb = el?.get_BoundingBox(null);
                             membros.Add(string.Format(inv, "{0} {1}:{2}{3}", mid.Value, el?.GetType().Name, el?.Category?.Name,
-                                bb != null ? "@" + Arr((bb.Min + bb.Max) / 2.0) : ""));
+                                bb != null ? "@" + fmt.Ponto((bb.Min + bb.Max) / 2.0) : ""));
                         }
                     }
                     catch { }
@@ -99,18 +100,18 @@ namespace DalreTor.Services
                     var bb = g.get_BoundingBox(null);
                     string v = Vis(g);
                     sb.AppendLine(string.Format(inv, "    {0} · {1}{2} · {3} · {4}", g.Id.Value, g.GetType().Name, g.IsSolid ? "" : " (vazio)",
-                        bb != null ? Arr(bb.Min) + "…" + Arr(bb.Max) : "sem caixa", v.Length > 0 ? "'" + v + "'" : "sempre"));
+                        bb != null ? fmt.Ponto(bb.Min) + "…" + fmt.Ponto(bb.Max) : "sem caixa", v.Length > 0 ? "'" + v + "'" : "sempre"));
                 }
                 sb.AppendLine("  INSTÂNCIAS ANINHADAS — id · família : tipo · centro (mm) · visível por:");
                 foreach (FamilyInstance fi in new FilteredElementCollector(fd).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
                 {
                     var bb = fi.get_BoundingBox(null); string v = Vis(fi);
-                    sb.AppendLine(string.Format(inv, "    {0} · {1} : {2} · {3} · {4}", fi.Id.Value, fi.Symbol?.FamilyName, fi.Symbol?.Name, bb != null ? Arr((bb.Min + bb.Max) / 2.0) : "", v.Length > 0 ? "'" + v + "'" : "sempre"));
+                    sb.AppendLine(string.Format(inv, "    {0} · {1} : {2} · {3} · {4}", fi.Id.Value, fi.Symbol?.FamilyName, fi.Symbol?.Name, bb != null ? fmt.Ponto((bb.Min + bb.Max) / 2.0) : "", v.Length > 0 ? "'" + v + "'" : "sempre"));
                 }
                 sb.AppendLine("  CONECTORES — id · domínio · origem (mm):");
                 foreach (ConnectorElement c in new FilteredElementCollector(fd).OfClass(typeof(ConnectorElement)).Cast<ConnectorElement>())
                 {
-                    string o = ""; try { o = Arr(c.Origin); } catch { }
+                    string o = ""; try { o = fmt.Ponto(c.Origin); } catch { }
                     sb.AppendLine(string.Format(inv, "    {0} · {1} · {2}", c.Id.Value, c.Domain, o));
                 }
                 sb.AppendLine("  COTAS COM RÓTULO — id · rótulo · valor:");
@@ -119,11 +120,11 @@ namespace DalreTor.Services
                     string rot = ""; try { rot = d.FamilyLabel?.Definition.Name ?? ""; } catch { }
                     // Value is null for a dimension with several segments, so it is shown as
                     // "multi". Dimensions without a label are not listed.
-                    if (rot.Length > 0) sb.AppendLine(string.Format(inv, "    {0} · '{1}' · {2}", d.Id.Value, rot, d.Value.HasValue ? Mm(d.Value.Value) + " mm" : "multi"));
+                    if (rot.Length > 0) sb.AppendLine(string.Format(inv, "    {0} · '{1}' · {2}", d.Id.Value, rot, d.Value.HasValue ? fmt.Mm(d.Value.Value) + " mm" : "multi"));
                 }
                 sb.AppendLine("  PLANOS DE REFERÊNCIA — nome · ponto (mm) · normal:");
                 foreach (ReferencePlane r in new FilteredElementCollector(fd).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>())
-                    sb.AppendLine(string.Format(inv, "    '{0}' · {1} · {2}", r.Name, Arr(r.BubbleEnd), Arr(r.Normal)));
+                    sb.AppendLine(string.Format(inv, "    '{0}' · {1} · {2}", r.Name, fmt.Ponto(r.BubbleEnd), fmt.Ponto(r.Normal)));
             }
             catch (Exception ex) { sb.AppendLine("  (não consegui abrir a família: " + ex.Message + ")"); }
             finally { try { fd?.Close(false); } catch { } }
@@ -132,7 +133,7 @@ namespace DalreTor.Services
 
         // a família do 'Barramento de Fase' (a de nome exato primeiro) e, se houver mais de uma,
         // a que tem mais tipos
-        static Family AcharFamiliaPente(Document doc)
+        internal static Family AcharFamiliaPente(Document doc)
         {
             return new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()
                 .Where(f => Montador.Norm(f.Name).StartsWith("BARRAMENTO DE FASE"))

@@ -19,9 +19,8 @@ namespace DalreTor.Services
         public string Interior = "";
         public int PinosPenteDps;
         public readonly List<(double Y, string Circuito)> Barramento = new List<(double, string)>();
-        // pente (DPS / IDR) que monta sozinho num módulo do painel: identificação, posição da burra
-        // e dos pinos — pra remoção do desenho velho e pro alinhamento.
-        public readonly List<(string Tipo, double X, double Y, int Polos, string Modulo)> Pentes
+        // pente de circuitos do plano (quadro de trilhos): nome, X inicial e final, trilho e fonte.
+        public readonly List<(string Nome, double X0, double X1, int Trilho, string Fonte)> Pentes
             = new List<(string, double, double, int, string)>();
     }
 

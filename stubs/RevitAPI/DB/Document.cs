@@ -43,7 +43,8 @@ namespace Autodesk.Revit.DB
             id != null && elementos.TryGetValue(id.Value, out var e) && e.IsValidObject ? e : null;
         public Element GetElement(string uniqueId) => Elementos.FirstOrDefault(e => e.UniqueId == uniqueId);
 
-        public void Regenerate() { }
+        public void Regenerate() => Regenerar();
+        partial void Regenerar();
 
         public ICollection<ElementId> Delete(ElementId id)
         {

@@ -98,6 +98,7 @@ namespace Autodesk.Revit.DB
         // ----- JSON model form -----
         internal virtual void Ler(JsonObject o)
         {
+            Dados = o;
             nome = (string)o["name"];
             if (o["category"] != null)
             {
@@ -130,7 +131,12 @@ namespace Autodesk.Revit.DB
                 foreach (var p in parametros) if (!ps.ContainsKey(p.Definition.Name)) ps[p.Definition.Name] = Json.DeParametro(p);
                 o["parameters"] = ps;
             }
+            // What the model form held that no class wrote back is kept as it was read.
+            if (Dados != null) foreach (var kv in Dados) if (!o.ContainsKey(kv.Key)) o[kv.Key] = kv.Value?.DeepClone();
         }
+
+        /// <summary>Stand-in only: the JSON the element was read from (the stand-in's parts read their own keys from it).</summary>
+        internal JsonObject Dados { get; private set; }
 
         /// <summary>Called once every element of a loaded model is in place (names resolved to ids).</summary>
         internal virtual void Resolver() { }
@@ -179,7 +185,7 @@ namespace Autodesk.Revit.DB
         internal string TextoFamilia { get; set; }
     }
 
-    public partial class FamilyInstance : Element
+    public partial class FamilyInstance : Instance
     {
         public FamilySymbol Symbol => Document?.GetElement(tipoId) as FamilySymbol;
         public override string Name { get => NomeProprio ?? Symbol?.Name ?? ""; set => base.Name = value; }
