@@ -6,7 +6,7 @@
 // "Raio de curvatura" changes. Model form:
 //   Conduit: "curve", "typeId", "links": [[myConnector, otherElementId, otherConnector], ...]
 //   ConduitType: "elbow": symbol id;  FamilyInstance "connectors": [{ "origin": [..], "direction": [..], "domain": "DomainCableTrayConduit" }]
-//   document "conduitSizes": [mm, ...];  ElectricalSystem: "baseEquipment", "circuitNumber", "loadName", "poles"
+//   ConduitType "sizes": [mm, ...] (the conduit sizes of the project);  ElectricalSystem: "baseEquipment", "circuitNumber", "loadName", "poles"
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -210,7 +210,8 @@ namespace Autodesk.Revit.DB
         partial void Regenerar()
         {
             foreach (var fi in Elementos.OfType<FamilyInstance>().Where(f => f.curva != null).ToList())
-                Autodesk.Revit.Creation.Document.Aparar(fi);
+                try { Autodesk.Revit.Creation.Document.Aparar(fi); }
+                catch (Autodesk.Revit.Exceptions.InvalidOperationException) { }   // too short for the new radius: stays as it was
         }
     }
 }
@@ -322,9 +323,13 @@ namespace Autodesk.Revit.Creation
 
             var j = new FamilyInstance { Location = new LocationPoint(canto, 0), LevelId = t1.LevelId, tipoId = simbolo.Id };
             j.Category = Category.De(BuiltInCategory.OST_ConduitFitting);
-            doc.Adicionar(j);
             foreach (var kv in simbolo.Family?.ParametrosInstancia ?? new System.Text.Json.Nodes.JsonObject())
                 Json.LerParametro(j, kv.Key, kv.Value?.DeepClone());
+            double takeoff = Takeoff(j, t1, t2, u1, u2);
+            foreach (var (t, c) in new[] { (t1, connector1), (t2, connector2) })
+                if (((LocationCurve)t.Location).Curve.GetEndPoint(1 - c.Id).DistanceTo(canto) <= takeoff + 0.001 / 0.3048)
+                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("O trecho é curto demais para a curva.");
+            doc.Adicionar(j);
             XYZ p1 = canto, p2 = canto;
             var a = j.NovoConector(() => p1, () => u1);
             var b = j.NovoConector(() => p2, () => u2);
@@ -335,16 +340,21 @@ namespace Autodesk.Revit.Creation
             return j;
         }
 
+        private static double Takeoff(FamilyInstance j, MEPCurve t1, MEPCurve t2, XYZ u1, XYZ u2)
+        {
+            double diam = Math.Max(t1.Diameter, t2.Diameter);
+            var pr = j.LookupParameter("Raio de curvatura") ?? j.LookupParameter("Bend Radius");
+            double raio = pr != null && pr.StorageType == StorageType.Double && pr.AsDouble() > 0 ? pr.AsDouble() : diam;
+            return raio * Math.Tan((Math.PI - u1.AngleTo(u2)) / 2) + diam / 4;
+        }
+
         /// <summary>Puts both conduit ends of an elbow at its take-off from the corner.</summary>
         internal static void Aparar(FamilyInstance j)
         {
             var (canto, u1, u2, c1, c2) = j.curva.Value;
             if (!(c1.Owner is MEPCurve t1) || !(c2.Owner is MEPCurve t2) || !t1.IsValidObject || !t2.IsValidObject) return;
             double diam = Math.Max(t1.Diameter, t2.Diameter);
-            var pr = j.LookupParameter("Raio de curvatura") ?? j.LookupParameter("Bend Radius");
-            double raio = pr != null && pr.StorageType == StorageType.Double && pr.AsDouble() > 0 ? pr.AsDouble() : diam;
-            double angulo = Math.PI - u1.AngleTo(u2);
-            double takeoff = raio * Math.Tan(angulo / 2) + diam / 4;
+            double takeoff = Takeoff(j, t1, t2, u1, u2);
             foreach (var (t, c, u) in new[] { (t1, c1, u1), (t2, c2, u2) })
             {
                 var cv = ((LocationCurve)t.Location).Curve;
