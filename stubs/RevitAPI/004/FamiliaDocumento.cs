@@ -233,7 +233,7 @@ namespace Autodesk.Revit.DB
                     var e = (Element)Activator.CreateInstance(TipoDe((string)o["class"] ?? "Element"), true);
                     e.Document = fd;
                     if (o["id"] != null) e.Id = new ElementId((long)o["id"]);
-                    e.Ler((JsonObject)o.DeepClone());
+                    e.Ler((JsonObject)JsonNode.Parse(o.ToJsonString()));   // as read from a file: numbers of any kind
                     fd.Adicionar(e);
                 }
                 foreach (var e in fd.Elementos.ToList()) e.Resolver();
