@@ -46,8 +46,11 @@ namespace Autodesk.Revit.DB
     public partial class FamilyInstance
     {
         /// <summary>The instances nested in this one (those whose SuperComponent it is).</summary>
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document.Elementos.OfType<FamilyInstance>().Where(f => f.SuperComponentId == Id).Select(f => f.Id).ToList();
+        public ICollection<ElementId> GetSubComponentIds()
+        {
+            SincronizarAninhadas();
+            return Document.Elementos.OfType<FamilyInstance>().Where(f => f.SuperComponentId == Id).Select(f => f.Id).ToList();
+        }
     }
 
     public static partial class UnitUtils

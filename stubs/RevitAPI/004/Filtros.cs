@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
 
     public partial class View
     {
-        public ElementId ViewTemplateId => Json.Id(Dados?["viewTemplateId"]);
         public bool AreGraphicsOverridesAllowed() => !IsTemplate || ViewType != ViewType.Schedule;
 
         /// <summary>The parameters of a template that do not control its views (the model's "nonControlled" built-in names).</summary>

@@ -1,7 +1,8 @@
-// Part of the stand-in for Revit's API (added for part 004): transforms and element geometry.
-// A solid is an axis-aligned box in its own coordinates (six planar faces with a material, twelve
-// edges); a family instance shows its symbol's solids through a GeometryInstance with the
-// instance's transform. Solid.IntersectWithCurve clips a line to the box. Real maths only.
+// Part of the stand-in for Revit's API (added for part 004, on 012's geometry): transforms that
+// compose, turn, move and mirror; the solids of a family symbol as axis-aligned boxes in its own
+// coordinates (six planar faces with a material), shown by an instance through a GeometryInstance
+// with its transform; a solid's edges; Solid.IntersectWithCurve clipping a line to the box; faces
+// evaluated in (u, v); cylinder faces; planes, sketch planes and curve arrays. Real maths only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,18 +12,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class Transform
     {
-        internal Transform(XYZ origem, XYZ x, XYZ y, XYZ z) { Origin = origem; BasisX = x; BasisY = y; BasisZ = z; }
-        public Transform(Transform source) : this(source.Origin, source.BasisX, source.BasisY, source.BasisZ) { }
-
-        public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-        public XYZ Origin { get; set; }
-        public XYZ BasisX { get; set; }
-        public XYZ BasisY { get; set; }
-        public XYZ BasisZ { get; set; }
-
-        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
-        public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
-
         /// <summary>This transform applied after 'right' (this × right).</summary>
         public Transform Multiply(Transform right) =>
             new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
@@ -58,38 +47,6 @@ namespace Autodesk.Revit.DB
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
         public bool HasReflection => Determinant < 0;
 
-        /// <summary>The inverse of the affine map (3×3 inverse by cofactors, then the origin).</summary>
-        public Transform Inverse
-        {
-            get
-            {
-                XYZ a = BasisX, b = BasisY, c = BasisZ;
-                double det = a.DotProduct(b.CrossProduct(c));
-                if (Math.Abs(det) < 1e-12) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transformação não é inversível.");
-                XYZ r0 = b.CrossProduct(c) / det, r1 = c.CrossProduct(a) / det, r2 = a.CrossProduct(b) / det;
-                XYZ x = new XYZ(r0.X, r1.X, r2.X), y = new XYZ(r0.Y, r1.Y, r2.Y), z = new XYZ(r0.Z, r1.Z, r2.Z);
-                var inv = new Transform(XYZ.Zero, x, y, z);
-                inv.Origin = -inv.OfVector(Origin);
-                return inv;
-            }
-        }
-    }
-
-    public partial class Options
-    {
-        public Options() { }
-        public bool ComputeReferences { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-    }
-
-    public abstract partial class GeometryObject { }
-
-    public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
-    {
-        private readonly List<GeometryObject> itens;
-        internal GeometryElement(IEnumerable<GeometryObject> objetos) { itens = objetos.ToList(); }
-        public IEnumerator<GeometryObject> GetEnumerator() => itens.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>The geometry of a family instance: its symbol's geometry placed by the instance transform.</summary>
@@ -99,8 +56,6 @@ namespace Autodesk.Revit.DB
         internal GeometryInstance(GeometryElement doSimbolo, Transform t) { simbolo = doSimbolo; Transform = t; }
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => simbolo;
-        public GeometryElement GetInstanceGeometry() =>
-            new GeometryElement(simbolo.OfType<Solid>().Select(s => (GeometryObject)s.Transformado(Transform)));
     }
 
     public partial class Mesh : GeometryObject
@@ -109,59 +64,44 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices { get; }
     }
 
-    public partial class Solid : GeometryObject
+    public partial class Solid
     {
-        private readonly XYZ[] cantos;   // the 8 corners, in the solid's coordinates
-        private readonly XYZ min, max;   // the box, when the solid is an axis-aligned box
-        private readonly bool caixa;
-        private readonly ElementId material;
+        private XYZ min, max;   // the box, when the solid is an axis-aligned box
+        private bool caixa;
 
         /// <summary>Stand-in only: an axis-aligned box with one material on every face.</summary>
-        internal Solid(XYZ a, XYZ b, ElementId materialId)
+        internal static Solid Caixa(XYZ a, XYZ b, ElementId materialId)
         {
-            min = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
-            max = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
-            caixa = true;
-            material = materialId ?? ElementId.InvalidElementId;
-            cantos = Enumerable.Range(0, 8).Select(i => new XYZ((i & 1) == 0 ? min.X : max.X, (i & 2) == 0 ? min.Y : max.Y, (i & 4) == 0 ? min.Z : max.Z)).ToArray();
+            var mn = new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
+            var mx = new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
+            var c = Enumerable.Range(0, 8).Select(i => new XYZ((i & 1) == 0 ? mn.X : mx.X, (i & 2) == 0 ? mn.Y : mx.Y, (i & 4) == 0 ? mn.Z : mx.Z)).ToArray();
+            // corner index bits: 1 = X, 2 = Y, 4 = Z; each loop runs counter-clockwise seen from outside
+            int[][] f = { new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 } };
+            XYZ[] n = { -XYZ.BasisX, XYZ.BasisX, -XYZ.BasisY, XYZ.BasisY, -XYZ.BasisZ, XYZ.BasisZ };
+            var faces = f.Select((ix, k) => (Face)new PlanarFace(n[k], new List<List<XYZ>> { ix.Select(i => c[i]).ToList() })
+                                        { MaterialElementId = materialId ?? ElementId.InvalidElementId }).ToList();
+            return new Solid(faces) { min = mn, max = mx, caixa = true };
         }
 
-        private Solid(XYZ[] c, ElementId m) { cantos = c; material = m; }
-
-        internal Solid Transformado(Transform t) => new Solid(cantos.Select(t.OfPoint).ToArray(), material);
-
-        public FaceArray Faces
-        {
-            get
-            {
-                // corner index bits: 1 = X, 2 = Y, 4 = Z
-                int[][] f = { new[] { 0, 2, 6, 4 }, new[] { 1, 5, 7, 3 }, new[] { 0, 4, 5, 1 }, new[] { 2, 3, 7, 6 }, new[] { 0, 1, 3, 2 }, new[] { 4, 6, 7, 5 } };
-                return new FaceArray(f.Select(ix => (Face)new PlanarFace(ix.Select(i => cantos[i]).ToList(), material)));
-            }
-        }
-
+        /// <summary>The edges of the faces, each once.</summary>
         public EdgeArray Edges
         {
             get
             {
-                var pares = new List<Edge>();
-                for (int i = 0; i < 8; i++)
-                    foreach (int bit in new[] { 1, 2, 4 })
-                        if ((i & bit) == 0) pares.Add(new Edge(cantos[i], cantos[i | bit]));
-                return new EdgeArray(pares);
+                var vistas = new List<(XYZ, XYZ)>();
+                foreach (Face f in Faces)
+                    foreach (EdgeArray laco in f.EdgeLoops)
+                        foreach (Edge e in laco)
+                        {
+                            var p = e.Tessellate();
+                            if (!vistas.Any(v => (v.Item1.IsAlmostEqualTo(p[0]) && v.Item2.IsAlmostEqualTo(p[1])) || (v.Item1.IsAlmostEqualTo(p[1]) && v.Item2.IsAlmostEqualTo(p[0]))))
+                                vistas.Add((p[0], p[1]));
+                        }
+                return new EdgeArray(vistas.Select(v => new Edge(v.Item1, v.Item2)));
             }
         }
 
-        public double Volume
-        {
-            get
-            {
-                XYZ a = cantos[1] - cantos[0], b = cantos[2] - cantos[0], c = cantos[4] - cantos[0];
-                return Math.Abs(a.DotProduct(b.CrossProduct(c)));
-            }
-        }
-
-        /// <summary>The parts of the line inside the solid (slab clipping against the box).</summary>
+        /// <summary>The parts of the line inside (or outside) the solid, by slab clipping against the box.</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
         {
             var segs = new List<Curve>();
@@ -184,14 +124,11 @@ namespace Autodesk.Revit.DB
             {
                 if (dentro) segs.Add(Line.CreateBound(p + (q - p) * t0, p + (q - p) * t1));
             }
+            else if (!dentro) segs.Add(curve);
             else
             {
-                if (!dentro) segs.Add(curve);
-                else
-                {
-                    if (t0 * curve.Length > 1e-9) segs.Add(Line.CreateBound(p, p + (q - p) * t0));
-                    if ((1 - t1) * curve.Length > 1e-9) segs.Add(Line.CreateBound(p + (q - p) * t1, q));
-                }
+                if (t0 * curve.Length > 1e-9) segs.Add(Line.CreateBound(p, p + (q - p) * t0));
+                if ((1 - t1) * curve.Length > 1e-9) segs.Add(Line.CreateBound(p + (q - p) * t1, q));
             }
             return new SolidCurveIntersection(segs);
         }
@@ -213,40 +150,6 @@ namespace Autodesk.Revit.DB
         public Curve GetCurveSegment(int index) => segmentos[index];
     }
 
-    public partial class FaceArray : IEnumerable
-    {
-        private readonly List<Face> lista;
-        internal FaceArray(IEnumerable<Face> faces) { lista = faces.ToList(); }
-        public int Size => lista.Count;
-        public bool IsEmpty => lista.Count == 0;
-        public Face get_Item(int index) => lista[index];
-        public IEnumerator GetEnumerator() => lista.GetEnumerator();
-    }
-
-    public partial class EdgeArrayArray : IEnumerable
-    {
-        private readonly List<EdgeArray> lista;
-        internal EdgeArrayArray(IEnumerable<EdgeArray> lacos) { lista = lacos.ToList(); }
-        public int Size => lista.Count;
-        public IEnumerator GetEnumerator() => lista.GetEnumerator();
-    }
-
-    public partial class EdgeArray : IEnumerable
-    {
-        private readonly List<Edge> lista;
-        internal EdgeArray(IEnumerable<Edge> arestas) { lista = arestas.ToList(); }
-        public int Size => lista.Count;
-        public IEnumerator GetEnumerator() => lista.GetEnumerator();
-    }
-
-    public partial class Edge : GeometryObject
-    {
-        private readonly XYZ a, b;
-        internal Edge(XYZ inicio, XYZ fim) { a = inicio; b = fim; }
-        public IList<XYZ> Tessellate() => new List<XYZ> { a, b };
-        public Curve AsCurve() => Line.CreateBound(a, b);
-    }
-
     public partial class UV
     {
         public UV(double u, double v) { U = u; V = v; }
@@ -263,35 +166,23 @@ namespace Autodesk.Revit.DB
         public UV Max { get; set; }
     }
 
-    public abstract partial class Face : GeometryObject
+    public abstract partial class Face
     {
         public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
-        public abstract EdgeArrayArray EdgeLoops { get; }
         public abstract BoundingBoxUV GetBoundingBox();
         public abstract XYZ Evaluate(UV params_);
         public abstract XYZ ComputeNormal(UV point);
     }
 
-    /// <summary>A flat quadrilateral face; (u, v) run along its first two edges.</summary>
-    public partial class PlanarFace : Face
+    /// <summary>A flat face: (u, v) run along its X and Y vectors from its origin.</summary>
+    public partial class PlanarFace
     {
-        private readonly List<XYZ> laco;
-        internal PlanarFace(List<XYZ> cantos, ElementId material)
+        private IEnumerable<XYZ> Pontos => EdgeLoops.Cast<EdgeArray>().SelectMany(l => l.Cast<Edge>()).SelectMany(e => e.Tessellate());
+        public override BoundingBoxUV GetBoundingBox()
         {
-            laco = cantos;
-            MaterialElementId = material;
-            Origin = cantos[0];
-            XVector = (cantos[1] - cantos[0]).Normalize();
-            YVector = (cantos[3] - cantos[0]).Normalize();
-            FaceNormal = XVector.CrossProduct(YVector).Normalize();
+            var uv = Pontos.Select(p => (U: XVector.DotProduct(p - Origin), V: YVector.DotProduct(p - Origin))).ToList();
+            return new BoundingBoxUV(uv.Min(x => x.U), uv.Min(x => x.V), uv.Max(x => x.U), uv.Max(x => x.V));
         }
-        public XYZ Origin { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
-        public XYZ FaceNormal { get; }
-        public override EdgeArrayArray EdgeLoops =>
-            new EdgeArrayArray(new[] { new EdgeArray(laco.Select((p, i) => new Edge(p, laco[(i + 1) % laco.Count]))) });
-        public override BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, (laco[1] - laco[0]).GetLength(), (laco[3] - laco[0]).GetLength());
         public override XYZ Evaluate(UV p) => Origin + XVector * p.U + YVector * p.V;
         public override XYZ ComputeNormal(UV point) => FaceNormal;
     }
@@ -313,6 +204,16 @@ namespace Autodesk.Revit.DB
         public override BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, 2 * Math.PI, altura);
         public override XYZ Evaluate(UV p) => Origin + Radial(p.U) * raio + Axis * p.V;
         public override XYZ ComputeNormal(UV p) => concava ? -Radial(p.U) : Radial(p.U);
+        public override IntersectionResult Project(XYZ point)
+        {
+            XYZ rel = point - Origin;
+            double v = rel.DotProduct(Axis);
+            if (v < 0 || v > altura) return null;
+            XYZ radial = rel - Axis * v;
+            if (radial.IsZeroLength()) return null;
+            XYZ pe = Origin + Axis * v + radial.Normalize() * raio;
+            return new IntersectionResult { XYZPoint = pe, Distance = pe.DistanceTo(point) };
+        }
         public override EdgeArrayArray EdgeLoops
         {
             get
@@ -370,21 +271,5 @@ namespace Autodesk.Revit.DB
         public void Append(CurveArray curveArray) => lista.Add(curveArray);
         public int Size => lista.Count;
         public IEnumerator GetEnumerator() => lista.GetEnumerator();
-    }
-
-    /// <summary>A reference to an element (a reference plane, for placing on it).</summary>
-    public partial class Reference
-    {
-        internal Reference(Element e) { ElementId = e.Id; }
-        public ElementId ElementId { get; }
-    }
-
-    public partial class Element
-    {
-        /// <summary>The element's geometry, or null when it has none.</summary>
-        public GeometryElement get_Geometry(Options options) => Geometria(options ?? new Options());
-
-        /// <summary>Stand-in only: the geometry an element class builds from its model data.</summary>
-        internal virtual GeometryElement Geometria(Options opcoes) => null;
     }
 }

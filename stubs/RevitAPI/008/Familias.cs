@@ -1,8 +1,8 @@
 // Stand-in for Revit's API (family documents): EditFamily opens a family of the model as its own
 // Document, built from what the model holds of it: its types (the family's symbols and their
 // parameters), its instance parameters ("instanceParameters" of the Family) and, for each shared one,
-// a SharedParameterElement. The family's drawing (lines, texts, nested families) is not in the model
-// form, so a family document holds none.
+// a SharedParameterElement. What the model form keeps of the family's drawing (its "familyDocument",
+// see 004/FamiliaDocumento.cs) is read into it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,12 +36,12 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public Guid GUID { get; }
         public bool IsShared => GUID != Guid.Empty;
-        public string Formula => "";
+        public string Formula { get; internal set; } = "";
     }
 
     public partial class FamilyType
     {
-        private readonly Dictionary<string, Parameter> valores;
+        internal readonly Dictionary<string, Parameter> valores;
         internal FamilyType(string nome, Dictionary<string, Parameter> v) { Name = nome; valores = v; }
         public string Name { get; }
         private Parameter De(FamilyParameter p) => valores.TryGetValue(p.Definition.Name, out var v) ? v : null;
@@ -63,18 +63,17 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilyManager
     {
-        private readonly List<FamilyParameter> parametros;
-        private readonly List<FamilyType> tipos;
+        internal readonly List<FamilyParameter> parametros;
+        internal readonly List<FamilyType> tipos;
         internal FamilyManager(List<FamilyParameter> ps, List<FamilyType> ts) { parametros = ps; tipos = ts; }
 
         public FamilyTypeSet Types => new FamilyTypeSet(tipos);
-        public FamilyType CurrentType => tipos.FirstOrDefault();
         public IList<FamilyParameter> GetParameters() => parametros.ToList();
         public FamilyParameter get_Parameter(string name) => parametros.FirstOrDefault(p => p.Definition.Name == name);
 
-        /// <summary>The family parameter that drives an element's parameter; the family documents made
-        /// here hold no drawn element, so no parameter of theirs is driven by one.</summary>
-        public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) => null;
+        /// <summary>The family parameter that drives an element's parameter (see AssociateElementParameterToFamilyParameter).</summary>
+        public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) =>
+            elementParameter != null && associados.TryGetValue(elementParameter, out var p) ? p : null;
     }
 
     public partial class Document
@@ -108,6 +107,7 @@ namespace Autodesk.Revit.DB
                 return new FamilyType(s.Name, v);
             }).ToList();
             fd.FamilyManager = new FamilyManager(parametros, tipos);
+            fd.LerDesenhoDaFamilia(loadedFamily);
             return fd;
         }
     }

@@ -50,7 +50,7 @@ namespace Autodesk.Revit.DB
         }
 
         public Transform GetTotalTransform() => Transform.RotacaoZ(rotacao, origem);
-        public Transform GetTransform() => GetTotalTransform();
+        internal override Transform TransformacaoPropria() => GetTotalTransform();
 
         internal override bool EscondidoEm(View view) => view != null && (ocultoEm.Contains(view.Id.Value) || base.EscondidoEm(view));
 

@@ -115,6 +115,7 @@ namespace Autodesk.Revit.DB
             var e = document.GetElement(elementToMove) ?? throw new Autodesk.Revit.Exceptions.ArgumentException($"O elemento {elementToMove} não existe.");
             document.ExigirTransacao();
             if (e is Dimension d) { d.Mover(translation); return; }
+            if (e is Instance ins && ins.transformacao != null) { Aplicar(document, elementToMove, Transform.CreateTranslation(translation)); return; }
             var antes = e.Location;
             if (e.Location is LocationPoint lp) e.Location = new LocationPoint(lp.Point + translation, lp.Rotation);
             else if (e.Location is LocationCurve lc) e.Location = new LocationCurve(Line.CreateBound(lc.Curve.GetEndPoint(0) + translation, lc.Curve.GetEndPoint(1) + translation));

@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         public XYZ HandOrientation => new XYZ(Math.Cos(Rotacao), Math.Sin(Rotacao), 0);
         public XYZ FacingOrientation => new XYZ(-Math.Sin(Rotacao), Math.Cos(Rotacao), 0);
 
-        public Transform GetTransform() => Transform.RotacaoZ(Rotacao, Ponto);
 
         /// <summary>Stand-in only: the width that drives the family's left/right planes (instance, then type).</summary>
         internal double LarguraDaFamilia()
