@@ -1,8 +1,8 @@
 // Part of the stand-in for Revit's API (added for part 004, on 012's geometry): transforms that
 // compose, turn, move and mirror; the solids of a family symbol as axis-aligned boxes in its own
 // coordinates (six planar faces with a material), shown by an instance through a GeometryInstance
-// with its transform; a solid's edges; Solid.IntersectWithCurve clipping a line to the box; faces
-// evaluated in (u, v); cylinder faces; planes, sketch planes and curve arrays. Real maths only.
+// with its transform; Solid.IntersectWithCurve clipping a line to the box; faces
+// evaluated in (u, v); cylinder faces; curve arrays. Real maths only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -58,12 +58,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetSymbolGeometry() => simbolo;
     }
 
-    public partial class Mesh : GeometryObject
-    {
-        internal Mesh(IList<XYZ> v) { Vertices = v; }
-        public IList<XYZ> Vertices { get; }
-    }
-
     public partial class Solid
     {
         private XYZ min, max;   // the box, when the solid is an axis-aligned box
@@ -81,24 +75,6 @@ namespace Autodesk.Revit.DB
             var faces = f.Select((ix, k) => (Face)new PlanarFace(n[k], new List<List<XYZ>> { ix.Select(i => c[i]).ToList() })
                                         { MaterialElementId = materialId ?? ElementId.InvalidElementId }).ToList();
             return new Solid(faces) { min = mn, max = mx, caixa = true };
-        }
-
-        /// <summary>The edges of the faces, each once.</summary>
-        public EdgeArray Edges
-        {
-            get
-            {
-                var vistas = new List<(XYZ, XYZ)>();
-                foreach (Face f in Faces)
-                    foreach (EdgeArray laco in f.EdgeLoops)
-                        foreach (Edge e in laco)
-                        {
-                            var p = e.Tessellate();
-                            if (!vistas.Any(v => (v.Item1.IsAlmostEqualTo(p[0]) && v.Item2.IsAlmostEqualTo(p[1])) || (v.Item1.IsAlmostEqualTo(p[1]) && v.Item2.IsAlmostEqualTo(p[0]))))
-                                vistas.Add((p[0], p[1]));
-                        }
-                return new EdgeArray(vistas.Select(v => new Edge(v.Item1, v.Item2)));
-            }
         }
 
         /// <summary>The parts of the line inside (or outside) the solid, by slab clipping against the box.</summary>
@@ -235,24 +211,6 @@ namespace Autodesk.Revit.DB
             return l;
         }
         public bool IsUnbound => semLimite;
-    }
-
-    public partial class Plane
-    {
-        private Plane(XYZ n, XYZ o) { Normal = n.Normalize(); Origin = o; }
-        public XYZ Normal { get; }
-        public XYZ Origin { get; }
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(normal, origin);
-    }
-
-    public partial class SketchPlane : Element
-    {
-        public Plane GetPlane() => plano;
-        internal Plane plano;
-        public static SketchPlane Create(Document document, Plane plane)
-        {
-            return document.Adicionar(new SketchPlane { plano = plane });
-        }
     }
 
     public partial class CurveArray : IEnumerable

@@ -1,5 +1,5 @@
-// Part of the stand-in for Revit's API (added for part 004, on 008's connectors): connector domains
-// and ConnectTo, conduits made by Conduit.Create, conduit types with their elbow, conduit sizes, the
+// Part of the stand-in for Revit's API (added for part 004, on 008's connectors and 007's joining):
+// conduits made by Conduit.Create, conduit types with their elbow, conduit sizes, the
 // circuit's load name, and elbows made by
 // NewElbowFitting: the elbow trims both conduits by its take-off (bend radius × tan(angle/2) plus a
 // quarter of the diameter), and Regenerate trims them again after the diameter or the elbow's
@@ -15,46 +15,11 @@ using Autodesk.Revit.DB.Electrical;
 
 namespace Autodesk.Revit.DB
 {
-    public enum Domain { DomainUndefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
-
-    public partial class Connector
-    {
-        /// <summary>Conduits, their fittings and what they join are of the conduit domain; pipes of piping.</summary>
-        public Domain Domain => Owner is Autodesk.Revit.DB.Plumbing.Pipe || Owner.Category?.BuiltInCategory == BuiltInCategory.OST_PipeFitting
-            ? Domain.DomainPiping : Domain.DomainCableTrayConduit;
-
-        /// <summary>Links this connector to another (seen from both sides), undone by a rollback.</summary>
-        public void ConnectTo(Connector connector)
-        {
-            var doc = Owner.Document;
-            doc.ExigirTransacao();
-            if (connector == null || connector.Owner == Owner)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("O conector não pode ser ligado a ele mesmo.");
-            if (connector.Domain != Domain)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores são de domínios diferentes.");
-            if (AllRefs.Cast<Connector>().Contains(connector)) return;
-            var l = (connector.Owner.Id.Value, connector.Id);
-            ligacoes.Add(l);
-            doc.RegistrarDesfazer(() => ligacoes.Remove(l));
-        }
-    }
-
     public partial class MEPCurve
     {
         /// <summary>Stand-in only: the conduit's diameter (feet).</summary>
         internal double DiametroDoConduite => get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.AsDouble() ?? 0;
         public MEPCurveType MEPCurveType => Document?.GetElement(GetTypeId()) as MEPCurveType;
-
-        /// <summary>Moves one end of the curve (undone by rollback) and keeps its length parameter.</summary>
-        internal void MoverPonta(int ponta, XYZ novo)
-        {
-            Document.ExigirTransacao();
-            var antes = Location;
-            var cv = ((LocationCurve)Location).Curve;
-            Location = new LocationCurve(ponta == 0 ? Line.CreateBound(novo, cv.GetEndPoint(1)) : Line.CreateBound(cv.GetEndPoint(0), novo));
-            Document.RegistrarDesfazer(() => Location = antes);
-            get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH)?.DefinirSemTransacao(((LocationCurve)Location).Curve.Length);
-        }
     }
 
     public partial class FamilyInstance
@@ -156,11 +121,11 @@ namespace Autodesk.Revit.Creation
     public partial class Document
     {
         /// <summary>
-        /// An elbow where two conduit ends meet, of the type's elbow family. Its take-off (bend radius ×
+        /// NewElbowFitting for conduits: an elbow where two conduit ends meet, of the type's elbow family. Its take-off (bend radius ×
         /// tan(angle/2) + ¼ Ø; the radius is the elbow's "Raio de curvatura"/"Bend Radius", else Ø)
         /// trims both conduits, and the ends are connected to the elbow.
         /// </summary>
-        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
+        private FamilyInstance CurvaDeConduite(Connector connector1, Connector connector2)
         {
             doc.ExigirTransacao();
             if (!(connector1?.Owner is MEPCurve t1) || !(connector2?.Owner is MEPCurve t2) || t1 == t2)
@@ -186,13 +151,19 @@ namespace Autodesk.Revit.Creation
                 if (((LocationCurve)t.Location).Curve.GetEndPoint(1 - c.Id).DistanceTo(canto) <= takeoff + 0.001 / 0.3048)
                     throw new Autodesk.Revit.Exceptions.InvalidOperationException("O trecho é curto demais para a curva.");
             doc.Adicionar(j);
-            j.conectores = new List<Connector> { new Connector(j, 0, canto, ConnectorType.End), new Connector(j, 1, canto, ConnectorType.End) };
+            j.conectores = Pontas(j, canto, canto, u1, u2);
             j.curva = (canto, u1, u2, connector1, connector2);
             Aparar(j);
             if (!connector1.IsConnected) connector1.ConnectTo(j.conectores[0]);
             if (!connector2.IsConnected) connector2.ConnectTo(j.conectores[1]);
             return j;
         }
+
+        private static List<Connector> Pontas(FamilyInstance j, XYZ q1, XYZ q2, XYZ u1, XYZ u2) => new List<Connector>
+        {
+            new Connector(j, 0, q1, ConnectorType.End) { direcaoDada = u1, dominioDado = Domain.DomainCableTrayConduit },
+            new Connector(j, 1, q2, ConnectorType.End) { direcaoDada = u2, dominioDado = Domain.DomainCableTrayConduit },
+        };
 
         private static double Takeoff(FamilyInstance j, MEPCurve t1, MEPCurve t2, XYZ u1, XYZ u2)
         {
@@ -216,11 +187,13 @@ namespace Autodesk.Revit.Creation
                 if (outra.DistanceTo(canto) <= takeoff + 0.001 / 0.3048)
                     throw new Autodesk.Revit.Exceptions.InvalidOperationException("O trecho é curto demais para a curva.");
                 XYZ novo = canto + u * takeoff;
-                if (!c.Origin.IsAlmostEqualTo(novo, 1e-9)) t.MoverPonta(c.Id, novo);
+                if (c.Origin.IsAlmostEqualTo(novo, 1e-9)) continue;
+                t.MoverPonta(c, novo);
+                t.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH)?.DefinirSemTransacao(((LocationCurve)t.Location).Curve.Length);
             }
             // the elbow's ends sit at the trimmed conduit ends (the links stay: they name owner and index)
             XYZ q1 = canto + u1 * takeoff, q2 = canto + u2 * takeoff;
-            j.conectores = new List<Connector> { new Connector(j, 0, q1, ConnectorType.End), new Connector(j, 1, q2, ConnectorType.End) };
+            j.conectores = Pontas(j, q1, q2, u1, u2);
             j.Caixa = new BoundingBoxXYZ
             {
                 Min = new XYZ(Math.Min(q1.X, q2.X) - diam, Math.Min(q1.Y, q2.Y) - diam, Math.Min(q1.Z, q2.Z) - diam),

@@ -113,6 +113,7 @@ namespace Autodesk.Revit.DB
             if (o["bbox"] is JsonArray bb) Caixa = new BoundingBoxXYZ { Min = Json.Xyz(bb[0]), Max = Json.Xyz(bb[1]) };
             if (o["parameters"] is JsonObject ps)
                 foreach (var kv in ps) Json.LerParametro(this, kv.Key, kv.Value);
+            foreach (var l in LeitoresExtras) l(this, o);
         }
 
         internal virtual void Gravar(JsonObject o)
@@ -131,12 +132,17 @@ namespace Autodesk.Revit.DB
                 foreach (var p in parametros) if (!ps.ContainsKey(p.Definition.Name)) ps[p.Definition.Name] = Json.DeParametro(p);
                 o["parameters"] = ps;
             }
+            foreach (var g in GravadoresExtras) g(this, o);
             // What the model form held that no class wrote back is kept as it was read.
             if (Dados != null) foreach (var kv in Dados) if (!o.ContainsKey(kv.Key)) o[kv.Key] = kv.Value?.DeepClone();
         }
 
         /// <summary>Stand-in only: the JSON the element was read from (the stand-in's parts read their own keys from it).</summary>
         internal JsonObject Dados { get; private set; }
+
+        /// <summary>Stand-in only: readers and writers of the JSON keys a part's stand-in adds (registered by its module initializer).</summary>
+        internal static readonly List<Action<Element, JsonObject>> LeitoresExtras = new List<Action<Element, JsonObject>>();
+        internal static readonly List<Action<Element, JsonObject>> GravadoresExtras = new List<Action<Element, JsonObject>>();
 
         /// <summary>Called once every element of a loaded model is in place (names resolved to ids).</summary>
         internal virtual void Resolver() { }
