@@ -46,7 +46,15 @@ namespace Autodesk.Revit.DB
     {
         public ParameterValueProvider(ElementId parameter) { Parameter = parameter; }
         public ElementId Parameter { get; }
-        internal Parameter De(Element e) => e.parametros.FirstOrDefault(p => p.Id == Parameter);
+        internal Parameter De(Element e) => e.parametros.FirstOrDefault(p => p.Id == Parameter) ?? DoTipo(e);
+
+        /// <summary>A parameter of the element's type; the type's name for SYMBOL_NAME_PARAM.</summary>
+        private Parameter DoTipo(Element e)
+        {
+            if (!(e.Document?.GetElement(e.GetTypeId()) is Element t)) return null;
+            if (Parameter.Value == (long)BuiltInParameter.SYMBOL_NAME_PARAM) return new Parameter(t, "Nome do tipo", StorageType.String, t.Name);
+            return t.parametros.FirstOrDefault(p => p.Id == Parameter);
+        }
     }
 
     public abstract partial class FilterStringRuleEvaluator { internal abstract bool Avalia(string valor, string regra); }

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A box whose depth is a parameter: its bottom follows the parameter's growth.</summary>
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
-            var bb = base.get_BoundingBox(view);
+            var bb = CaixaDosSolidos() ?? base.get_BoundingBox(view);
             if (bb == null || parametroProfundidade == null) return bb;
             double d = ValorProfundidade() - profundidadeBase;
             return new BoundingBoxXYZ { Min = new XYZ(bb.Min.X, bb.Min.Y, bb.Min.Z - d), Max = bb.Max };
@@ -155,6 +155,7 @@ namespace Autodesk.Revit.Creation
         /// </summary>
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
         {
+            if (connector1?.Owner is Autodesk.Revit.DB.Electrical.Conduit) return CurvaDeConduite(connector1, connector2);
             doc.ExigirTransacao();
             if (!(connector1?.Owner is MEPCurve t1) || !(connector2?.Owner is MEPCurve t2) || t1 == t2)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores têm de ser de dois tubos.");

@@ -98,6 +98,7 @@ namespace Autodesk.Revit.DB
         // ----- JSON model form -----
         internal virtual void Ler(JsonObject o)
         {
+            Dados = o;
             nome = (string)o["name"];
             if (o["category"] != null)
             {
@@ -132,7 +133,12 @@ namespace Autodesk.Revit.DB
                 o["parameters"] = ps;
             }
             foreach (var g in GravadoresExtras) g(this, o);
+            // What the model form held that no class wrote back is kept as it was read.
+            if (Dados != null) foreach (var kv in Dados) if (!o.ContainsKey(kv.Key)) o[kv.Key] = kv.Value?.DeepClone();
         }
+
+        /// <summary>Stand-in only: the JSON the element was read from (the stand-in's parts read their own keys from it).</summary>
+        internal JsonObject Dados { get; private set; }
 
         /// <summary>Stand-in only: readers and writers of the JSON keys a part's stand-in adds (registered by its module initializer).</summary>
         internal static readonly List<Action<Element, JsonObject>> LeitoresExtras = new List<Action<Element, JsonObject>>();
@@ -187,7 +193,7 @@ namespace Autodesk.Revit.DB
         internal string TextoFamilia { get; set; }
     }
 
-    public partial class FamilyInstance : Element
+    public partial class FamilyInstance : Instance
     {
         public FamilySymbol Symbol => Document?.GetElement(tipoId) as FamilySymbol;
         public override string Name { get => NomeProprio ?? Symbol?.Name ?? ""; set => base.Name = value; }
