@@ -232,7 +232,7 @@ public partial class KitHidTests
         Assert.StartsWith("Prancha Geral (A1) criada/atualizada com 4 quadro(s) + 2 legenda(s) código→cor", msg);
 
         // The JSON export, as BtnExportarJson_Click builds it (apartment "Tipo A", ×3).
-        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+        Directory.CreateDirectory(Path.Combine(casa, "Desktop"));
         var estrutura = new HidCalculator(doc).ObterEstrutura();
         var agrupado = new HidQuantitativos(doc).CalcularTudo();
         var info = doc.ProjectInformation;

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
 
         private XYZ Direcao()
         {
+            if (direcaoDada != null) return direcaoDada;
             if (EhPontaDeCurva)
             {
                 var curva = ((LocationCurve)Owner.Location).Curve;
@@ -46,8 +47,11 @@ namespace Autodesk.Revit.DB
     public partial class FamilyInstance
     {
         /// <summary>The instances nested in this one (those whose SuperComponent it is).</summary>
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document.Elementos.OfType<FamilyInstance>().Where(f => f.SuperComponentId == Id).Select(f => f.Id).ToList();
+        public ICollection<ElementId> GetSubComponentIds()
+        {
+            SincronizarAninhadas();
+            return Document.Elementos.OfType<FamilyInstance>().Where(f => f.SuperComponentId == Id).Select(f => f.Id).ToList();
+        }
     }
 
     public static partial class UnitUtils

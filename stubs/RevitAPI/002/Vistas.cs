@@ -1,8 +1,8 @@
 // Part of the stand-in for Revit's API (added for 002_DalreTor so its view jobs compile and run on
 // the in-memory model, beside 006's sheets and worksets, 008's annotations and 012's templates):
-// temporary/permanent isolation, category and workset visibility, locked 3D views and their
-// orientation, parameter filters with string rules, a sheet's viewports, viewport types and title
-// offset, the client's name, and the WPF preview control.
+// a 3D view's orientation, parameter filters with string rules, a sheet's viewports, viewport types
+// and title offset, and the client's name. Hide/isolate, category and workset visibility, the 3D
+// lock and the preview control are in 001/ (one copy for both parts).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,69 +14,6 @@ namespace Autodesk.Revit.DB
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
     public enum TemporaryViewMode { RevealHiddenElements = 1, TemporaryHideIsolate = 2, WorksharingDisplay = 3, RevealConstraints = 4 }
     public enum WorksetVisibility { Visible = 0, Hidden = 1, UseGlobalSetting = 2 }
-
-    public partial class View
-    {
-        /// <summary>Stand-in only: the temporary isolation (null when none is active).</summary>
-        internal HashSet<ElementId> isolados;
-        internal readonly HashSet<ElementId> categoriasOcultas = new HashSet<ElementId>();
-        internal readonly Dictionary<int, WorksetVisibility> worksets = new Dictionary<int, WorksetVisibility>();
-        private void Mudar(Action fazer, Action desfazer)
-        {
-            Document.ExigirTransacao();
-            fazer();
-            Document.RegistrarDesfazer(desfazer);
-        }
-
-        public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
-        {
-            var antes = isolados;
-            Mudar(() => isolados = new HashSet<ElementId>(elementIds), () => isolados = antes);
-        }
-
-        public bool IsTemporaryHideIsolateActive() => isolados != null;
-
-        public void DisableTemporaryViewMode(TemporaryViewMode mode)
-        {
-            if (mode != TemporaryViewMode.TemporaryHideIsolate) return;
-            var antes = isolados;
-            Mudar(() => isolados = null, () => isolados = antes);
-        }
-
-        /// <summary>Hides, for good, every model element the temporary isolation leaves out.</summary>
-        public void ConvertTemporaryHideIsolateToPermanent()
-        {
-            if (isolados == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Não há isolamento temporário ativo.");
-            var manter = isolados;
-            var esconder = Document.Elementos.Where(e => !manter.Contains(e.Id) && e.CanBeHidden(this)).Select(e => e.Id).ToList();
-            Mudar(() => { ocultos.UnionWith(esconder); isolados = null; }, () => { ocultos.ExceptWith(esconder); isolados = manter; });
-        }
-
-        public void UnhideElements(ICollection<ElementId> elementIds)
-        {
-            var mostrar = elementIds.Where(ocultos.Contains).ToList();
-            Mudar(() => ocultos.ExceptWith(mostrar), () => ocultos.UnionWith(mostrar));
-        }
-
-        public bool CanCategoryBeHidden(ElementId categoryId) => !IsTemplate && categoryId != null && categoryId != ElementId.InvalidElementId;
-
-        public bool GetCategoryHidden(ElementId categoryId) => categoriasOcultas.Contains(categoryId);
-
-        public void SetCategoryHidden(ElementId categoryId, bool hide)
-        {
-            if (!CanCategoryBeHidden(categoryId)) throw new Autodesk.Revit.Exceptions.ArgumentException("A categoria não pode ser ocultada nesta vista.");
-            bool antes = categoriasOcultas.Contains(categoryId);
-            Mudar(() => { if (hide) categoriasOcultas.Add(categoryId); else categoriasOcultas.Remove(categoryId); },
-                  () => { if (antes) categoriasOcultas.Add(categoryId); else categoriasOcultas.Remove(categoryId); });
-        }
-
-        public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visible)
-        {
-            bool tinha = worksets.TryGetValue(worksetId.IntegerValue, out var antes);
-            Mudar(() => worksets[worksetId.IntegerValue] = visible,
-                  () => { if (tinha) worksets[worksetId.IntegerValue] = antes; else worksets.Remove(worksetId.IntegerValue); });
-        }
-    }
 
     public partial class ViewOrientation3D
     {
@@ -93,27 +30,7 @@ namespace Autodesk.Revit.DB
 
     public partial class View3D
     {
-        private ViewOrientation3D orientacao;
-        public bool IsLocked { get; private set; }
-
         public ViewOrientation3D GetOrientation() => orientacao;
-
-        public void SetOrientation(ViewOrientation3D newViewOrientation3D)
-        {
-            if (IsLocked) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A vista 3D está travada.");
-            var antes = orientacao;
-            Document.ExigirTransacao();
-            orientacao = newViewOrientation3D;
-            Document.RegistrarDesfazer(() => orientacao = antes);
-        }
-
-        public void Unlock()
-        {
-            Document.ExigirTransacao();
-            bool antes = IsLocked;
-            IsLocked = false;
-            Document.RegistrarDesfazer(() => IsLocked = antes);
-        }
     }
 
     public partial class ProjectInfo
@@ -129,7 +46,15 @@ namespace Autodesk.Revit.DB
     {
         public ParameterValueProvider(ElementId parameter) { Parameter = parameter; }
         public ElementId Parameter { get; }
-        internal Parameter De(Element e) => e.parametros.FirstOrDefault(p => p.Id == Parameter);
+        internal Parameter De(Element e) => e.parametros.FirstOrDefault(p => p.Id == Parameter) ?? DoTipo(e);
+
+        /// <summary>A parameter of the element's type; the type's name for SYMBOL_NAME_PARAM.</summary>
+        private Parameter DoTipo(Element e)
+        {
+            if (!(e.Document?.GetElement(e.GetTypeId()) is Element t)) return null;
+            if (Parameter.Value == (long)BuiltInParameter.SYMBOL_NAME_PARAM) return new Parameter(t, "Nome do tipo", StorageType.String, t.Name);
+            return t.parametros.FirstOrDefault(p => p.Id == Parameter);
+        }
     }
 
     public abstract partial class FilterStringRuleEvaluator { internal abstract bool Avalia(string valor, string regra); }
@@ -148,26 +73,6 @@ namespace Autodesk.Revit.DB
         { provedor = valueProvider; avaliador = evaluator; RuleString = ruleString; }
         public string RuleString { get; }
         internal override bool Passa(Element e) { var p = provedor.De(e); return p != null && avaliador.Avalia(p.AsString(), RuleString); }
-    }
-
-    public partial class ElementParameterFilter : ElementFilter
-    {
-        private readonly FilterRule regra;
-        public ElementParameterFilter(FilterRule rule) { regra = rule; }
-        internal override bool Testa(Element e) => regra.Passa(e);
-    }
-
-    public partial class ParameterFilterElement
-    {
-        internal ElementFilter filtroElementos;
-        public ElementFilter GetElementFilter() => filtroElementos;
-
-        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
-        {
-            var f = Create(document, name, categories);
-            f.filtroElementos = elementFilter;
-            return f;
-        }
     }
 
     public static partial class ParameterFilterUtilities
@@ -211,14 +116,3 @@ namespace Autodesk.Revit.DB
     }
 }
 
-namespace Autodesk.Revit.UI
-{
-    /// <summary>Revit's preview of a view inside a WPF window; here it only holds its document and view.</summary>
-    public partial class PreviewControl : System.Windows.Controls.Grid, System.IDisposable
-    {
-        public PreviewControl(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.ElementId viewId) { Document = document; ViewId = viewId; }
-        public Autodesk.Revit.DB.Document Document { get; }
-        public Autodesk.Revit.DB.ElementId ViewId { get; }
-        public void Dispose() { }
-    }
-}

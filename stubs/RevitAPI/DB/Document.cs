@@ -43,7 +43,8 @@ namespace Autodesk.Revit.DB
             id != null && elementos.TryGetValue(id.Value, out var e) && e.IsValidObject ? e : null;
         public Element GetElement(string uniqueId) => Elementos.FirstOrDefault(e => e.UniqueId == uniqueId);
 
-        public void Regenerate() { }
+        public void Regenerate() => Regenerar();
+        partial void Regenerar();
 
         public ICollection<ElementId> Delete(ElementId id)
         {
@@ -70,7 +71,7 @@ namespace Autodesk.Revit.DB
             // Elements that depend on this one go with it: what a view owns, the types of a family,
             // the instances of a type.
             foreach (var d in Elementos.Where(x => x.OwnerViewId == e.Id || x.GetTypeId() == e.Id
-                         || (x is FamilySymbol s && s.FamiliaId == e.Id)))
+                         || (x is FamilySymbol s && s.FamiliaId == e.Id) || (x is Viewport p && p.ViewId == e.Id)))
                 Apagar(d, apagados);
         }
 
