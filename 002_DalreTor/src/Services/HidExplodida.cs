@@ -17,8 +17,8 @@ namespace DalreTor.Services
     public class HidExplodida
     {
         private readonly Document _doc;
-        public const string PREF_EXPLODIDA = "KIT HID - EXPLODIDA ";
-        public const string PREF_LEGENDA_DN = "KIT HID - LEGENDA DN ";
+        private const string PREF_EXPLODIDA = "KIT HID - EXPLODIDA ";
+        private const string PREF_LEGENDA_DN = "KIT HID - LEGENDA DN ";
 
         // Tags da última GerarTodas, criadas só depois que as vistas travadas foram gravadas.
         private readonly List<(ElementId vista, ElementId elemento, ElementId tipo, XYZ ponto)> _pendentes
@@ -226,7 +226,7 @@ namespace DalreTor.Services
         private const double MM_LINHA = 6.0, MM_AFASTAMENTO = 20.0;
 
         /// <summary>DN da régua mais próximo, quando a até 15% dele (mínimo 3 mm); senão null (cinza).</summary>
-        internal static (double mm, Color cor)? DaRegua(double dMm)
+        private static (double mm, Color cor)? DaRegua(double dMm)
         {
             if (dMm <= 0) return null;
             var melhor = HidConfig.CORES_DN.OrderBy(c => Math.Abs(c.mm - dMm)).First();

@@ -17,10 +17,10 @@ namespace DalreTor.Services
     public class HidPlantas
     {
         private readonly Document _doc;
-        public const string PREF_PLANTA_SUB = "KIT HID - PLANTA-SUB ";
-        public const string PREF_PLANTA_PECA = "KIT HID - PLANTA-PECA ";
-        public const string PREF_PLANTA_GERAL = "KIT HID - PLANTA GERAL ";
-        public const string PREF_LEGENDA = "KIT HID - LEGENDA ";
+        private const string PREF_PLANTA_SUB = "KIT HID - PLANTA-SUB ";
+        private const string PREF_PLANTA_PECA = "KIT HID - PLANTA-PECA ";
+        private const string PREF_PLANTA_GERAL = "KIT HID - PLANTA GERAL ";
+        private const string PREF_LEGENDA = "KIT HID - LEGENDA ";
         // Os mesmos filtros do mapa de cores (mesma regra: parâmetro = código).
         private const string PREFIXO_FILTRO_PECA = "KIT HID PEÇA ";
         private const string PREFIXO_FILTRO_SUB = "KIT HID SUB ";
