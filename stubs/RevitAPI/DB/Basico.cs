@@ -126,7 +126,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public Category Parent => null;
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => De(bic);
         public static Category GetCategory(Document doc, ElementId id) => id == null ? null : De((BuiltInCategory)id.Value);

@@ -26,11 +26,9 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public string Title { get; internal set; } = "Projeto1";
         public string PathName { get; internal set; } = "";
-        public bool IsFamilyDocument => false;
         public bool IsLinked { get; internal set; }
         public bool IsModified { get; private set; }
         public bool IsModifiable => transacaoAberta != null;
-        public bool IsReadOnly => false;
         internal string Identificador { get; private set; }
         internal Transaction transacaoAberta;
 
