@@ -22,8 +22,10 @@ internal static class Program
         var ui = new UIControlledApplication();
         var apps = new List<(string Classe, IExternalApplication App)>();
         var comandos = new List<(string Nome, string Classe)>();
-        foreach (var (manifesto, tipo, dll, nomeClasse, nome) in Manifestos(pasta))
+        var lidos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (manifesto, tipo, dll, nomeClasse, nome, addInId) in Manifestos(pasta))
         {
+            if (!lidos.Add(addInId ?? nomeClasse)) continue; // the same add-in copied beside a part that references it
             Assembly asm;
             try { asm = Assembly.LoadFrom(dll); }
             catch (Exception ex) { Console.WriteLine($"! {Path.GetFileName(manifesto)}: não carregou {dll}: {ex.Message}"); continue; }
@@ -37,7 +39,8 @@ internal static class Program
             }
             catch (Exception ex) when (ex is FileNotFoundException || ex is TypeLoadException)
             {
-                Console.WriteLine($"  OnStartup não roda aqui: usa um tipo de WPF (os ícones), que não existe no Linux ({ex.Message.Split(',')[0]}'). Os comandos da parte seguem disponíveis.");
+                Console.WriteLine($"  OnStartup não roda aqui: usa um tipo de WPF (os ícones), que não existe no Linux ({ex.Message.Split(',')[0]}'). Os comandos da parte seguem disponíveis:");
+                foreach (var c in Comandos(asm)) Console.WriteLine($"    {c}");
             }
             catch (Exception ex) { Console.WriteLine($"  OnStartup falhou: {ex.GetType().Name}: {ex.Message}"); }
         }
@@ -105,19 +108,28 @@ internal static class Program
         return r == Result.Failed ? 1 : 0;
     }
 
+    /// <summary>The assembly's command classes (the types that load here and implement IExternalCommand).</summary>
+    private static IEnumerable<string> Comandos(Assembly asm)
+    {
+        Type[] tipos;
+        try { tipos = asm.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { tipos = ex.Types; }
+        return tipos.Where(t => t != null && !t.IsAbstract && typeof(IExternalCommand).IsAssignableFrom(t)).Select(t => t.FullName).OrderBy(n => n, StringComparer.Ordinal);
+    }
+
     /// <summary>The manifests beside a built assembly: under each part's bin folder, or anywhere below a plain add-ins folder.</summary>
-    private static IEnumerable<(string Manifesto, string Tipo, string Dll, string Classe, string Nome)> Manifestos(string pasta)
+    private static IEnumerable<(string Manifesto, string Tipo, string Dll, string Classe, string Nome, string AddInId)> Manifestos(string pasta)
     {
         var partes = Directory.GetDirectories(pasta).Where(d => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(d), @"^\d{3}_"))
             .Select(d => Path.Combine(d, "bin")).Where(Directory.Exists).ToList();
         var arquivos = (partes.Count > 0 ? partes : new List<string> { pasta })
-            .SelectMany(d => Directory.GetFiles(d, "*.addin", SearchOption.AllDirectories)).OrderBy(f => f, StringComparer.Ordinal);
+            .SelectMany(d => Directory.GetFiles(d, "*.addin", SearchOption.AllDirectories)).OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal).ThenBy(f => f, StringComparer.Ordinal);
         foreach (var f in arquivos)
             foreach (var a in XDocument.Load(f).Root.Elements("AddIn"))
             {
                 string dll = Path.Combine(Path.GetDirectoryName(f), (string)a.Element("Assembly") ?? "");
                 if (File.Exists(dll))
-                    yield return (f, (string)a.Attribute("Type"), dll, (string)a.Element("FullClassName"), (string)a.Element("Text") ?? (string)a.Element("Name"));
+                    yield return (f, (string)a.Attribute("Type"), dll, (string)a.Element("FullClassName"), (string)a.Element("Text") ?? (string)a.Element("Name"), (string)a.Element("AddInId"));
             }
     }
 
