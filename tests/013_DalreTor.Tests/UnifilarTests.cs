@@ -88,6 +88,17 @@ public class UnifilarTests
         Assert.Equal(275, dps.Uc(q2));                       // TN: 1,1 × 220 = 242 V → 275
     }
 
+    [Fact]
+    public void LinhaComFaseESemProtecaoNaoContaComoDisjuntor()
+    {
+        var q = QuadroCargas.Ler(Planilha(("QD-01", false, Aba(
+            "1|TUG SALA|600||1F|600|||10|C|2.5||||",
+            "2|TUG QUARTO|600||1F|600||||C|2.5||||",
+            "TOTAL||1200|220|1F||||25|C|4||||"))), out _, out _).Single();
+        Assert.Equal((1, 2), (q.Disj1F, q.Circuitos.Count));
+        Assert.Contains("circuito 2 sem disjuntor", q.Avisos);
+    }
+
     // ---------- o modelo: as quatro famílias da template e o unifilar de exemplo ----------
 
     static string Familia(int id, string nome, string parametros) =>

@@ -257,7 +257,7 @@ namespace DalreTor.Services {
             for (int l = lCab + 1; l < i; l++) {                     // um disjuntor por circuito, pelo nº de polos
                 // A row is counted only when it has a breaker above zero; a row with an empty or
                 // unknown phase text is not counted.
-                if (Num(T(c, cProt, l)) <= 0) continue;
+                if (!(Num(T(c, cProt, l)) > 0)) continue;
                 string f = Norm(T(c, cFas, l));
                 if      (f == "1F") q.Disj1F++;
                 else if (f == "2F") q.Disj2F++;
