@@ -116,6 +116,28 @@ public class VistasAmbienteTests
     }
 
     [Fact]
+    public void MesmoNomeEmNiveisDiferentesFicaComOsElementosDoSeuNivel()
+    {
+        var doc = Modelo.Abrir(@"{ ""elements"": [
+          { ""id"": 1, ""class"": ""Level"", ""name"": ""Térreo"", ""elevation"": 0 },
+          { ""id"": 2, ""class"": ""Level"", ""name"": ""1º Pavimento"", ""elevation"": 10 },
+          { ""id"": 10, ""class"": ""Room"", ""name"": ""Banheiro"", ""levelId"": 1, ""bbox"": [[0, 0, 0], [10, 10, 9]] },
+          { ""id"": 11, ""class"": ""Room"", ""name"": ""Banheiro"", ""levelId"": 2, ""bbox"": [[0, 0, 10], [10, 10, 19]] },
+          { ""id"": 21, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""levelId"": 1, ""curve"": [[1, 1, 1], [5, 1, 1]],
+            ""parameters"": { ""Ambiente (Construção)"": ""Banheiro"", ""Abreviatura do sistema"": ""AF"" } },
+          { ""id"": 22, ""class"": ""Pipe"", ""category"": ""OST_PipeCurves"", ""levelId"": 2, ""curve"": [[1, 1, 11], [5, 1, 11]],
+            ""parameters"": { ""Ambiente (Construção)"": ""Banheiro"", ""Abreviatura do sistema"": ""ES"" } } ] }").ActiveUIDocument.Document;
+        var ambientes = new AmbienteDetector(doc, new DisciplinaConfig()).Detectar();
+
+        var terreo = ambientes.Single(a => a.NivelNome == "Térreo");
+        var pav1 = ambientes.Single(a => a.NivelNome == "1º Pavimento");
+        Assert.Equal(new[] { 21L }, terreo.TodosIds.Select(i => i.Value));
+        Assert.Equal(new[] { 21L }, terreo.HidIds.Select(i => i.Value));
+        Assert.Equal(new[] { 22L }, pav1.TodosIds.Select(i => i.Value));
+        Assert.Equal(new[] { 22L }, pav1.SanIds.Select(i => i.Value));
+    }
+
+    [Fact]
     public void SemTipoDeVista3DOuSemAmbientes()
     {
         var doc = Modelo.Abrir(Modelo14(tipo3d: false)).ActiveUIDocument.Document;

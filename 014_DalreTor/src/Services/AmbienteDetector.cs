@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
 using DalreTor.Models;
 
 namespace DalreTor.Services
@@ -63,7 +64,11 @@ namespace DalreTor.Services
                 if (amb.Length == 0 || !porNome.Contains(amb)) continue;
 
                 string disciplina = _cfg.Classificar(Abreviatura(e));
-                foreach (var a in porNome[amb])
+                // Entre os ambientes do nome, os do nível do elemento (o de referência, num tubo);
+                // sem nível, ou nenhum nele, todos.
+                ElementId nivel = (e as Pipe)?.ReferenceLevel?.Id ?? e.LevelId;
+                var doNivel = porNome[amb].Where(a => nivel != ElementId.InvalidElementId && a.NivelId == nivel).ToList();
+                foreach (var a in doNivel.Count > 0 ? doNivel : porNome[amb])
                 {
                     a.TodosIds.Add(e.Id);
                     if (disciplina == "HID") a.HidIds.Add(e.Id);
