@@ -9,6 +9,12 @@ using Xunit;
 
 public class CotaEleTests
 {
+    static CotaEleTests()
+    {
+        // The engine's report goes to LocalApplicationData: here a folder of the test run.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cota-ele-" + Guid.NewGuid().ToString("N"))).FullName);
+    }
+
     private static string F(double metros) => (metros / 0.3048).ToString("0.0000000", CultureInfo.InvariantCulture);
     private static string P(double x, double y, double z) => $"[{F(x)}, {F(y)}, {F(z)}]";
 
@@ -157,6 +163,19 @@ public class CotaEleTests
         // A name with both an electrical and an excluded word is not electrical.
         using (var t = new Transaction(doc, "renomear")) { t.Start(); link.Name = "ELE-REF"; t.Commit(); }
         Assert.StartsWith("'PLANTA ELE COTA': 0 cota(s) criada(s) · 0 já tinham cota (puladas) · 1 do plugin apagada(s)", Executar(doc));
+    }
+
+    [Fact]
+    public void ORelatorioDoMotorVaiParaUmArquivoQueOResumoNomeia()
+    {
+        string vinculo = Path.Combine(Path.GetTempPath(), "vinculo-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(vinculo, $@"{{ ""title"": ""vinculo"", ""elements"": [ {Ponto(20, Tomada, "TOMADA", "TUG", -8.0, 0.10, 0.30)} ] }}");
+        var doc = Abrir($@"{{ ""id"": 40, ""class"": ""RevitLinkInstance"", ""name"": ""ARQ-R03"", ""path"": ""{vinculo.Replace("\\", "\\\\")}"" }}");
+
+        string resumo = Executar(doc);
+        string arquivo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelvoNix", "diag", "cota-ele", "CotaEle_Geracao.txt");
+        Assert.EndsWith(arquivo, resumo);
+        Assert.Contains("link 'ARQ-R03': 1 ponto(s) IGNORADO(S) — não é link de ELE (só referência)", File.ReadAllText(arquivo));
     }
 
     [Fact]
