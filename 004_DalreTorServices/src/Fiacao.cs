@@ -276,7 +276,11 @@ namespace DalreTor.Services
 
         /// <summary>
         /// Os fios do quadro: de cada saída de disjuntor do plano até o eletroduto do circuito (ou a
-        /// saída genérica), com o neutro e o terra do circuito vindos das barras, e o terra de cada DPS.
+        /// saída genérica), com o neutro e o terra do circuito vindos das barras, e o terra de cada DPS
+        /// (só do primeiro quando o pente de baixo junta as saídas deles). E a alimentação: cada peça
+        /// que nenhum pente liga recebe, fase a fase, o fio da saída da sua fonte (o geral ou o IDR),
+        /// em arco de peça em peça do seu grupo; os DPS de fase, quando nenhum pente dos DPS os leva,
+        /// ligam na entrada do geral, onde o pente de cima os pegaria.
         /// </summary>
         public static List<FioQuadro> Planejar(LayoutQuadro L, Quadro q, Dictionary<string, Circuito> circuitos,
             OpcoesFiacao op, List<string> avisos, List<Boca> bocas)
@@ -289,6 +293,8 @@ namespace DalreTor.Services
             var neutroDr = neutros.FirstOrDefault(b => b.Nome == "neutro do DR") ?? neutroGeral;
             var terra = L.Barras.FirstOrDefault(b => b.Papel == PapelBarra.Terra);
             var usados = new Dictionary<Barra, int>();
+            double passo = op.Passo > 0 ? op.Passo : 6;
+            bool penteDeBaixo = op.PenteDps && !op.SemPenteDpsBaixo, terraDps = false;
 
             Borne Furo(Barra b, string quem)
             {
@@ -300,28 +306,32 @@ namespace DalreTor.Services
                 return furos[k];
             }
             Borne NaBoca(Boca bo) => new Borne { P = bo.Centro, Normal = bo.Cima ? 5 : 4, Y0 = bo.Centro.Y, Y1 = bo.Centro.Y, Nome = bo.Nome };
+            double BitolaDe(Circuito circ) => double.TryParse((circ?.Bitola ?? "").Replace(',', '.'), NumberStyles.Float, INV, out double bt) && bt > 0 ? bt : 2.5;
 
             var lidos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var c in L.Componentes.OrderBy(c => c.Fileira).ThenBy(c => c.Min.X).ThenByDescending(c => c.Max.Z))
             {
                 if (c.Tipo == TipoPeca.Dps)
                 {
+                    if (penteDeBaixo && terraDps) continue;     // o pente de baixo já liga esta saída à do primeiro DPS
                     foreach (var s in c.Saida)
                     {
                         var f = Furo(terra, c.Posicao);
                         if (f != null) fios.Add(new FioQuadro { Nome = $"{c.Posicao} terra", Cor = "Verde", Bitola = 4, Diametro = Diametro(4), A = s, B = f, Prioridade = 0 });
+                        terraDps = true;
                     }
                     continue;
                 }
                 if (c.Tipo != TipoPeca.Disjuntor && c.Tipo != TipoPeca.CaixaMoldada) continue;
                 if (!circuitos.TryGetValue(c.Posicao, out Circuito circ) || circ == null) continue;
                 lidos.Add(c.Posicao);
-                double bitola = double.TryParse((circ.Bitola ?? "").Replace(',', '.'), NumberStyles.Float, INV, out double bt) && bt > 0 ? bt : 2.5;
+                double bitola = BitolaDe(circ);
                 double diam = Diametro(bitola);
                 var boca = bocas.Where(b => b.Circuitos.Contains(circ.Numero))
                                 .OrderBy(b => b.Prioridade.TryGetValue(circ.Numero, out int p) ? p : int.MaxValue).FirstOrDefault();
                 if (boca == null) avisos.Add($"circ {circ.Numero}: nenhum eletroduto do circuito entra no quadro — saída genérica");
-                var letras = LetrasDe(circ.Fase);
+                // as fases em que a peça ficou no plano (o pino do pente), senão as da planilha
+                var letras = c.Fases.Length > 0 ? LetrasDe(c.Fases) : LetrasDe(circ.Fase);
                 FioQuadro Novo(string nome, string cor, Borne a, int prio) => new FioQuadro
                 {
                     Nome = nome, Cor = cor, Bitola = bitola, Diametro = diam, A = a, B = boca != null ? NaBoca(boca) : null,
@@ -345,6 +355,58 @@ namespace DalreTor.Services
             }
             foreach (var kv in circuitos.Where(kv => !lidos.Contains(kv.Key)))
                 avisos.Add($"circ {kv.Value?.Numero}: a peça da posição '{kv.Key}' não foi lida no quadro — sem fio");
+
+            // ─── a alimentação ───
+            var geral = L.Componentes.FirstOrDefault(c => c.Posicao == "Disjuntor Geral" && (c.Tipo == TipoPeca.Disjuntor || c.Tipo == TipoPeca.CaixaMoldada));
+            var idr = L.Componentes.FirstOrDefault(c => c.Tipo == TipoPeca.Idr);
+            var usos = new Dictionary<Borne, int>();
+            Borne Ponto(Borne b)     // outro fio no mesmo borne entra um passo mais para o fundo
+            {
+                usos.TryGetValue(b, out int n);
+                usos[b] = n + 1;
+                return n == 0 ? b : new Borne { P = b.P.Com(1, b.P.Y + n * passo), Normal = b.Normal, Y0 = b.Y0, Y1 = b.Y1, Nome = b.Nome };
+            }
+            // o borne da fase 'l' numa fileira de bornes cujos polos têm as fases 'letras'
+            Borne Polo(List<Borne> bornes, string letras, string l) { int k = letras.IndexOf(l, StringComparison.Ordinal); return k >= 0 && k < bornes.Count ? bornes[k] : null; }
+            void Alimentar(string de, string para, string l, double bitola, Borne a, Borne b, string circuito)
+            {
+                string nome = $"alimentação {de} → {para} fase {l}";
+                if (a == null || b == null) { avisos.Add($"{nome}: a fonte não foi lida no quadro — sem fio"); return; }
+                fios.Add(new FioQuadro { Nome = nome, Cor = CorDaFase(l), Bitola = bitola, Diametro = Diametro(bitola), A = Ponto(a), B = Ponto(b), Circuito = circuito, Prioridade = 0 });
+            }
+            // as peças sem pente que funcione: em arco a partir da saída da fonte, na ordem do trilho
+            foreach (var g in L.Componentes.Where(c => c.Pente.Length > 0 && !c.PentePeca && (c.Tipo == TipoPeca.Disjuntor || c.Tipo == TipoPeca.CaixaMoldada))
+                                           .GroupBy(c => c.Pente))
+            {
+                var ultimo = new Dictionary<string, (string Quem, Borne B)>();
+                foreach (var c in g.OrderBy(c => c.Trilho).ThenBy(c => c.Min.X))
+                {
+                    var fonte = c.Fonte == "IDR" ? idr : geral;
+                    // o IDR sai com o neutro no primeiro polo e as fases nos seguintes
+                    string saidas = fonte != null && fonte == idr ? "N" + "ABC".Substring(0, Math.Min(3, Math.Max(1, idr.Polos - 1))) : "ABC";
+                    circuitos.TryGetValue(c.Posicao, out Circuito circ);
+                    string quem = circ != null ? "circ " + circ.Numero : c.Posicao;
+                    for (int k = 0; k < c.Fases.Length && k < c.Entrada.Count; k++)
+                    {
+                        string l = c.Fases[k].ToString();
+                        var de = ultimo.TryGetValue(l, out var u) ? u : (fonte?.Posicao ?? c.Fonte, fonte == null ? null : Polo(fonte.Saida, saidas, l));
+                        Alimentar(de.Item1, quem, l, BitolaDe(circ), de.Item2, c.Entrada[k], circ?.Numero ?? "");
+                        ultimo[l] = (quem, c.Entrada[k]);
+                    }
+                }
+            }
+            // os DPS de fase (com mais DPS que fases, o primeiro é o do neutro)
+            if (!op.PenteDps || op.PenteDpsSoEmbaixo)
+            {
+                int fases = Math.Max(1, Math.Min(3, q?.Fases ?? 3));
+                var dps = L.Componentes.Where(c => c.Tipo == TipoPeca.Dps).OrderBy(c => c.Min.X).ToList();
+                var deFase = dps.Count > fases ? dps.Skip(1).ToList() : dps;
+                for (int j = 0; j < deFase.Count && deFase[j].Entrada.Count > 0; j++)
+                {
+                    string l = "ABC"[j % fases].ToString();
+                    Alimentar(geral?.Posicao ?? "Disjuntor Geral", deFase[j].Posicao, l, 4, geral == null ? null : Polo(geral.Entrada, "ABC", l), deFase[j].Entrada[0], "");
+                }
+            }
             return fios;
         }
 

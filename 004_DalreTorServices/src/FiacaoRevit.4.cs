@@ -70,8 +70,10 @@ namespace DalreTor.Services
             Schema sch = Schema.Lookup(ESQUEMA);
             // With no circuit list (as in DescreverEletrodutos) the set is empty, so only metering
             // can be identified.
-            var idsCirc = new HashSet<string>((circuitos ?? new List<Circuito>())
-                .Select(c => c.Numero).Where(n => !string.IsNullOrEmpty(n)), StringComparer.OrdinalIgnoreCase);
+            // Keyed by the number without its leading zeros ("02" and "2" are circuit 2), valued by
+            // the circuit's own Numero.
+            var idsCirc = (circuitos ?? new List<Circuito>()).Select(c => c.Numero).Where(n => !string.IsNullOrEmpty(n))
+                .GroupBy(n => n.TrimStart('0'), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (Conduit cd in new FilteredElementCollector(doc).OfClass(typeof(Conduit))
                 .WherePasses(new BoundingBoxIntersectsFilter(caixa)).Cast<Conduit>())
             {
@@ -165,8 +167,8 @@ namespace DalreTor.Services
                     if (pn.IndexOf("CIRCUIT", StringComparison.Ordinal) >= 0 || tn.IndexOf("CIRC", StringComparison.Ordinal) >= 0
                         || Regex.IsMatch(tn, @"^[\sC#\d,;/\-E]+$"))   // "14", "002", "C09", "C02,C04", "1-3"
                         foreach (Match mm in Regex.Matches(tn, @"\d+"))
-                            if (idsCirc.Contains(mm.Value) && bo.Marcar(mm.Value, comentario ? 0 : 1))
-                                bo.Origem += t.De + " '" + txt + "' (id " + t.Id + ") → circ " + mm.Value + " [" + pr + "]; ";
+                            if (idsCirc.TryGetValue(mm.Value.TrimStart('0'), out string num) && bo.Marcar(num, comentario ? 0 : 1))
+                                bo.Origem += t.De + " '" + txt + "' (id " + t.Id + ") → circ " + num + " [" + pr + "]; ";
                     bool peloNome = false;
                     foreach (Circuito cc in (circuitos ?? new List<Circuito>()))
                     {

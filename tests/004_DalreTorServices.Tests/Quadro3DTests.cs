@@ -40,7 +40,7 @@ public class Quadro3DTests
         Assert.Equal(ModeloQuadro.Bi, p.LookupParameter("Posição 4").AsElementId().Value);
         Assert.Equal(ModeloQuadro.Livre, p.LookupParameter("Posição 2").AsElementId().Value);
 
-        // a marca de cada disjuntor de circuito: "07" → "C07"; o geral fica sem marca
+        // a marca de cada disjuntor de circuito: "7" → "C07"; o geral fica sem marca
         Assert.Contains("marca do circuito: 4 disjuntor(es) marcado(s), 0 já certo(s)", texto);
         var marcas = p.GetSubComponentIds().Select(id => (FamilyInstance)doc.GetElement(id))
             .Where(e => (e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString() ?? "").Length > 0)
@@ -79,21 +79,21 @@ public class Quadro3DTests
         Quadro3D.Montar(doc, Painel(ui), q, new ParametrosDps(), out _);
         string r = Quadro3D.Fiar(doc, Painel(ui), q, new ParametrosDps(), out string detalhe);
 
-        Assert.StartsWith("fiação: 16 de 16 fio(s)", r);
+        Assert.StartsWith("fiação: 19 de 19 fio(s)", r);
         Assert.Contains("eletroduto 200 · por CIMA · boca X -100 Y 45", detalhe);
-        Assert.Contains("circuitos 07 (coment.)", detalhe);
-        Assert.Contains("saída  0 → eletroduto 200 (por cima): circ 07 fase A, circ 07 neutro, circ 07 terra", detalhe);
+        Assert.Contains("circuitos 7 (coment.)", detalhe);
+        Assert.Contains("saída  0 → eletroduto 200 (por cima): circ 7 fase A, circ 7 neutro, circ 7 terra", detalhe);
         Assert.Contains("nenhum trecho torto", detalhe);
 
-        // o fio de fase do circ 07: do borne de saída do disjuntor da Posição 1 (X −140 + 2, Z 100) até a boca (Z 300)
+        // o fio de fase do circ 7: do borne de saída do disjuntor da Posição 1 (X −140 + 2, Z 100) até a boca (Z 300)
         var esq = Schema.Lookup(new Guid("bcf94c90-62fe-4551-b9bf-712219e23ebf"));
         var fios = new FilteredElementCollector(doc).OfClass(typeof(Conduit)).Cast<Conduit>()
             .Where(c => c.GetEntity(esq).IsValid()).ToList();
         Assert.All(fios, c => Assert.Equal(Painel(ui).UniqueId, c.GetEntity(esq).Get<string>("Quadro")));
-        var fase = fios.Where(c => c.GetEntity(esq).Get<string>("Fio") == "circ 07 fase A")
+        var fase = fios.Where(c => c.GetEntity(esq).Get<string>("Fio") == "circ 7 fase A")
                        .SelectMany(c => new[] { ((LocationCurve)c.Location).Curve.GetEndPoint(0), ((LocationCurve)c.Location).Curve.GetEndPoint(1) })
                        .Select(p => p * 304.8).ToList();
-        Assert.Equal("Condutor Vermelho", doc.GetElement(fios.First(c => c.GetEntity(esq).Get<string>("Fio") == "circ 07 fase A").GetTypeId()).Name);
+        Assert.Equal("Condutor Vermelho", doc.GetElement(fios.First(c => c.GetEntity(esq).Get<string>("Fio") == "circ 7 fase A").GetTypeId()).Name);
         Assert.Contains(fase, p => Math.Abs(p.X + 138) < 0.01 && Math.Abs(p.Z - 100) < 0.01);
         Assert.Contains(fase, p => Math.Abs(p.Z - 300) < 0.01 && Math.Abs(p.X + 100) <= 10.5);
         Assert.True(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_ConduitFitting).GetElementCount() > 0);
@@ -119,6 +119,38 @@ public class Quadro3DTests
         string r2 = Quadro3D.Fiar(doc, Painel(ui), q, new ParametrosDps(), out _);
         Assert.DoesNotContain("apaguei", r2);
         Assert.Contains("apaguei", Quadro3D.Fiar(doc, Painel(ui), q, new ParametrosDps(), out _));
+    }
+
+    [Fact]
+    public void Fiar_QuadroDeTrilhos_AlimentaEmArcoAsPecasSemPente_EOPenteNaoGanhaFioDobrado()
+    {
+        string Fiar(bool comPente)
+        {
+            var ui = Modelo.Abrir(ModeloQuadro.Json(true, comPente, trilhos: true));
+            var doc = ui.ActiveUIDocument.Document;
+            var q = ModeloQuadro.Planilha();
+            Quadro3D.Montar(doc, Painel(ui), q, new ParametrosDps(), out _);
+            Quadro3D.Fiar(doc, Painel(ui), q, new ParametrosDps(), out string detalhe);
+            return detalhe;
+        }
+
+        // sem a família de pente: trilho 1 = DPS 1-4, geral, circ 10 (DR); trilho 2 = IDR, circ 7, 8, 9 (AB)
+        string semPente = Fiar(false);
+        Assert.Contains("pentes: o projeto não tem a família 'Barramento de Fase' — liguei por fio", semPente);
+        foreach (var fio in new[] { "Disjuntor Geral → circ 7 fase A", "Disjuntor Geral → circ 8 fase B", "circ 7 → circ 9 fase A", "circ 8 → circ 9 fase B",
+                                    "IDR → circ 10 fase C", "Disjuntor Geral → DPS 2 fase A", "Disjuntor Geral → DPS 3 fase B", "Disjuntor Geral → DPS 4 fase C" })
+            Assert.Contains("✓ alimentação " + fio + " ", semPente);
+        Assert.Equal(8, semPente.Split('\n').Count(l => l.Contains(" alimentação ") && l.Contains(" mm² ")));
+        Assert.Contains("✓ DPS 4 terra", semPente);
+
+        // com os pentes postos: nenhum fio de alimentação, um só terra dos DPS (o pente de baixo junta as saídas)
+        // e as fases dos fios de saída são os pinos do pente (circ 9 ficou em CA)
+        string comPente = Fiar(true);
+        Assert.Contains("pente do geral (circuitos): 'Barramento de Fase : Trifásico'", comPente);
+        Assert.DoesNotContain("alimentação", comPente);
+        Assert.Contains("✓ DPS 1 terra", comPente);
+        Assert.DoesNotContain("DPS 2 terra", comPente);
+        Assert.Contains("✓ circ 9 fase C", comPente);
     }
 
     [Fact]
