@@ -127,18 +127,7 @@ namespace Autodesk.Revit.Creation
         /// </summary>
         private FamilyInstance CurvaDeConduite(Connector connector1, Connector connector2)
         {
-            doc.ExigirTransacao();
-            if (!(connector1?.Owner is MEPCurve t1) || !(connector2?.Owner is MEPCurve t2) || t1 == t2)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores têm de ser de dois trechos.");
-            if (connector1.IsConnected || connector2.IsConnected)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Um dos conectores já está ligado.");
-            XYZ canto = connector1.Origin;
-            if (canto.DistanceTo(connector2.Origin) > 0.001 / 0.3048)
-                throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("As pontas dos trechos não se encontram.");
-            XYZ u1 = -connector1.CoordinateSystem.BasisZ, u2 = -connector2.CoordinateSystem.BasisZ;
-            double angulo = Math.PI - u1.AngleTo(u2);
-            if (angulo < Math.PI / 180 || angulo > Math.PI * 179 / 180)
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Os trechos não formam uma curva.");
+            var (t1, t2, canto, u1, u2, _) = Canto(connector1, connector2);
             var simbolo = t1.MEPCurveType?.Elbow
                 ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("O tipo do trecho não tem curva.");
             if (!simbolo.IsActive) simbolo.Activate();
@@ -157,6 +146,27 @@ namespace Autodesk.Revit.Creation
             if (!connector1.IsConnected) connector1.ConnectTo(j.conectores[0]);
             if (!connector2.IsConnected) connector2.ConnectTo(j.conectores[1]);
             return j;
+        }
+
+        /// <summary>
+        /// The corner where two free curve ends meet (an open transaction is needed): the two curves, the
+        /// corner, each curve's direction away from it and the bend angle; refused unless they make a bend.
+        /// </summary>
+        private (MEPCurve T1, MEPCurve T2, XYZ Canto, XYZ U1, XYZ U2, double Angulo) Canto(Connector connector1, Connector connector2)
+        {
+            doc.ExigirTransacao();
+            if (!(connector1?.Owner is MEPCurve t1) || !(connector2?.Owner is MEPCurve t2) || t1 == t2)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores têm de ser de dois trechos.");
+            if (connector1.IsConnected || connector2.IsConnected)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("Um dos conectores já está ligado.");
+            XYZ canto = connector1.Origin;
+            if (canto.DistanceTo(connector2.Origin) > 0.001 / 0.3048)
+                throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("As pontas dos trechos não se encontram.");
+            XYZ u1 = -connector1.CoordinateSystem.BasisZ, u2 = -connector2.CoordinateSystem.BasisZ;
+            double angulo = Math.PI - u1.AngleTo(u2);
+            if (angulo < Math.PI / 180 || angulo > Math.PI * 179 / 180)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Os trechos não formam uma curva.");
+            return (t1, t2, canto, u1, u2, angulo);
         }
 
         private static List<Connector> Pontas(FamilyInstance j, XYZ q1, XYZ q2, XYZ u1, XYZ u2) => new List<Connector>

@@ -156,18 +156,7 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
         {
             if (connector1?.Owner is Autodesk.Revit.DB.Electrical.Conduit) return CurvaDeConduite(connector1, connector2);
-            doc.ExigirTransacao();
-            if (!(connector1?.Owner is MEPCurve t1) || !(connector2?.Owner is MEPCurve t2) || t1 == t2)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Os conectores têm de ser de dois tubos.");
-            if (connector1.IsConnected || connector2.IsConnected)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Um dos conectores já está ligado.");
-            XYZ canto = connector1.Origin;
-            if (canto.DistanceTo(connector2.Origin) > 0.001 / 0.3048)
-                throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("As pontas dos tubos não se encontram.");
-            XYZ u1 = connector1.CoordinateSystem.BasisZ.Negate(), u2 = connector2.CoordinateSystem.BasisZ.Negate();
-            double angulo = Math.PI - u1.AngleTo(u2);
-            if (angulo < Math.PI / 180 || angulo > Math.PI * 179 / 180)
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Os tubos não formam uma curva para um joelho.");
+            var (t1, t2, canto, u1, u2, angulo) = Canto(connector1, connector2);
             var rpm = (t1 as Autodesk.Revit.DB.Plumbing.Pipe)?.PipeType?.RoutingPreferenceManager;
             var simbolo = rpm != null && rpm.GetNumberOfRules(RoutingPreferenceRuleGroupType.Elbows) > 0
                 ? doc.GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Elbows, 0).MEPPartId) as FamilySymbol : null;
