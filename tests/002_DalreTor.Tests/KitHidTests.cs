@@ -147,6 +147,15 @@ public partial class KitHidTests : IDisposable
         Assert.Equal("SUB PEÇA H-02.2", Sub(doc, 13));
     }
 
+    [Fact]
+    public void ElementoComSistemaForaDosComodosHerdaOAmbienteDoVizinhoMaisProximo()
+    {
+        var doc = M1(Peca(40, "OST_PipeAccessory", "Registro de Gaveta", "25", "[12,9,1]", "Água Fria", "[]"));
+        var r = Calcular(doc, false);
+        Assert.Equal((0, 2), (r.SemAmbiente, r.Anexados));
+        Assert.Equal("COZINHA", doc.GetElement(new ElementId(40)).LookupParameter("RALNETIX_Ambiente HID").AsString());
+    }
+
     /// <summary>
     /// Beside M1, in BWC 55: a run P1–J1–P2 whose end meets a vent pipe; a 0.15 m pipe from J1's
     /// side to J2's side (J2 on the run P4–J2–P5); from P5 an elbow up into a stack of three

@@ -146,6 +146,7 @@ namespace DalreTor.Services
                 double melhorD = double.MaxValue;
                 foreach (var c in comAmb)
                 {
+                    if (c.Id == e.Id) continue;
                     var pc = ponto[c.Id];
                     if (pc == null) continue;
                     double d = p.DistanceTo(pc);
