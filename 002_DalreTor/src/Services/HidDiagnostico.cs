@@ -1132,14 +1132,15 @@ namespace DalreTor.Services
                 // when that misses, since it costs one Norm per parameter.
                 var p = e.LookupParameter(nomeAlvo);
                 if (p != null) return p;
-                string alvo = Norm(nomeAlvo);
+                bool qualificado = nomeAlvo.IndexOf('(') > 0;
+                string alvo = qualificado ? Norm(nomeAlvo.Replace('(', ' ')) : Norm(nomeAlvo);
                 foreach (Parameter pp in e.Parameters)
                 {
                     string n = pp?.Definition?.Name;
                     if (string.IsNullOrEmpty(n)) continue;
                     // First parameter whose normalized name matches wins; if two parameters
                     // normalize to the same text, the one enumerated first is returned.
-                    if (Norm(n) == alvo) return pp;
+                    if ((qualificado ? Norm(n.Replace('(', ' ')) : Norm(n)) == alvo) return pp;
                 }
             }
             catch { }
