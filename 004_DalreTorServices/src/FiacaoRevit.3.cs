@@ -115,8 +115,10 @@ namespace DalreTor.Services
                                    double X0, double X1, double Z, int PinoZ, double Y)>();
             if (dps.Count > 0)
             {
-                // All DPS combs share the Y of the first DPS's first input terminal.
-                double y = dps[0].Entrada[0].P.Y;
+                // All DPS combs share the Y of the first DPS's first input terminal, or of its
+                // middle when it has no input terminals.
+                double y = dps[0].Entrada.Count > 0 ? dps[0].Entrada[0].P.Y
+                                                    : (dps[0].Min.Y + dps[0].Max.Y) / 2;
                 var ult = dps[dps.Count - 1];
                 // Mean width per DPS: the span from the first DPS's left edge to the last one's
                 // right edge, divided by the count. Four DPS covering X 100…172 give 18 mm.
@@ -227,7 +229,7 @@ namespace DalreTor.Services
                         : (penteRalnetix != null ? new[] { 4, 5, 3, 2 }
                                                : new[] { pinoZ < 0 ? 5 : 4, pinoZ < 0 ? 4 : 5, 3, 2 }))
                 {
-                    FamilyInstance i;
+                    FamilyInstance i = null;
                     try
                     {
                         i = col.Por(tipo, ptopo, hint, nome);
@@ -235,7 +237,12 @@ namespace DalreTor.Services
                         else PenteRalnetix.Ajustar(i, vaos, furos, pinoZ > 0);
                         doc.Regenerate();
                     }
-                    catch (Exception e) { erro = e.Message; continue; }
+                    catch (Exception e)
+                    {
+                        erro = e.Message;
+                        if (i != null) try { doc.Delete(i.Id); } catch { }
+                        continue;
+                    }
                     // a direção dos pinos é o critério: se apontam ao contrário, tenta virar o
                     // plano de trabalho; fica a tentativa que melhor aponta
                     var p = col.Pinos(i);
