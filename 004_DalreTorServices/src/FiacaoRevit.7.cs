@@ -322,7 +322,7 @@ namespace DalreTor.Services
                     // when saving, so the field positions hold.
                     if (f[0] == "MAPA" && f.Length >= 7)
                     { m.FrenteMaisY = f[2] == "1"; m.Passo = Dx(f[3]); m.Cresce = int.Parse(f[4]); m.Multipolar = f[5]; m.Leitura = f[6]; }
-                    else if (f[0] == "VAGA" && f.Length >= 14)
+                    else if (f[0] == "VAGA" && f.Length >= 13)
                         m.Vagas.Add(new MapaQuadro.Vaga
                         {
                             Nome = f[1], Origem = new P3(Dx(f[2]), Dx(f[3]), Dx(f[4])),
