@@ -28,7 +28,7 @@ namespace DalreTor.Services
         static readonly Regex RX_DISJ = new Regex(
             @"(MONOPOLAR|BIPOLAR|TRIPOLAR)\s+(\d+)\s*A\W*CURVA\s*([BCD])", RegexOptions.Compiled);
         static readonly Regex RX_CM = new Regex(
-            @"(\d+)\s*A\s+CAIXA\s+MOLDADA", RegexOptions.Compiled);
+            @"(?<a>\d+)\s*A\s+CAIXA\s+MOLDADA|CAIXA\s+MOLDADA\D*(?<a>\d+)\s*A", RegexOptions.Compiled);
         static readonly Regex RX_DPS = new Regex(
             @"DPS\W*(\d+)\s*V\W*(\d+)\s*KA", RegexOptions.Compiled);
         static readonly Regex RX_IDR = new Regex(
@@ -113,7 +113,7 @@ namespace DalreTor.Services
             if ((m = RX_CM.Match(nome)).Success)                       // caixa moldada ANTES do
             {                                                          // disjuntor comum
                 p.Tipo = TipoPeca.CaixaMoldada;
-                p.A = double.Parse(m.Groups[1].Value, INV);
+                p.A = double.Parse(m.Groups["a"].Value, INV);
                 // o polo vem do nome da família
                 p.Polos = fa.Contains("TETRAPOLAR") ? 4 : fa.Contains("BIPOLAR") ? 2 : 3;
                 return p;
@@ -547,8 +547,8 @@ namespace DalreTor.Services
 
             // The main breaker's circuits go onto the circuit rail. The DR circuits are placed
             // right after the IDR, with a free module separating them from the other comb.
-            List<(Circuito, Peca)> sobraGeral = Encher(doGeral, new[] { trilhoCirc }, "geral", "pente do geral", true, false);
-            List<(Circuito, Peca)> sobraDr = idrPosto ? Encher(doDr, new[] { trilhoGeral }, "IDR", "pente do DR", false, true) : doDr;
+            List<(Circuito, Peca)> sobraDr = idrPosto ? Encher(doDr, new[] { trilhoCirc }, "IDR", "pente do DR", true, false) : doDr;
+            List<(Circuito, Peca)> sobraGeral = Encher(doGeral, new[] { trilhoCirc }, "geral", "pente do geral", false, idrPosto);
             // When the IDR was not placed, its circuits fall back to the main breaker's comb.
             if (!idrPosto && doDr.Count > 0) sobraGeral.AddRange(doDr);
 

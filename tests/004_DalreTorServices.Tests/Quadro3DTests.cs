@@ -129,12 +129,15 @@ public class Quadro3DTests
             var ui = Modelo.Abrir(ModeloQuadro.Json(true, comPente, trilhos: true));
             var doc = ui.ActiveUIDocument.Document;
             var q = ModeloQuadro.Planilha();
-            Quadro3D.Montar(doc, Painel(ui), q, new ParametrosDps(), out _);
+            string plano = Quadro3D.Montar(doc, Painel(ui), q, new ParametrosDps(), out _);
+            // o circuito com DR logo depois do IDR, no pente dele; um módulo vago antes do pente do geral
+            Assert.Contains("trilho 2 · módulo 5 · circ 10 Banheiro · pente do DR", plano);
+            Assert.Contains("trilho 2 · módulo 6 · vago, separa os pentes", plano);
             Quadro3D.Fiar(doc, Painel(ui), q, new ParametrosDps(), out string detalhe);
             return detalhe;
         }
 
-        // sem a família de pente: trilho 1 = DPS 1-4, geral, circ 10 (DR); trilho 2 = IDR, circ 7, 8, 9 (AB)
+        // sem a família de pente: trilho 1 = DPS 1-4, geral; trilho 2 = IDR, circ 10 (DR), vago, circ 7, 8, 9 (AB)
         string semPente = Fiar(false);
         Assert.Contains("pentes: o projeto não tem a família 'Barramento de Fase' — liguei por fio", semPente);
         foreach (var fio in new[] { "Disjuntor Geral → circ 7 fase A", "Disjuntor Geral → circ 8 fase B", "circ 7 → circ 9 fase A", "circ 8 → circ 9 fase B",
@@ -267,5 +270,12 @@ public class Quadro3DTests
         Assert.Equal((0, 3), (inicio, acertos));
         Assert.Equal(new[] { 1, 2, 0 }, ordem);
         Assert.Equal("BCABC", Fiacao.FasesDosPinos(5, 3, 1));
+
+        // caixa moldada: a corrente depois das palavras ("DISJUNTOR CAIXA MOLDADA TETRAPOLAR 100A") ou antes delas
+        var cm = Modelo.Abrir(@"{ ""elements"": [ { ""id"": 1, ""class"": ""Family"", ""name"": ""DISJUNTOR CAIXA MOLDADA TETRAPOLAR"" },
+            { ""id"": 2, ""class"": ""FamilySymbol"", ""name"": ""100A"", ""familyId"": 1 }, { ""id"": 3, ""class"": ""FamilySymbol"", ""name"": ""125A CAIXA MOLDADA"", ""familyId"": 1 } ] }");
+        Assert.Equal((TipoPeca.CaixaMoldada, 100.0, 4), Lido(cm.Elemento<FamilySymbol>(2)));
+        Assert.Equal((TipoPeca.CaixaMoldada, 125.0, 4), Lido(cm.Elemento<FamilySymbol>(3)));
+        static (TipoPeca, double, int) Lido(FamilySymbol s) { var p = Montador.Ler(s); return (p.Tipo, p.A, p.Polos); }
     }
 }
