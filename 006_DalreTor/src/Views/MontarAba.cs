@@ -482,9 +482,9 @@ namespace DalreTor.Views
                     Montador.Medir(_doc, c, sel);
                     foreach (var vm in _vistas.Where(v => v.Marcada)) vm.Avisar();
                 }
-                catch (Exception ex) { _lblStatus.Text = "Não consegui medir as vistas: " + ex.Message; return; }
+                catch (Exception ex) { _lblStatus.Text = "Não consegui medir as vistas: " + ex.Message; _plano = null; _previa.Children.Clear(); _btnGerar.IsEnabled = false; return; }
             }
-            if (!c.Medido) { _lblStatus.Text = "Não consegui medir o carimbo escolhido."; return; }
+            if (!c.Medido) { _lblStatus.Text = "Não consegui medir o carimbo escolhido."; _plano = null; _previa.Children.Clear(); _btnGerar.IsEnabled = false; return; }
 
             var avisos = new List<string>();
             _plano = Montador.Planejar(sel, c, _o, Montador.NumerosUsados(_doc), avisos);
