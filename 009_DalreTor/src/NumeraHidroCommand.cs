@@ -148,7 +148,7 @@ namespace DalreTor
             BuiltInCategory.OST_PipeFitting,
             BuiltInCategory.OST_PipeCurves,
             BuiltInCategory.OST_PipeAccessory,
-            BuiltInCategory.OST_FabricationHangerTags,
+            BuiltInCategory.OST_PlumbingFixtures,
         };
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)

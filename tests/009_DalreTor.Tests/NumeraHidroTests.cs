@@ -7,8 +7,8 @@ public class NumeraHidroTests
 {
     private const string Destino = "Identificação do elemento (Construção)";
 
-    private static string Caixa(int id, double x, double y, string marcado, string extra = "") => $@"
-      {{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""OST_PipeAccessory"", ""family"": ""Caixa"", ""type"": ""60x60"",
+    private static string Caixa(int id, double x, double y, string marcado, string extra = "", string categoria = "OST_PipeAccessory") => $@"
+      {{ ""id"": {id}, ""class"": ""FamilyInstance"", ""category"": ""{categoria}"", ""family"": ""Caixa"", ""type"": ""60x60"",
         ""point"": [{x}, {y}, 0], ""bbox"": [[{x - 1}, {y - 1}, 0], [{x + 1}, {y + 1}, 1]],
         ""parameters"": {{ ""Profundidade da caixa"": 1.5, ""{marcado}"": 1, ""Caixa de Esgoto"": 0, ""{Destino}"": """" {extra} }} }}";
 
@@ -35,6 +35,14 @@ public class NumeraHidroTests
         Assert.Contains("[Outro] — 1 un.", Modelo.Dialogos);
         Assert.Equal(Modelo.Dialogos.Substring(Modelo.Dialogos.IndexOf('\n') + 1),
             File.ReadAllText(Path.Combine(Path.GetTempPath(), "RalnetixNumeraHidro_Resultado.txt")));
+    }
+
+    [Fact]
+    public void CaixaModeladaComoPecaHidrossanitariaTambemENumerada()
+    {
+        var ui = Modelo.Abrir($@"{{ ""elements"": [ {Caixa(1, 0, 0, "Caixa de Inspeção", categoria: "OST_PlumbingFixtures")} ] }}");
+        Modelo.Rodar(new NumeraHidroCommand(), ui);
+        Assert.Equal("CI-01", ui.Elemento<Element>(1).Texto(Destino));
     }
 
     [Fact]

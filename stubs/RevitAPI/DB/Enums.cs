@@ -57,7 +57,6 @@ namespace Autodesk.Revit.DB
         OST_PlaceHolderPipes = -2008161,
         OST_Hanger = -2008180,
         OST_FabricationHangers = -2008193,
-        OST_FabricationHangerTags = -2008204,
         OST_RoomTags = -2000480,
         OST_PlumbingFixtureTags = -2005010,
         OST_PipeTags = -2008046,
