@@ -148,6 +148,9 @@ public class PluginServiceTests : IDisposable
             Assert.Contains("(401 - não autorizado)", ex.Message);
             Assert.Contains("'hub-config.json'", ex.Message);
         }
+        // the login goes only to the catalogue's own origin: another port with the same password gets none
+        using (Servidor(outra))
+            Assert.Contains("(401 - não autorizado)", (await Assert.ThrowsAsync<InvalidOperationException>(() => _servico.InstallPluginAsync(Plugin("DalreTor.CotaEle", sha, outra)))).Message);
         using (Servidor())
             await Assert.ThrowsAsync<HttpRequestException>(() => _servico.InstallPluginAsync(Plugin("Falta", "")));
         Assert.Null(_servico.GetInstalledVersion("DalreTor.CotaEle"));

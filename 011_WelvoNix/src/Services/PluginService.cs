@@ -22,6 +22,8 @@ namespace WelvoNix.Services
         // Credenciais Basic para acessar o servidor protegido (leitura + instalação). Ficam vazias até
         // o arquivo hub-config.json ser carregado via CarregarConfig().
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        // Cliente sem credenciais para downloads fora da origem do catálogo.
+        private static readonly HttpClient _httpSemAuth = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         private static bool _configLida;
 
         private readonly string _addinsPath;
@@ -103,6 +105,13 @@ namespace WelvoNix.Services
             }
 
             return new List<RevitPlugin>();
+        }
+
+        private static bool MesmaOrigemDoCatalogo(string url)
+        {
+            return Uri.TryCreate(url, UriKind.Absolute, out var u)
+                && Uri.TryCreate(_urlCatalogo, UriKind.Absolute, out var c)
+                && Uri.Compare(u, c, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
         private static void ResolverUrlsRelativas(List<RevitPlugin> lista, string urlCatalogo)
@@ -198,7 +207,8 @@ namespace WelvoNix.Services
                 CarregarConfig();
 
                 // Solicitação HTTP real de download
-                using var response = await _http.GetAsync(plugin.UrlDownload, HttpCompletionOption.ResponseHeadersRead);
+                var cliente = MesmaOrigemDoCatalogo(plugin.UrlDownload) ? _http : _httpSemAuth;
+                using var response = await cliente.GetAsync(plugin.UrlDownload, HttpCompletionOption.ResponseHeadersRead);
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                     throw new InvalidOperationException(
                         $"O servidor recusou o download de '{plugin.Nome}' (401 - não autorizado).\n\nUsuário ou senha do 'hub-config.json' não conferem com os do servidor. Peça a configuração atualizada a quem publicou o DalreTor.");
