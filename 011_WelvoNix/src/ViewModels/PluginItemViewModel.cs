@@ -198,12 +198,14 @@ namespace WelvoNix.ViewModels
                 {
                     // Nova instalação
                     await _pluginService.InstallPluginAsync(_plugin, (p) => Progress = p);
+                    IsProcessing = false;
                     _showNotification("Sucesso", $"O plugin '{Nome}' foi instalado com sucesso!");
                 }
                 else if (vInstalada != null && vCatalogo != null && vInstalada < vCatalogo)
                 {
                     // Atualizar para versão mais recente
                     await _pluginService.InstallPluginAsync(_plugin, (p) => Progress = p);
+                    IsProcessing = false;
                     _showNotification("Sucesso", $"O plugin '{Nome}' foi atualizado para a versão {Versao}!");
                 }
                 else
@@ -211,11 +213,13 @@ namespace WelvoNix.ViewModels
                     // Já está instalado - Desinstalar
                     StatusText = "Desinstalando...";
                     await _pluginService.UninstallPluginAsync(Id);
+                    IsProcessing = false;
                     _showNotification("Sucesso", $"O plugin '{Nome}' foi removido com sucesso.");
                 }
             }
             catch (Exception ex)
             {
+                IsProcessing = false;
                 _showNotification("Erro", $"Ocorreu um erro ao processar a ação para o plugin '{Nome}': {ex.Message}");
             }
             finally
