@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.ExtensibleStorage): the filter that finds elements
-// carrying an entity of a schema (schemas and entities: stubs/RevitAPI/012/Armazenamento.cs).
+// carrying an entity of a schema (schemas and entities: stubs/RevitAPI/DB/ArmazenamentoEsquemas.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@
 // Document, built from what the model holds of it: its types (the family's symbols and their
 // parameters), its instance parameters ("instanceParameters" of the Family) and, for each shared one,
 // a SharedParameterElement. What the model form keeps of the family's drawing (its "familyDocument",
-// see 004/FamiliaDocumento.cs) is read into it.
+// see FamiliaDocumento.cs) is read into it.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Part of the stand-in for Revit's API: MEP curves and pipes, piping systems and their types,
 // connectors and their links, MEP models of family instances, nested families (SuperComponent),
-// insulation and link instances. Connectors are those of stubs/RevitAPI/008/Mep.cs.
+// insulation and link instances. Connectors are those of stubs/RevitAPI/DB/MepConectoresECircuitos.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;

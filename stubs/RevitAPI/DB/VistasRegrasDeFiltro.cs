@@ -2,7 +2,7 @@
 // the in-memory model, beside 006's sheets and worksets, 008's annotations and 012's templates):
 // a 3D view's orientation, parameter filters with string rules, a sheet's viewports, viewport types
 // and title offset, and the client's name. Hide/isolate, category and workset visibility, the 3D
-// lock and the preview control are in 001/ (one copy for both parts).
+// lock and the preview control are in DB/VistasVisibilidade.cs and UI/Previa.cs (one copy for both parts).
 using System;
 using System.Collections;
 using System.Collections.Generic;
