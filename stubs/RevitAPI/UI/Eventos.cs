@@ -65,9 +65,3 @@ namespace Autodesk.Revit.UI.Events
         public string Message { get; }
     }
 }
-
-namespace Autodesk.Revit.DB.ExtensibleStorage
-{
-    // The namespace exists in Revit's API; part 006 only imports it.
-    internal static class Espaco006 { }
-}
