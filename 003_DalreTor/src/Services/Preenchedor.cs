@@ -141,8 +141,8 @@ namespace DalreTor.Services
             var t = Catalogo.Norm(Partes(e));
             if (e is FamilyInstance fi)
             {
-                var sub = Try(() => fi.SuperComponent);
-                if (sub != null) t += " " + Catalogo.Norm(Partes(sub));
+                var pai = Try(() => fi.SuperComponent);
+                if (pai != null) t += " " + Catalogo.Norm(Partes(pai));
             }
             // Underscores and hyphens become spaces so that multi-word terms such as "BOCA DE
             // LOBO" still match in names like "Boca_de_lobo".
