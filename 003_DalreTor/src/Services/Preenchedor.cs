@@ -82,8 +82,7 @@ namespace DalreTor.Services
             var sist = (Try(() => fonte.get_Parameter(BuiltInParameter.RBS_SYSTEM_ABBREVIATION_PARAM)?.AsString()) ?? "").Trim();
             if (sist.Length > 0) { origem = "abreviatura do sistema"; return sist; }
 
-            PipingSystemType tipo = null;
-            tipo = TipoDireto(doc, fonte);
+            PipingSystemType tipo = TipoDireto(doc, fonte);
             if (tipo != null) origem = $"tipo '{Try(() => tipo.Name, "?")}' do próprio elemento";
             else
             {
