@@ -291,14 +291,14 @@ namespace DalreTor
             double gap = alturaFt * 0.7;      // distância horizontal entre o quadrado e o texto
 
             ElementId viewId = v.Id;
-            ElementId tipIdTexto = tipoTexto?.Id;
+            ElementId idTipoTexto = tipoTexto?.Id;
 
             // Título no topo
             try
             {
                 // Without any text type, no title and no names are drawn, only the squares.
-                if (tipIdTexto != null)
-                    TextNote.Create(doc, viewId, new XYZ(0, passo, 0), "LEGENDA - TUBULAÇÃO", tipIdTexto);
+                if (idTipoTexto != null)
+                    TextNote.Create(doc, viewId, new XYZ(0, passo, 0), "LEGENDA - TUBULAÇÃO", idTipoTexto);
             }
             catch { /* continua sem título */ }
 
@@ -328,8 +328,8 @@ namespace DalreTor
                         v.SetElementOverrides(regId, ogs);
                     }
 
-                    if (tipIdTexto != null)
-                        TextNote.Create(doc, viewId, new XYZ(lado + gap, y - 0.001, 0), nome, tipIdTexto);
+                    if (idTipoTexto != null)
+                        TextNote.Create(doc, viewId, new XYZ(lado + gap, y - 0.001, 0), nome, idTipoTexto);
                 }
                 catch { /* continua sem essa linha */ }
             }
