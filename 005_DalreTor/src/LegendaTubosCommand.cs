@@ -315,7 +315,6 @@ namespace DalreTor
                     FilledRegion fr = RegiaoQuadrada(doc, frt, viewId, new XYZ(0, y, 0), lado);
                     if (fr != null && fr.IsValidObject)
                     {
-                        ElementId regId = fr.Id;
                         // Colour comes from view-level overrides on each region, so a single
                         // region type is enough for all colours.
                         OverrideGraphicSettings ogs = new OverrideGraphicSettings();
@@ -325,7 +324,7 @@ namespace DalreTor
                             ogs.SetSurfaceForegroundPatternId(solid);
                             ogs.SetSurfaceForegroundPatternColor(cor);
                         }
-                        v.SetElementOverrides(regId, ogs);
+                        v.SetElementOverrides(fr.Id, ogs);
                     }
 
                     if (idTipoTexto != null)
