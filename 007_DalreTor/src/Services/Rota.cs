@@ -152,20 +152,20 @@ namespace DalreTor.Services
                 // Takes the cheapest candidate that conflicts with no pipe already placed for this
                 // box. Placing the closest ends first gives them the first choice of inlets and
                 // walls.
-                var own = cs.FirstOrDefault(c => !colocados.Any(o => Conflito(c, l.Ponto.DiamFt,
+                var escolhido = cs.FirstOrDefault(c => !colocados.Any(o => Conflito(c, l.Ponto.DiamFt,
                                                                               o.Item2, o.Item1.Ponto.DiamFt)));
-                if (own == null)
+                if (escolhido == null)
                 {
                     // When every candidate conflicts, the cheapest one is still used so the line
                     // gets a route, and a warning is added.
-                    own = cs[0];
+                    escolhido = cs[0];
                     l.Avisos.Add("não achei caminho sem cruzar com outro tubo desta caixa");
                 }
                 // Inlets are tracked by position, and Candidatos skips any inlet within 1 cm of
                 // one already used. This is what limits each ready-made inlet to a single pipe.
-                if (own.Conector != null) usouEntrada.Add(own.Conector);  // a entrada fica ocupada
-                colocados.Add((l, own));
-                Perfil(l, own, cx, par);
+                if (escolhido.Conector != null) usouEntrada.Add(escolhido.Conector);  // a entrada fica ocupada
+                colocados.Add((l, escolhido));
+                Perfil(l, escolhido, cx, par);
             }
         }
 
@@ -200,10 +200,8 @@ namespace DalreTor.Services
             // com deslocamento lateral de 0 a ±20 passos.
             foreach (double ang in new double[] { 0, 45, -45, 90, -90 })
             {
-                // This local FT shadows the metres-per-foot constant inside the loop. Here it is
-                // the arrival direction, not 0.3048.
-                var FT = Girar(D, ang);
-                var WD = Girar(FT, 90);
+                var F = Girar(D, ang);
+                var WD = Girar(F, 90);
                 var laterais = new List<double> { 0 };
                 for (int k = 1; k <= 20; k++) { laterais.Add(k * PASSO_FAIXA); laterais.Add(-k * PASSO_FAIXA); }
                 // For straight arrivals the lateral offset that puts the entry exactly on the
@@ -211,7 +209,7 @@ namespace DalreTor.Services
                 // not a multiple of 3 cm.
                 if (Math.Abs(ang) < 1) laterais.Insert(0, (S - cx.Centro).DotProduct(WD)); // alinha com a ponta
                 foreach (var lat in laterais)
-                    if (EntradaNaCaixa(cx, FT, lat, d, out var E, out var W))
+                    if (EntradaNaCaixa(cx, F, lat, d, out var E, out var W))
                         Tentar(ang, lat, E, W);
             }
 
@@ -219,13 +217,13 @@ namespace DalreTor.Services
             // com o ângulo dado pela direção dela. Cada entrada recebe um só tubo e
             // tem bônus no custo, desde que a altura sirva.
             if (usarEntradas)
-            foreach (var (ponto, ieDir, entDiam) in cx.Entradas)
+            foreach (var (ponto, entDir, entDiam) in cx.Entradas)
             {
                 if (entradasUsadas.Any(u => u.DistanceTo(ponto) < 0.01 / FT)) continue; // esta já foi dada
                 // An entDiam of 0 means the inlet's diameter is unknown, and it is accepted for
                 // any pipe. Otherwise the diameters must match within 3 mm.
                 if (entDiam > 0 && Math.Abs(entDiam - d) > 0.003 / FT) continue;         // entrada de outro Ø não encaixa neste tubo
-                var egress = ieDir.Negate(); // do vão para o interior da caixa
+                var egress = entDir.Negate(); // do vão para o interior da caixa
                 double alvo = AnguloOctogonal(D, egress);
                 if (double.IsNaN(alvo)) continue;   // direção fora de 0/±45/±90
                 var E = Plano(ponto); var W = E;
@@ -348,9 +346,9 @@ namespace DalreTor.Services
                 // lateral room before the final leg of at least lmin.
                 double l1 = Math.Min(Lmax - u0, Math.Abs(Wlat) - lmin);
                 if (l1 * Math.Sqrt(2) < lmin) return null;
-                double coot = Lmax - l1;
-                if (coot < u0 - TOL) return null;                         // não cabe chegar em E perpendicular a D
-                var t = S + D * coot;
+                double uCurva = Lmax - l1;
+                if (uCurva < u0 - TOL) return null;                         // não cabe chegar em E perpendicular a D
+                var t = S + D * uCurva;
                 var u = S + D * Lmax + N * (sinal * l1);
                 return Novo(new List<XYZ> { S, t, u, E }, 2, "2×45° (lateral)");
             }
