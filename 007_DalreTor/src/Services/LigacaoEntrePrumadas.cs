@@ -195,8 +195,8 @@ namespace DalreTor.Services
 
             // MEDIDA DECLARADA DA FAMÍLIA (nome vence a geometria, porque FORA pode ser uma casca e DENTRO dá as paredes internas)
             // FORA = medida externa; DENTRO = medida interna (face interna das paredes) quando estiver no nome
-            var matchRet = Regex.Match(nome, @"[ØøΦφ]\s*(\d{2,4})");
-            if (matchRet.Success)
+            var matchRedonda = Regex.Match(nome, @"[ØøΦφ]\s*(\d{2,4})");
+            if (matchRedonda.Success)
             {
                 p.Redonda = true;
                 // For a round box the outer radius is the mean of the two half-sizes taken from
@@ -204,7 +204,7 @@ namespace DalreTor.Services
                 p.RaioFora = (p.Hx + p.Hy) / 2.0;
                 // The captured digits are millimetres of diameter; halving and converting gives
                 // the radius in feet.
-                double ri = int.Parse(matchRet.Groups[1].Value, CultureInfo.InvariantCulture) / 2.0 / 1000.0 / FT;
+                double ri = int.Parse(matchRedonda.Groups[1].Value, CultureInfo.InvariantCulture) / 2.0 / 1000.0 / FT;
                 // A "Ø" size in millimetres counts as the inner diameter only when it leaves at
                 // least 5 mm of wall; otherwise the inner radius is the outer one minus 40 mm.
                 p.RaioDentro = ri < p.RaioFora - 5.0 / 304.8 ? ri : p.RaioFora - 40.0 / 304.8;
@@ -212,15 +212,15 @@ namespace DalreTor.Services
             // Inner half-sizes default to the outer ones minus 50 mm per side, so a box of 1.0 m
             // outer width starts at 0.9 m inside unless the name gives the inside size.
             double hxIn = p.Hx - 50.0 / 304.8, hyIn = p.Hy - 50.0 / 304.8;
-            var matchRet2 = Regex.Match(nome, @"(\d{2,3})\s*[xX×]\s*(\d{2,3})");
-            if (matchRet2.Success)
+            var matchRetangular = Regex.Match(nome, @"(\d{2,3})\s*[xX×]\s*(\d{2,3})");
+            if (matchRetangular.Success)
             {
-                double cm = int.Parse(matchRet2.Groups[1].Value, CultureInfo.InvariantCulture) / 2.0 / 100.0 / FT;
-                double cM = int.Parse(matchRet2.Groups[2].Value, CultureInfo.InvariantCulture) / 2.0 / 100.0 / FT;
+                double hxNome = int.Parse(matchRetangular.Groups[1].Value, CultureInfo.InvariantCulture) / 2.0 / 100.0 / FT;
+                double hyNome = int.Parse(matchRetangular.Groups[2].Value, CultureInfo.InvariantCulture) / 2.0 / 100.0 / FT;
                 // The name's "A x B" size in centimetres replaces the default only when both
                 // halves fit inside the outer box; e.g. "60x80" gives half-sizes of 30 cm and 40
                 // cm, in feet.
-                if (cm < p.Hx && cM < p.Hy) { hxIn = cm; hyIn = cM; }
+                if (hxNome < p.Hx && hyNome < p.Hy) { hxIn = hxNome; hyIn = hyNome; }
             }
             // Inner half-sizes are never allowed below half the outer ones, so an odd name or thin
             // geometry cannot collapse the inside to nothing.
