@@ -220,7 +220,7 @@ namespace DalreTor.Services
             // --- percorre cada prumada a partir do trecho mais baixo,
             //     sem invadir as outras prumadas (até 25 saltos) ---
             const double margemLivre = 0.3 / FT;
-             var perna = new HashSet<string>();  // chave: tubo + conector
+             var pontasContadas = new HashSet<string>();  // chave: tubo + conector
             for (int pi = 0; pi < ordenadas.Count; pi++)
             {
                 int prumada = pi + 1;
@@ -265,7 +265,7 @@ namespace DalreTor.Services
                                 // The key is the element id plus the connector id. It is shared by
                                 // every riser in this link, so an end reached from two risers is
                                 // counted only for the first one.
-                                if (!perna.Add(chave)) continue;
+                                if (!pontasContadas.Add(chave)) continue;
                                 pontos.Add(new PontoLigacao
                                 {
                                     Pos = orig,
