@@ -716,11 +716,11 @@ namespace DalreTor.Services
                         // "Ahead" means the direction toward the box centre is within about 45° of
                         // the pipe's plan direction (dot product > 0.7).
                         bool aponta = rel.GetLength() > 1e-6 && rel.Normalize().DotProduct(dirXY) > 0.7;
-                        return (Fi: c, Dist: Math.Sqrt(dx * dx + dy * dy), Frente: aponta);
+                        return (Caixa: c, Dist: Math.Sqrt(dx * dx + dy * dy), Frente: aponta);
                     }).OrderBy(x => x.Dist).Take(2).ToList();
-                    string cx = string.Join(" ; ", perto.Select(x => x.Fi.Curto + " " + x.Fi.Fi.Id.Value
+                    string cx = string.Join(" ; ", perto.Select(x => x.Caixa.Curto + " " + x.Caixa.Fi.Id.Value
                         + " a " + M(x.Dist) + " m" + (x.Frente ? " à frente" : "")
-                        + " (topo " + M(x.Fi.Bb.Max.Z) + ", conector Z " + (x.Fi.Conectores.Count > 0 ? string.Join("/", x.Fi.Conectores.Select(k => M(k.Pos.Z))) : "-") + ")"));
+                        + " (topo " + M(x.Caixa.Bb.Max.Z) + ", conector Z " + (x.Caixa.Conectores.Count > 0 ? string.Join("/", x.Caixa.Conectores.Select(k => M(k.Pos.Z))) : "-") + ")"));
 
                     // tubo do arquivo com ponta a até 1,5 m
                     var encostado = extremidades.Where(e => e.Pos.DistanceTo(pt.Pos) < 4.921259842519685)
