@@ -302,7 +302,7 @@ namespace DalreTor.Services
             }
 
             // 1) uma prumada para cada COLUNA: tubos empilhados na mesma descida são agrupados em XY
-            double tolXY = 0.05 / 0.3048;
+            double tolXY = 0.05 / FT;
             var colunas = new List<List<(Pipe Pipe, XYZ Ini, XYZ Fim)>>();
             foreach (var v in bruto.OrderBy(v => v.Ini.X).ThenBy(v => v.Ini.Y))
             {
@@ -343,7 +343,7 @@ namespace DalreTor.Services
             }
 
             // 2) de cada PÉ, percorre a rede abaixo dele
-            const double sobeTol = 0.30 / 0.3048;
+            const double sobeTol = 0.30 / FT;
             // Keyed by owner id and connector id across every column in the link, so an open end
             // reached from two feet is reported only once, under the first column that finds it.
             var jaPontados = new HashSet<string>();
@@ -817,7 +817,7 @@ namespace DalreTor.Services
                     // The ray starts 2 m above the point and goes straight down, so ground up to 2
                     // m above a buried pipe end is still found. Anything higher that lies in the
                     // listed categories, such as an upper floor slab, is missed.
-                    var origem = new XYZ(p.X, p.Y, p.Z + 2.0 / 0.3048);  // 2 m acima da ponta
+                    var origem = new XYZ(p.X, p.Y, p.Z + 2.0 / FT);  // 2 m acima da ponta
                     ReferenceWithContext hit = _ri.FindNearest(origem, XYZ.BasisZ.Negate());
                     if (hit == null) { oque = "nada abaixo"; return null; }
                     Reference r = hit.GetReference();
