@@ -314,12 +314,12 @@ namespace DalreTor.Services
                 var b = v[i + 1] - v[i];
                 var c = v[i + 2] - v[i + 1];
                 double la = EmPlanta(a), lb = EmPlanta(b), lc = EmPlanta(c);
-                // The "horiz" check actually requires a downward vertical segment: less than 2 mm
-                // in plan and Z going down.
-                bool horiz = la < 0.002 / FT && a.Z < 0;
+                // The vertical check requires a downward segment: less than 2 mm in plan and Z
+                // going down.
+                bool vertical = la < 0.002 / FT && a.Z < 0;
                 bool descida = lb > 0.01 / FT && b.Z < 0 && Math.Abs(-b.Z - lb) < 0.05 * lb;
                 bool fim = lc > 0.01 / FT && Math.Abs(c.Z) < 0.2 * lc;
-                if (horiz && descida && fim) return i;
+                if (vertical && descida && fim) return i;
             }
             return -1;
         }
@@ -456,9 +456,9 @@ namespace DalreTor.Services
                 if (j1 == null || j2 == null) throw new InvalidOperationException("faltou joelho");
                 // Each message is an empty string when the parameter got set, so Parametro is true
                 // only if both elbows ended up marked.
-                var marcados = new[] { LigacaoEmConexao(j1), LigacaoEmConexao(j2) }.Where(x => x.Length > 0).Distinct().ToList();
-                tj.Parametro = marcados.Count == 0;
-                tj.ObsParametro = string.Join("; ", marcados);
+                var naoMarcados = new[] { LigacaoEmConexao(j1), LigacaoEmConexao(j2) }.Where(x => x.Length > 0).Distinct().ToList();
+                tj.Parametro = naoMarcados.Count == 0;
+                tj.ObsParametro = string.Join("; ", naoMarcados);
                 doc.Regenerate();
                 // The elbows are joined only after the regenerate, so their connector positions
                 // reflect the marked parameter.
