@@ -433,7 +433,7 @@ namespace DalreTor.Views
                 // half-sizes. For example, Hx = 1.64 ft gives a plan width of 2 × 1.64 × 0.3048 ≈
                 // 1.00 m.
                 _lblCaixa.Text = string.Format("{0} (id {1}) · planta {2:0.00} × {3:0.00} m · ",
-                                     p.Nome, ((Element)p.Fi).Id.Value, 2 * p.Hx * 0.3048, 2 * p.Hy * 0.3048)
+                                     p.Nome, p.Fi.Id.Value, 2 * p.Hx * 0.3048, 2 * p.Hy * 0.3048)
                                  + string.Format("topo {0:0.00} · fundo {1:0.00} m. O terreno começa igual ao topo da caixa; ajuste se precisar.",
                                      p.ZTopo * 0.3048, p.ZFundo * 0.3048);
             }
