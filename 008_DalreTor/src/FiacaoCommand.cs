@@ -75,8 +75,8 @@ public class FiacaoCommand : IExternalCommand
         catch { }
 
         // Reads the project's wiring tag setup once, before the dialog, so the window can describe
-        // it; tagEmb comes back through the out parameter.
-        string desc = AnotadorTags.Descrever(doc, out bool tagEmb);
+        // it; temFamilia comes back through the out parameter.
+        string desc = AnotadorTags.Descrever(doc, out bool temFamilia);
 
         // Eletrodutos da vista (arquivo e vínculos), lidos uma vez antes da janela.
         var fontes = new List<Fonte>();
@@ -92,7 +92,7 @@ public class FiacaoCommand : IExternalCommand
         // The null-forgiving activeView! is reached only when viewPapel is true, which already
         // checked activeView for null.
         var window = new FiacaoWindow(activeView?.Name ?? "", viewPapel ? activeView!.Scale : 0, viewPapel,
-                                      desc, tagEmb, selInicial.Count, PastaDiagnostico(),
+                                      desc, temFamilia, selInicial.Count, PastaDiagnostico(),
                                       viewPapel ? fontesErro : "",
                                       fontes.Count > 0);
         Dono(window, uiApp);

@@ -12,13 +12,13 @@ namespace DalreTor.Services
     /// </summary>
     public static class AnotadorTags
     {
-        /// <summary>O que o projeto tem para anotar (linha "Anotação" da janela); tagEmb = há com o que anotar.</summary>
-        public static string Descrever(Document doc, out bool tagEmb)
+        /// <summary>O que o projeto tem para anotar (linha "Anotação" da janela); temFamilia = há com o que anotar.</summary>
+        public static string Descrever(Document doc, out bool temFamilia)
         {
             var molds = LerMoldes(doc, new StringBuilder());
             bool simbolo = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
                 .Any(s => { try { return s.Family.Name == Anotador.FAMILIA; } catch { return false; } });
-            tagEmb = molds.Count > 0 || simbolo;
+            temFamilia = molds.Count > 0 || simbolo;
             if (molds.Count > 0)
                 return string.Join(", ", molds.Select(m => "tags '" + m.Familia + "' (" + m.PorCombo.Count + " combinação(ões))"));
             return simbolo ? "símbolo '" + Anotador.FAMILIA + "' (sem tags de fiação)"
