@@ -351,8 +351,8 @@ public class FiacaoCommand : IExternalCommand
                     t2.Start();
                     foreach ((ElementId Id, Fios F) c in Anotador.Criados)
                     {
-                        Element fio = doc.GetElement(c.Id);
-                        if (fio is not null) Anotador.Preencher(fio, c.F);
+                        Element simbolo = doc.GetElement(c.Id);
+                        if (simbolo is not null) Anotador.Preencher(simbolo, c.F);
                     }
                     t2.Commit();
                 }

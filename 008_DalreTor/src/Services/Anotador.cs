@@ -284,7 +284,7 @@ namespace DalreTor.Services
             var ocupados = Ocupados(doc, vista, k, tela);           // tags, textos e símbolos que já estão na vista
             var segs = fontes.SelectMany(f => Segmentos(f, tela)).ToList();
             // Starts true and is cleared after the first symbol, across all sources and groups.
-            bool registradoUm = true;                               // só o primeiro símbolo é rastreado e relido
+            bool registrarPrimeiro = true;                          // só o primeiro símbolo é rastreado e relido
             foreach (var fonte in fontes)
             {
                 var s0 = fonte.DaSelecao(somente);
@@ -337,14 +337,14 @@ namespace DalreTor.Services
                         // Tracing is switched on only around the first symbol's parameter writes,
                         // so Por logs just that one; Rastro must be set back to null right after,
                         // or every later write would be appended to the report.
-                        if (registradoUm) { Rastro = sb; sb.AppendLine("  [gravação do 1º símbolo, id " + inst.Id.Value + "]"); }
+                        if (registrarPrimeiro) { Rastro = sb; sb.AppendLine("  [gravação do 1º símbolo, id " + inst.Id.Value + "]"); }
                         Preencher(inst, f);
                         Criados.Add((inst.Id, f));
                         Marcar(inst, chaveGrupo);
-                        if (registradoUm)
+                        if (registrarPrimeiro)
                         {
                             Rastro = null;
-                            registradoUm = false;
+                            registrarPrimeiro = false;
                             // Regenerate before rereading, so the dump below shows what the family
                             // actually holds after the writes rather than pending values.
                             doc.Regenerate();
@@ -421,10 +421,10 @@ namespace DalreTor.Services
         {
             try
             {
-                var sb = doc.GetElement(inst.Id) as AnnotationSymbol;
-                if (sb == null) { erro = "o símbolo não é anotação genérica"; return false; }
-                sb.addLeader();
-                var ld = sb.GetLeaders().LastOrDefault();
+                var simbolo = doc.GetElement(inst.Id) as AnnotationSymbol;
+                if (simbolo == null) { erro = "o símbolo não é anotação genérica"; return false; }
+                simbolo.addLeader();
+                var ld = simbolo.GetLeaders().LastOrDefault();
                 if (ld == null) { erro = "a família não criou a chamada"; return false; }
                 // The screen points are lifted to the symbol's own Z so the leader ends lie in its
                 // plane.
@@ -441,7 +441,7 @@ namespace DalreTor.Services
                 if (log != null)
                 {
                     doc.Regenerate();
-                    var ld2 = sb.GetLeaders().LastOrDefault();
+                    var ld2 = simbolo.GetLeaders().LastOrDefault();
                     log.AppendLine("  [chamada do 1º grupo, símbolo " + inst.Id.Value + " de x " + (x0 * 0.3048).ToString("0.000") + " a " + (x1 * 0.3048).ToString("0.000") + ", linha y " + (yBase * 0.3048).ToString("0.000") + ": "
                         + "âncora " + Mm(ld2?.Anchor) + ", cotovelo " + Mm(ld2?.Elbow) + ", ponta " + Mm(ld2?.End) + " (m, depois de regenerar)]");
                 }
