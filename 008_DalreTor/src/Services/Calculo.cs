@@ -118,10 +118,10 @@ namespace DalreTor.Services
                 {
                     // Switches in a command are sorted by the number of nodes on the tree path
                     // from the panel. Switches with no node or no path get double.MaxValue and go
-                    // last. The group is never empty, so caixa[0] always exists.
-                    var caixa = grp.OrderBy(e => DistArvore(rede, arv, noPainel.Value, e)).ToList();
-                    lotes[grp.Key] = caixa;
-                    loops.Add(caixa[0]); // interruptor do comando mais próximo do quadro
+                    // last. The group is never empty, so lote[0] always exists.
+                    var lote = grp.OrderBy(e => DistArvore(rede, arv, noPainel.Value, e)).ToList();
+                    lotes[grp.Key] = lote;
+                    loops.Add(lote[0]); // interruptor do comando mais próximo do quadro
                 }
                 foreach (var alvo in loops)
                     foreach (var cond in CaminhoItems(arv, noPainel.Value, alvo))

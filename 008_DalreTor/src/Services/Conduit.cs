@@ -52,17 +52,17 @@ namespace DalreTor.Services
             // becomes "2F+N+T".
             string m = Regex.Replace(nomeTipo ?? "", @"^\s*\d+[A-Za-z]?\s*\.\s*", "")
                             .ToUpperInvariant().Replace(" ", "");
-            int f = 0, n = 0, r = 0, t = 0, n2 = 0;
+            int f = 0, n = 0, r = 0, t = 0, num = 0;
             bool ok = false;
             foreach (char ch in m)
             {
-                if (char.IsDigit(ch)) { n2 = n2 * 10 + (ch - '0'); continue; }
+                if (char.IsDigit(ch)) { num = num * 10 + (ch - '0'); continue; }
                 // A '+' that closes a pending number fails the parse, so "2+F" is rejected.
-                if (ch == '+') { if (n2 != 0) return false; continue; } // número colado no "+" é inválido ("2+F")
+                if (ch == '+') { if (num != 0) return false; continue; } // número colado no "+" é inválido ("2+F")
                 // Digits before a letter are its count, and a bare letter counts 1, so "2F+R"
                 // gives F=2, R=1.
-                int q = n2 == 0 ? 1 : n2;
-                n2 = 0;
+                int q = num == 0 ? 1 : num;
+                num = 0;
                 switch (ch)
                 {
                     case 'F': f += q; break;
@@ -74,7 +74,7 @@ namespace DalreTor.Services
                 ok = true;
             }
             // Fails on an empty or letter-free name and on trailing digits such as "F+2".
-            if (!ok || n2 != 0) return false;
+            if (!ok || num != 0) return false;
             // N and T keep only presence, so "2N" and "N" give equal combos.
             c = new Combo(f, n > 0, r, t > 0);
             return true;
