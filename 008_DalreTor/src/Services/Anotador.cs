@@ -492,7 +492,7 @@ namespace DalreTor.Services
                 // With no solid pattern any existing region type is used as is; with no types at
                 // all null is returned and no arrowhead is drawn.
                 if (solido == null || tipos.Count == 0) return tipos.FirstOrDefault();   // sem cheio disponível, usa qualquer um que exista
-                var novo = (FilledRegionType)((Autodesk.Revit.DB.ElementType)tipos.First()).Duplicate(TIPO_SETA);
+                var novo = (FilledRegionType)tipos.First().Duplicate(TIPO_SETA);
                 novo.ForegroundPatternId = solido.Id;
                 novo.ForegroundPatternColor = new Color(0, 0, 0);
                 novo.BackgroundPatternId = ElementId.InvalidElementId;

@@ -255,7 +255,7 @@ namespace DalreTor.Services
             return p == null ? double.MaxValue : p.Count;
         }
 
-        static BuiltInCategory Cat(Element e) { try { return (BuiltInCategory)(long)e.Category.Id.Value; } catch { return BuiltInCategory.INVALID; } }
+        static BuiltInCategory Cat(Element e) { try { return (BuiltInCategory)e.Category.Id.Value; } catch { return BuiltInCategory.INVALID; } }
         static string IdInt(Element e) { try { return e.get_Parameter(BuiltInParameter.RBS_ELEC_SWITCH_ID_PARAM)?.AsString()?.Trim() ?? ""; } catch { return ""; } }
         static string Fam(Element e) { return e is FamilyInstance fi ? Try(() => fi.Symbol.Family.Name, "?") : Try(() => e.Name, "?"); }
 
