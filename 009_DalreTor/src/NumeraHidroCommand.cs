@@ -47,8 +47,8 @@ namespace DalreTor
                     {
                         try
                         {
-                            btn.LargeImage = (System.Windows.Media.ImageSource)CarregarIcone(iconPath, 32);
-                            btn.Image = (System.Windows.Media.ImageSource)CarregarIcone(iconPath, 16);
+                            btn.LargeImage = CarregarIcone(iconPath, 32);
+                            btn.Image = CarregarIcone(iconPath, 16);
                         }
                         catch { /* ícone opcional */ }
                     }
