@@ -263,7 +263,7 @@ namespace DalreTor
                 {
                     // Wall levels start 5 mm from the face and step 4 mm: 5, 9, 13, 17, 21, 25 mm,
                     // each costing 4 more.
-                    double tp = Pe(it.Horiz, baseL + n * ((5 + 4.0 * i) * _mm));
+                    double tp = Pe(it.Horiz, baseL + n * ((AFAST_PAREDE_MM + PASSO_NIVEL_MM * i) * _mm));
                     yield return (tp, it.TAlong0, i * 4);
                     if (mover)
                     {
