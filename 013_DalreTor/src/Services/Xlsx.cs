@@ -7,7 +7,7 @@ using System.Xml.Linq;
 namespace DalreTor.Services
 {
     /// <summary>
-    /// Leitor de Excel (.xlsx) sem depender do Excel nem de bibliotecas externas (R15).
+    /// Leitor de Excel (.xlsx) sem depender do Excel nem de bibliotecas externas.
     /// Um .xlsx é um ZIP de XML; esta classe lê só o essencial:
     ///   - os textos (xl/sharedStrings.xml)
     ///   - a lista de abas e o caminho de cada XML (xl/workbook.xml + relacionamentos)
@@ -32,7 +32,7 @@ namespace DalreTor.Services
 
         public Xlsx(string caminho)
         {
-            // FileShare amplo: outro Revit mantém o .xlsx aberto e nós lemos ao mesmo tempo (R2).
+            // FileShare amplo: outro Revit mantém o .xlsx aberto e nós lemos ao mesmo tempo.
             var fs = new FileStream(caminho, FileMode.Open, FileAccess.Read,
                                     FileShare.ReadWrite | FileShare.Delete);
             _zip = new ZipArchive(fs, ZipArchiveMode.Read);
