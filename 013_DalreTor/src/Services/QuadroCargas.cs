@@ -164,7 +164,7 @@ namespace DalreTor.Services {
             foreach (Quadro q in quadros) {
                 // A "Tipo" cell from the QDC sheet wins unless it is empty or only a dash; the
                 // lookup by sheet name ignores case.
-                string dr; if (qdcCelulas.TipoPorQuadro.TryGetValue(q.Aba, out dr) && dr.Length > 0 && dr != "—" && dr != "-") { q.Barramento = dr; q.OrigemBarramento = "planilha"; }
+                string tipo; if (qdcCelulas.TipoPorQuadro.TryGetValue(q.Aba, out tipo) && tipo.Length > 0 && tipo != "—" && tipo != "-") { q.Barramento = tipo; q.OrigemBarramento = "planilha"; }
                 else { q.Barramento = qdcCelulas.Calcular(q); q.OrigemBarramento = "calculado"; if (q.Barramento.Length > 0) semResultado++; }   // Calcular pode dar "" (sem o geral)
                 // A spare count from the QDC sheet replaces the per-circuit estimate set in
                 // LerQuadro; a negative value falls back to the calculation.
@@ -220,7 +220,7 @@ namespace DalreTor.Services {
             string cQdcVa = Coluna("QDC (VA)");
             var cIn = ColunaTexto("In COMERCIAL DO IDR (A)");
             var polosCol = ColunaTexto("POLOS DO IDR");
-            var idRCCol = ColunaTexto("TOPOLOGIA DO DR NO QUADRO");
+            var topologiaCol = ColunaTexto("TOPOLOGIA DO DR NO QUADRO");
             var faltam = new List<string>();
             if (cVa == null) faltam.Add("CARGA TOTAL (VA)");
             if (cFas == null) faltam.Add("FASES");
@@ -243,7 +243,7 @@ namespace DalreTor.Services {
             // used only when no digit followed by "P" is found.
             Match mp = Regex.Match(T(c, cIdr, i), @"(\d)\s*P"); // "2P" de "CLASSICO - 2P/30 A"
             q.IdrPolos = mp.Success ? mp.Groups[1].Value + "P" : T(c, polosCol, i).Trim();   // planilha antiga: coluna fixa
-            q.IdrTopologia = T(c, idRCCol, i).Trim();
+            q.IdrTopologia = T(c, topologiaCol, i).Trim();
             // A board with no readable voltage gets 220 V when it is single-phase and 380 V
             // otherwise.
             if (double.IsNaN(q.Tensao)) q.Tensao = q.Fases == 1 ? 220 : 380;

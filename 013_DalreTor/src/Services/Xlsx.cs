@@ -94,7 +94,7 @@ namespace DalreTor.Services
                         {
                             // Lê um trecho só (a célula) e segue adiante.
                             var c = (XElement)XNode.ReadFrom(r);
-                            string r2 = (string)c.Attribute("r");
+                            string celula = (string)c.Attribute("r");
                             string tipo = (string)c.Attribute("t") ?? "n";
                             string texto = null;
                             var v = c.Elements().FirstOrDefault(x => x.Name.LocalName == "v");
@@ -115,7 +115,7 @@ namespace DalreTor.Services
 
                             // Empty cells are not stored. A repeated reference keeps the last
                             // value.
-                            if (r2 != null && !string.IsNullOrEmpty(texto)) e[r2] = texto;
+                            if (celula != null && !string.IsNullOrEmpty(texto)) e[celula] = texto;
                         }
                         else r.Read();
                     }
