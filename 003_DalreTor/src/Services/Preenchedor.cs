@@ -82,8 +82,7 @@ namespace DalreTor.Services
             var sist = (Try(() => fonte.get_Parameter(BuiltInParameter.RBS_SYSTEM_ABBREVIATION_PARAM)?.AsString()) ?? "").Trim();
             if (sist.Length > 0) { origem = "abreviatura do sistema"; return sist; }
 
-            PipingSystemType tipo = null;
-            tipo = TipoDireto(doc, fonte);
+            PipingSystemType tipo = TipoDireto(doc, fonte);
             if (tipo != null) origem = $"tipo '{Try(() => tipo.Name, "?")}' do próprio elemento";
             else
             {
@@ -141,8 +140,8 @@ namespace DalreTor.Services
             var t = Catalogo.Norm(Partes(e));
             if (e is FamilyInstance fi)
             {
-                var sub = Try(() => fi.SuperComponent);
-                if (sub != null) t += " " + Catalogo.Norm(Partes(sub));
+                var pai = Try(() => fi.SuperComponent);
+                if (pai != null) t += " " + Catalogo.Norm(Partes(pai));
             }
             // Underscores and hyphens become spaces so that multi-word terms such as "BOCA DE
             // LOBO" still match in names like "Boca_de_lobo".

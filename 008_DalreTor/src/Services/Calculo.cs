@@ -118,10 +118,10 @@ namespace DalreTor.Services
                 {
                     // Switches in a command are sorted by the number of nodes on the tree path
                     // from the panel. Switches with no node or no path get double.MaxValue and go
-                    // last. The group is never empty, so caixa[0] always exists.
-                    var caixa = grp.OrderBy(e => DistArvore(rede, arv, noPainel.Value, e)).ToList();
-                    lotes[grp.Key] = caixa;
-                    loops.Add(caixa[0]); // interruptor do comando mais próximo do quadro
+                    // last. The group is never empty, so lote[0] always exists.
+                    var lote = grp.OrderBy(e => DistArvore(rede, arv, noPainel.Value, e)).ToList();
+                    lotes[grp.Key] = lote;
+                    loops.Add(lote[0]); // interruptor do comando mais próximo do quadro
                 }
                 foreach (var alvo in loops)
                     foreach (var cond in CaminhoItems(arv, noPainel.Value, alvo))
@@ -255,7 +255,7 @@ namespace DalreTor.Services
             return p == null ? double.MaxValue : p.Count;
         }
 
-        static BuiltInCategory Cat(Element e) { try { return (BuiltInCategory)(long)e.Category.Id.Value; } catch { return BuiltInCategory.INVALID; } }
+        static BuiltInCategory Cat(Element e) { try { return (BuiltInCategory)e.Category.Id.Value; } catch { return BuiltInCategory.INVALID; } }
         static string IdInt(Element e) { try { return e.get_Parameter(BuiltInParameter.RBS_ELEC_SWITCH_ID_PARAM)?.AsString()?.Trim() ?? ""; } catch { return ""; } }
         static string Fam(Element e) { return e is FamilyInstance fi ? Try(() => fi.Symbol.Family.Name, "?") : Try(() => e.Name, "?"); }
 

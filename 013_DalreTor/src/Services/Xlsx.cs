@@ -7,7 +7,7 @@ using System.Xml.Linq;
 namespace DalreTor.Services
 {
     /// <summary>
-    /// Leitor de Excel (.xlsx) sem depender do Excel nem de bibliotecas externas (R15).
+    /// Leitor de Excel (.xlsx) sem depender do Excel nem de bibliotecas externas.
     /// Um .xlsx é um ZIP de XML; esta classe lê só o essencial:
     ///   - os textos (xl/sharedStrings.xml)
     ///   - a lista de abas e o caminho de cada XML (xl/workbook.xml + relacionamentos)
@@ -32,7 +32,7 @@ namespace DalreTor.Services
 
         public Xlsx(string caminho)
         {
-            // FileShare amplo: outro Revit mantém o .xlsx aberto e nós lemos ao mesmo tempo (R2).
+            // FileShare amplo: outro Revit mantém o .xlsx aberto e nós lemos ao mesmo tempo.
             var fs = new FileStream(caminho, FileMode.Open, FileAccess.Read,
                                     FileShare.ReadWrite | FileShare.Delete);
             _zip = new ZipArchive(fs, ZipArchiveMode.Read);
@@ -94,7 +94,7 @@ namespace DalreTor.Services
                         {
                             // Lê um trecho só (a célula) e segue adiante.
                             var c = (XElement)XNode.ReadFrom(r);
-                            string r2 = (string)c.Attribute("r");
+                            string celula = (string)c.Attribute("r");
                             string tipo = (string)c.Attribute("t") ?? "n";
                             string texto = null;
                             var v = c.Elements().FirstOrDefault(x => x.Name.LocalName == "v");
@@ -115,7 +115,7 @@ namespace DalreTor.Services
 
                             // Empty cells are not stored. A repeated reference keeps the last
                             // value.
-                            if (r2 != null && !string.IsNullOrEmpty(texto)) e[r2] = texto;
+                            if (celula != null && !string.IsNullOrEmpty(texto)) e[celula] = texto;
                         }
                         else r.Read();
                     }
