@@ -63,7 +63,7 @@ namespace DalreTor.Services
         /// <summary>
         /// A null point is always outside the limit, and the bounds are inclusive on every axis.
         /// </summary>
-        private static bool DentroDoLimite(XYZ p, ref bw a) => p != null && p.X >= a.mn.X && p.X <= a.mx.X && p.Y >= a.mn.Y && p.Y <= a.mx.Y && p.Z >= a.mn.Z && p.Z <= a.mx.Z;
+        private static bool DentroDoLimite(XYZ p, ref Limite a) => p != null && p.X >= a.mn.X && p.X <= a.mx.X && p.Y >= a.mn.Y && p.Y <= a.mx.Y && p.Z >= a.mn.Z && p.Z <= a.mx.Z;
 
         public class Resultado
         {

@@ -10,7 +10,7 @@ namespace DalreTor.Services
     public partial class HidCalculator
     {
         /// <summary>Caixa com dois cantos (mínimo e máximo), lida por DentroDoLimite.</summary>
-        private struct bw { public XYZ mn, mx; }
+        private struct Limite { public XYZ mn, mx; }
 
         /// <summary>Diâmetro nominal do elemento, em pés: o do tubo ou o maior conector redondo.</summary>
         private static double DiametroNominal(Element e)

@@ -253,7 +253,7 @@ namespace DalreTor.Services
             // da geometria inteira.
             log.AppendLine();
             log.AppendLine("--- DECISÕES DOS NÓS (simulação — a qual segmento cada tê/caixa/união aderiu) ---");
-            foreach (var adj in log2.Take(60)) log.AppendLine("   " + adj);
+            foreach (var l in log2.Take(60)) log.AppendLine("   " + l);
             if (log2.Count > 60) log.AppendLine($"   ... (+{log2.Count - 60})");
 
             // Conflitos que SOBRARAM na tabela aprendida: assinaturas com

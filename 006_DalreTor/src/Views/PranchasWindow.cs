@@ -849,25 +849,25 @@ namespace DalreTor.Views
             for (int i = 0; i < sel.Count; i++) porChave[(i + 1).ToString("0000")] = sel[i];
 
             int meuPid = Process.GetCurrentProcess().Id;
-            string por;
-            List<Process> sessoes = Turbo.AbrirRevits(job, _o.Sessoes - 1, out por);
+            string erro;
+            List<Process> sessoes = Turbo.AbrirRevits(job, _o.Sessoes - 1, out erro);
 
             // capitão é "este Revit"; os trabalhadores "Revit 2", "3"…
             Dictionary<int, string> nomeDe = new Dictionary<int, string> { { meuPid, "este Revit" } };
             // Workers are named in the order they were opened: the first extra process is "Revit
             // 2".
             for (int i = 0; i < sessoes.Count; i++) nomeDe[sessoes[i].Id] = "Revit " + (i + 2);
-            Func<int, string> fl = pid => { string nome; return nomeDe.TryGetValue(pid, out nome) ? nome : "PID " + pid; };
+            Func<int, string> rotuloDe = pid => { string nome; return nomeDe.TryGetValue(pid, out nome) ? nome : "PID " + pid; };
 
             Registrar(sessoes.Count > 0
                 ? "Turbo: abrindo " + sessoes.Count + " Revit(s) a mais em segundo plano com o arquivo salvo "
                     + "(leva uns 2 a 3 min até eles começarem). Este Revit já começa."
-                : "Turbo: não consegui abrir Revits a mais (" + por + "); sigo só com este.");
+                : "Turbo: não consegui abrir Revits a mais (" + erro + "); sigo só com este.");
             rel.AppendLine("Turbo: " + (sessoes.Count + 1) + " Revit(s) · controle em " + job.Pasta);
             Bombear();
 
             // ---- a fila
-            double txMedia = 0;
+            double segMaisLenta = 0;
             HashSet<string> prontas = new HashSet<string>();
             HashSet<int> contadas = new HashSet<int>(); // erro antigo é contado uma vez só
             bool aMatar = false;
@@ -888,19 +888,19 @@ namespace DalreTor.Views
                     TurboResultado r = kv.Value;
                     v.F.SegPdf = r.SegPdf;
                     v.F.SegDwg = r.SegDwg;
-                    // txMedia keeps the slowest sheet seen so far, not an average. Example: sheets
-                    // of 30 s, 200 s and 90 s leave txMedia = 200.
-                    txMedia = Math.Max(txMedia, r.SegPdf + r.SegDwg);
+                    // segMaisLenta keeps the slowest sheet seen so far, not an average. Example: sheets
+                    // of 30 s, 200 s and 90 s leave segMaisLenta = 200.
+                    segMaisLenta = Math.Max(segMaisLenta, r.SegPdf + r.SegDwg);
                     feitas++;
                     if (r.Erro.Length > 0) comErro++;
                     List<string> partes = new List<string>();
                     if (_o.Pdf) partes.Add("PDF " + Exportador.Seg(r.SegPdf));
                     if (_o.Dwg) partes.Add("DWG " + Exportador.Seg(r.SegDwg));
                     v.Situacao = (r.Erro.Length == 0 ? "✔ " : "✘ " + r.Erro + " · ") + string.Join(" · ", partes)
-                        + " · " + fl(r.Pid);
+                        + " · " + rotuloDe(r.Pid);
                     rel.AppendLine(v.Numero + ";" + v.Nome + ";" + v.NomeArquivo + ";"
                         + r.SegPdf.ToString("0.0") + ";" + r.SegDwg.ToString("0.0") + ";"
-                        + (r.Erro.Length == 0 ? "ok" : r.Erro) + ";" + fl(r.Pid));
+                        + (r.Erro.Length == 0 ? "ok" : r.Erro) + ";" + rotuloDe(r.Pid));
                 }
                 _barra.Value = feitas;
 
@@ -908,7 +908,7 @@ namespace DalreTor.Views
 
                 // recovery: quem passou do tempo de uma folha (travado de verdade) é
                 // fechado à força e a folha volta para a fila; quem sumiu também
-                double tolerancia = Math.Max(15 * 60, 4 * txMedia); // arquivo grande demora MUITO
+                double tolerancia = Math.Max(15 * 60, 4 * segMaisLenta); // arquivo grande demora MUITO
                 foreach (KeyValuePair<string, System.ValueTuple<int, DateTime>> kv in Turbo.EmAndamento(job))
                 {
                     // The captain's own sheet is never treated as stuck here. While it is being
@@ -923,7 +923,7 @@ namespace DalreTor.Views
                     if (travou)
                     {
                         try { p.Kill(); } catch { }
-                        Registrar(fl(kv.Value.Item1) + " passou de " + Exportador.Seg(tolerancia)
+                        Registrar(rotuloDe(kv.Value.Item1) + " passou de " + Exportador.Seg(tolerancia)
                             + " numa folha só: fechei ele e a folha voltou para a fila.");
                     }
                     if (sumiu || travou)
@@ -942,7 +942,7 @@ namespace DalreTor.Views
                     if (kv.Value.Item1 == meuPid) continue;
                     FolhaVM v;
                     if (porChave.TryGetValue(kv.Key, out v))
-                        v.Situacao = "exportando… · " + fl(kv.Value.Item1);
+                        v.Situacao = "exportando… · " + rotuloDe(kv.Value.Item1);
                 }
                 // trabalhador que parou com erro: avisa UMA vez só e segue
                 // com os outros (a folha dele voltou para a fila e outro Revit pega)
@@ -954,10 +954,10 @@ namespace DalreTor.Views
                     // only once. An error is logged only the first time.
                     if (p.HasExited && contadas.Add(p.Id) && estados.TryGetValue(p.Id, out est)
                         && est.StartsWith("erro"))
-                        Registrar(fl(p.Id) + " parou com " + est + ". Diário: "
+                        Registrar(rotuloDe(p.Id) + " parou com " + est + ". Diário: "
                             + Path.Combine(job.Pasta, "trabalhador-" + p.Id + ".log"));
                 }
-                var status = sessoes.Select(fn => fl(fn.Id) + ": " + (estados.TryGetValue(fn.Id, out string e)
+                var status = sessoes.Select(fn => rotuloDe(fn.Id) + ": " + (estados.TryGetValue(fn.Id, out string e)
                     ? (fn.HasExited && !e.StartsWith("erro") && !e.StartsWith("terminou") ? "fechado" : e)
                     : (fn.HasExited ? "fechado" : "abrindo o Revit")));
                 double media = feitas > 0 ? relogio.Elapsed.TotalSeconds / feitas : 0;
