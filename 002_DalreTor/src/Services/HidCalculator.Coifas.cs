@@ -71,7 +71,7 @@ namespace DalreTor.Services
                     if (bb == null) continue;
                     // The box is widened by 0.1 internal units (feet) on every side, so pipes that
                     // end flush at the hood surface still count as crossing.
-                    double g = 0.100;
+                    double g = HidConfig.FOLGA_COIFA_FT;
                     XYZ mn = new XYZ(bb.Min.X - g, bb.Min.Y - g, bb.Min.Z - g);
                     XYZ mx = new XYZ(bb.Max.X + g, bb.Max.Y + g, bb.Max.Z + g);
 
@@ -109,7 +109,7 @@ namespace DalreTor.Services
                     // Horizontal radius of 5 ft, measured from the centre of the hood box in plan.
                     // Neighbours farther out belong to other runs even when they sit above the
                     // slab.
-                    const double raioLaje = 5.0;
+                    const double raioLaje = HidConfig.RAIO_COIFA_FT;
 
                     while (fila.Count > 0)
                     {
@@ -154,10 +154,10 @@ namespace DalreTor.Services
                                 // The limit is 8 elements. A segment with 9 or more above the slab
                                 // is refused, and the neighbour is recorded in rotaPropria so it
                                 // is also skipped later when the owning branch is chosen.
-                                if (acimaDaLaje > 8)
+                                if (acimaDaLaje > HidConfig.COIFA_ACIMA_SEG_MAX)
                                 {
                                     log?.Add("   COIFA " + coifa.Id + " NÃO absorveu id " + vid.Value + ": rota própria "
-                                        + "(" + acimaDaLaje + " elem. ACIMA da laje > teto " + 8 + ")");
+                                        + "(" + acimaDaLaje + " elem. ACIMA da laje > teto " + HidConfig.COIFA_ACIMA_SEG_MAX + ")");
                                     rotaPropria.Add(vid);
                                     continue;
                                 }
@@ -249,7 +249,7 @@ namespace DalreTor.Services
                                             // Otherwise a fallback applies: its reference point
                                             // must be no lower than pisoTopo and within 1 ft of
                                             // the top.
-                                            if (c.Origin.DistanceTo(topo) <= 0.26)
+                                            if (c.Origin.DistanceTo(topo) <= HidConfig.COIFA_AGUA_PONTE_FT)
                                             {
                                                 liga = true;
                                                 break;
@@ -308,7 +308,7 @@ namespace DalreTor.Services
                                     // The walk goes at most 12 steps deep. A part that would be
                                     // step 13 is not taken, and redeSegue marks that the network
                                     // goes on past the limit.
-                                    if (nivel[atualAgua] + 1 > 12)
+                                    if (nivel[atualAgua] + 1 > HidConfig.COIFA_AGUA_MAX_PECAS)
                                     {
                                         redeSegue = true;
                                         continue;

@@ -166,7 +166,7 @@ namespace DalreTor.Services
                 foreach (double lv in niveisOrd) { if (lv > p.Z + 0.33) break; pavAcima = lv; }
                 // Counts as above the ceiling void when the point is 4.43 ft or more above that
                 // floor, e.g. floor at 10.0 and point at 14.5 gives 4.5 and returns true.
-                return (p.Z - pavAcima) >= 4.43;
+                return (p.Z - pavAcima) >= HidConfig.ENTREFORRO_COTA_FT;
             }
 
             /// <summary>Nome do nível do elemento (dono).</summary>
@@ -226,7 +226,7 @@ namespace DalreTor.Services
                     XYZ vz = porId.TryGetValue(vizId, out vze) ? calc.PontoDe(vze) : null;
                     // Fallback when no connector answers: the neighbour must sit more than 0.5 ft
                     // (internal units) above this node's point to count as rising.
-                    if (a != null && vz != null && vz.Z - a.Z > 0.5)
+                    if (a != null && vz != null && vz.Z - a.Z > HidConfig.SUBIDA_MIN_FT)
                         return true;
                 }
                 catch { }
