@@ -245,7 +245,7 @@ namespace DalreTor.Services
                 string amb = "";
                 // The room comes from the second field of the element's key, split on the \x1
                 // separator. Elements without a key or with a single field have no room.
-                string ck; if (chaves.TryGetValue(x.Id, out ck)) { var pp = ck.Split('\x1'); if (pp.Length > 1) amb = pp[1]; }
+                string ck; if (chaves.TryGetValue(x.Id, out ck)) { var pp = ck.Split(SEP); if (pp.Length > 1) amb = pp[1]; }
                 // When rooms are configured, an element with no known room is never a boundary.
                 if (amb.Length == 0) return false; // sem ambiente conhecido
                 return HidConfig.FRONTEIRA_AMBIENTES.Any(a => HidConfig.Norm(amb).Contains(HidConfig.Norm(a)));
