@@ -99,8 +99,8 @@ namespace DalreTor.Services
         public View3D ObterOuCriarPreview(List<ElementId> ids)
         {
             var preview = new FilteredElementCollector(_doc).OfClass(typeof(View3D))
-                .Cast<View3D>().FirstOrDefault(v => !((View)v).IsTemplate
-                    && ((Element)v).Name.Equals(NOME_PREVIEW, StringComparison.OrdinalIgnoreCase));
+                .Cast<View3D>().FirstOrDefault(v => !v.IsTemplate
+                    && v.Name.Equals(NOME_PREVIEW, StringComparison.OrdinalIgnoreCase));
             if (preview == null)
             {
                 var vft = new FilteredElementCollector(_doc).OfClass(typeof(ViewFamilyType))
@@ -113,7 +113,7 @@ namespace DalreTor.Services
             {
                 // A reused preview has its previous temporary isolation cleared first, so the new
                 // set replaces the old one instead of being applied inside it.
-                try { if (((View)preview).IsTemporaryHideIsolateActive()) ((View)preview).DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate); } catch { }
+                try { if (preview.IsTemporaryHideIsolateActive()) preview.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate); } catch { }
                 // A locked 3D view rejects SetOrientation, so it is unlocked before the visibility
                 // step reorients it.
                 try { if (preview.IsLocked) preview.Unlock(); } catch { }
@@ -133,7 +133,7 @@ namespace DalreTor.Services
                 {
                     try { preview.IsSectionBoxActive = false; } catch { }
                 }
-                try { ((View)preview).IsolateElementsTemporary(ids); } catch { }
+                try { preview.IsolateElementsTemporary(ids); } catch { }
             }
             return preview;
         }
@@ -145,18 +145,18 @@ namespace DalreTor.Services
         public void AplicarVisibilidade(View3D view, List<ElementId> alvos)
         {
             if (view == null) return;
-            try { ((View)view).DetailLevel = Detalhe; } catch { }
-            try { ((View)view).Scale = Escala; } catch { }
+            try { view.DetailLevel = Detalhe; } catch { }
+            try { view.Scale = Escala; } catch { }
             // Orientation is only changed on unlocked views. A view that stays locked keeps its
             // current camera.
             try { if (!view.IsLocked) view.SetOrientation(OrientacaoEscolhida()); } catch { }
             // The template is removed before the per-view overrides below, because a template
             // would control detail level, filters and categories and would block them.
-            try { ((View)view).ViewTemplateId = ElementId.InvalidElementId; } catch { }
-            try { ((View)view).DisplayStyle = DisplayStyle.ShadingWithEdges; } catch { }
+            try { view.ViewTemplateId = ElementId.InvalidElementId; } catch { }
+            try { view.DisplayStyle = DisplayStyle.ShadingWithEdges; } catch { }
             // Remove filtros de visibilidade (senão o detalhe some e fica só o
             // retângulo do section box).
-            try { foreach (var f in ((View)view).GetFilters().ToList()) { try { ((View)view).RemoveFilter(f); } catch { } } } catch { }
+            try { foreach (var f in view.GetFilters().ToList()) { try { view.RemoveFilter(f); } catch { } } } catch { }
             GarantirCategoriasVisiveis(view);
             GarantirWorksetsVisiveis(view);
             // Hiding the section box category leaves the box active but keeps its outline from
@@ -335,12 +335,12 @@ namespace DalreTor.Services
             {
                 foreach (var id in new FilteredElementCollector(_doc).OfClass(typeof(View3D))
                     .Cast<View3D>()
-                    .Where(v => !((View)v).IsTemplate
-                        && ((Element)v).Name.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase)
-                        && (porSubpeca || !((Element)v).Name.StartsWith(PREF_VISTA_SUB, StringComparison.OrdinalIgnoreCase))
-                        && !((Element)v).Name.Equals(NOME_PREVIEW, StringComparison.OrdinalIgnoreCase)
-                        && ((Element)v).Id != ((Element)_doc.ActiveView).Id)
-                    .Select(v => ((Element)v).Id).ToList())
+                    .Where(v => !v.IsTemplate
+                        && v.Name.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase)
+                        && (porSubpeca || !v.Name.StartsWith(PREF_VISTA_SUB, StringComparison.OrdinalIgnoreCase))
+                        && !v.Name.Equals(NOME_PREVIEW, StringComparison.OrdinalIgnoreCase)
+                        && v.Id != _doc.ActiveView.Id)
+                    .Select(v => v.Id).ToList())
                     try { _doc.Delete(id); } catch { }
             }
             catch { }
@@ -352,16 +352,16 @@ namespace DalreTor.Services
             {
                 var exist = new FilteredElementCollector(_doc).OfClass(typeof(View))
                     .Cast<View>().FirstOrDefault(x => !x.IsTemplate
-                        && ((Element)x).Name.Equals(nome, StringComparison.OrdinalIgnoreCase)
-                        && ((Element)x).Id != excluir && ((Element)x).Id != ((Element)_doc.ActiveView).Id);
-                if (exist != null) _doc.Delete(((Element)exist).Id);
+                        && x.Name.Equals(nome, StringComparison.OrdinalIgnoreCase)
+                        && x.Id != excluir && x.Id != _doc.ActiveView.Id);
+                if (exist != null) _doc.Delete(exist.Id);
             }
             catch { }
         }
 
         private string NomeUnicoVista(string baseNome)
         {
-            var usados = new HashSet<string>(new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>().Select(v => ((Element)v).Name), StringComparer.OrdinalIgnoreCase);
+            var usados = new HashSet<string>(new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>().Select(v => v.Name), StringComparer.OrdinalIgnoreCase);
             if (!usados.Contains(baseNome)) return baseNome;
             // Suffixes run from "(2)" to "(998)". If every one is taken, the base name is returned
             // anyway and the rename in CriarVista fails silently.
