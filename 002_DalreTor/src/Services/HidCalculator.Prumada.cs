@@ -63,7 +63,7 @@ namespace DalreTor.Services
         /// <summary>
         /// A null point is always outside the limit, and the bounds are inclusive on every axis.
         /// </summary>
-        private static bool DentroDoLimite(XYZ p, ref bw a) => p != null && p.X >= a.mn.X && p.X <= a.mx.X && p.Y >= a.mn.Y && p.Y <= a.mx.Y && p.Z >= a.mn.Z && p.Z <= a.mx.Z;
+        private static bool DentroDoLimite(XYZ p, ref Limite a) => p != null && p.X >= a.mn.X && p.X <= a.mx.X && p.Y >= a.mn.Y && p.Y <= a.mx.Y && p.Z >= a.mn.Z && p.Z <= a.mx.Z;
 
         public class Resultado
         {
@@ -166,7 +166,7 @@ namespace DalreTor.Services
                 foreach (double lv in niveisOrd) { if (lv > p.Z + 0.33) break; pavAcima = lv; }
                 // Counts as above the ceiling void when the point is 4.43 ft or more above that
                 // floor, e.g. floor at 10.0 and point at 14.5 gives 4.5 and returns true.
-                return (p.Z - pavAcima) >= 4.43;
+                return (p.Z - pavAcima) >= HidConfig.ENTREFORRO_COTA_FT;
             }
 
             /// <summary>Nome do nível do elemento (dono).</summary>
@@ -226,7 +226,7 @@ namespace DalreTor.Services
                     XYZ vz = porId.TryGetValue(vizId, out vze) ? calc.PontoDe(vze) : null;
                     // Fallback when no connector answers: the neighbour must sit more than 0.5 ft
                     // (internal units) above this node's point to count as rising.
-                    if (a != null && vz != null && vz.Z - a.Z > 0.5)
+                    if (a != null && vz != null && vz.Z - a.Z > HidConfig.SUBIDA_MIN_FT)
                         return true;
                 }
                 catch { }
@@ -245,7 +245,7 @@ namespace DalreTor.Services
                 string amb = "";
                 // The room comes from the second field of the element's key, split on the \x1
                 // separator. Elements without a key or with a single field have no room.
-                string ck; if (chaves.TryGetValue(x.Id, out ck)) { var pp = ck.Split('\x1'); if (pp.Length > 1) amb = pp[1]; }
+                string ck; if (chaves.TryGetValue(x.Id, out ck)) { var pp = ck.Split(SEP); if (pp.Length > 1) amb = pp[1]; }
                 // When rooms are configured, an element with no known room is never a boundary.
                 if (amb.Length == 0) return false; // sem ambiente conhecido
                 return HidConfig.FRONTEIRA_AMBIENTES.Any(a => HidConfig.Norm(amb).Contains(HidConfig.Norm(a)));
