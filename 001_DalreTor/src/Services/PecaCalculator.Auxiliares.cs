@@ -56,14 +56,14 @@ namespace DalreTor.Services
         }
 
         /// <summary>Caixa do dispositivo (null quando não há).</summary>
-        private static BoundingBoxXYZ dp(Element e)
+        private static BoundingBoxXYZ CaixaDispositivo(Element e)
         {
             try { return e?.get_BoundingBox(null); } catch { return null; }
         }
 
         /// <summary>Descrição de uma linha do quantitativo: a "Descrição do Material" (com o tipo, nas
         /// famílias de FAMILIAS_DESC_MAIS_TIPO); sem ela, o texto padrão.</summary>
-        private string dt(Element e, string fallback)
+        private string DescricaoLinha(Element e, string fallback)
         {
             string d = DescricaoMaterial(e);
             if (string.IsNullOrWhiteSpace(d)) return fallback;

@@ -413,12 +413,12 @@ namespace DalreTor.Services
                         if (ordem.Count > 0)
                         {
                             // Elementos sem trecho herdam do vizinho; sem vizinho, o primeiro.
-                            var vagues = ids.Where(id => !elemParaTrecho.ContainsKey(id)).OrderBy(id => Dist(id)).ThenBy(id => id.Value).ToList();
+                            var vagos = ids.Where(id => !elemParaTrecho.ContainsKey(id)).OrderBy(id => Dist(id)).ThenBy(id => id.Value).ToList();
                             bool mudouV = true;
                             while (mudouV)
                             {
                                 mudouV = false;
-                                foreach (var idv in vagues)
+                                foreach (var idv in vagos)
                                 {
                                     if (elemParaTrecho.ContainsKey(idv)) continue;
                                     var viz = adj[idv].Where(n => elemParaTrecho.ContainsKey(n)).OrderBy(n => Dist(n)).ThenBy(n => n.Value).FirstOrDefault();
@@ -427,7 +427,7 @@ namespace DalreTor.Services
                             }
                             // Whatever stays unreachable from any coded neighbour falls back to
                             // the first subpeça (closest to the entry).
-                            foreach (var idv in vagues)
+                            foreach (var idv in vagos)
                                 if (!elemParaTrecho.ContainsKey(idv)) elemParaTrecho[idv] = ordem[0];
                         }
 

@@ -78,17 +78,17 @@ namespace DalreTor.Services
         // primeiro ponto desse loop.
         private static XYZ PontoRotuloComodo(Room r, List<List<XYZ>> loops)
         {
-            var centroide = loops.OrderByDescending(l => l.Count).FirstOrDefault();
-            if (centroide != null && centroide.Count > 0)
+            var maiorLoop = loops.OrderByDescending(l => l.Count).FirstOrDefault();
+            if (maiorLoop != null && maiorLoop.Count > 0)
             {
                 double mnX = double.MaxValue, mnY = double.MaxValue, mxX = double.MinValue, mxY = double.MinValue;
-                foreach (var p in centroide)
+                foreach (var p in maiorLoop)
                 {
                     if (p.X < mnX) mnX = p.X; if (p.X > mxX) mxX = p.X;
                     if (p.Y < mnY) mnY = p.Y; if (p.Y > mxY) mxY = p.Y;
                 }
                 var c = new XYZ((mnX + mxX) / 2.0, (mnY + mxY) / 2.0, 0);
-                if (PontoDentroPoligono(c, centroide)) return c;
+                if (PontoDentroPoligono(c, maiorLoop)) return c;
             }
             try
             {
@@ -96,7 +96,7 @@ namespace DalreTor.Services
                     return new XYZ(lp.Point.X, lp.Point.Y, 0);
             }
             catch { }
-            return (centroide != null && centroide.Count > 0) ? centroide[0] : null;
+            return (maiorLoop != null && maiorLoop.Count > 0) ? maiorLoop[0] : null;
         }
 
         // ---------- Coleta os cômodos e seus contornos ----------

@@ -92,7 +92,7 @@ namespace DalreTor.Services
         public string AmbienteDe(string id, bool porSubpeca)
         {
             if (string.IsNullOrWhiteSpace(id)) return string.Empty;
-            string csv = porSubpeca ? PARAM_SUBPECA : PARAM_PECA;
+            string paramNome = porSubpeca ? PARAM_SUBPECA : PARAM_PECA;
             string alvoRaw = id.Trim();
 
             // Prefere o ambiente dos próprios aparelhos; o do eletroduto e da conexão
@@ -103,7 +103,7 @@ namespace DalreTor.Services
             {
                 // The comparison is trimmed and case-insensitive. Elements with no room value are
                 // ignored.
-                string s = (LerValor(LookupFlex(x, csv)) ?? "").Trim();
+                string s = (LerValor(LookupFlex(x, paramNome)) ?? "").Trim();
                 if (!string.Equals(s, alvoRaw, StringComparison.OrdinalIgnoreCase)) continue;
                 string a = LerValor(LookupFlex(x, PARAM_AMBIENTE_CALC));
                 if (string.IsNullOrWhiteSpace(a)) continue;
@@ -146,10 +146,10 @@ namespace DalreTor.Services
             Dictionary<string, string> r = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string sub in qualquer.Keys)
             {
-                List<string> chao; // prefere os ambientes dos próprios aparelhos da subpeça
+                List<string> dosAparelhos; // prefere os ambientes dos próprios aparelhos da subpeça
                 // A sub-piece whose elements are all conduits or fittings gets its room from them.
                 // Otherwise only its devices count.
-                List<string> src = aparelho.TryGetValue(sub, out chao) && chao.Count > 0 ? chao : qualquer[sub];
+                List<string> src = aparelho.TryGetValue(sub, out dosAparelhos) && dosAparelhos.Count > 0 ? dosAparelhos : qualquer[sub];
                 r[sub] = JuntarAmbientes(src);
             }
             return r;

@@ -170,9 +170,9 @@ namespace DalreTor.Services
                 return Math.Sqrt(dx * dx + dy * dy + dz * dz);
             }
 
-            // Panel boxes come from dp; elements for which it returns null are dropped. With no
+            // Panel boxes come from CaixaDispositivo; elements for which it returns null are dropped. With no
             // panels, the panel tests below all pass through.
-            var quadros = elementos.Where(IsQDC).Select(dp).Where(b => b != null).ToList();
+            var quadros = elementos.Where(IsQDC).Select(CaixaDispositivo).Where(b => b != null).ToList();
             bool dentroQuadro(XYZ p) { foreach (var q in quadros) if (p.X >= q.Min.X && p.X <= q.Max.X && p.Y >= q.Min.Y && p.Y <= q.Max.Y && p.Z >= q.Min.Z && p.Z <= q.Max.Z) return true; return false; }
             // Only the centre of the box is tested, so a box that merely overlaps a panel but has
             // its centre outside still counts as outside.
@@ -208,7 +208,7 @@ namespace DalreTor.Services
             foreach (var el in elementos)
             {
                 if (IsConduit(el) || IsFitting(el)) continue;
-                var b = dp(el); if (b == null) continue;
+                var b = CaixaDispositivo(el); if (b == null) continue;
                 // Panels themselves are always candidates. Other non-conduit elements are skipped
                 // when their centre sits inside a panel, so inner parts of a panel do not catch
                 // the ends.

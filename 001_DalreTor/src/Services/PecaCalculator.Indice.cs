@@ -463,7 +463,7 @@ namespace DalreTor.Services
 
             var metrosConduit = new Dictionary<string, double>();
             List<Element> juntas = new List<Element>(), isolados = new List<Element>(), eletric = new List<Element>(), outros = new List<Element>();
-            var metrosConductores = new Dictionary<string, double[]>(); // fio → [metros, fase, neutro]
+            var metrosCondutores = new Dictionary<string, double[]>(); // fio → [metros, fase, neutro]
             foreach (var el in elems)
             {
                 if (EhNaoListar(el)) continue;
@@ -485,11 +485,11 @@ namespace DalreTor.Services
                     double len = 0.0;
                     Parameter pLen = el.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH);
                     if (pLen != null) len = UnitUtils.ConvertFromInternalUnits(pLen.AsDouble(), UnitTypeId.Meters);
-                    string descMangueira = dt(el, $"MANGUEIRA ELÉTRICA CORRUGADA - COMUM Ø {DiametroTexto(el)}".TrimEnd());
+                    string descMangueira = DescricaoLinha(el, $"MANGUEIRA ELÉTRICA CORRUGADA - COMUM Ø {DiametroTexto(el)}".TrimEnd());
                     // Lengths are summed per description, so conduits with the same diameter text
                     // merge into a single metre line.
                     metrosConduit[descMangueira] = metrosConduit.TryGetValue(descMangueira, out var m) ? m + len : len;
-                    AgregarCabos(el, len, metrosConductores);
+                    AgregarCabos(el, len, metrosCondutores);
                 }
                 else if (IsJuntaFamilia(el))
                 {
@@ -512,11 +512,11 @@ namespace DalreTor.Services
                     if (com > 0.0)
                     {
                         var cx = ConduiteAdjacente(el);
-                        string descCx = dt(cx ?? el, $"MANGUEIRA ELÉTRICA CORRUGADA - COMUM Ø {DiametroTexto(el)}".TrimEnd());
+                        string descCx = DescricaoLinha(cx ?? el, $"MANGUEIRA ELÉTRICA CORRUGADA - COMUM Ø {DiametroTexto(el)}".TrimEnd());
                         metrosConduit[descCx] = metrosConduit.TryGetValue(descCx, out var mc) ? mc + com : com;
                         // Cable metres from a curve are taken from the adjacent conduit's wiring.
                         // With no adjacent conduit, the hose is counted but no cable is added.
-                        if (cx != null) AgregarCabos(cx, com, metrosConductores);
+                        if (cx != null) AgregarCabos(cx, com, metrosCondutores);
                     }
                 }
                 else
@@ -530,23 +530,23 @@ namespace DalreTor.Services
             {
                 linhas.Add(new QuantLinha { Quant = Math.Round(pair.Value, 2), EhMetro = true, Ordem = 1, Descricao = pair.Key });
             }
-            foreach (var grp in eletric.GroupBy(e => dt(e, DescricaoDispositivo(e, "QUADRO DE DISTRIBUIÇÃO ELÉTRICA"))))
+            foreach (var grp in eletric.GroupBy(e => DescricaoLinha(e, DescricaoDispositivo(e, "QUADRO DE DISTRIBUIÇÃO ELÉTRICA"))))
             {
                 linhas.Add(new QuantLinha { Quant = grp.Count(), EhMetro = false, Ordem = 2, Descricao = grp.Key });
             }
-            foreach (var grp in juntas.GroupBy(e => dt(e, DescricaoJunta(e))))
+            foreach (var grp in juntas.GroupBy(e => DescricaoLinha(e, DescricaoJunta(e))))
             {
                 linhas.Add(new QuantLinha { Quant = grp.Count(), EhMetro = false, Ordem = 3, Descricao = grp.Key });
             }
-            foreach (var grp in isolados.GroupBy(e => dt(e, DescricaoDispositivo(e, NomeTipo(e)))))
+            foreach (var grp in isolados.GroupBy(e => DescricaoLinha(e, DescricaoDispositivo(e, NomeTipo(e)))))
             {
                 linhas.Add(new QuantLinha { Quant = grp.Count(), EhMetro = false, Ordem = 4, Descricao = grp.Key });
             }
-            foreach (var grp in outros.GroupBy(e => dt(e, DescricaoDispositivo(e, NomeFamilia(e)))))
+            foreach (var grp in outros.GroupBy(e => DescricaoLinha(e, DescricaoDispositivo(e, NomeFamilia(e)))))
             {
                 linhas.Add(new QuantLinha { Quant = grp.Count(), EhMetro = false, Ordem = 5, Descricao = grp.Key });
             }
-            foreach (var para in metrosConductores)
+            foreach (var para in metrosCondutores)
             {
                 // Metre lines sort by Sub = phase*10 + neutral, so a wire with 2 phases and 1
                 // neutral gets 21 and sorts after 1 phase + 1 neutral (11); the description only

@@ -61,7 +61,7 @@ namespace DalreTor.Views
             {
                 LimparPreviewControl();
 
-                int criadas = 0, sememseq = 0;
+                int criadas = 0, semItens = 0;
                 ViewDrafting primeira = null;
                 using (var t = new Transaction(_doc, "Gerar Listas de Materiais"))
                 {
@@ -88,13 +88,13 @@ namespace DalreTor.Views
                         // The first sheet created is remembered so it can be opened once the
                         // transaction has committed.
                         if (v != null) { criadas++; if (primeira == null) primeira = v; }
-                        else sememseq++;
+                        else semItens++;
 
                         foreach (var s in p.SubPecas.Where(s => !string.IsNullOrWhiteSpace(s.Id)))
                         {
                             var vs = GerarUmaLista(s.Id, true, vft, textType);
                             if (vs != null) { criadas++; if (primeira == null) primeira = vs; }
-                            else sememseq++;
+                            else semItens++;
                         }
                     }
                     t.Commit();
@@ -103,7 +103,7 @@ namespace DalreTor.Views
                 // the document before it can be opened.
                 if (primeira != null) { try { _uiDoc.RequestViewChange(primeira); } catch { } }
                 RecarregarPreviewAtual();
-                ProgressoFim($"{criadas} lista(s) de materiais criada(s)" + (sememseq > 0 ? $" · {sememseq} sem itens diretos" : "") + " — feche a janela para abrir a primeira.");
+                ProgressoFim($"{criadas} lista(s) de materiais criada(s)" + (semItens > 0 ? $" · {semItens} sem itens diretos" : "") + " — feche a janela para abrir a primeira.");
             }
             catch (Exception ex) { Erro("Erro ao gerar as listas de materiais", ex); }
         }

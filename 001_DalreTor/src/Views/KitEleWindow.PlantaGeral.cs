@@ -186,7 +186,7 @@ namespace DalreTor.Views
                     //    perto, o rótulo se afasta delas. ──
                     var tnPeq = TextType(DESLOC_TAG);
                     if (tnPeq != null)
-                        foreach (var (letra, ponto) in _calculator.RotulosAmbientes())
+                        foreach (var (nome, ponto) in _calculator.RotulosAmbientes())
                             try
                             {
                                 var tPt = ponto;   // ponto de inserção sobre o ambiente
@@ -211,7 +211,7 @@ namespace DalreTor.Views
                                         if (!colocados.Any(pt => Dist(pt, cand) < 1.1)) { tPt = cand; break; }
                                     }
                                 }
-                                var tn = TextNote.Create(_doc, vista.Id, tPt, letra, tnPeq.Id);
+                                var tn = TextNote.Create(_doc, vista.Id, tPt, nome, tnPeq.Id);
                                 try { tn.HorizontalAlignment = HorizontalTextAlignment.Left; } catch { } // gancho à esq.
                             }
                             catch { }

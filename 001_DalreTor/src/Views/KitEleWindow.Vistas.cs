@@ -11,7 +11,7 @@ namespace DalreTor.Views
 {
     public partial class KitEleWindow : Window
     {
-        #region ❷ Unicidade do condute em runs compartilhados
+        #region ❷ Unicidade do conduíte em runs compartilhados
 
         /// <summary>
         /// Picks one conduit per connected run of conduits and cable trays from the given ids; runs
@@ -21,10 +21,10 @@ namespace DalreTor.Views
         {
             // Built-in category ids compared as raw long values; elements with no category map to
             // 0 and are ignored.
-            const long CAT_CONDUTE = -2008132L;      // OST_Conduits
+            const long CAT_CONDUITE = -2008132L;      // OST_Conduits
             const long CAT_ELETROCALHA = -2008130L;  // OST_CableTray
 
-            var condutes = new HashSet<ElementId>();
+            var conduites = new HashSet<ElementId>();
             // The pool holds trays too so that a tray between two conduits joins them into one
             // run, though trays never win.
             var pool = new HashSet<ElementId>();
@@ -32,7 +32,7 @@ namespace DalreTor.Views
             foreach (var id in ids)
             {
                 long catId = _doc.GetElement(id)?.Category?.Id.Value ?? 0L;
-                if (catId == CAT_CONDUTE) { condutes.Add(id); pool.Add(id); }
+                if (catId == CAT_CONDUITE) { conduites.Add(id); pool.Add(id); }
                 else if (catId == CAT_ELETROCALHA) { pool.Add(id); }
             }
 
@@ -65,7 +65,7 @@ namespace DalreTor.Views
                 }
 
                 // A component made only of cable trays is skipped and adds no winner.
-                var conduitesDoComp = componente.Where(condutes.Contains).ToList();
+                var conduitesDoComp = componente.Where(conduites.Contains).ToList();
                 if (conduitesDoComp.Count == 0) continue;
 
                 // Ranking: a conduit with a filled wiring parameter first, then the longest, then
