@@ -138,7 +138,7 @@ namespace DalreTor.Services
             Parameter p;
             // Missing parameter or non-numeric value counts as 0; values are rounded, so 2.6
             // becomes 3.
-            double? v = mapa.TryGetValue(ChavesCabo()[b, t], out p) ? ValorNum(p) : (double?)null;
+            double? v = mapa.TryGetValue(ChavesCabo()[b, t], out p) ? ValorNum(p) : null;
             return v.HasValue ? (int)Math.Round(v.Value) : 0;
         }
         // Quantidades gravadas por tipo de cabo e bitola são autoritativas

@@ -69,7 +69,7 @@ namespace DalreTor.Views
                 try { plan.SetCategoryHidden(new ElementId((BuiltInCategory)(-2008101)), true); } catch { }
                 // Each category is hidden separately; a category that is absent or not allowed in
                 // this view only skips itself.
-                try { plan.SetCategoryHidden(new ElementId((BuiltInCategory)(-2008037)), true); } catch { }
+                try { plan.SetCategoryHidden(new ElementId(BuiltInCategory.OST_ElectricalCircuit), true); } catch { }
 
                 // Esconder também os elementos dessas categorias e os de
                 // "Sistema de comando" e "Circuitos".
@@ -88,7 +88,7 @@ namespace DalreTor.Views
                                    var id = cat.Id.Value;
                                    // Category ids are compared as 64-bit values, matching the
                                    // ElementId.Value type.
-                                   if (id == -2008101L || id == -2008037L) return true;
+                                   if (id == -2008101L || id == (long)BuiltInCategory.OST_ElectricalCircuit) return true;
                                    var cn = cat.Name ?? "";
                                    // These categories are matched by name, case-insensitive and by
                                    // substring, so any category whose name contains either text is

@@ -21,7 +21,7 @@ namespace DalreTor.Views
         {
             // Built-in category ids compared as raw long values; elements with no category map to
             // 0 and are ignored.
-            const long CAT_CONDUITE = -2008132L;      // OST_Conduits
+            const long CAT_CONDUITE = (long)BuiltInCategory.OST_Conduit;
             const long CAT_ELETROCALHA = -2008130L;  // OST_CableTray
 
             var conduites = new HashSet<ElementId>();
