@@ -225,7 +225,7 @@ namespace DalreTor.Services
                 : new List<ElementId>();
         }
 
-        // A peça possui sub-peça definida? (usado para habilitar o toggle "por sub-peça" — Req 8).
+        // A peça possui sub-peça definida? (usado para habilitar o toggle "por sub-peça").
         public bool TemSubpeca(ElementId id)
         {
             var e = _doc.GetElement(id);

@@ -11,7 +11,7 @@ namespace DalreTor.Views
 {
     public partial class KitEleWindow : Window
     {
-        #region ❷ Unicidade do conduíte em runs compartilhados
+        #region Unicidade do conduíte em runs compartilhados
 
         /// <summary>
         /// Picks one conduit per connected run of conduits and cable trays from the given ids; runs
@@ -132,7 +132,7 @@ namespace DalreTor.Views
 
         #endregion
 
-        #region ❽ Ponto de ancoragem robusto para a tag
+        #region Ponto de ancoragem robusto para a tag
 
         /// <summary>
         /// Tries the curve midpoint, then the model bounding box centre, then the insertion point;
