@@ -32,7 +32,7 @@ namespace DalreTor.Services
 
         private static readonly double[] COLUNAS = { -3.0, -1.5, 0.0, 1.5, 3.0 };
         private static readonly Dictionary<string, MapaQuadro> Mapas = new Dictionary<string, MapaQuadro>();
-        private static readonly Dictionary<string, (int fases, int flags)> Medidas = new Dictionary<string, (int fases, int flags)>();
+        private static readonly Dictionary<string, (int modulos, int posicao)> Medidas = new Dictionary<string, (int modulos, int posicao)>();
         private static readonly HashSet<string> LidoDoDisco = new HashSet<string>();
 
         internal static string Abreviacao(int tipo)

@@ -44,7 +44,7 @@ namespace DalreTor.Services
                     FamilyInstance sub = doc.GetElement(sid) as FamilyInstance;
                     if (sub != null && sub.Symbol.Id == s.Id)
                     {
-                        var d = aqp(sub);
+                        var d = LimitesDaPeca(sub);
                         if (d != null) return d;
                     }
                 }

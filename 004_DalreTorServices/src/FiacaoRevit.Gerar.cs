@@ -120,7 +120,7 @@ namespace DalreTor.Services
 
             // mede a curva no próprio Revit, por diâmetro: quanto ela come de cada lado e o raio mínimo da peça
             Fiacao.CortesMedidos.Clear();
-            var corteDe = new Dictionary<double, double>();   // diâmetro do conduíte medido
+            var diametroDe = new Dictionary<double, double>();   // diâmetro do conduíte medido
             var raioDe = new Dictionary<double, double>();    // raio mínimo da curva
             var medidas = new List<string>();
             // Trial elbows are measured at a point 5000 mm below the panel origin so they don't
@@ -128,11 +128,11 @@ namespace DalreTor.Services
             // feet, and every "/ 304.8" and "* 304.8" below does the same conversion.
             var pEval = tf.Origin - XYZ.BasisZ * (5000 / 304.8);
             // Fires are grouped by diameter rounded to 2 decimals. The same rounding is used for
-            // the lookups into corteDe, raioDe and CortesMedidos further down, so the keys must
+            // the lookups into diametroDe, raioDe and CortesMedidos further down, so the keys must
             // keep matching it.
             foreach (var g in fios.GroupBy(x => Math.Round(x.Diametro, 2)).OrderBy(x => x.Key))
             {
-                double medido = 0, raio = 0;
+                double medido = 0, diametro = 0;
                 double raioMin = double.NaN;
                 string motivoCurva = "";       // por que o arco no raio pedido não deu
                 foreach (var c in g.Select(x => x.Cor).Distinct())
@@ -148,19 +148,19 @@ namespace DalreTor.Services
                         // When one diameter comes in several colours, the largest cut and the
                         // largest conduit size are kept, so a bend always fits the worst type.
                         medido = Math.Max(medido, m.Value.Item2);
-                        raio = Math.Max(raio, m.Value.Item1);
+                        diametro = Math.Max(diametro, m.Value.Item1);
                         if (!double.IsNaN(m.Value.Item3)) raioMin = m.Value.Item3;
                     }
                 }
-                // If nothing was measured, the diameter gets no entry in CortesMedidos, corteDe or
+                // If nothing was measured, the diameter gets no entry in CortesMedidos, diametroDe or
                 // raioDe, and later steps fall back to Fiacao.Corte and to the nominal diameter.
                 if (medido <= 0) medidas.Add($"Ø{g.Key.ToString("0.#", INV)} → não consegui medir (estimativa)");
                 else
                 {
                     Fiacao.CortesMedidos[g.Key] = medido;
-                    corteDe[g.Key] = raio;
+                    diametroDe[g.Key] = diametro;
                     if (!double.IsNaN(raioMin)) raioDe[g.Key] = raioMin;
-                    medidas.Add($"Ø{g.Key.ToString("0.#", INV)} → conduíte Ø{raio.ToString("0.#", INV)}"
+                    medidas.Add($"Ø{g.Key.ToString("0.#", INV)} → conduíte Ø{diametro.ToString("0.#", INV)}"
                         + $", a curva come {medido.ToString("0.#", INV)} mm de cada lado"
                         + (double.IsNaN(raioMin)
                             ? (motivoCurva.Length > 0 ? " (raio menor não deu: " + motivoCurva + ")" : "")
@@ -197,8 +197,8 @@ namespace DalreTor.Services
                 ConduitType tp;
                 if (!tipos.TryGetValue(x.Cor, out tp)) tp = tipos.Values.First();
                 double diam = Mais(tamanhos, x.Diametro);
-                double raioRev;
-                if (!corteDe.TryGetValue(Math.Round(x.Diametro, 2), out raioRev)) raioRev = diam;
+                double diamRev;
+                if (!diametroDe.TryGetValue(Math.Round(x.Diametro, 2), out diamRev)) diamRev = diam;
                 double medCurva = Math.Max(Fiacao.Corte(x.Diametro), Fiacao.Corte(diam));
                 int n = x.Rota.Count;
                 var work = new List<P3>(x.Rota);
@@ -219,10 +219,10 @@ namespace DalreTor.Services
                     double corteB = Fiacao.EhWago(mine, x.Bitola) ? 10 : 9.2;
                     if (corteB + medCurva - dTerm <= 5) continue;
                     // If half the conduit size still leaves the terminal within 3.5 mm of the end,
-                    // the corner becomes a sharp corner instead of a bend. For example, raioRev 6
+                    // the corner becomes a sharp corner instead of a bend. For example, diamRev 6
                     // gives 9.2 + 3 − 13 = −0.8, which is at most 3.5, so it becomes a sharp
                     // corner.
-                    if (corteB + raioRev / 2 - dTerm <= 3.5) { sol[iB] = true; continue; }
+                    if (corteB + diamRev / 2 - dTerm <= 3.5) { sol[iB] = true; continue; }
                     soldaComRaio.Add((x, inicio));                          // terminal no canto: vale a conferência do raio
                     // The shortfall needed for a bend plus 3.5 mm of straight run, with 0.05 mm of
                     // slack. With lenT 10 and medCurva 10, c = 3.55.
@@ -282,8 +282,8 @@ namespace DalreTor.Services
                         var d3 = (a1 - a0).Normalize();
                         // At a sharp corner both segments are stretched by half the conduit size,
                         // so the two pipes overlap and the corner shows no gap.
-                        if (i > 0 && !curva[i]) a0 = a0 - d3 * (raioRev / 2 / 304.8);
-                        if (i + 2 < pts.Count && !curva[i + 1]) a1 = a1 + d3 * (raioRev / 2 / 304.8);
+                        if (i > 0 && !curva[i]) a0 = a0 - d3 * (diamRev / 2 / 304.8);
+                        if (i + 2 < pts.Count && !curva[i + 1]) a1 = a1 + d3 * (diamRev / 2 / 304.8);
                         var cd = Conduit.Create(doc, tp.Id, a0, a1, nivel);
                         try { cd.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.Set(diam / 304.8); } catch { }
                         Marcar(cd, quadro.UniqueId, x.Nome);

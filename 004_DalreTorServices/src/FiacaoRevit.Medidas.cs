@@ -71,8 +71,8 @@ namespace DalreTor.Services
         {
             // Only sizes up to 12 mm are candidates; 12.01 allows for rounding in the feet-to-mm
             // conversion.
-            var maiores = tamanhos.Where(x => x <= 12.01).ToList();
-            return maiores.Count > 0 ? maiores.OrderBy(x => Math.Abs(x - alvo)).First() : alvo;
+            var candidatos = tamanhos.Where(x => x <= 12.01).ToList();
+            return candidatos.Count > 0 ? candidatos.OrderBy(x => Math.Abs(x - alvo)).First() : alvo;
         }
 
         /// <summary>
@@ -153,13 +153,13 @@ namespace DalreTor.Services
         }
 
         /// <summary>Sem transação própria: só pode ser chamado com uma aberta.</summary>
-        private static (double curva, double trechoAntes, double raio)? MedirCurva(Document doc, ElementId tipo, ElementId nivel, double d, XYZ origem)
+        private static (double diametro, double corte, double raio)? MedirCurva(Document doc, ElementId tipo, ElementId nivel, double d, XYZ origem)
             => MedirCurva(doc, tipo, nivel, d, origem, out _);
 
         /// <summary>
         /// MedirCurva, mas diz por que não baixou o raio da curva.
         /// </summary>
-        private static (double curva, double trechoAntes, double raio)? MedirCurva(Document doc, ElementId tipo, ElementId nivel, double d, XYZ origem, out string motivoRaio)
+        private static (double diametro, double corte, double raio)? MedirCurva(Document doc, ElementId tipo, ElementId nivel, double d, XYZ origem, out string motivoRaio)
         {
             motivoRaio = "";
             Conduit t1 = null, t2 = null; FamilyInstance cot = null;
@@ -181,7 +181,7 @@ namespace DalreTor.Services
                 cot = doc.Create.NewElbowFitting(a, b);
                 if (cot == null) return null;
                 doc.Regenerate();
-                double trecho = (t1.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.AsDouble() ?? d / 304.8) * 304.8;
+                double diametro = (t1.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.AsDouble() ?? d / 304.8) * 304.8;
                 // After Regenerate, the elbow has trimmed t1 back from p1. The loss in mm is the
                 // amount the elbow takes from a straight run.
                 double medido = 200.0 - ((LocationCurve)t1.Location).Curve.Length * 304.8;
@@ -194,7 +194,7 @@ namespace DalreTor.Services
                     var p = RaioDaCurva(cot);
                     // The target radius is twice the diameter actually applied. Example: 20 mm
                     // gives 40 mm.
-                    double ideal = 2 * trecho;
+                    double ideal = 2 * diametro;
                     if (p == null) motivoRaio = "a curva não tem o parâmetro 'Raio de curvatura'";
                     else if (p.IsReadOnly) motivoRaio = $"'Raio de curvatura' ({p.AsDouble() * 304.8:0.#} mm) é só leitura";
                     else if (p.AsDouble() * 304.8 <= ideal + 0.05) motivoRaio = $"o raio já é {p.AsDouble() * 304.8:0.#} mm";
@@ -212,7 +212,7 @@ namespace DalreTor.Services
                 catch (Exception e) { motivoRaio = "raio: " + e.Message; }
                 // The first value is the diameter actually set on t1, which Revit may round to a
                 // listed size. It is not necessarily the d that was asked for.
-                return (trecho, medido, raio);
+                return (diametro, medido, raio);
             }
             catch { return null; }
             finally
@@ -373,8 +373,8 @@ namespace DalreTor.Services
             var tf = ((Instance)quadro).GetTransform();
             // A board with a position named "DISJUNTOR GERAL" keeps the instance transform as it
             // is. No part voting or saved map is consulted.
-            var semGeral = Montador.Posicoes(quadro).Keys.Any(k => Montador.Norm(k) == "DISJUNTOR GERAL");
-            if (semGeral)
+            var comGeral = Montador.Posicoes(quadro).Keys.Any(k => Montador.Norm(k) == "DISJUNTOR GERAL");
+            if (comGeral)
             {
                 porque = "frente no −Y da família (quadro com a posição 'Disjuntor Geral', como o QUALALIN)";
                 return tf;
@@ -411,11 +411,11 @@ namespace DalreTor.Services
                     && f.get_BoundingBox(null) is BoundingBoxXYZ bb)
                 {
                     Local(bb, inv, out P3 sMin, out P3 sMax);
-                    var mundo = inv.OfPoint(pt);
+                    var insercao = inv.OfPoint(pt);
                     // Offset from the insertion point to the centre of the block's box, along
                     // local Y, in mm. A block whose centre sits more than 5 mm towards +Y votes
                     // that the front is +Y. Within ±5 mm it casts no vote.
-                    double meio = (sMin.Y + sMax.Y) / 2 - mundo.Y * 304.8;
+                    double meio = (sMin.Y + sMax.Y) / 2 - insercao.Y * 304.8;
                     if (meio > 5) choca++;                    // bloco empurrado para +Y
                     else if (meio < -5) atras++;              // bloco para −Y
                 }

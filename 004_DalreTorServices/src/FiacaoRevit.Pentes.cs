@@ -195,7 +195,7 @@ namespace DalreTor.Services
                 foreach (var p in pentes) falhou?.Add(p.Id);
                 return false;
             }
-            bool devivel = false;
+            bool penteDps = false;
             foreach (var (nome, furos, vaos, x0, x1, z, pinoZ, y) in pentes)
             {
                 FamilySymbol tipo;
@@ -221,7 +221,7 @@ namespace DalreTor.Services
                 FamilyInstance inst = null;
                 // Starts below the lowest possible score (-1), so the first instance that places
                 // always becomes the current best.
-                double mellhor = -2;
+                double melhor = -2;
                 string erro = "", ori = "?";
                 // família que não é por plano de trabalho: uma só tentativa
                 foreach (int hint in tipo.Family.FamilyPlacementType != FamilyPlacementType.WorkPlaneBased
@@ -262,18 +262,18 @@ namespace DalreTor.Services
                         }
                         catch { }
                     }
-                    if (po > mellhor)
+                    if (po > melhor)
                     {
                         // The previous best is deleted only when a better attempt replaces it.
                         if (inst != null) try { doc.Delete(inst.Id); } catch { }
-                        inst = i; mellhor = po;
+                        inst = i; melhor = po;
                         ori = p == null ? "não achei os pinos"
                             : (p.Value.Z > 0.5 ? "para cima" : p.Value.Z < -0.5 ? "para baixo"
                                : p.Value.Y > 0.5 ? "para o fundo" : "para a frente");
                     }
                     else try { doc.Delete(i.Id); } catch { }
                     // A score above 0.9 is taken as correctly aimed, so no more hints are tried.
-                    if (mellhor > 0.9) break;
+                    if (melhor > 0.9) break;
                 }
                 if (inst == null)
                 {
@@ -283,7 +283,7 @@ namespace DalreTor.Services
                 }
                 // Families that are not work-plane based cannot be flipped, so mirroring is the
                 // only way to turn their pins.
-                if (mellhor < 0.5 && pinoZ != 0 && tipo.Family.FamilyPlacementType != FamilyPlacementType.WorkPlaneBased)
+                if (melhor < 0.5 && pinoZ != 0 && tipo.Family.FamilyPlacementType != FamilyPlacementType.WorkPlaneBased)
                 {
                     // último recurso: espelha a peça no plano horizontal pelo centro; ela só fica
                     // se os pinos passarem a apontar para o lado certo
@@ -296,12 +296,12 @@ namespace DalreTor.Services
                         doc.Regenerate();
                         var p = col.Pinos(inst);
                         if (p != null && p.Value.Z * pinoZ > 0.5)
-                        { mellhor = 1; ori = pinoZ > 0 ? "para cima (espelhado)" : "para baixo (espelhado)"; }
+                        { melhor = 1; ori = pinoZ > 0 ? "para cima (espelhado)" : "para baixo (espelhado)"; }
                     }
                     catch (Exception ex) { erro = ex.Message; }
                     // After mirroring, the instance is deleted unless the pins now face the right
                     // way.
-                    if (mellhor < 0.5)
+                    if (melhor < 0.5)
                     {
                         rel.AppendLine($"    {nome}: a família é por nível e não deu para virar os pinos para " +
                                        (pinoZ > 0 ? "cima" : "baixo") +
@@ -343,17 +343,17 @@ namespace DalreTor.Services
                 L.Obstaculos.Add((omn, omx));
                 col.Postas.Add((nome, omn, omx));
                 // só as pentes de DPS contam para o retorno
-                if (!nome.EndsWith("(circuitos)")) devivel = true;
+                if (!nome.EndsWith("(circuitos)")) penteDps = true;
                 // os bornes voltados para a pente, junto dela, recuam em Y para que o fio chegue
                 // por fora dela (folga do tamanho do WAGO, se o projeto o tiver)
                 {
                     // Minimum clearance is 9 mm. With a WAGO type in the project, it becomes half
                     // its largest dimension plus 2 mm, if that is larger.
-                    double duh = 9;
+                    double folga = 9;
                     var wagoTam = Simbolo(doc, n => n.Contains("WAGO"));
                     var wtam = wagoTam != null ? TamanhoDoSimbolo(doc, wagoTam) : null;
                     if (wtam.HasValue)
-                        duh = Math.Max(9, Math.Max(wtam.Value.X, Math.Max(wtam.Value.Y, wtam.Value.Z)) / 2 + 2);
+                        folga = Math.Max(9, Math.Max(wtam.Value.X, Math.Max(wtam.Value.Y, wtam.Value.Z)) / 2 + 2);
                     // Only terminals whose normal points toward the comb are moved: code 4 for a
                     // comb above, 5 for a comb below.
                     int revPino = pinoZ < 0 ? 4 : 5;
@@ -366,16 +366,16 @@ namespace DalreTor.Services
                                 && !(b.P.X < omn.X - 5 || b.P.X > omx.X + 5
                                      || b.P.Z < omn.Z - 15 || b.P.Z > omx.Z + 15
                                      || b.P.Y < omn.Y - 5))
-                                b.P = b.P.Com(1, Math.Max(b.Y0, omn.Y - duh));
+                                b.P = b.P.Com(1, Math.Max(b.Y0, omn.Y - folga));
                 }
                 rel.AppendLine($"    {nome}: '{tipo.FamilyName} : {tipo.Name}'" +
                                $" · {max.X - min.X:0} mm (vão {x1 - x0:0})" +
                                $" · pinos {ori}" +
-                               $"{(mellhor < 0.9 ? " (NÃO consegui virar para o DPS)" : "")}" +
+                               $"{(melhor < 0.9 ? " (NÃO consegui virar para o DPS)" : "")}" +
                                $" · {rot}" +
                                $" · X {omn.X:0}…{omx.X:0} · Y {omn.Y:0}…{omx.Y:0} · Z {omn.Z:0}…{omx.Z:0}");
             }
-            return devivel;
+            return penteDps;
         }
     }
 }

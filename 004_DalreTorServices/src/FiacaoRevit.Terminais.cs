@@ -98,7 +98,7 @@ namespace DalreTor.Services
             public string kq;
 
             /// <summary>A peça aninhada medida no sistema local do quadro (mm): origem e caixa.</summary>
-            internal (P3, P3, P3)? aqp(FamilyInstance sub)
+            internal (P3, P3, P3)? LimitesDaPeca(FamilyInstance sub)
             {
                 if (!(sub.Location is LocationPoint lp)) return null;
                 var bb = sub.get_BoundingBox(null);
