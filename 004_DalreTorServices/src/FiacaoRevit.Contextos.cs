@@ -59,7 +59,7 @@ namespace DalreTor.Services
                     // The free slot's element wins when one is set; otherwise the element saved
                     // for this name is restored. A missing name or a failed Set is swallowed,
                     // leaving the parameter as it was.
-                    ElementId id = ((Element)livre)?.Id ?? orig[nome];
+                    ElementId id = livre?.Id ?? orig[nome];
                     // Set is only called when the value differs, which avoids touching the model
                     // needlessly.
                     if (pos[nome].AsElementId() != id) pos[nome].Set(id);
@@ -268,7 +268,7 @@ namespace DalreTor.Services
     public class Peca
     {
         public FamilySymbol S;
-        public string Nome => ((ElementType)S).FamilyName + " : " + ((Element)S).Name;
+        public string Nome => S.FamilyName + " : " + S.Name;
         public TipoPeca Tipo;
         public int Polos;
         public string Curva = "";

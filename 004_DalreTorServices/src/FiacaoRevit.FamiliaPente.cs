@@ -228,7 +228,7 @@ namespace DalreTor.Services
             var grupos = new FilteredElementCollector(fd).OfClass(typeof(Group)).Cast<Group>().ToList();
             // The group type ids are read before the groups are deleted, because afterwards there
             // is no group left to ask for its type.
-            var tiposDeGrupo = grupos.Select(g => (ElementId)g.GroupType?.Id).Where(id => id != null).Distinct().ToList();
+            var tiposDeGrupo = grupos.Select(g => g.GroupType?.Id).Where(id => id != null).Distinct().ToList();
             ids.AddRange(grupos.Select(g => g.Id));
             // An array member can also be listed elsewhere, so duplicates are removed before the
             // batch Delete.

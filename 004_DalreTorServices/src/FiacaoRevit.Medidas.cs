@@ -370,7 +370,7 @@ namespace DalreTor.Services
         /// </summary>
         public static Transform Eixos(FamilyInstance quadro, out string porque)
         {
-            var tf = ((Instance)quadro).GetTransform();
+            var tf = quadro.GetTransform();
             // A board with a position named "DISJUNTOR GERAL" keeps the instance transform as it
             // is. No part voting or saved map is consulted.
             var comGeral = Montador.Posicoes(quadro).Keys.Any(k => Montador.Norm(k) == "DISJUNTOR GERAL");

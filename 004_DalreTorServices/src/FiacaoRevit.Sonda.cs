@@ -42,7 +42,7 @@ namespace DalreTor.Services
                 return m;
             }
 
-            Transform world = ((Instance)quadro).GetTransform();
+            Transform world = quadro.GetTransform();
             Transform inv = world.Inverse;
             List<string> ordem = pos.Keys.OrderBy(k =>
             {
@@ -245,7 +245,7 @@ namespace DalreTor.Services
                 .ToList();
             if (ordenadas.Count == 0) return res;
 
-            Transform inv = ((Instance)quadro).GetTransform().Inverse;
+            Transform inv = quadro.GetTransform().Inverse;
             MapaQuadro.Vaga vaga = ordenadas[0];
             ElementId orig = pos[vaga.Nome].AsElementId();
 
