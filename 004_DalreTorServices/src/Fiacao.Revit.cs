@@ -56,8 +56,8 @@ namespace DalreTor.Services
                     {
                         double z0 = superior ? c.Max.Z : c.Min.Z;
                         double z1 = superior ? c.Min.Z : c.Max.Z;
-                        XYZ w0 = tf.OfPoint(new XYZ(px / 304.8, py / 304.8, z0 / 304.8));
-                        XYZ w1 = tf.OfPoint(new XYZ(px / 304.8, py / 304.8, z1 / 304.8));
+                        XYZ w0 = tf.OfPoint(new XYZ(px / MM_PE, py / MM_PE, z0 / MM_PE));
+                        XYZ w1 = tf.OfPoint(new XYZ(px / MM_PE, py / MM_PE, z1 / MM_PE));
                         double melhor = double.MaxValue;
                         foreach (var (sol, tr, mn, mx) in sols)
                         {
@@ -74,7 +74,7 @@ namespace DalreTor.Services
                                     var cv = ix.GetCurveSegment(seg);
                                     // The ray starts at the face, so the nearer end of each inside
                                     // segment is the depth from the face to that solid.
-                                    double d = Math.Min(cv.GetEndPoint(0).DistanceTo(p0), cv.GetEndPoint(1).DistanceTo(p0)) * 304.8;
+                                    double d = Math.Min(cv.GetEndPoint(0).DistanceTo(p0), cv.GetEndPoint(1).DistanceTo(p0)) * MM_PE;
                                     if (d < melhor) melhor = d;
                                 }
                             }
@@ -241,8 +241,8 @@ namespace DalreTor.Services
                     // The ray runs from 30 mm outside the face to maxEntra + 5 mm inside it, so
                     // any entry up to maxEntra is found.
                     P3 inicio = b.P.Com(eixo, face + sn * 30), fim = b.P.Com(eixo, face - sn * (maxEntra + 5));
-                    XYZ d0 = tf.OfPoint(new XYZ(inicio.X / 304.8, inicio.Y / 304.8, inicio.Z / 304.8));
-                    XYZ d1 = tf.OfPoint(new XYZ(fim.X / 304.8, fim.Y / 304.8, fim.Z / 304.8));
+                    XYZ d0 = tf.OfPoint(new XYZ(inicio.X / MM_PE, inicio.Y / MM_PE, inicio.Z / MM_PE));
+                    XYZ d1 = tf.OfPoint(new XYZ(fim.X / MM_PE, fim.Y / MM_PE, fim.Z / MM_PE));
                     double andado = double.MaxValue;
                     foreach (var (sol, t2) in sols)
                     {
@@ -253,7 +253,7 @@ namespace DalreTor.Services
                             for (int k = 0; k < ix.SegmentCount; k++)
                             {
                                 var cv = ix.GetCurveSegment(k);
-                                double aq = Math.Min(cv.GetEndPoint(0).DistanceTo(a), cv.GetEndPoint(1).DistanceTo(a)) * 304.8;
+                                double aq = Math.Min(cv.GetEndPoint(0).DistanceTo(a), cv.GetEndPoint(1).DistanceTo(a)) * MM_PE;
                                 if (aq < andado) andado = aq;
                             }
                         }
@@ -287,7 +287,7 @@ namespace DalreTor.Services
             {
                 if (c.Domain != Domain.DomainCableTrayConduit) continue;
                 var p = inv.OfPoint(c.Origin);
-                var p3 = new P3(p.X * 304.8, p.Y * 304.8, p.Z * 304.8);
+                var p3 = new P3(p.X * MM_PE, p.Y * MM_PE, p.Z * MM_PE);
                 // Keeps the conduit connector furthest along a·sn; null when there is none.
                 if (p3[a] * sn > melhor) { melhor = p3[a] * sn; m = p3; }
             }
@@ -482,7 +482,7 @@ namespace DalreTor.Services
                     mx[2] = Math.Max(mx[2], p.Z);
                 }
             }
-            return (new P3(mn[0] * 304.8, mn[1] * 304.8, mn[2] * 304.8), new P3(mx[0] * 304.8, mx[1] * 304.8, mx[2] * 304.8));
+            return (new P3(mn[0] * MM_PE, mn[1] * MM_PE, mn[2] * MM_PE), new P3(mx[0] * MM_PE, mx[1] * MM_PE, mx[2] * MM_PE));
         }
 
         // paredes de dentro da caixa do quadro, medidas por raios a partir do
@@ -516,8 +516,8 @@ namespace DalreTor.Services
                 // hit.
                 double alcance = (L.Max.X - L.Min.X) + (L.Max.Y - L.Min.Y) + (L.Max.Z - L.Min.Z) + 100;
                 var fim = new P3(origem.X + dir.X * alcance, origem.Y + dir.Y * alcance, origem.Z + dir.Z * alcance);
-                XYZ w0 = tf.OfPoint(new XYZ(origem.X / 304.8, origem.Y / 304.8, origem.Z / 304.8));
-                XYZ w1 = tf.OfPoint(new XYZ(fim.X / 304.8, fim.Y / 304.8, fim.Z / 304.8));
+                XYZ w0 = tf.OfPoint(new XYZ(origem.X / MM_PE, origem.Y / MM_PE, origem.Z / MM_PE));
+                XYZ w1 = tf.OfPoint(new XYZ(fim.X / MM_PE, fim.Y / MM_PE, fim.Z / MM_PE));
                 double melhor = double.MaxValue;
                 foreach (var (sol, tr) in grandes)
                 {
@@ -529,7 +529,7 @@ namespace DalreTor.Services
                         for (int k = 0; k < ix.SegmentCount; k++)
                         {
                             var cv = ix.GetCurveSegment(k);
-                            double d = Math.Min(cv.GetEndPoint(0).DistanceTo(p0), cv.GetEndPoint(1).DistanceTo(p0)) * 304.8;
+                            double d = Math.Min(cv.GetEndPoint(0).DistanceTo(p0), cv.GetEndPoint(1).DistanceTo(p0)) * MM_PE;
                             if (d < melhor) melhor = d;
                         }
                     }

@@ -134,7 +134,7 @@ namespace DalreTor.Services
         internal static XYZ PontoMm(double xMm, double yMm)
         {
             // Millimetres are converted to Revit's internal feet: 304.8 mm = 1 ft.
-            return new XYZ(xMm / 304.8, yMm / 304.8, 0);
+            return new XYZ(xMm / MM_PE, yMm / MM_PE, 0);
         }
 
         private static int PorDentes(Document fd, FamilyManager fm, out string comp)
@@ -156,7 +156,7 @@ namespace DalreTor.Services
                     "o Revit recusou a fórmula de '" + fp.Definition.Name + "' (" + string.Join(" / ", alternativas) + "): " + (ultimo != null ? ultimo.Message : null));
             }
 
-            XYZ P(double xMm, double yMm) => new XYZ(xMm / 304.8, yMm / 304.8, 0);
+            XYZ P(double xMm, double yMm) => new XYZ(xMm / MM_PE, yMm / MM_PE, 0);
 
             FamilyParameter pinosIn = fm.get_Parameter("Quantidade de conectores");
             if (pinosIn == null) throw new InvalidOperationException("a família não tem o 'Quantidade de conectores'");
@@ -253,7 +253,7 @@ namespace DalreTor.Services
 
                 // The 1 mm depth is only provisional, because the start and end are tied to the
                 // Ralnetix parameters right after.
-                Extrusion ext = fd.FamilyCreate.NewExtrusion(true, loops, sp, 1.0 / 304.8);
+                Extrusion ext = fd.FamilyCreate.NewExtrusion(true, loops, sp, 1.0 / MM_PE);
 
                 fm.AssociateElementParameterToFamilyParameter(
                     ext.get_Parameter(BuiltInParameter.EXTRUSION_START_PARAM), wpInicio);
@@ -358,7 +358,7 @@ namespace DalreTor.Services
 
             public XYZ Mundo(P3 p)
             {
-                return _tf.OfPoint(new XYZ(p.X / 304.8, p.Y / 304.8, p.Z / 304.8));
+                return _tf.OfPoint(new XYZ(p.X / MM_PE, p.Y / MM_PE, p.Z / MM_PE));
             }
 
             public FamilyInstance Por(FamilySymbol s, P3 centro, int normal, string nome)
@@ -407,7 +407,7 @@ namespace DalreTor.Services
 
                 // Planes are reused per normal index plus offset along the normal, rounded to 0.1
                 // mm. Components on the same face therefore share one reference plane.
-                string chave = string.Format("{0}|{1}", normal, Math.Round(n.DotProduct(pw) * 304.8, 1).ToString(INV));
+                string chave = string.Format("{0}|{1}", normal, Math.Round(n.DotProduct(pw) * MM_PE, 1).ToString(INV));
                 if (!_planos.TryGetValue(chave, out ReferencePlane plano))
                 {
                     plano = NovoPlano(pw, n, x);
@@ -431,7 +431,7 @@ namespace DalreTor.Services
             {
                 // The plane is spanned by x and n × x and drawn 20 mm long.
                 XYZ y = n.CrossProduct(x).Normalize();
-                double tam = 20.0 / 304.8;
+                double tam = 20.0 / MM_PE;
                 bool horizontal = Math.Abs(n.Z) > 0.9;
 
                 // The active view is tried first. After it come up to four views of the type

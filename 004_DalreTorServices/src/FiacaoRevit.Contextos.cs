@@ -143,7 +143,7 @@ namespace DalreTor.Services
             {
                 // Lengths arrive in feet and are shown in millimetres, one foot being 304.8 mm;
                 // 1.5 ft prints as "457.2". The culture passed in fixes the decimal separator.
-                return (pes * 304.8).ToString("0.##", inv);
+                return (pes * MM_PE).ToString("0.##", inv);
             }
 
             internal string Ponto(XYZ p)
@@ -229,7 +229,7 @@ namespace DalreTor.Services
             {
                 // Plan points are in millimetres, so each coordinate is divided by 304.8 to get
                 // feet before the transform places it in the model. 304.8 mm becomes 1 ft.
-                return this.tf.OfPoint(new XYZ(p.X / 304.8, p.Y / 304.8, p.Z / 304.8));
+                return this.tf.OfPoint(new XYZ(p.X / MM_PE, p.Y / MM_PE, p.Z / MM_PE));
             }
 
             internal bool ComCantos(FioQuadro x)

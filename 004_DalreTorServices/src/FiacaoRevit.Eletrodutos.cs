@@ -65,7 +65,7 @@ namespace DalreTor.Services
             var bb = quadro.get_BoundingBox(null);
             if (bb == null) return bocas;
             // 304.8 mm per foot converts millimetres to internal feet.
-            double folga = 400 / 304.8;   // 400 mm em pés — alcance da busca ao redor da caixa
+            double folga = 400 / MM_PE;   // 400 mm em pés — alcance da busca ao redor da caixa
             var caixa = new Outline(bb.Min - new XYZ(folga, folga, folga), bb.Max + new XYZ(folga, folga, folga));
             Schema sch = Schema.Lookup(ESQUEMA);
             // With no circuit list (as in DescreverEletrodutos) the set is empty, so only metering
@@ -111,11 +111,11 @@ namespace DalreTor.Services
                 // conduit that meets the wall level outside the box does not enter it.
                 if (boca.X < L.Min.X - 5 || boca.X > L.Max.X + 5 || boca.Y < L.Min.Y - 5 || boca.Y > L.Max.Y + 5) continue;
                 double di = Tentar(() => { var pd = cd.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM);
-                    return pd == null ? 0.0 : pd.AsDouble() * 304.8; }, 0.0);
+                    return pd == null ? 0.0 : pd.AsDouble() * MM_PE; }, 0.0);
                 if (di <= 0) di = Tentar(() => { var pd = cd.get_Parameter(BuiltInParameter.RBS_CONDUIT_OUTER_DIAM_PARAM);
                     // Fallback when the inner diameter is missing: 85% of the outer diameter.
                     // Example: 25 mm outer gives 21.25 mm.
-                    return pd == null ? 0.0 : pd.AsDouble() * 304.8 * 0.85; }, 0.0);  // diâmetro externo descontado do conduíte
+                    return pd == null ? 0.0 : pd.AsDouble() * MM_PE * 0.85; }, 0.0);  // diâmetro externo descontado do conduíte
                 var bo = new Boca { Nome = "eletroduto " + cd.Id.Value, Cima = porCima,
                     Centro = new P3(boca.X, boca.Y, zLado), Raio = Math.Max(6, di / 2 - 2) };
 

@@ -245,7 +245,7 @@ namespace DalreTor.Services
                 // it is at most 8 mm wide in X and its lowest point is at least 1 mm below the
                 // origin. For example, a width of 0.025 ft is 7.62 mm and is deleted; a form whose
                 // Min.Z is -0.002 ft (-0.61 mm) is kept.
-                if (bb == null || (bb.Max.X - bb.Min.X) * 304.8 > 8.0 || bb.Min.Z * 304.8 > -1.0) continue;
+                if (bb == null || (bb.Max.X - bb.Min.X) * MM_PE > 8.0 || bb.Min.Z * MM_PE > -1.0) continue;
                 try { n += fd.Delete(el.Id).Count; } catch { }
             }
             // Group types are removed only after their groups are gone. A type already deleted by

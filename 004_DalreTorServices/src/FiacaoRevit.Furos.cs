@@ -9,7 +9,7 @@ namespace DalreTor.Services
         static P3 Mm(Autodesk.Revit.DB.XYZ p)
         {
             // Revit's internal length unit is the foot, and 1 ft = 304.8 mm.
-            return new P3(p.X * 304.8, p.Y * 304.8, p.Z * 304.8);
+            return new P3(p.X * MM_PE, p.Y * MM_PE, p.Z * MM_PE);
         }
 
         /// <summary>
@@ -59,8 +59,8 @@ namespace DalreTor.Services
             // The min array is still at MaxValue only when no point was collected, which means
             // there was no geometry or collecting it failed.
             if (a[0] > b[0]) { min = default(P3); max = default(P3); return false; }
-            min = new P3(a[0] * 304.8, a[1] * 304.8, a[2] * 304.8);
-            max = new P3(b[0] * 304.8, b[1] * 304.8, b[2] * 304.8);
+            min = new P3(a[0] * MM_PE, a[1] * MM_PE, a[2] * MM_PE);
+            max = new P3(b[0] * MM_PE, b[1] * MM_PE, b[2] * MM_PE);
             return true;
         }
 
@@ -111,7 +111,7 @@ namespace DalreTor.Services
                 {
                     Autodesk.Revit.DB.CylindricalFace cf = f as Autodesk.Revit.DB.CylindricalFace;
                     if (cf == null) continue;
-                    double raioMm = cf.get_Radius(0).GetLength() * 304.8;
+                    double raioMm = cf.get_Radius(0).GetLength() * MM_PE;
                     if (raioMm < 0.5 || raioMm > 4.0) continue;
                     Autodesk.Revit.DB.XYZ eixo = inv.OfVector(tsol.OfVector(cf.Axis));
                     // A zero-length axis cannot be normalised, so it is skipped.
@@ -148,14 +148,14 @@ namespace DalreTor.Services
                         foreach (Autodesk.Revit.DB.Edge bcj in bck)
                             foreach (Autodesk.Revit.DB.XYZ pt in bcj.Tessellate())
                             {
-                                double xe = inv.OfPoint(tsol.OfPoint(pt)).X * 304.8;
+                                double xe = inv.OfPoint(tsol.OfPoint(pt)).X * MM_PE;
                                 extLo = Math.Min(extLo, xe); extHi = Math.Max(extHi, xe);
                             }
                     // The extent stays inverted when no boundary point was found, and such a face
                     // is dropped.
                     if (extLo <= extHi)
                         furos.Add(new System.ValueTuple<double, double, double, double, double>(
-                            c.Y * 304.8, c.Z * 304.8, extLo, extHi, raioMm));
+                            c.Y * MM_PE, c.Z * MM_PE, extLo, extHi, raioMm));
                 }
             }
             // faces do mesmo eixo (Y, Z) se juntam: centro médio, extensão somada, menor raio
@@ -277,8 +277,8 @@ namespace DalreTor.Services
                                          new System.ValueTuple<double, double>(0.0, yy), new System.ValueTuple<double, double>(0.0, -yy) })
             {
                 double dy = des.Item1, dz = des.Item2;
-                var pDentro = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xDe / 304.8, (y + dy) / 304.8, (z + dz) / 304.8));
-                var pFora = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xAte / 304.8, (y + dy) / 304.8, (z + dz) / 304.8));
+                var pDentro = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xDe / MM_PE, (y + dy) / MM_PE, (z + dz) / MM_PE));
+                var pFora = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xAte / MM_PE, (y + dy) / MM_PE, (z + dz) / MM_PE));
                 foreach (var x2 in sols)
                 {
                     Autodesk.Revit.DB.Solid s = x2.Item1;
@@ -294,7 +294,7 @@ namespace DalreTor.Services
                         for (int i = 0; i < cruza.SegmentCount; i++)
                         {
                             Autodesk.Revit.DB.Curve seg = cruza.GetCurveSegment(i);
-                            alvo = Math.Min(alvo, Math.Min(seg.GetEndPoint(0).DistanceTo(ponto), seg.GetEndPoint(1).DistanceTo(ponto)) * 304.8);
+                            alvo = Math.Min(alvo, Math.Min(seg.GetEndPoint(0).DistanceTo(ponto), seg.GetEndPoint(1).DistanceTo(ponto)) * MM_PE);
                         }
                     }
                     catch { }
@@ -315,8 +315,8 @@ namespace DalreTor.Services
         {
             var opt = new Autodesk.Revit.DB.SolidCurveIntersectionOptions();
             opt.ResultType = Autodesk.Revit.DB.SolidCurveIntersectionMode.CurveSegmentsInside;
-            var pDentro = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xDe / 304.8, y / 304.8, z / 304.8));
-            var pFora = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xAte / 304.8, y / 304.8, z / 304.8));
+            var pDentro = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xDe / MM_PE, y / MM_PE, z / MM_PE));
+            var pFora = tfq.OfPoint(new Autodesk.Revit.DB.XYZ(xAte / MM_PE, y / MM_PE, z / MM_PE));
             foreach (var x3 in sols)
             {
                 Autodesk.Revit.DB.Solid s = x3.Item1;
@@ -326,7 +326,7 @@ namespace DalreTor.Services
                     var tInv = tS.Inverse;
                     var cruza = s.IntersectWithCurve(Autodesk.Revit.DB.Line.CreateBound(tInv.OfPoint(pDentro), tInv.OfPoint(pFora)), opt);
                     for (int i = 0; i < cruza.SegmentCount; i++)
-                        if (cruza.GetCurveSegment(i).Length * 304.8 > 0.2) return false;
+                        if (cruza.GetCurveSegment(i).Length * MM_PE > 0.2) return false;
                 }
                 catch { }
             }

@@ -124,9 +124,9 @@ namespace DalreTor.Services
             var raioDe = new Dictionary<double, double>();    // raio mínimo da curva
             var medidas = new List<string>();
             // Trial elbows are measured at a point 5000 mm below the panel origin so they don't
-            // touch the real wiring. Dividing by 304.8 turns millimetres into Revit's internal
-            // feet, and every "/ 304.8" and "* 304.8" below does the same conversion.
-            var pEval = tf.Origin - XYZ.BasisZ * (5000 / 304.8);
+            // touch the real wiring. Dividing by MM_PE (304.8) turns millimetres into Revit's internal
+            // feet, and every "/ MM_PE" and "* MM_PE" below does the same conversion.
+            var pEval = tf.Origin - XYZ.BasisZ * (5000 / MM_PE);
             // Fires are grouped by diameter rounded to 2 decimals. The same rounding is used for
             // the lookups into diametroDe, raioDe and CortesMedidos further down, so the keys must
             // keep matching it.
@@ -271,7 +271,7 @@ namespace DalreTor.Services
                 soldaDe[x] = curva;
                 // Route points in millimetres in panel axes are converted to feet and mapped into
                 // model space.
-                var pts = work.Select(p => tf.OfPoint(new XYZ(p.X / 304.8, p.Y / 304.8, p.Z / 304.8))).ToList();
+                var pts = work.Select(p => tf.OfPoint(new XYZ(p.X / MM_PE, p.Y / MM_PE, p.Z / MM_PE))).ToList();
                 var cond = new List<Conduit>();
                 try
                 {
@@ -282,10 +282,10 @@ namespace DalreTor.Services
                         var d3 = (a1 - a0).Normalize();
                         // At a sharp corner both segments are stretched by half the conduit size,
                         // so the two pipes overlap and the corner shows no gap.
-                        if (i > 0 && !curva[i]) a0 = a0 - d3 * (diamRev / 2 / 304.8);
-                        if (i + 2 < pts.Count && !curva[i + 1]) a1 = a1 + d3 * (diamRev / 2 / 304.8);
+                        if (i > 0 && !curva[i]) a0 = a0 - d3 * (diamRev / 2 / MM_PE);
+                        if (i + 2 < pts.Count && !curva[i + 1]) a1 = a1 + d3 * (diamRev / 2 / MM_PE);
                         var cd = Conduit.Create(doc, tp.Id, a0, a1, nivel);
-                        try { cd.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.Set(diam / 304.8); } catch { }
+                        try { cd.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.Set(diam / MM_PE); } catch { }
                         Marcar(cd, quadro.UniqueId, x.Nome);
                         cond.Add(cd);
                         trechosFeitos.Add((x, cd));
@@ -316,7 +316,7 @@ namespace DalreTor.Services
                             // The elbow radius is set only for diameters where Revit reported a
                             // minimum radius.
                             if (raioDe.TryGetValue(Math.Round(x.Diametro, 2), out crr))
-                                try { RaioDaCurva(cu)?.Set(crr / 304.8); } catch { }
+                                try { RaioDaCurva(cu)?.Set(crr / MM_PE); } catch { }
                         }
                         else raizes++;
                     }
@@ -343,13 +343,13 @@ namespace DalreTor.Services
                     if (lc == null) continue;
                     XYZ p0 = tfOfPoint.OfPoint(lc.Curve.GetEndPoint(0));
                     XYZ p1 = tfOfPoint.OfPoint(lc.Curve.GetEndPoint(1));
-                    double compMm = lc.Curve.Length * 304.8;
+                    double compMm = lc.Curve.Length * MM_PE;
                     // Segments under 3 mm are listed. The list holds at most 8 names and no
                     // repeats.
                     if (compMm < 3) { curtos++; if (curtosNomes.Count < 8 && !curtosNomes.Contains(x.Nome)) curtosNomes.Add(x.Nome); }
                     // A straight segment along one axis has only one large difference. If the
                     // second largest is over 0.05 mm, the segment is counted as skewed.
-                    var dif = new double[] { Math.Abs(p1.X - p0.X) * 304.8, Math.Abs(p1.Y - p0.Y) * 304.8, Math.Abs(p1.Z - p0.Z) * 304.8 }.OrderByDescending(v => v).ToArray();
+                    var dif = new double[] { Math.Abs(p1.X - p0.X) * MM_PE, Math.Abs(p1.Y - p0.Y) * MM_PE, Math.Abs(p1.Z - p0.Z) * MM_PE }.OrderByDescending(v => v).ToArray();
                     if (dif[1] > 0.05)
                     {
                         tortos++;

@@ -32,8 +32,8 @@ namespace DalreTor.Services
             }
             // Revit internal units are feet. Multiplying by 304.8 gives mm, the unit of every P3
             // here.
-            min = new P3(lo[0] * 304.8, lo[1] * 304.8, lo[2] * 304.8);
-            max = new P3(hi[0] * 304.8, hi[1] * 304.8, hi[2] * 304.8);
+            min = new P3(lo[0] * MM_PE, lo[1] * MM_PE, lo[2] * MM_PE);
+            max = new P3(hi[0] * MM_PE, hi[1] * MM_PE, hi[2] * MM_PE);
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace DalreTor.Services
             {
                 foreach (var kv in ConduitSizeSettings.GetConduitSizeSettings(doc))
                     foreach (ConduitSize s in kv.Value)
-                        mm.Add(s.NominalDiameter * 304.8);
+                        mm.Add(s.NominalDiameter * MM_PE);
             } catch { }
             return mm.Distinct().OrderBy(x => x).ToList();
         }
@@ -174,17 +174,17 @@ namespace DalreTor.Services
                 t1 = Conduit.Create(doc, tipo, p0, p1, nivel);
                 t2 = Conduit.Create(doc, tipo, p1, p2, nivel);
                 foreach (var tr in new[] { t1, t2 })
-                    try { tr.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.Set(d / 304.8); } catch { }
+                    try { tr.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.Set(d / MM_PE); } catch { }
                 var a = Conector(t1, p1);
                 var b = Conector(t2, p1);
                 if (a == null || b == null) return null;
                 cot = doc.Create.NewElbowFitting(a, b);
                 if (cot == null) return null;
                 doc.Regenerate();
-                double diametro = (t1.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.AsDouble() ?? d / 304.8) * 304.8;
+                double diametro = (t1.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.AsDouble() ?? d / MM_PE) * MM_PE;
                 // After Regenerate, the elbow has trimmed t1 back from p1. The loss in mm is the
                 // amount the elbow takes from a straight run.
-                double medido = 200.0 - ((LocationCurve)t1.Location).Curve.Length * 304.8;
+                double medido = 200.0 - ((LocationCurve)t1.Location).Curve.Length * MM_PE;
                 // A loss of 0.1 mm or less means the elbow did not trim. A loss of 100 mm or more
                 // would eat half the run. Both count as a failed measurement.
                 if (medido <= 0.1 || medido >= 100.0) return null;
@@ -196,13 +196,13 @@ namespace DalreTor.Services
                     // gives 40 mm.
                     double ideal = 2 * diametro;
                     if (p == null) motivoRaio = "a curva não tem o parâmetro 'Raio de curvatura'";
-                    else if (p.IsReadOnly) motivoRaio = $"'Raio de curvatura' ({p.AsDouble() * 304.8:0.#} mm) é só leitura";
-                    else if (p.AsDouble() * 304.8 <= ideal + 0.05) motivoRaio = $"o raio já é {p.AsDouble() * 304.8:0.#} mm";
-                    else if (!p.Set(ideal / 304.8)) motivoRaio = "o Revit recusou mudar o raio";
+                    else if (p.IsReadOnly) motivoRaio = $"'Raio de curvatura' ({p.AsDouble() * MM_PE:0.#} mm) é só leitura";
+                    else if (p.AsDouble() * MM_PE <= ideal + 0.05) motivoRaio = $"o raio já é {p.AsDouble() * MM_PE:0.#} mm";
+                    else if (!p.Set(ideal / MM_PE)) motivoRaio = "o Revit recusou mudar o raio";
                     else
                     {
                         doc.Regenerate();
-                        double novo = 200.0 - ((LocationCurve)t1.Location).Curve.Length * 304.8;
+                        double novo = 200.0 - ((LocationCurve)t1.Location).Curve.Length * MM_PE;
                         // The smaller radius is kept only if the loss falls by more than 0.05 mm.
                         // Otherwise the first measurement stands and raio stays NaN.
                         if (novo > 0.1 && novo < medido - 0.05) { medido = novo; raio = ideal; }
@@ -415,7 +415,7 @@ namespace DalreTor.Services
                     // Offset from the insertion point to the centre of the block's box, along
                     // local Y, in mm. A block whose centre sits more than 5 mm towards +Y votes
                     // that the front is +Y. Within ±5 mm it casts no vote.
-                    double meio = (sMin.Y + sMax.Y) / 2 - insercao.Y * 304.8;
+                    double meio = (sMin.Y + sMax.Y) / 2 - insercao.Y * MM_PE;
                     if (meio > 5) choca++;                    // bloco empurrado para +Y
                     else if (meio < -5) atras++;              // bloco para −Y
                 }

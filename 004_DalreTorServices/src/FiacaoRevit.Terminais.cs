@@ -132,7 +132,7 @@ namespace DalreTor.Services
             /// <summary>Desloca a peça pelo vetor dado em mm nos eixos do quadro.</summary>
             public void Mover(FamilyInstance fi, P3 d)
             {
-                ElementTransformUtils.MoveElement(_doc, fi.Id, _tf.OfVector(new XYZ(d.X / 304.8, d.Y / 304.8, d.Z / 304.8)));
+                ElementTransformUtils.MoveElement(_doc, fi.Id, _tf.OfVector(new XYZ(d.X / MM_PE, d.Y / MM_PE, d.Z / MM_PE)));
             }
         }
     }
