@@ -195,7 +195,7 @@ namespace DalreTor.Services
             foreach (FamilyType ft in todas)
             {
                 fm.CurrentType = ft;
-                fm.Set(versaoParam, 1);
+                fm.Set(versaoParam, VERSAO_PENTE);
                 fm.Set(pfParam, 0);
                 // Lengths are stored in feet: -6.01 mm / 304.8 ≈ -0.019718 ft. The same applies to
                 // the three lines below.

@@ -39,7 +39,7 @@ namespace DalreTor.Services
                 sb.AppendLine(string.Format(inv, "  o plugin lê: monofásico até {0}, bifásico até {1}, trifásico até {2} ligações",
                     fpente.Maximo(1), fpente.Maximo(2), fpente.Maximo(3)));
             int ver = VersaoPente(fam, doc);
-            sb.AppendLine(ver >= 1
+            sb.AppendLine(ver >= VERSAO_PENTE
                 ? string.Format(inv, "  CORRIGIDA pelo plugin (Versão Ralnetix {0}): dentes um a um, qualquer tamanho pelo 'Diminuir barramento', 'Pinos para cima'", ver)
                 : "  ainda NÃO corrigida pelo plugin (os dentes são arranjos por fase: 4 e 5 pinos trifásico, 3 bifásico e 1 monofásico quebram) — o 'Montar' corrige");
             // A family that cannot be edited gets only the project-side summary above.
@@ -177,7 +177,7 @@ namespace DalreTor.Services
             if (fam == null || !fam.IsEditable) return "";
             // An empty return means there is nothing to report. A missing, locked or already
             // corrected family all give the same empty result.
-            if (VersaoPente(fam, doc) >= 1) return ""; // já corrigida
+            if (VersaoPente(fam, doc) >= VERSAO_PENTE) return ""; // já corrigida
             // The Revit API does not allow EditFamily while the project has an open transaction,
             // so the repair is refused here rather than throwing later.
             if (doc.IsModifiable)
