@@ -181,12 +181,12 @@ namespace DalreTor.Services
                     }
                     // The stretch nearest the current Y is picked, at distance 0 if it already
                     // contains it.
-                    var gol = trechos.OrderBy(t => b.P.Y < t.Item1 ? t.Item1 - b.P.Y : b.P.Y > t.Item2 ? b.P.Y - t.Item2 : 0).First();
+                    var maisPerto = trechos.OrderBy(t => b.P.Y < t.Item1 ? t.Item1 - b.P.Y : b.P.Y > t.Item2 ? b.P.Y - t.Item2 : 0).First();
                     // The half-margin is capped at half the stretch length so the clamp below
                     // never inverts on a short stretch.
-                    double meia = Math.Min(0.5, (gol.Item2 - gol.Item1) / 2);
-                    double yNovo = Math.Min(Math.Max(b.P.Y, gol.Item1 + meia), gol.Item2 - meia);
-                    double y0 = gol.Item1, y1 = gol.Item2;
+                    double meia = Math.Min(0.5, (maisPerto.Item2 - maisPerto.Item1) / 2);
+                    double yNovo = Math.Min(Math.Max(b.P.Y, maisPerto.Item1 + meia), maisPerto.Item2 - meia);
+                    double y0 = maisPerto.Item1, y1 = maisPerto.Item2;
                     // A stretch counts as "on the row" only if it covers the whole 5.9 mm band
                     // ending at fila; for fila = 120 it must span at least 114.1…120.
                     var naFila = trechos.FirstOrDefault(t => fila.HasValue && t.Item1 <= fila.Value - 5.9 + 1e-6 && t.Item2 >= fila.Value - 1e-6);

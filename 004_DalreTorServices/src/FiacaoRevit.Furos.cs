@@ -144,9 +144,9 @@ namespace DalreTor.Services
                     double extLo = double.MaxValue, extHi = double.MinValue;
                     // The hole's X extent comes from the face boundary points in the bar frame.
                     // The centre keeps only Y and Z because the axis runs along X.
-                    foreach (Autodesk.Revit.DB.EdgeArray bck in cf.EdgeLoops)
-                        foreach (Autodesk.Revit.DB.Edge bcj in bck)
-                            foreach (Autodesk.Revit.DB.XYZ pt in bcj.Tessellate())
+                    foreach (Autodesk.Revit.DB.EdgeArray laco in cf.EdgeLoops)
+                        foreach (Autodesk.Revit.DB.Edge aresta in laco)
+                            foreach (Autodesk.Revit.DB.XYZ pt in aresta.Tessellate())
                             {
                                 double xe = inv.OfPoint(tsol.OfPoint(pt)).X * MM_PE;
                                 extLo = Math.Min(extLo, xe); extHi = Math.Max(extHi, xe);
