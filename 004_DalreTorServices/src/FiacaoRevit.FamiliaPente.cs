@@ -39,7 +39,7 @@ namespace DalreTor.Services
                 sb.AppendLine(string.Format(inv, "  o plugin lê: monofásico até {0}, bifásico até {1}, trifásico até {2} ligações",
                     fpente.Maximo(1), fpente.Maximo(2), fpente.Maximo(3)));
             int ver = VersaoPente(fam, doc);
-            sb.AppendLine(ver >= 1
+            sb.AppendLine(ver >= VERSAO_PENTE
                 ? string.Format(inv, "  CORRIGIDA pelo plugin (Versão Ralnetix {0}): dentes um a um, qualquer tamanho pelo 'Diminuir barramento', 'Pinos para cima'", ver)
                 : "  ainda NÃO corrigida pelo plugin (os dentes são arranjos por fase: 4 e 5 pinos trifásico, 3 bifásico e 1 monofásico quebram) — o 'Montar' corrige");
             // A family that cannot be edited gets only the project-side summary above.
@@ -177,7 +177,7 @@ namespace DalreTor.Services
             if (fam == null || !fam.IsEditable) return "";
             // An empty return means there is nothing to report. A missing, locked or already
             // corrected family all give the same empty result.
-            if (VersaoPente(fam, doc) >= 1) return ""; // já corrigida
+            if (VersaoPente(fam, doc) >= VERSAO_PENTE) return ""; // já corrigida
             // The Revit API does not allow EditFamily while the project has an open transaction,
             // so the repair is refused here rather than throwing later.
             if (doc.IsModifiable)
@@ -228,7 +228,7 @@ namespace DalreTor.Services
             var grupos = new FilteredElementCollector(fd).OfClass(typeof(Group)).Cast<Group>().ToList();
             // The group type ids are read before the groups are deleted, because afterwards there
             // is no group left to ask for its type.
-            var tiposDeGrupo = grupos.Select(g => (ElementId)g.GroupType?.Id).Where(id => id != null).Distinct().ToList();
+            var tiposDeGrupo = grupos.Select(g => g.GroupType?.Id).Where(id => id != null).Distinct().ToList();
             ids.AddRange(grupos.Select(g => g.Id));
             // An array member can also be listed elsewhere, so duplicates are removed before the
             // batch Delete.
@@ -245,7 +245,7 @@ namespace DalreTor.Services
                 // it is at most 8 mm wide in X and its lowest point is at least 1 mm below the
                 // origin. For example, a width of 0.025 ft is 7.62 mm and is deleted; a form whose
                 // Min.Z is -0.002 ft (-0.61 mm) is kept.
-                if (bb == null || (bb.Max.X - bb.Min.X) * 304.8 > 8.0 || bb.Min.Z * 304.8 > -1.0) continue;
+                if (bb == null || (bb.Max.X - bb.Min.X) * MM_PE > 8.0 || bb.Min.Z * MM_PE > -1.0) continue;
                 try { n += fd.Delete(el.Id).Count; } catch { }
             }
             // Group types are removed only after their groups are gone. A type already deleted by
