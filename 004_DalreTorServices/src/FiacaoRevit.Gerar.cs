@@ -127,7 +127,7 @@ namespace DalreTor.Services
             // touch the real wiring. Dividing by MM_PE (304.8) turns millimetres into Revit's internal
             // feet, and every "/ MM_PE" and "* MM_PE" below does the same conversion.
             var pEval = tf.Origin - XYZ.BasisZ * (5000 / MM_PE);
-            // Fires are grouped by diameter rounded to 2 decimals. The same rounding is used for
+            // Wires are grouped by diameter rounded to 2 decimals. The same rounding is used for
             // the lookups into diametroDe, raioDe and CortesMedidos further down, so the keys must
             // keep matching it.
             foreach (var g in fios.GroupBy(x => Math.Round(x.Diametro, 2)).OrderBy(x => x.Key))
