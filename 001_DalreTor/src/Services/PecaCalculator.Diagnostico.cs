@@ -284,7 +284,7 @@ namespace DalreTor.Services
                 Queue<ElementId> fM = new Queue<ElementId>();
                 // Breadth-first search over the whole model graph. Every element of the group is a
                 // seed, nested ones included, and gets InvalidElementId as its predecessor. That
-                // marker is what stops the walk back at line 332.
+                // marker is what stops the walk back along prevM from the QDC reached.
                 foreach (ElementId s in grupo) if (!prevM.ContainsKey(s)) { prevM[s] = ElementId.InvalidElementId; fM.Enqueue(s); }
                 ElementId alvoM = ElementId.InvalidElementId;
                 while (fM.Count > 0 && alvoM == ElementId.InvalidElementId)

@@ -71,7 +71,7 @@ namespace DalreTor.Views
         /// <summary>
         /// Tamanho do texto do tipo, em mm; -1 se não for possível ler.
         /// </summary>
-        internal static double TituloMmDoTipo(TextNoteType t)
+        internal static double TextoMmDoTipo(TextNoteType t)
         {
             // TEXT_SIZE is stored in internal units (feet) and is converted here to millimeters. A
             // missing parameter or any error returns -1.

@@ -149,7 +149,7 @@ namespace DalreTor.Views
 
         private static double Dist(XYZ a, XYZ b) => DistanciaXY(a, b);
 
-        private static double TamanhoTextoMm(TextNoteType t) => TituloMmDoTipo(t);
+        private static double TamanhoTextoMm(TextNoteType t) => TextoMmDoTipo(t);
 
         private (Viewport, double, double, double) ColocarNaFolha(ViewSheet f, ElementId vid, double x, double y, bool comTitulo,
             ref ElementId semTituloId, ref ElementId comTituloId)
