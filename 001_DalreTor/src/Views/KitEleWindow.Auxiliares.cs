@@ -186,8 +186,8 @@ namespace DalreTor.Views
                     // The viewport is deleted and created again after the scale change, so w and h
                     // come from a fresh outline. Each new one is created with a title at the
                     // right-top corner and then moved by the placement below.
-                    try { _doc.Delete(k.vp.Id); } catch { }
                     try { vista.Scale = tv; } catch { break; }
+                    try { _doc.Delete(k.vp.Id); } catch { }
                     // Regenerate is needed so that the new scale is reflected in the outline of
                     // the viewport created next.
                     _doc.Regenerate(); k = SecaoNaFolha(area.folha, vista.Id, area.dir, area.topo, true, ref tipos);

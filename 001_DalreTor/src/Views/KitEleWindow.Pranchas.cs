@@ -191,13 +191,13 @@ namespace DalreTor.Views
                             // Stop if the scale would not grow. If razao rounds down to the
                             // current scale, retrying with the same scale would fail the same way.
                             if (nova <= escala) break;
+                            // Some views reject a scale change. In that case the loop keeps the
+                            // last viewport as it is.
+                            try { v3.Scale = nova; } catch { break; }
                             // The old viewport is removed before the view is placed again. A view
                             // can sit on a sheet only once, so leaving it would block the new
                             // placement.
                             try { _doc.Delete(vp.Item1.Id); } catch { }
-                            // Some views reject a scale change. In that case the loop keeps the
-                            // last viewport as it is.
-                            try { v3.Scale = nova; } catch { break; }
                             _doc.Regenerate();
                             vp = ColocarNaFolha(folha, v3.Id, esq, topo, false, ref semTituloId, ref comTituloId);
                         }
